@@ -1,0 +1,160 @@
+using System.Collections.Generic;
+using System.Text;
+using ElroLio.IIMClean;
+using Microsoft.Win32;
+
+internal partial class DeviceFinder2
+{
+	/// <summary>
+	/// Holds one paired adapter's name, port and address as plain settable values.
+	/// </summary>
+	public class BluetoothDevice : IBluetoothDevices
+	{
+		private string name;
+
+		private string port;
+
+		private string address;
+
+		public string Name
+		{
+			get
+			{
+				return name;
+			}
+			set
+			{
+				name = value;
+			}
+		}
+
+		public string Port
+		{
+			get
+			{
+				return port;
+			}
+			set
+			{
+				port = value;
+			}
+		}
+
+		public string Address
+		{
+			get
+			{
+				return address;
+			}
+			set
+			{
+				address = value;
+			}
+		}
+	}
+
+	private static DeviceFinder2 instance;
+
+	/// <summary>
+	/// Created on first access; later calls return the same instance.
+	/// </summary>
+	internal static DeviceFinder2 Instance
+	{
+		get
+		{
+			if (instance == null)
+			{
+				instance = new DeviceFinder2();
+			}
+			return instance;
+		}
+	}
+
+	/// <summary>
+	/// Returns an empty string when the registry key or its value is missing, or when the value is
+	/// not a byte array; the bytes are read as ASCII.
+	/// </summary>
+	private string ReadDeviceName(string deviceKey)
+	{
+		string text = "";
+		string basePath = StringTable.Lookup(19820);
+		string keyPath = string.Format(StringTable.Lookup(19750), basePath, deviceKey);
+		using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(keyPath))
+		{
+			if (registryKey != null)
+			{
+				byte[] value = registryKey.GetValue(StringTable.Lookup(19774)) as byte[];
+				if (value != null)
+				{
+					text = Encoding.ASCII.GetString(value).Replace(StringTable.Lookup(19771), "");
+				}
+			}
+		}
+		return text;
+	}
+
+	/// <summary>
+	/// Gets a list of compatible devices that are paired to this system.
+	/// </summary>
+	/// <param name="product">The product to filter by.</param>
+	public List<BluetoothDevice> GetDevicesForProduct(DT_Product product)
+	{
+		// For this product value no lookup is done and an empty list is returned.
+		if ((int)product == ConstantProvider.Next(49))
+		{
+			return new List<BluetoothDevice>();
+		}
+		List<BluetoothDevice> list = GetPairedDevices();
+		List<BluetoothDevice> list2 = new List<BluetoothDevice>();
+		if (product == DT_Product.ALL)
+		{
+			foreach (BluetoothDevice item in list)
+			{
+				ProductRegistry.ProductInfo[] array = ProductRegistry.ActiveProducts;
+				for (int i = ConstantProvider.Next(1); i < array.Length; i += ConstantProvider.Next(3))
+				{
+					ProductRegistry.ProductInfo productInfo = array[i];
+					// Traced once for every device and product pair checked, not once per device.
+					DiagnosticLogger.Instance.LogFunctionStringTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(28), StringTable.Lookup(20477) + item.Name.Replace(StringTable.Lookup(20386), "").Replace(StringTable.Lookup(20384), "") + StringTable.Lookup(20414));
+					// A device whose name starts with more than one product marker is added once
+					// per match.
+					if (item.Name.StartsWith(productInfo.Marker))
+					{
+						list2.Add(item);
+					}
+				}
+			}
+		}
+		else
+		{
+			ProductRegistry.ProductInfo productInfo2 = ProductRegistry.FindProduct(product);
+			foreach (BluetoothDevice item2 in list)
+			{
+				// When no product info is found, nothing is added and the result is empty.
+				if (productInfo2 != null)
+				{
+					if (product != DT_Product.ALL && item2.Name.StartsWith(productInfo2.Marker))
+					{
+						list2.Add(item2);
+					}
+				}
+			}
+		}
+		return list2;
+	}
+
+	public List<string> GetDeviceNames(DT_Product product)
+	{
+		List<string> list = new List<string>();
+		// Same early exit as GetDevicesForProduct, so the lookup is skipped.
+		if ((int)product == ConstantProvider.Next(49))
+		{
+			return list;
+		}
+		foreach (BluetoothDevice item in GetDevicesForProduct(product))
+		{
+			list.Add(item.Name);
+		}
+		return list;
+	}
+}

@@ -1,0 +1,825 @@
+using System.Collections.Generic;
+using System;
+using System.Linq;
+using FENLAVIA.DAD.SystemObjects;
+
+namespace FENLAVIA.DAD.DTObjects
+{
+
+    /// <summary>
+    /// Per-session table of ECU mappings keyed by raw ECU id bytes. It also holds the raw request
+    /// and response logs, and the pending-reply counter that the parse methods adjust.
+    /// </summary>
+    [Serializable]
+    class AutoMapping
+    {
+        /// <summary>
+        /// Keys are compared by content with SequenceEqual, never by array reference, so a fresh
+        /// array with the same bytes finds the same entry.
+        /// </summary>
+        List<EcuMapping> MappingTable;
+
+        internal List<DTSysRespLogObj> MappedRawRespMsgs;
+        internal List<DTSysReqLogObj> MappedRawReqMsgs;
+
+        private bool _mappingEnabled;
+        private int _pendingCount;
+        private bool _needsSync;
+        internal bool MappingEnabled
+        {
+            get { return _mappingEnabled; }
+            set { _mappingEnabled = value; }
+        }
+        internal int PendingCount
+        {
+            get { return _pendingCount; }
+            set { _pendingCount = value; }
+        }
+        internal bool NeedsSync
+        {
+            get { return _needsSync; }
+            set {  _needsSync =  value; }
+        }
+
+        internal int MappingCount
+        {
+            get { return MappingTable.Count(); }
+        }
+
+        /// <summary>
+        /// Each known key gets its own entry with the same protocol and flags. A key listed twice
+        /// yields two entries, and RecordMapping only ever reaches the first of them.
+        /// </summary>
+        internal AutoMapping(IList<byte[]> knownEcu, byte target_protocol, byte target_flags)
+        {
+            MappingTable = new List<EcuMapping>();
+            MappedRawReqMsgs = new List<DTSysReqLogObj>();
+            if (knownEcu != null)
+            {
+                // The response log list is created only inside this branch, so with a null
+                // knownEcu it stays unassigned and the table starts empty.
+                MappedRawRespMsgs = new List<DTSysRespLogObj>();
+                this.MappingEnabled = ConstantProvider.Next(1) != 0;
+                EcuMapping tmpMap = null;
+                foreach (byte[] m in knownEcu)
+                {
+                    tmpMap = new EcuMapping();
+                    tmpMap.Key = m;
+                    tmpMap.IsEnabled = ConstantProvider.Next(1) != 0;
+                    tmpMap.Mode = target_protocol;
+                    tmpMap.Pid = target_flags;
+                    MappingTable.Add(tmpMap);
+                }
+                if (knownEcu.Count > ConstantProvider.Next(1))
+                {
+                    MappingEnabled = ConstantProvider.Next(3) != 0;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Unlike the other constructor, this one always creates both logs and the table.
+        /// </summary>
+        internal AutoMapping()
+        {
+            MappedRawReqMsgs = new List<DTSysReqLogObj>();
+            MappedRawRespMsgs = new List<DTSysRespLogObj>();
+            MappingTable = new List<EcuMapping>();
+            MappingEnabled = ConstantProvider.Next(1) != 0;
+            PendingCount = ConstantProvider.Next(1);
+        }
+
+        internal void AddRawRequest(DTSysReqLogObj msg)
+        {
+            MappedRawReqMsgs.Add(msg);
+        }
+
+        /// <summary>
+        /// rep_id and targetid must be non-null, because SequenceEqual throws ArgumentNullException
+        /// on a null sequence and rep_id.Length is read on most paths. extendedaddressing and
+        /// extendforced are passed by value, so changes made to them here steer only this call.
+        /// </summary>
+        internal bool RecordMapping(byte targetprotocol, byte f_flags, byte[] rep_id, byte[] targetid, J2534.Objects.PASSTHRU_MSG msg,
+            bool fromecu, bool extendedaddressing, bool extendforced)
+        {
+            // The raw response is logged before any matching, so every call adds to
+            // MappedRawRespMsgs, including calls that return without touching the table.
+            MappedRawRespMsgs.Add(new DTSysRespLogObj(msg));
+            // Every iteration that passes the key check returns, so only the first entry whose key
+            // equals targetid is ever handled. Each path that adds to or removes from MappingTable
+            // returns before the enumerator moves again. A path that kept looping after such a
+            // change would make foreach throw InvalidOperationException.
+            foreach (EcuMapping m in MappingTable)
+            {
+                if (!m.Key.SequenceEqual<byte>(targetid))
+                {
+                    continue;
+                }
+
+                // A disabled entry is filled in place from this response instead of being
+                // replaced.
+                if (m.IsEnabled == false)
+                {
+                    m.Payload = rep_id;
+                    m.Pid = f_flags;
+                    m.Mode = targetprotocol;
+                    m.IsEnabled = ConstantProvider.Next(3) != 0;
+
+                    if (rep_id.Length != 0)
+                    {
+                        bool dataValid = ConstantProvider.Next(1) != 0,
+                             dataLocked = ConstantProvider.Next(1) != 0;
+
+                        // The second byte test is nested inside the first, so the locked flag can
+                        // only change on a reply that also passed the valid test.
+                        if ((uint)rep_id.Length > (uint)ConstantProvider.Next(1) && fromecu && rep_id[ConstantProvider.Next(1)] == ConstantProvider.Next(87))
+                        {
+                            dataValid = ConstantProvider.Next(3) != 0;
+
+                            if (rep_id.Length > ConstantProvider.Next(6) && rep_id[ConstantProvider.Next(6)] == ConstantProvider.Next(203))
+                            {
+                                dataLocked = ConstantProvider.Next(3) != 0;
+                            }
+                        }
+
+                        m.IsValid = dataValid;
+                        m.IsLocked = dataLocked;
+                    }
+                    return ConstantProvider.Next(3) != 0;
+                }
+
+                // The same byte tests as above decide which of the two flags the replacement entry
+                // gets. Either branch also overwrites extendedaddressing, which picks the path at
+                // the !extendedaddressing check below.
+                bool primary = ConstantProvider.Next(1) != 0,
+                     secondary = ConstantProvider.Next(1) != 0;
+
+                if (rep_id.Length != 0 && rep_id[ConstantProvider.Next(1)] == ConstantProvider.Next(87) && fromecu)
+                {
+                    if (rep_id.Length > ConstantProvider.Next(6) && rep_id[ConstantProvider.Next(6)] == ConstantProvider.Next(203))
+                    {
+                        secondary = ConstantProvider.Next(3) != 0;
+                        extendedaddressing = ConstantProvider.Next(3) != 0;
+                    }
+                    else
+                    {
+                        primary = ConstantProvider.Next(3) != 0;
+                        extendedaddressing = ConstantProvider.Next(3) != 0;
+                    }
+                }
+
+                // This protocol overrides whatever extendforced the caller passed.
+                if (targetprotocol == ConstantProvider.Next(8))
+                {
+                    extendforced = ConstantProvider.Next(3) != 0;
+                }
+
+                if (extendforced)
+                {
+                    // An empty reply on any other protocol leaves the table unchanged, though the
+                    // response was still logged above.
+                    if (rep_id.Length == 0 && targetprotocol != ConstantProvider.Next(8))
+                    {
+                        return ConstantProvider.Next(1) != 0;
+                    }
+
+                    // Walks by index so entries can be removed here; the outer foreach never
+                    // advances again because this path returns. Entries match on key length plus
+                    // selected bytes of targetid rather than the whole key, so several entries can
+                    // go in one pass.
+                    for (int i = MappingTable.Count - ConstantProvider.Next(3); i >= ConstantProvider.Next(1); i -= ConstantProvider.Next(3))
+                    {
+                        EcuMapping old = MappingTable[i];
+                        if (old.Key.Length == ConstantProvider.Next(3))
+                        {
+                            if (old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)])
+                            {
+                                MappingTable.Remove(old);
+                            }
+                        }
+                        else if (old.Key.Length == ConstantProvider.Next(6) && old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)] && old.Key[ConstantProvider.Next(3)] == targetid[ConstantProvider.Next(3)])
+                        {
+                            MappingTable.Remove(old);
+                        }
+                    }
+
+                    // The new entry is appended after the removals, so it is never itself a
+                    // removal candidate.
+                    MappingTable.Add(new EcuMapping() { IsEnabled = ConstantProvider.Next(3) != 0, Key = targetid, Payload = rep_id, Mode = targetprotocol, Pid = f_flags, IsValid = primary, IsLocked = secondary });
+                    if (secondary)
+                    {
+                        NeedsSync = ConstantProvider.Next(3) != 0;
+                    }
+                    return ConstantProvider.Next(3) != 0;
+                }
+
+                // Without extended addressing the existing entry keeps its key, and the reply is
+                // appended to its payload.
+                if (!extendedaddressing)
+                {
+                    // Only requests not coming from the ECU clear flagged entries that share
+                    // targetid's selected key bytes. Those entries are reset in place, not
+                    // removed.
+                    if (!fromecu)
+                    {
+                        for (int i = MappingTable.Count - ConstantProvider.Next(3); i >= ConstantProvider.Next(1); i -= ConstantProvider.Next(3))
+                        {
+                            EcuMapping old = MappingTable[i];
+                            // Entries with neither flag set have nothing to clear and are skipped.
+                            if (!old.IsValid && !old.IsLocked)
+                            {
+                                continue;
+                            }
+
+                            if (old.Key.Length == ConstantProvider.Next(3))
+                            {
+                                if (old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)])
+                                {
+                                    old.IsValid = ConstantProvider.Next(1) != 0;
+                                    old.IsLocked = ConstantProvider.Next(1) != 0;
+                                    old.Payload = new byte[ConstantProvider.Next(1)];
+                                }
+                            }
+                            else if (old.Key.Length == ConstantProvider.Next(6) && old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)] && old.Key[ConstantProvider.Next(3)] == targetid[ConstantProvider.Next(3)])
+                            {
+                                old.IsValid = ConstantProvider.Next(1) != 0;
+                                old.Payload = new byte[ConstantProvider.Next(1)];
+                                old.IsLocked = ConstantProvider.Next(1) != 0;
+                            }
+                        }
+                    }
+
+                    // Payload grows with each reply, e.g. a stored payload of length p plus a
+                    // reply of length r gives length p + r. m.Payload must be non-null here, since
+                    // the List constructor throws on null.
+                    List<byte> merged = new List<byte>(m.Payload);
+                    merged.AddRange(rep_id);
+                    m.Payload = merged.ToArray();
+                    m.IsEnabled = ConstantProvider.Next(3) != 0;
+                    return ConstantProvider.Next(3) != 0;
+                }
+
+                // In the extended case only locked entries sharing targetid's key bytes are
+                // dropped before the replacement entry is appended.
+                for (int i = MappingTable.Count - ConstantProvider.Next(3); i >= ConstantProvider.Next(1); i -= ConstantProvider.Next(3))
+                {
+                    EcuMapping old = MappingTable[i];
+                    if (old.IsLocked)
+                    {
+                        if (old.Key.Length == ConstantProvider.Next(3))
+                        {
+                            if (old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)])
+                            {
+                                MappingTable.Remove(old);
+                            }
+                        }
+                        else if (old.Key.Length == ConstantProvider.Next(6) && old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)] && old.Key[ConstantProvider.Next(3)] == targetid[ConstantProvider.Next(3)])
+                        {
+                            MappingTable.Remove(old);
+                        }
+                    }
+                }
+
+                MappingTable.Add(new EcuMapping() { IsEnabled = ConstantProvider.Next(3) != 0, Key = targetid, Payload = rep_id, Mode = targetprotocol, Pid = f_flags, IsValid = primary, IsLocked = secondary });
+                if (secondary)
+                {
+                    NeedsSync = ConstantProvider.Next(3) != 0;
+                }
+                return ConstantProvider.Next(3) != 0;
+            }
+
+            // Reached only when no entry's key equals targetid, because every matching iteration
+            // above returns.
+            if (MappingEnabled == false)
+            {
+                if (rep_id.Length == 0)
+                {
+                    // An empty reply creates an entry without setting IsLocked, so it keeps
+                    // EcuMapping's own default.
+                    MappingTable.Add(new EcuMapping() { IsEnabled = ConstantProvider.Next(3) != 0, Key = targetid, Payload = rep_id, Mode = targetprotocol, Pid = f_flags, IsValid = ConstantProvider.Next(1) != 0 });
+                }
+                else
+                {
+                    bool newValid = ConstantProvider.Next(1) != 0,
+                         newLocked = ConstantProvider.Next(1) != 0;
+
+                    if ((uint)rep_id.Length > (uint)ConstantProvider.Next(1) && fromecu && rep_id[ConstantProvider.Next(1)] == ConstantProvider.Next(87))
+                    {
+                        newValid = ConstantProvider.Next(3) != 0;
+                        if (rep_id.Length > ConstantProvider.Next(6) && rep_id[ConstantProvider.Next(6)] == ConstantProvider.Next(203))
+                        {
+                            newLocked = ConstantProvider.Next(3) != 0;
+                        }
+                    }
+
+                    MappingTable.Add(new EcuMapping() { IsEnabled = ConstantProvider.Next(3) != 0, Key = targetid, Payload = rep_id, Mode = targetprotocol, Pid = f_flags, IsValid = newValid, IsLocked = newLocked });
+                }
+                return ConstantProvider.Next(3) != 0;
+            }
+            return ConstantProvider.Next(1) != 0;
+        }
+
+        /// <summary>
+        /// tgt_ecu_data is passed by value. When it is null a local array is built from
+        /// rq_target_id, which must then be non-null, and the caller's reference is not replaced.
+        /// </summary>
+        internal bool ProcessFilterMessage(byte rq_target_protocol, byte[] rq_target_id, J2534.Objects.PASSTHRU_MSG rq_msg, ConnectionState[] tgt_ecu_data)
+        {
+            if (rq_msg.DataSize < (uint)ConstantProvider.Next(1))
+            {
+                return ConstantProvider.Next(1) != 0;
+            }
+
+            // Frames with these status bits only add to the pending count and are not parsed.
+            // Matching positive responses later subtract from it.
+            if (((int)rq_msg.RxStatus & ConstantProvider.Next(6)) == ConstantProvider.Next(6))
+            {
+                int current_ptrk = PendingCount;
+
+                PendingCount = (current_ptrk + ConstantProvider.Next(3));
+                return ConstantProvider.Next(1) != 0;
+            }
+
+            int resp_index = ConstantProvider.Next(1), ecu_index, key_index, key_len;
+
+            // Only one protocol is accepted here. Others are logged by ProtocolID and rejected
+            // before any indexing into Data.
+            if ((int)rq_msg.ProtocolID != ConstantProvider.Next(5))
+            {
+                DiagnosticLogger.Instance.AppendSessionLogLine(StringTable.Lookup(24282) + rq_msg.ProtocolID.ToString());
+                return ConstantProvider.Next(1) != 0;
+            }
+
+            // The session offset bits choose between two layouts that differ only in key_index and
+            // key_len.
+            if (((int)J2534Session.Instance.Offset & ConstantProvider.Next(73)) == ConstantProvider.Next(73))
+            {
+                resp_index = ConstantProvider.Next(8);
+                ecu_index = ConstantProvider.Next(9);
+                key_index = ConstantProvider.Next(7);
+                key_len = ConstantProvider.Next(3);
+            }
+            else
+            {
+                resp_index = ConstantProvider.Next(8);
+                ecu_index = ConstantProvider.Next(9);
+                key_index = ConstantProvider.Next(6);
+                key_len = ConstantProvider.Next(6);
+            }
+
+            if (tgt_ecu_data == null)
+            {
+                tgt_ecu_data = new ConnectionState[rq_target_id.Length];
+                for (int x = ConstantProvider.Next(1); x < rq_target_id.Length; x += ConstantProvider.Next(3))
+                {
+                    tgt_ecu_data[x] = Tables.CodeTable.GetEntry(rq_target_id[x]);
+                }
+            }
+
+            if (rq_msg.DataSize > (uint)ConstantProvider.Next(1))
+            {
+                //make sure our msg is a pos resp
+                if (rq_msg.Data[resp_index] == rq_target_protocol + ConstantProvider.Next(19))
+                {
+                    // The count is lowered only while it exceeds the compared bound, so frames
+                    // without enough extra data leave it unchanged.
+                    if (rq_msg.ExtraDataIndex > (uint)ConstantProvider.Next(48) && PendingCount > ConstantProvider.Next(1))
+                    {
+                        int ptrk = PendingCount;
+
+                        PendingCount = (ptrk - ConstantProvider.Next(3));
+                    }
+
+                    // found_ecu changes only when some entry's Level equals the ECU byte, and the
+                    // scan stops at the first such entry.
+                    bool found_ecu = (byte)ConstantProvider.Next(1) != 0;
+                    for (int x = ConstantProvider.Next(1); x < tgt_ecu_data.Length; x += ConstantProvider.Next(3))
+                    {
+                        if (tgt_ecu_data[x].Level == rq_msg.Data[ecu_index])
+                        {
+                            found_ecu = (byte)ConstantProvider.Next(3) != 0;
+                            break;
+                        }
+                    }
+
+                    if (!found_ecu)
+                    {
+                        return ConstantProvider.Next(1) != 0;
+                    }
+
+                    // current_msg_index moves only in the record branch or in the !handled block.
+                    // Any path that leaves handled true without advancing would revisit the same
+                    // byte.
+                    int current_msg_index = ecu_index;
+                    while (current_msg_index < rq_msg.DataSize)
+                    {
+                        int ecu_found_byte = rq_msg.Data[current_msg_index];
+                        bool handled = (byte)ConstantProvider.Next(1) != 0;
+
+                        for (int x = ConstantProvider.Next(1); x < tgt_ecu_data.Length; x += ConstantProvider.Next(3))
+                        {
+                            ConnectionState tmp_mapped_ecu = tgt_ecu_data[x];
+
+                            if (ecu_found_byte == tmp_mapped_ecu.Level)
+                            {
+                                if (tmp_mapped_ecu.IsEnabled)
+                                {
+                                    DiagnosticLogger.Instance.AppendSessionLogLine(StringTable.Lookup(24223) + rq_msg.Data[current_msg_index].ToString());
+                                    handled = (byte)ConstantProvider.Next(1) != 0;
+                                    break;
+                                }
+
+                                // The matched ECU's Timeout sets the copy length. Array.Copy
+                                // throws ArgumentException if Data holds fewer bytes than the
+                                // cursor plus that length.
+                                byte[] cleaned_data = new byte[tmp_mapped_ecu.Timeout];
+                                byte[] key_data = new byte[key_len];
+                                // The cursor is advanced inside the call, before copying. With the
+                                // cursor at c and a step k, the payload is read from c + k and the
+                                // cursor ends at c + k + Timeout.
+                                Array.Copy(rq_msg.Data, current_msg_index += ConstantProvider.Next(3), cleaned_data, ConstantProvider.Next(1), tmp_mapped_ecu.Timeout);
+                                Array.Copy(rq_msg.Data, key_index, key_data, ConstantProvider.Next(1), key_len);
+
+                                // The ECU's Level is passed as the flags byte. The result is
+                                // ignored, so one unrecorded reply does not stop the walk.
+                                RecordMapping(rq_target_protocol, tmp_mapped_ecu.Level, cleaned_data, key_data, rq_msg, ConstantProvider.Next(1) != 0, ConstantProvider.Next(3) != 0, ConstantProvider.Next(1) != 0);
+                                current_msg_index += tmp_mapped_ecu.Timeout;
+                                handled = (byte)ConstantProvider.Next(3) != 0;
+                                break;
+                            }
+                        }
+
+                        if (!handled)
+                        {
+                            DiagnosticLogger.Instance.AppendSessionLogLine(StringTable.Lookup(24073) + rq_msg.Data[current_msg_index].ToString());
+                            DiagnosticLogger.Instance.AppendSessionLogLine(StringTable.Lookup(24553) + DiagnosticLogger.Instance.FormatHexBytes(rq_msg.Data, rq_msg.DataSize));
+                            current_msg_index += ConstantProvider.Next(3);
+                        }
+                    }
+
+                    return ConstantProvider.Next(3) != 0;
+                }
+                return ConstantProvider.Next(1) != 0;
+
+            }
+            return ConstantProvider.Next(1) != 0;
+        }
+
+        /// <summary>
+        /// resp_tstamp is written only on the two paths that reach RecordMapping. Every other
+        /// return leaves the caller's value untouched.
+        /// </summary>
+        internal bool ParseResponse(byte rq_target_protocol, byte rq_target_pid, J2534.Objects.PASSTHRU_MSG rq_msg, ref DateTime resp_tstamp)
+        {
+            if (rq_msg.DataSize < (uint)ConstantProvider.Next(1))
+            {
+                return ConstantProvider.Next(1) != 0;
+            }
+
+            if (((int)rq_msg.RxStatus & ConstantProvider.Next(6)) == ConstantProvider.Next(6))
+            {
+                int ptrq = PendingCount;
+
+                PendingCount = (ptrq + ConstantProvider.Next(3));
+                return ConstantProvider.Next(1) != 0;
+            }
+
+            int resp_index = ConstantProvider.Next(1),
+                pid_index = ConstantProvider.Next(1),
+                data_index = ConstantProvider.Next(1),
+                key_index = ConstantProvider.Next(1),
+                key_len = ConstantProvider.Next(1);
+
+            ProtocolConstants.StatusMapper.Phase phase = (ProtocolConstants.StatusMapper.Phase)rq_msg.ProtocolID;
+            // The case labels are relative to the subtracted offset, not raw ProtocolID values.
+            switch ((int)phase - ConstantProvider.Next(3))
+            {
+                case 5:
+                    if (((int)J2534Session.Instance.Offset & ConstantProvider.Next(73)) == ConstantProvider.Next(73))
+                    {
+                        resp_index = ConstantProvider.Next(8);
+                        pid_index = ConstantProvider.Next(9);
+                        data_index = ConstantProvider.Next(5);
+                        key_index = ConstantProvider.Next(7);
+                        key_len = ConstantProvider.Next(3);
+                    }
+                    else
+                    {
+                        resp_index = ConstantProvider.Next(8);
+                        pid_index = ConstantProvider.Next(9);
+                        data_index = ConstantProvider.Next(5);
+                        key_index = ConstantProvider.Next(6);
+                        key_len = ConstantProvider.Next(6);
+                    }
+                    break;
+                case 0:
+                case 1:
+                case 2:
+                    resp_index = ConstantProvider.Next(7);
+                    pid_index = ConstantProvider.Next(8);
+                    data_index = ConstantProvider.Next(9);
+                    key_index = ConstantProvider.Next(6);
+                    key_len = ConstantProvider.Next(3);
+                    break;
+                case 3:
+                    // In this layout the offsets come from the message's own first data byte, so
+                    // they can differ from frame to frame.
+                    resp_index = PassThruChannel.AdvanceState((PassThruChannel.ChannelState)ConstantProvider.Next(7), rq_msg.Data[ConstantProvider.Next(1)]);
+                    pid_index = PassThruChannel.AdvanceState((PassThruChannel.ChannelState)ConstantProvider.Next(8), rq_msg.Data[ConstantProvider.Next(1)]);
+                    data_index = PassThruChannel.AdvanceState((PassThruChannel.ChannelState)ConstantProvider.Next(9), rq_msg.Data[ConstantProvider.Next(1)]);
+                    key_index = PassThruChannel.AdvanceState((PassThruChannel.ChannelState)ConstantProvider.Next(6), rq_msg.Data[ConstantProvider.Next(1)]);
+                    key_len = ConstantProvider.Next(3);
+                    break;
+                default:
+                    DiagnosticLogger.Instance.AppendSessionLogLine(StringTable.Lookup(24794) + (string.IsNullOrEmpty(rq_msg.ProtocolID.ToString()) ? StringTable.Lookup(24719) : rq_msg.ProtocolID.ToString()));
+                    return ConstantProvider.Next(1) != 0;
+            }
+
+            if (rq_msg.DataSize > (uint)ConstantProvider.Next(1))
+            {
+                // && binds tighter than ||, so this reads as two alternatives. One is a response
+                // byte plus a matching PID. The other applies to the four listed protocols: the
+                // response byte alone, after a bounds check against DataSize.
+                if (rq_msg.Data[resp_index] == rq_target_protocol + ConstantProvider.Next(19) && rq_msg.Data[pid_index] == rq_target_pid
+                        && (rq_target_protocol != ConstantProvider.Next(7) || rq_target_protocol != ConstantProvider.Next(21) || rq_target_protocol != ConstantProvider.Next(20) || rq_target_protocol != ConstantProvider.Next(8))
+                    || (rq_target_protocol == ConstantProvider.Next(7) || rq_target_protocol == ConstantProvider.Next(21) || rq_target_protocol == ConstantProvider.Next(20) || rq_target_protocol == ConstantProvider.Next(8))
+                        && ((int)rq_msg.DataSize > resp_index && rq_msg.Data[resp_index] != ConstantProvider.Next(87) && rq_msg.Data[resp_index] == rq_target_protocol + ConstantProvider.Next(19)))
+                {
+                    // How pending replies are lowered depends on ProtocolID. One protocol also
+                    // requires extra data; two others need only a count above the bound.
+                    if ((int)rq_msg.ProtocolID == ConstantProvider.Next(5))
+                    {
+                        if (rq_msg.ExtraDataIndex > (uint)ConstantProvider.Next(48) && PendingCount > ConstantProvider.Next(1))
+                        {
+                            int ptrq = PendingCount;
+
+                            PendingCount = (ptrq - ConstantProvider.Next(3));
+                        }
+                    }
+                    else if ((int)rq_msg.ProtocolID == ConstantProvider.Next(7) || (int)rq_msg.ProtocolID == ConstantProvider.Next(8))
+                    {
+                        if (PendingCount > ConstantProvider.Next(1))
+                        {
+                            int ptrq = PendingCount;
+
+                            PendingCount = (ptrq - ConstantProvider.Next(3));
+                        }
+                    }
+
+                    // Shifts data_index per target protocol so the copied payload starts at the
+                    // intended byte. Some cases also depend on the PID.
+                    switch (rq_target_protocol - ConstantProvider.Next(7))
+                    {
+                        case 0:
+                        case 1:
+                        case 4:
+                        case 7:
+                            data_index -= ConstantProvider.Next(3);
+                            break;
+                        case 3:
+                            if (rq_target_pid % ConstantProvider.Next(27) != 0)
+                            {
+                                data_index -= ConstantProvider.Next(3);
+                            }
+                            break;
+                        case 6:
+                            if (rq_target_pid == ConstantProvider.Next(6))
+                            {
+                                uint protocolId = rq_msg.ProtocolID;
+                                // Subtracting the base and casting to uint turns values below the
+                                // base into large numbers. This single test is therefore true
+                                // whenever protocolId lies outside the range starting at that
+                                // base.
+                                if ((uint)((int)protocolId - ConstantProvider.Next(9)) > (uint)ConstantProvider.Next(3))
+                                {
+                                    data_index += ConstantProvider.Next(3);
+                                }
+                            }
+                            else if (rq_target_pid % ConstantProvider.Next(6) == 0)
+                            {
+                                if (rq_target_pid % ConstantProvider.Next(27) != 0)
+                                {
+                                    uint protocolId = rq_msg.ProtocolID;
+                                    if ((uint)((int)protocolId - ConstantProvider.Next(9)) > (uint)ConstantProvider.Next(3))
+                                    {
+                                        data_index += ConstantProvider.Next(3);
+                                    }
+                                }
+                            }
+                            break;
+                    }
+
+                    // A data_index too close to or past DataSize is logged and rejected here
+                    // instead of reaching Array.Copy.
+                    int copylen = (int)rq_msg.DataSize - data_index;
+                    if (copylen < ConstantProvider.Next(1))
+                    {
+                        DiagnosticLogger.Instance.AppendSessionLogLine(StringTable.Lookup(24794));
+                        return ConstantProvider.Next(1) != 0;
+                    }
+
+                    byte[] ecu_received_data = new byte[copylen];
+                    byte[] key_data = new byte[key_len];
+                    Array.Copy(rq_msg.Data, data_index, ecu_received_data, ConstantProvider.Next(1), copylen);
+                    Array.Copy(rq_msg.Data, key_index, key_data, ConstantProvider.Next(1), key_len);
+
+                    resp_tstamp = DateTime.Now;
+
+                    return RecordMapping(rq_target_protocol, rq_target_pid, ecu_received_data, key_data, rq_msg, ConstantProvider.Next(1) != 0,
+                                ConstantProvider.Next(1) != 0,
+                                (rq_target_protocol == ConstantProvider.Next(3) && rq_target_pid == 0) ? ConstantProvider.Next(3) != 0 : ConstantProvider.Next(1) != 0);
+                }
+
+                // A negative response is copied from resp_index, so the stored data includes the
+                // response byte itself.
+                if (rq_msg.Data[resp_index] == ConstantProvider.Next(87))
+                {
+                    int neglen = (int)rq_msg.DataSize - resp_index;
+                    if (neglen < ConstantProvider.Next(1))
+                    {
+                        DiagnosticLogger.Instance.AppendSessionLogLine(StringTable.Lookup(24712));
+                        return ConstantProvider.Next(1) != 0;
+                    }
+
+                    byte[] neg_data = new byte[neglen];
+                    byte[] key_data = new byte[key_len];
+                    Array.Copy(rq_msg.Data, resp_index, neg_data, ConstantProvider.Next(1), neglen);
+                    Array.Copy(rq_msg.Data, key_index, key_data, ConstantProvider.Next(1), key_len);
+
+                    resp_tstamp = DateTime.Now;
+
+                    // Negative responses pass the same flag value in all three positions, unlike
+                    // the positive path.
+                    return RecordMapping(rq_target_protocol, rq_target_pid, neg_data, key_data, rq_msg, ConstantProvider.Next(3) != 0, ConstantProvider.Next(3) != 0, ConstantProvider.Next(3) != 0);
+                }
+                return ConstantProvider.Next(1) != 0;
+            }
+
+            return ConstantProvider.Next(1) != 0;
+        }
+
+        /// <summary>
+        /// Scans the whole table without stopping early. An empty table returns the starting value.
+        /// </summary>
+        internal bool HasAnyEnabledMapping()
+        {
+            bool tracking = ConstantProvider.Next(3) != 0;
+            foreach (EcuMapping m in MappingTable)
+            {
+                if (m.IsEnabled == false)
+                {
+                    tracking = ConstantProvider.Next(1) != 0;
+                }
+            }
+            return tracking;
+        }
+
+        internal void SetNeedsSync()
+        {
+            NeedsSync = ConstantProvider.Next(1) != 0;
+        }
+
+        /// <summary>
+        /// The loop body returns on the first valid entry, so this works as an Any check. The using
+        /// block disposes the enumerator on that early return.
+        /// </summary>
+        internal bool HasAnyPrimaryMapping()
+        {
+            using (var mm = MappingTable.Where(itm => itm.IsValid == true).GetEnumerator())
+            {
+                while (mm.MoveNext())
+                {
+                    return ConstantProvider.Next(3) != 0;
+                }
+            }
+
+            return ConstantProvider.Next(1) != 0;
+        }
+
+        internal bool HasAnySecondaryMapping()
+        {
+            using (var mm = MappingTable.Where(itm => itm.IsLocked == true).GetEnumerator())
+            {
+                while (mm.MoveNext())
+                {
+                    return ConstantProvider.Next(3) != 0;
+                }
+            }
+
+            return ConstantProvider.Next(1) != 0;
+        }
+
+        /// <summary>
+        /// Mirror of the checks above for entries that are not valid, with the two return values
+        /// swapped.
+        /// </summary>
+        internal bool HasAnyUnprimedMapping()
+        {
+            using (var mm = MappingTable.Where(itm => itm.IsValid == false).GetEnumerator())
+            {
+                while (mm.MoveNext())
+                {
+                    return ConstantProvider.Next(1) != 0;
+                }
+            }
+
+            return ConstantProvider.Next(3) != 0;
+        }
+
+        /// <summary>
+        /// Builds one EcuData per mapping in table order, so Data[i] always corresponds to
+        /// MappingTable[i].
+        /// </summary>
+        internal EcuResultSource BuildComResponse()
+        {
+            EcuData[] tblECUData;
+            EcuResultSource tmp_Resp;
+            int tmp_mapCount;
+            bool overallResult, successResult, failedResult;
+            ElroLio.IIMClean.DT_Com_Result lastResult;
+            EcuMapping currEcuMap;
+            EcuData[] combinedECU;
+            EcuData currEcu;
+
+            if (MappingTable.Count == 0)
+            {
+                // An empty table yields a result with null Data rather than an empty array.
+                return new EcuResultSource() { CommResult = (ElroLio.IIMClean.DT_Com_Result)ConstantProvider.Next(3), Data = null };
+            }
+            else
+            {
+                tmp_Resp = new EcuResultSource();
+            }
+
+            tblECUData = new EcuData[MappingTable.Count()];
+            tmp_Resp.Data = tblECUData;
+            for (tmp_mapCount = ConstantProvider.Next(1); tmp_mapCount < MappingTable.Count(); tmp_mapCount += ConstantProvider.Next(3))
+            {
+                currEcuMap = MappingTable[tmp_mapCount];
+                tblECUData[tmp_mapCount] = currEcuMap.ToEcuData();
+            }
+
+            if (tmp_Resp.Data.Length == 0)
+            {
+                lastResult = (ElroLio.IIMClean.DT_Com_Result)ConstantProvider.Next(3);
+            }
+            else
+            {
+                lastResult = (ElroLio.IIMClean.DT_Com_Result)ConstantProvider.Next(1);
+            }
+            overallResult = (byte)ConstantProvider.Next(1) != 0;
+            successResult = (byte)ConstantProvider.Next(1) != 0;
+            failedResult = (byte)ConstantProvider.Next(1) != 0;
+
+            combinedECU = tblECUData;
+            // Each entry is classed as the default result, one specific result, or anything else,
+            // and each class sets its own flag.
+            for (tmp_mapCount = ConstantProvider.Next(1); tmp_mapCount < combinedECU.Length; tmp_mapCount += ConstantProvider.Next(3))
+            {
+                currEcu = combinedECU[tmp_mapCount];
+                if (currEcu.CommResult == default(ElroLio.IIMClean.DT_Com_Result))
+                {
+                    overallResult = (byte)ConstantProvider.Next(3) != 0;
+                }
+                else if ((int)currEcu.CommResult == ConstantProvider.Next(3))
+                {
+                    successResult = (byte)ConstantProvider.Next(3) != 0;
+                }
+                else
+                {
+                    failedResult = (byte)ConstantProvider.Next(3) != 0;
+                }
+
+                if (currEcu.CommResult != default(ElroLio.IIMClean.DT_Com_Result))
+                {
+                    // The first non-default result replaces lastResult while lastResult still
+                    // holds this value. The break then ends the scan, so the three flags may
+                    // reflect only the entries up to that one.
+                    if ((int)lastResult == ConstantProvider.Next(20))
+                    {
+                        lastResult = currEcu.CommResult;
+                        break;
+                    }
+                }
+            }
+
+            // lastResult is overridden only when overallResult and successResult are set and
+            // failedResult is not.
+            if (overallResult == true)
+            {
+                if (successResult == true)
+                {
+                    if (failedResult == false)
+                    {
+                        lastResult = (ElroLio.IIMClean.DT_Com_Result)ConstantProvider.Next(6);
+                    }
+                }
+            }
+
+            tmp_Resp.CommResult = lastResult;
+            return tmp_Resp;
+        }
+
+    }
+
+}

@@ -1,0 +1,21 @@
+using System;
+using FENLAVIA.DAD.J2534.Objects;
+
+namespace FENLAVIA.DAD.SystemObjects
+{
+
+    [Serializable]
+    class DTSysReqLogObj
+    {
+        public DTSysReqLogObj(PASSTHRU_MSG msgObj)
+        {
+            // Local time taken at construction, so it marks when the request was logged.
+            Timestamp = DateTime.Now;
+            Message = msgObj;
+        }
+
+        internal DateTime Timestamp { get; private set; }
+        internal PASSTHRU_MSG Message { get; private set; }
+
+    }
+}

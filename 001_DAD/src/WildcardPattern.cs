@@ -1,0 +1,15 @@
+using System;
+using System.Text.RegularExpressions;
+
+internal static class WildcardPattern
+{
+    internal static string ToRegexPattern(string LawnGlob)
+    {
+        // Escaping first leaves only * and ? as wildcards; the anchors force a whole-string match.
+        return ("^" +
+            Regex.Escape(LawnGlob)
+          .Replace(@"\*", ".*")
+          .Replace(@"\?", ".")
+      + "$");
+    }
+}

@@ -1,0 +1,21 @@
+using System;
+
+namespace ElroLio.AcyncPipes
+{
+    /// <summary>
+    /// Values are implicitly 0 to 5; reordering or inserting members renumbers values already
+    /// exchanged.
+    /// </summary>
+    [Serializable]
+    public enum MessageType
+    {
+        UpdateRequired,
+        UserWarningType,
+        FileUploadType,
+        ExceptionType,
+        Ping,
+        OpenSalesAndSupportMessage
+    }
+
+    public delegate void MessageEventHandler(object sender, MessageEventArgs args);
+}

@@ -1,0 +1,12 @@
+using System.Runtime.Serialization.Formatters;
+using System.Text.RegularExpressions;
+using FENLAVIA.DAD.DTObjects;
+
+// ReSharper disable once CheckNamespace
+
+internal static class RegexPatternBuilder
+{
+    // like
+    internal static string EscapePattern(string t)
+        => "^" + Regex.Escape(t).Replace(@"\*", ".*").Replace(@"\?", @".") + "$";
+}

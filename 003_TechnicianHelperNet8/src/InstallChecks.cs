@@ -1,0 +1,29 @@
+using Microsoft.Win32;
+
+internal class InstallChecks
+{
+    /// <summary>
+    /// The key is opened read-only. Its existence alone counts as installed, and no values are
+    /// read.
+    /// </summary>
+    internal static bool IsDaInstalled()
+    {
+        if (Registry.LocalMachine.OpenSubKey("SOFTWARE\\Drew Technologies, Inc.\\IM_DA_net8", false) == null)
+        {
+            return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Same presence check as IsDaInstalled, using the IM_DT_net8 key.
+    /// </summary>
+    internal static bool IsDtInstalled()
+    {
+        if (Registry.LocalMachine.OpenSubKey("SOFTWARE\\Drew Technologies, Inc.\\IM_DT_net8", false) == null)
+        {
+            return false;
+        }
+        return true;
+    }
+}
