@@ -1,4 +1,5 @@
 using ElroLio.IIMClean;
+using FENLAVIA.DAD;
 using FENLAVIA.DAD.J2534.Objects;
 using FENLAVIA.DAD.Properties;
 using System;
@@ -667,7 +668,7 @@ internal class DeviceBridge
             string[] fields = null;
             if (content != null)
             {
-                fields = content.Split((char) ConstantProvider.Next(92), (StringSplitOptions) ConstantProvider.Next(1));
+                fields = content.Split(new[] { (char) ConstantProvider.Next(92) }, (StringSplitOptions) ConstantProvider.Next(1));
                 if (fields.Length == ConstantProvider.Next(6))
                 {
                     if (fields[ConstantProvider.Next(3)] == StringTable.Lookup(27446))

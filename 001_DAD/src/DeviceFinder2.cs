@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 using ElroLio.IIMClean;
+using System.Management;
 using Microsoft.Win32;
 
 internal partial class DeviceFinder2
@@ -91,6 +92,27 @@ internal partial class DeviceFinder2
 			}
 		}
 		return text;
+	}
+
+	/// <summary>
+	/// The serial ports of paired Bluetooth devices: Port is the COM name in the port's "(COMn)"
+	/// caption, Address the device address that ends its BTHENUM instance id, and Name the device
+	/// name ReadDeviceName finds under that address.
+	/// </summary>
+	internal List<BluetoothDevice> GetPairedDevices()
+	{
+		List<BluetoothDevice> list = new List<BluetoothDevice>();
+		using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name, PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID LIKE 'BTHENUM%' AND Name LIKE '%(COM%'"))
+		{
+			foreach (ManagementBaseObject port in searcher.Get())
+			{
+				string caption = (string)port.GetPropertyValue("Name");
+				string instanceId = (string)port.GetPropertyValue("PNPDeviceID");
+				string address = instanceId.Substring(instanceId.LastIndexOf('&') + 1).Split('_')[0];
+				list.Add(new BluetoothDevice { Name = ReadDeviceName(address), Port = caption.Substring(caption.LastIndexOf('(') + 1).TrimEnd(')'), Address = address });
+			}
+		}
+		return list;
 	}
 
 	/// <summary>

@@ -1,7 +1,7 @@
 /// <summary>
 /// Fixed log texts. Most repeat ErrorPrefix literally, so changing the prefix does not change them.
 /// </summary>
-internal class ErrorMessages
+internal partial class ErrorMessages
 {
     internal const string ErrorPrefix = "[Error] ";
 

@@ -5,7 +5,7 @@ using System.Management;
 using System.Windows.Forms;
 using ElroLio.IIMClean;
 
-internal class DeviceFinder
+internal partial class DeviceFinder
 {
 	private static DeviceFinder instance;
 

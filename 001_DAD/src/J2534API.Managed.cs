@@ -101,6 +101,16 @@ internal class DeviceEntry : IComparable
         get { return isSelected; }
         set { isSelected = value; }
     }
+    internal string driverRegPath { get { return Version; } set { Version = value; } }
+    internal string driverCode { get { return Name; } set { Name = value; } }
+    internal string vendorName { get { return Author; } set { Author = value; } }
+    internal string driverPath { get { return Vendor; } set { Vendor = value; } }
+    internal string exceptionDescription { get { return Path; } set { Path = value; } }
+    internal string driverVersion { get { return Key; } set { Key = value; } }
+    internal string productVersion { get { return Comment; } set { Comment = value; } }
+    internal bool isLoaded { get { return IsSelected; } set { IsSelected = value; } }
+    internal string cec { get { return Name; } }
+    internal string cei { get { return Name; } }
 
     // Methods
     public override string ToString()

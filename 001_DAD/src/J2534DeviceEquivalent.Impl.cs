@@ -1,9 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 
-internal class PassThruChannel4 : PassThruChannelBase
+internal partial class PassThruChannel4 : PassThruChannelBase
 {
     internal enum ConnectionState
     {
@@ -158,7 +159,7 @@ internal class PassThruChannel4 : PassThruChannelBase
 
     protected internal override uint ReadMessagesUpTo(uint timeout)
     {
-        DiagnosticLogger.Instance.LogStringMessage((DiagnosticLogger.Channel)ConstantProvider.Next(6), (ProtocolConstants.StatusMapper.Phase)ProtocolId, StringTable.Lookup(23937) + timeout);
+        DiagnosticLogger.Instance.LogStringMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(6), (ProtocolConstants.StatusMapper.Phase)ProtocolId, StringTable.Lookup(23937) + timeout);
         // Count goes in as the buffer capacity and comes back from the driver as the number of
         // messages read.
         uint count = (uint)ConstantProvider.Next(24);
@@ -173,7 +174,7 @@ internal class PassThruChannel4 : PassThruChannelBase
         if (status == ConstantProvider.Next(22))
             throw new InvalidOperationException(StringTable.Lookup(24311));
         for (int i = ConstantProvider.Next(1); i < count; i += ConstantProvider.Next(3))
-            DiagnosticLogger.Instance.LogPassThruMessage((DiagnosticLogger.Channel)ConstantProvider.Next(1), J2534Session.Instance.Length, Messages[i]);
+            DiagnosticLogger.Instance.LogPassThruMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(1), J2534Session.Instance.Length, Messages[i]);
         return count;
     }
 

@@ -56,4 +56,23 @@ partial class J2534ResultAdapter : IJ2534Result
     {
 
     }
+
+    /// <summary>
+    /// Success: STATUS_NOERROR with an empty message.
+    /// </summary>
+    public J2534ResultAdapter()
+        : this(J2534_Error_Codes.STATUS_NOERROR)
+    {
+
+    }
+
+    public J2534ResultAdapter(uint errorcode, string message)
+    {
+        PassThruErrors = new List<uint> { errorcode };
+        ErrCode = errorcode;
+        LastError = message;
+        Detail = message;
+        // Any code but STATUS_NOERROR stops a sequence such as DeviceBridge.CheckAllSlots.
+        IsFatal = errorcode != J2534_Error_Codes.STATUS_NOERROR;
+    }
 }

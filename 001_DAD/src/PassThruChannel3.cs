@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 using FENLAVIA.DAD.J2534.Objects;
 
-internal class PassThruChannel3 : PassThruChannelBase
+internal partial class PassThruChannel3 : PassThruChannelBase
 {
     internal const int DefaultProtocol = 1;
 
@@ -429,16 +430,5 @@ internal class PassThruChannel3 : PassThruChannelBase
 
     public PassThruChannel3()
     {
-    }
-
-    /// <summary>
-    /// Values start at 2, so Pending is 3, Active is 4 and Closed is 5.
-    /// </summary>
-    internal enum ChannelState
-    {
-        Idle = 2,
-        Pending,
-        Active,
-        Closed
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using ElroLio.IIMClean;
+using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 using FENLAVIA.DAD.J2534.Objects;
 
@@ -327,7 +328,7 @@ internal class PassThruSession : PassThruChannelBase
     /// </summary>
     protected internal override uint ReadMessagesUpTo(uint timeout)
     {
-        DiagnosticLogger.Instance.LogStringMessage((DiagnosticLogger.Channel)ConstantProvider.Next(6), (ProtocolConstants.StatusMapper.Phase)ProtocolId, StringTable.Lookup(25418) + timeout.ToString());
+        DiagnosticLogger.Instance.LogStringMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(6), (ProtocolConstants.StatusMapper.Phase)ProtocolId, StringTable.Lookup(25418) + timeout.ToString());
         uint count = (uint)ConstantProvider.Next(24);
         DateTime start = DateTime.Now;
         int status = PassThruSupport.Instance.PassThruReadMsgs(ChannelId, Messages, ref count, timeout);
@@ -341,7 +342,7 @@ internal class PassThruSession : PassThruChannelBase
         }
         for (int i = ConstantProvider.Next(1); i < count; i += ConstantProvider.Next(3))
         {
-            DiagnosticLogger.Instance.LogPassThruMessage((DiagnosticLogger.Channel)ConstantProvider.Next(1), J2534Session.Instance.Length, Messages[i]);
+            DiagnosticLogger.Instance.LogPassThruMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(1), J2534Session.Instance.Length, Messages[i]);
         }
         return count;
     }

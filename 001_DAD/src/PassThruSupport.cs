@@ -15,6 +15,7 @@ using FENLAVIA.DAD.J2534.Objects;
 
 using ElroLio.IIMClean;
 using SBAuthenticode;
+using StatusCode = AppEnvironment.StatusCode;
 
 using Microsoft.Win32;
 
@@ -736,7 +737,7 @@ internal class PassThruSupport
 		if (!HasError)
 			throw CreateError(DT_Com_Result.DeviceNotOpen, 28318);
 
-		ProtocolConstants.PacketType packetType = request.commReq;
+		ProtocolConstants.PacketType packetType = (ProtocolConstants.PacketType)request.commReq;
 		FingerprintResult status;
 		result.origReq = command;
 

@@ -77,6 +77,9 @@ internal static class ProductRegistry
 		}
 
 		internal string Marker => marker;
+		internal string Tag => Marker;
+		internal string Name => Label;
+		internal int Code => ProductId;
 
 		public override string ToString()
 		{

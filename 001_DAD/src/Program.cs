@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using FENLAVIA.DAD;
 
 /// <summary>
 /// Opens a CAN pass-through channel on standard or extended IDs. It installs the message filters

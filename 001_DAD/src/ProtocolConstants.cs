@@ -1,6 +1,6 @@
 using System;
 
-internal class ProtocolConstants
+internal partial class ProtocolConstants
 {
     /// <summary>
     /// The constants are typed long because 4294967295 (uint.MaxValue, 2^32 - 1) does not fit in an

@@ -1,9 +1,8 @@
+using FENLAVIA.DAD;
 internal partial class ProtocolSession : PassThruChannelBase
 {
   internal const int InitialState = 1;
   private uint defaultValue = (uint) ConstantProvider.Next(57);
-  private uint firstParameter = (uint) ConstantProvider.Next(321);
-  private uint secondParameter = (uint) ConstantProvider.Next(322);
 
   internal ProtocolSession()
   {
@@ -21,7 +20,7 @@ internal partial class ProtocolSession : PassThruChannelBase
     int num1;
     // A zero result leads to the identification check. Any other result takes the failed-open path
     // below.
-    if ((num = this.OpenAndIdentify(deviceId)) == 0U)
+    if ((num = this.ConfigureChannel(deviceId)) == 0U)
       num1 = 0;
     else
       num1 = 1;
@@ -37,14 +36,14 @@ internal partial class ProtocolSession : PassThruChannelBase
         else if (J2534Session.Instance.Buffer[ConstantProvider.Next(1)] == ConstantProvider.Next(226) && J2534Session.Instance.Buffer[ConstantProvider.Next(3)] == ConstantProvider.Next(226))
           this.Handler = (PassThruChannelBase) new PassThruChannel2();
         else if (J2534Session.Instance.Buffer[ConstantProvider.Next(1)] == ConstantProvider.Next(221) && J2534Session.Instance.Buffer[ConstantProvider.Next(3)] == ConstantProvider.Next(301))
-          this.Handler = (PassThruChannelBase) new PassThruChannel();
+          this.Handler = (PassThruChannelBase) new ChannelSession();
         else if (J2534Session.Instance.Buffer[ConstantProvider.Next(1)] == ConstantProvider.Next(221) && J2534Session.Instance.Buffer[ConstantProvider.Next(3)] == ConstantProvider.Next(193))
-          this.Handler = (PassThruChannelBase) new PassThruChannel();
+          this.Handler = (PassThruChannelBase) new ChannelSession();
         else if (J2534Session.Instance.Buffer[ConstantProvider.Next(1)] == ConstantProvider.Next(221) && J2534Session.Instance.Buffer[ConstantProvider.Next(3)] == ConstantProvider.Next(194))
-          this.Handler = (PassThruChannelBase) new PassThruChannel();
+          this.Handler = (PassThruChannelBase) new ChannelSession();
         else if (J2534Session.Instance.Buffer[ConstantProvider.Next(1)] == ConstantProvider.Next(221) && J2534Session.Instance.Buffer[ConstantProvider.Next(3)] == ConstantProvider.Next(307))
         {
-          this.Handler = (PassThruChannelBase) new PassThruChannel();
+          this.Handler = (PassThruChannelBase) new ChannelSession();
         }
         else
         {
@@ -58,7 +57,7 @@ internal partial class ProtocolSession : PassThruChannelBase
     int num3;
     // The failure code depends on whether this session is already marked connected. Handler is
     // cleared either way.
-    if (this.IsConnected)
+    if (this.IsEnabled)
       num3 = 0;
     else
       num3 = 1;

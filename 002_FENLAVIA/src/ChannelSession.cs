@@ -1,4 +1,5 @@
 using System;
+using FENLAVIA.DAD;
 using FENLAVIA.DAD.J2534.Objects;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -40,6 +41,17 @@ internal class ChannelSession : PassThruChannelBase
     private const uint ErrorFailed = 7;
     private const uint ErrorNotConnected = 8;
     #endregion Enums and values
+
+    /// <summary>
+    /// The per-read timeout and the resend step carry the values the sibling channels give them
+    /// (PassThruChannel3, PassThruChannel4). initPayload, the fast and five-baud init request, has
+    /// no counterpart in any other channel and is not set here.
+    /// </summary>
+    internal ChannelSession()
+    {
+        readTimeout = (uint)ConstantProvider.buv(11);
+        resendInterval = (uint)ConstantProvider.buv(332);
+    }
 
     #region Private
 

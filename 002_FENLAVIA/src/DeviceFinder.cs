@@ -9,17 +9,6 @@ using System.Text;
 
 internal partial class DeviceFinder
 {
-    private static DeviceFinder instance;
-
-    internal static DeviceFinder Instance
-    {
-        get
-        {
-            if (instance == null) { instance = new DeviceFinder(); }
-            return instance;
-        }
-    }
-
     /// <summary>
     /// Reads the "Path" value under HKLM as raw bytes, decodes it as ASCII and strips NUL
     /// characters. A missing key, or a value not stored as bytes, gives an empty string.
@@ -56,7 +45,7 @@ internal partial class DeviceFinder
 
     public List<BluetoothDevice> GetDevicesForProduct(DT_Product dp)
     {
-        ProductCatalog.ProductEntry[] entries;
+        ProductRegistry.ProductInfo[] entries;
 
         // Unknown returns an empty list before any ports are enumerated.
         if (dp == DT_Product.Unknown) { return new List<BluetoothDevice>(); }
@@ -69,10 +58,10 @@ internal partial class DeviceFinder
             // same port can appear more than once.
             foreach (BluetoothDevice truth in tmp)
             {
-                entries = ProductCatalog.ActiveCatalog;
+                entries = ProductRegistry.ActiveProducts;
                 for (int i = 0; i < entries.Length; i++)
                 {
-                    ProductCatalog.ProductEntry entry = entries[i];
+                    ProductRegistry.ProductInfo entry = entries[i];
                     DiagnosticLog.Instance.LogFunctionMessage(DiagnosticLog.FunctionPropertyTrace.PropertyTrace, "Compare" + truth.Name.Replace("(COM", "") + " against " + "");
                     if (truth.Name.StartsWith(entry.Tag))
                     { res.Add(truth); }
@@ -82,7 +71,7 @@ internal partial class DeviceFinder
         else
         {
             // If no catalog entry is found for the product, the result stays empty.
-            ProductCatalog.ProductEntry entry = ProductCatalog.FindProduct(dp);
+            ProductRegistry.ProductInfo entry = ProductRegistry.FindProduct(dp);
             foreach (BluetoothDevice truth in tmp)
             {
                 if (entry != null)
@@ -92,6 +81,14 @@ internal partial class DeviceFinder
             }
         }
         return res;
+    }
+
+    /// <summary>
+    /// The paired Bluetooth ports found by DeviceFinder2.GetPairedDevices.
+    /// </summary>
+    List<BluetoothDevice> Ports()
+    {
+        return DeviceFinder2.Instance.GetPairedDevices().ConvertAll(d => new BluetoothDevice { Name = d.Name, Port = d.Port, Address = d.Address });
     }
 
     public List<string> GetDeviceNames(DT_Product dp)

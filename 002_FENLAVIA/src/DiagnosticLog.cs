@@ -16,7 +16,7 @@ using FENLAVIA.DAD.J2534.Objects;
 using FENLAVIA.DAD.IMc.Objects;
 using DT.IMcDriver;
 
-internal class DiagnosticLog
+internal partial class DiagnosticLog
 {
     private readonly string archivePassword;
     private readonly string logsFolder = Path.Combine(Util.GetProgramDataFolder, "Logs");
@@ -105,7 +105,8 @@ internal class DiagnosticLog
         CommandLog = 29,
         TraceDataLog = 30,
         CA_Reset = 31,
-        BetaFirmwareLog = 32
+        BetaFirmwareLog = 32,
+        PropertyTrace = 33
     }
 
     internal enum PropertyTrace

@@ -6,7 +6,7 @@ using ElroLio.IIMClean;
 /// Address and Data build a new array on each read, so changes to those arrays never reach the
 /// buffers; fill AddressBuffer and DataBuffer instead.
 /// </summary>
-internal class EcuData : DT_IECUData
+internal partial class EcuData : DT_IECUData
 {
   private System.Collections.Generic.List<byte> addressList;
 

@@ -201,7 +201,7 @@ internal class DiagnosticSession
                 PassThruLoader.Instance.DeviceName = adapterName;
                 if (!(product == DT_Product.None))
                 {
-                    ProductCatalog.ProductEntry entry = ProductCatalog.FindProductByCode((int)product);
+                    ProductRegistry.ProductInfo entry = ProductRegistry.FindProductById((int)product);
                     PassThruLoader.Instance.LoadDevices(new string[] { entry.Name });
                 }
                 else
@@ -209,12 +209,12 @@ internal class DiagnosticSession
                     PassThruLoader.Instance.LoadDevices(null);
                 }
 
-                DeviceInfo[] devices = PassThruLoader.Instance.Devices;
+                DeviceEntry[] devices = PassThruLoader.Instance.Devices;
                 // Devices are tried in order, and the first one whose session opens without error
                 // decides the result.
                 for (int index = 0; index < devices.Length; index++)
                 {
-                    DeviceInfo device = devices[index];
+                    DeviceEntry device = devices[index];
                     PassThruLoader.Instance.SelectDevice(device);
                     response = DiagnosticSession.Instance.ReadDeviceData();
                     if (response.ErrCode != 0u)
@@ -284,7 +284,7 @@ internal class DiagnosticSession
 
                 // Reached only when no device opened. The log tells an empty device list apart
                 // from a list where every device failed.
-                if (System.Linq.Enumerable.Count<DeviceInfo>(PassThruLoader.Instance.Devices) == 0)
+                if (System.Linq.Enumerable.Count<DeviceEntry>(PassThruLoader.Instance.Devices) == 0)
                 {
                     DiagnosticLog.Instance.LogMessage(StringTable.bup(23412), StringTable.bup(21953));
                 }
@@ -343,14 +343,14 @@ internal class DiagnosticSession
     /// </summary>
     private uint SelectDefaultDevice()
     {
-        ProductCatalog.ProductEntry entry = default;
+        ProductRegistry.ProductInfo entry = default;
         if (!(PassThruLoader.Instance.SelectedDevice is object))
         {
             try
             {
                 if (!(AdapterSession.Instance.Product == DT_Product.None))
                 {
-                    entry = ProductCatalog.FindProductByCode((int)AdapterSession.Instance.Product);
+                    entry = ProductRegistry.FindProductById((int)AdapterSession.Instance.Product);
                     PassThruLoader.Instance.LoadDevices(new string[] { entry.Name });
                 }
                 else
@@ -359,7 +359,7 @@ internal class DiagnosticSession
                 }
 
                 // Devices may be null as well as empty, and both give OutOfRange.
-                if (PassThruLoader.Instance.Devices != null && System.Linq.Enumerable.Count<DeviceInfo>(PassThruLoader.Instance.Devices) > 0)
+                if (PassThruLoader.Instance.Devices != null && System.Linq.Enumerable.Count<DeviceEntry>(PassThruLoader.Instance.Devices) > 0)
                 {
                     PassThruLoader.Instance.SelectDevice(PassThruLoader.Instance.Devices[0]);
                 }
@@ -495,20 +495,11 @@ internal class DiagnosticSession
 /// <summary>
 /// Each text ends in a separator so that a PID or detail can be appended directly.
 /// </summary>
-internal class ErrorMessages
+internal partial class ErrorMessages
 {
-    internal const string ErrorPrefix = "[Error] ";
-    internal const string UnknownProtocolError = "[Error] Add2Mapping Unknown Protocol Error: ";
     internal const string MultiModePidError = "[Error] Add2Mapping GetMultipleModePid Protocol Error: ";
     internal const string DataSizeBelowPidOffsetError = "[Error] Add2Mapping Datasize Less Than PIDDataOffset; Correct M/P. ";
-    internal const string ModeOffsetError = "[Error] Error Identified; Datasize Less Than ModeOffset; ";
     internal const string UndefinedPidError = "[Error] PID Undefined in the Database PID: ";
-    internal const string DataMismatchError = "[Error] Data Missmatch, Check: {Variable PID}, {Incorrect PID Size}, PID: ";
-    internal const string PidSizeUndeterminedError = "[Error] Failure to determine what the size of the PID should be. PID: ";
-    internal const string RequestPidError = "[Error] Request Vehicle PID (PTWriteMsg) Returned Error: ";
-    internal const string FormatExceptionMessage = "FormatException Thrown, Message: ";
-    internal const string Obd2SystemNullError = "[Error] OBD2SYSTEM is Null; Autodetect Must Be Done;";
-    internal const string UnsupportedProtocolError = "[Error] This function is not supported on this protocol.";
     public ErrorMessages()
     {
     }

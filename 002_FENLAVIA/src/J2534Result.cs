@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using ElroLio.IIMClean;
 using FENLAVIA.DAD.J2534.Objects;
 
@@ -6,6 +7,21 @@ internal partial class J2534Result : IJ2534Result
     private readonly List<uint> mErrCodes;
 
     public J2534Result(uint j) : this(j, string.Empty) { }
+
+    /// <summary>
+    /// Success: STATUS_NOERROR with an empty message.
+    /// </summary>
+    public J2534Result() : this(J2534Err.STATUS_NOERROR) { }
+
+    public J2534Result(uint j, string message)
+    {
+        mErrCodes = new List<uint> { j };
+        ErrCode = j;
+        LastError = message;
+        ErrorDetail = message;
+        // Any code but STATUS_NOERROR stops a sequence such as PassThruInterop.CheckAllResults.
+        IsFaulted = j != J2534Err.STATUS_NOERROR;
+    }
 
     internal static uint initialErrCode;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 using FENLAVIA.DAD.J2534.Objects;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
+using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 using FENLAVIA.DAD.J2534.Objects;
 
@@ -9,7 +10,7 @@ using FENLAVIA.DAD.J2534.Objects;
 /// Drives one pass-thru CAN channel. It connects, applies a configuration parameter, installs two
 /// filters and then sends requests and maps the replies into an AutoMapping.
 /// </summary>
-internal class PassThruChannel3 : PassThruChannelBase
+internal partial class PassThruChannel3 : PassThruChannelBase
 {
 	#region Variables
 	internal const int DefaultVersion = 1;

@@ -4,19 +4,15 @@ using System.Collections.Generic;
 
 using System.Linq;
 
+using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 
-internal class PassThruChannel4 : PassThruChannelBase {
+internal partial class PassThruChannel4 : PassThruChannelBase {
     internal const int ReadyFlag = 1;
 
     private uint pollTimeout = (uint)ConstantProvider.buv(11);
 
-    private uint resendInterval = (uint)ConstantProvider.buv(332);
-
     private uint resendLimit = (uint)ConstantProvider.buv(334);
-
-    internal PassThruChannel4() {
-    }
 
     internal override bool IsReady() {
         this.DeviceId = (uint)ConstantProvider.buv(1);
@@ -56,60 +52,6 @@ internal class PassThruChannel4 : PassThruChannelBase {
 
     internal override AutoMapping CreateMapping(int mode, IList<byte> payload, IList<byte[]> buffers, uint timeout) {
         return this.BuildMapping(mode, payload, buffers, timeout);
-    }
-
-    private uint OpenChannel() {
-        uint channelId = this.ChannelId;
-        // This overwrites the ProtocolId that IsReady set before the call.
-        this.ProtocolId = (uint)ConstantProvider.buv(3);
-        uint result = (uint)PassThruLoader.Instance.ConnectChannel(this.ConnectHandle, this.ProtocolId, this.DeviceId, (uint)ConstantProvider.buv(326), ref channelId);
-        // ChannelId is stored even when the connect fails, so IsReady can disconnect it.
-        this.ChannelId = channelId;
-        if (result != 0u) {
-            return result;
-        }
-
-        this.TxFlags = (uint)ConstantProvider.buv(1);
-
-        this.RequestMessage.ProtocolID = this.ProtocolId;
-        this.RequestMessage.TxFlags = this.TxFlags;
-        this.RequestMessage.DataSize = (uint)ConstantProvider.buv(7);
-        this.RequestMessage.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
-        this.RequestMessage.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(322);
-        this.RequestMessage.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
-        this.ResponseMessage.ProtocolID = this.ProtocolId;
-        this.ResponseMessage.TxFlags = this.TxFlags;
-        this.ResponseMessage.DataSize = (uint)ConstantProvider.buv(7);
-        this.ResponseMessage.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
-        this.ResponseMessage.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(152);
-        this.ResponseMessage.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
-        PassThruLoader.Instance.setFilterFn.Invoke(this.ChannelId, (uint)ConstantProvider.buv(3), ref this.RequestMessage, ref this.ResponseMessage, IntPtr.Zero, ref this.FilterIds[ConstantProvider.buv(1)]);
-
-        // RequestMessage and ResponseMessage are shared by both filter calls and were passed by
-        // ref. Every field is rewritten here before the second filter.
-        this.RequestMessage.ProtocolID = this.ProtocolId;
-        this.RequestMessage.TxFlags = this.TxFlags;
-        this.RequestMessage.DataSize = (uint)ConstantProvider.buv(7);
-        this.RequestMessage.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
-        this.RequestMessage.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(79);
-        this.RequestMessage.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
-        this.ResponseMessage.ProtocolID = this.ProtocolId;
-        this.ResponseMessage.TxFlags = this.TxFlags;
-        this.ResponseMessage.DataSize = (uint)ConstantProvider.buv(7);
-        this.ResponseMessage.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
-        this.ResponseMessage.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(147);
-        this.ResponseMessage.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
-        PassThruLoader.Instance.setFilterFn.Invoke(this.ChannelId, (uint)ConstantProvider.buv(3), ref this.RequestMessage, ref this.ResponseMessage, IntPtr.Zero, ref this.FilterIds[ConstantProvider.buv(3)]);
-
-        PassThruLoader.Instance.ioctlFn.Invoke(this.ChannelId, (uint)ConstantProvider.buv(21), IntPtr.Zero, IntPtr.Zero);
-        PassThruLoader.Instance.ioctlFn.Invoke(this.ChannelId, (uint)ConstantProvider.buv(22), IntPtr.Zero, IntPtr.Zero);
-
-        // The result of the test request becomes the result of opening the channel.
-        return this.__nc52c5cb159fd21bc7eede5ba();
-    }
-
-    internal uint SendPayload(int mode, IList<byte> payload) {
-        return this.SendPayloadWithTimeout(mode, payload, (uint)ConstantProvider.buv(74));
     }
 
     internal uint SendPayloadWithTimeout(int mode, IList<byte> payload, uint timeout) {

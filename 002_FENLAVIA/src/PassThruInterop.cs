@@ -1,4 +1,5 @@
 using ElroLio.IIMClean;
+using FENLAVIA.DAD;
 using FENLAVIA.DAD.J2534.Objects;
 using FENLAVIA.DAD.Properties;
 using System;
@@ -651,7 +652,7 @@ internal class PassThruInterop
                 return false;
             }
 
-            string[] split = responseString.Split((char)ConstantProvider.buv(94), StringSplitOptions.None);
+            string[] split = responseString.Split(new[] { (char)ConstantProvider.buv(94) }, StringSplitOptions.None);
             if (split.Length == 2)
             {
                 if (split[1] == StringTable.bup(24308))
@@ -771,7 +772,7 @@ internal class PassThruInterop
         if (PassThruLoader.Instance.IsAvailable)
         {
             int data = 0;
-            ProductCatalog.ProductEntry entry = ProductCatalog.GetOrCreateProduct(PassThruLoader.Instance.SelectedDevice.cec);
+            ProductRegistry.ProductInfo entry = ProductRegistry.FindOrCreateProduct(PassThruLoader.Instance.SelectedDevice.cec);
             // A product code of 0 counts as unknown and is reported as a failure with Data 0.
             if (entry.Code == 0)
             {

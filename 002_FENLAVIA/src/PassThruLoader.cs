@@ -53,7 +53,7 @@ internal class PassThruLoader
     private bool isConnected;
     private uint activeChannelId;
     private string deviceName;
-    private DeviceInfo selectedDevice;
+    private DeviceEntry selectedDevice;
     private bool isReady;
     private bool isLocked;
 
@@ -233,7 +233,7 @@ internal class PassThruLoader
     /// Retrieve all the devices found in the registry
     /// </summary>
     // ---------------------------------------------------------------------
-    internal DeviceInfo[] Devices
+    internal DeviceEntry[] Devices
     {
         get
         {
@@ -243,7 +243,7 @@ internal class PassThruLoader
             }
 
             this.driverDataArrayList.Sort();
-            return (DeviceInfo[])this.driverDataArrayList.ToArray( typeof( DeviceInfo ) );
+            return (DeviceEntry[])this.driverDataArrayList.ToArray( typeof( DeviceEntry ) );
         }
     }
 
@@ -294,7 +294,7 @@ internal class PassThruLoader
         set
         {
             PassThruLoader.Instance.ConfigurationName = string.Empty;
-            DeviceInfo[] devices = PassThruLoader.Instance.Devices;
+            DeviceEntry[] devices = PassThruLoader.Instance.Devices;
             for( int i = 0; i < devices.Length; i++ )
             {
                 if( devices[i].driverCode.Contains( value ) )
@@ -364,7 +364,7 @@ internal class PassThruLoader
     }
 
     // ---------------------------------------------------------------------
-    internal DeviceInfo SelectedDevice
+    internal DeviceEntry SelectedDevice
     {
         get
         {
@@ -669,7 +669,7 @@ internal class PassThruLoader
             {
                 if( AdapterSession.Instance.Product != default( DT_Product ) )
                 {
-                    ProductCatalog.ProductEntry product = ProductCatalog.FindProductByCode( (int)AdapterSession.Instance.Product );
+                    ProductRegistry.ProductInfo product = ProductRegistry.FindProductById( (int)AdapterSession.Instance.Product );
                     deviceNames = new string[] { product.Name };
                 }
             }
@@ -711,7 +711,7 @@ internal class PassThruLoader
 
             if( drivers == null )
             {
-                if( ProductCatalog.Aliases.Contains<string>( driverName, new StringEqualityComparer() ) )
+                if( ProductRegistry.Aliases.Contains<string>( driverName, new StringEqualityComparer() ) )
                         al.Add( driverName );
             }
             else
@@ -724,7 +724,7 @@ internal class PassThruLoader
         for( int i = 0; i < driverNames.Length; i++ )
         {
             string driverName = driverNames[i];
-            DeviceInfo jreg = new DeviceInfo();
+            DeviceEntry jreg = new DeviceEntry();
 
             jreg.driverRegPath = string.Concat( driverInfos.ToString(),
                     StringTable.bup( 21733 ), driverName );
@@ -739,7 +739,7 @@ internal class PassThruLoader
         return this.driverDataArrayList.Count;
     }
 
-    private void AddDevice( DeviceInfo jreg )
+    private void AddDevice( DeviceEntry jreg )
     {
         driverDataArrayList.Add( jreg );
     }
@@ -749,7 +749,7 @@ internal class PassThruLoader
     /// </summary>
     /// <param name="device">J2534 driver data</param>
     // ---------------------------------------------------------------------
-    private void LoadDeviceAttributes( ref DeviceInfo device )
+    private void LoadDeviceAttributes( ref DeviceEntry device )
     {
         if( device.driverRegPath == null )
         {
@@ -824,7 +824,7 @@ internal class PassThruLoader
     #endregion
 
     // ---------------------------------------------------------------------
-    internal uint SelectDevice( DeviceInfo driverReg )
+    internal uint SelectDevice( DeviceEntry driverReg )
     {
         if( this.isDriverListObtained )
             return (uint)ConstantProvider.buv( 130 );
@@ -849,7 +849,7 @@ internal class PassThruLoader
     /// entry points
     /// </summary>
     // ---------------------------------------------------------------------
-    private uint LoadFunctionLibrary( DeviceInfo device )
+    private uint LoadFunctionLibrary( DeviceEntry device )
     {
         AdapterSession.Instance.IsLoaded = false;
         string libraryPath = device.driverPath;
@@ -1005,7 +1005,7 @@ internal class PassThruLoader
         if( !this.IsConnected )
             throw CreateException( ConstantProvider.buv( 21 ), 25212 );
 
-        ProtocolConstants.CommandCode commandCode = command.commReq;
+        ProtocolConstants.CommandCode commandCode = (ProtocolConstants.CommandCode)command.commReq;
         int code = (int)(uint)commandCode;
         int baseCode = ConstantProvider.buv( 27 );
         int templateCode = ConstantProvider.buv( 76 );

@@ -1,12 +1,13 @@
 using System;
 using System.Runtime.InteropServices;
+using FENLAVIA.DAD;
 using FENLAVIA.DAD.J2534.Objects;
 
 /// <summary>
 /// Opens a pass-through channel, reads two key bytes with a wake-up request, and uses them to
 /// choose the protocol handler held in Channel.
 /// </summary>
-internal class PassThruSession : PassThruChannelBase
+internal partial class ProtocolSession : PassThruChannelBase
 {
     internal enum ChannelMode : int
     {
@@ -25,10 +26,6 @@ internal class PassThruSession : PassThruChannelBase
     private uint secondParameter = (uint)ConstantProvider.buv(323);
 
     private uint thirdParameter = (uint)ConstantProvider.buv(324);
-
-    internal PassThruSession()
-    {
-    }
 
     public PassThruChannelBase Channel
     {

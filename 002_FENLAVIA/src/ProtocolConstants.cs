@@ -2,7 +2,7 @@
 /// Shared numeric tables for the device protocol. Member names only repeat the value, so meaning
 /// comes from where a member is used.
 /// </summary>
-internal class ProtocolConstants
+internal partial class ProtocolConstants
 {
   /// <summary>
   /// Both are long because 4294967295 does not fit in int. ValueUintMax equals uint.MaxValue and

@@ -369,7 +369,7 @@ namespace FENLAVIA.DAD
 
                 DiagnosticLogger.Instance.LogFunctionStringTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(27), StringTable.Lookup(18914));
                 DeviceBridge.SendLogEntry(J2534Session.Instance.Title, version, region);
-                DiagnosticLogger.Instance.LogStringMessage((DiagnosticLogger.Channel)ConstantProvider.Next(6), (ProtocolConstants.StatusMapper.Phase)(uint)ConstantProvider.Next(20), StringTable.Lookup(18887));
+                DiagnosticLogger.Instance.LogStringMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(6), (ProtocolConstants.StatusMapper.Phase)(uint)ConstantProvider.Next(20), StringTable.Lookup(18887));
             }
 
             if (J2534Session.Instance.HasAdmin)
@@ -1461,7 +1461,7 @@ namespace FENLAVIA.DAD
                         pids,
                         ecus,
                         (uint)MaxWaitTime)
-                    .bky();
+                    .BuildComResponse();
             }
             catch (FormatException exception)
             {
@@ -1496,7 +1496,7 @@ namespace FENLAVIA.DAD
             {
                 if (_arbitrationUsageMessageProvider != null)
                 {
-                    _arbitrationUsageMessageProvider.wb((EcuResultSource)returnValue);
+                    _arbitrationUsageMessageProvider.OnCommProgress((EcuResultSource)returnValue);
                 }
             }
 
@@ -1535,7 +1535,7 @@ namespace FENLAVIA.DAD
                 returnValue = _channel.MapMessage(
                         mode,
                         pid)
-                    .bky();
+                    .BuildComResponse();
             }
             catch (FormatException exception)
             {
@@ -1558,7 +1558,7 @@ namespace FENLAVIA.DAD
             {
                 if (_arbitrationUsageMessageProvider != null)
                 {
-                    _arbitrationUsageMessageProvider.wb((EcuResultSource)returnValue);
+                    _arbitrationUsageMessageProvider.OnCommProgress((EcuResultSource)returnValue);
                 }
             }
 
@@ -1598,7 +1598,7 @@ namespace FENLAVIA.DAD
                         pid,
                         ecus,
                         (uint)MaxWaitTime)
-                    .bky();
+                    .BuildComResponse();
             }
             catch (FormatException exception)
             {
@@ -1621,7 +1621,7 @@ namespace FENLAVIA.DAD
             {
                 if (_arbitrationUsageMessageProvider != null)
                 {
-                    _arbitrationUsageMessageProvider.wb((EcuResultSource)returnValue);
+                    _arbitrationUsageMessageProvider.OnCommProgress((EcuResultSource)returnValue);
                 }
             }
 
@@ -2094,7 +2094,7 @@ namespace FENLAVIA.DAD
                     // Enabled is set before the connect attempt and cleared on failure, so a
                     // failed attempt never leaves it set for the entries that follow.
                     J2534Session.Instance.Enabled = true;
-                    _channel = new PassThruChannel();
+                    _channel = new ChannelSession();
 
                     if (_channel.TryConnect(true))
                     {
@@ -2107,7 +2107,7 @@ namespace FENLAVIA.DAD
                 else if (prefix == StringTable.Lookup(27324))
                 {
                     J2534Session.Instance.Enabled = false;
-                    _channel = new PassThruChannel();
+                    _channel = new ChannelSession();
 
                     if (_channel.TryConnect(false))
                     {
@@ -2143,7 +2143,7 @@ namespace FENLAVIA.DAD
                         if ((int)probe.LastError == ConstantProvider.Next(8))
                         {
                             J2534Session.Instance.Enabled = false;
-                            _channel = new PassThruChannel();
+                            _channel = new ChannelSession();
 
                             // The first retry passes _hasCommThreadShared along. If that fails, a
                             // pause and a slot pass come before a plain connect.
@@ -2157,7 +2157,7 @@ namespace FENLAVIA.DAD
 
                             DeviceBridge.ProcessSlots();
                             J2534Session.Instance.Enabled = false;
-                            _channel = new PassThruChannel();
+                            _channel = new ChannelSession();
 
                             if (_channel.TryConnect(false))
                             {

@@ -14,7 +14,13 @@ namespace ElroLio.AcyncPipes
         FileUploadType,
         ExceptionType,
         Ping,
-        OpenSalesAndSupportMessage
+        OpenSalesAndSupportMessage,
+        Error,
+        Debug,
+        WARNING,
+        CRITICAL_POPUP_WARN,
+        CON_SUCCESS_LOG_FILE,
+        TRACE
     }
 
     public delegate void MessageEventHandler(object sender, MessageEventArgs args);

@@ -255,7 +255,7 @@ internal partial class PassThruChannelBase
         return (uint)ConstantProvider.GetValue(1);
     }
 
-    protected internal virtual uint QuerySupportedPids()
+    private uint ProbeSupportedPids()
     {
         uint num;
         uint[] values = new uint[ConstantProvider.GetValue(8)];
@@ -765,7 +765,7 @@ internal partial class PassThruChannelBase
         }
     }
 
-    internal void Disconnect()
+    internal void Close()
     {
         // The periodic message is stopped first because ReleaseFilter does nothing once
         // ConnectHandle or ChannelId holds uint.MaxValue.

@@ -10,313 +10,22 @@ namespace FENLAVIA.DAD.DTObjects
     /// Per-session table of ECU mappings keyed by raw ECU id bytes. It also holds the raw request
     /// and response logs, and the pending-reply counter that the parse methods adjust.
     /// </summary>
-    [Serializable]
-    class AutoMapping
+    partial class AutoMapping
     {
-        /// <summary>
-        /// Keys are compared by content with SequenceEqual, never by array reference, so a fresh
-        /// array with the same bytes finds the same entry.
-        /// </summary>
-        List<EcuMapping> MappingTable;
-
-        internal List<DTSysRespLogObj> MappedRawRespMsgs;
-        internal List<DTSysReqLogObj> MappedRawReqMsgs;
-
-        private bool _mappingEnabled;
-        private int _pendingCount;
-        private bool _needsSync;
         internal bool MappingEnabled
         {
-            get { return _mappingEnabled; }
-            set { _mappingEnabled = value; }
+            get { return IsPassiveMode; }
+            set { IsPassiveMode = value; }
         }
         internal int PendingCount
         {
-            get { return _pendingCount; }
-            set { _pendingCount = value; }
+            get { return RetryCount; }
+            set { RetryCount = value; }
         }
         internal bool NeedsSync
         {
-            get { return _needsSync; }
-            set {  _needsSync =  value; }
-        }
-
-        internal int MappingCount
-        {
-            get { return MappingTable.Count(); }
-        }
-
-        /// <summary>
-        /// Each known key gets its own entry with the same protocol and flags. A key listed twice
-        /// yields two entries, and RecordMapping only ever reaches the first of them.
-        /// </summary>
-        internal AutoMapping(IList<byte[]> knownEcu, byte target_protocol, byte target_flags)
-        {
-            MappingTable = new List<EcuMapping>();
-            MappedRawReqMsgs = new List<DTSysReqLogObj>();
-            if (knownEcu != null)
-            {
-                // The response log list is created only inside this branch, so with a null
-                // knownEcu it stays unassigned and the table starts empty.
-                MappedRawRespMsgs = new List<DTSysRespLogObj>();
-                this.MappingEnabled = ConstantProvider.Next(1) != 0;
-                EcuMapping tmpMap = null;
-                foreach (byte[] m in knownEcu)
-                {
-                    tmpMap = new EcuMapping();
-                    tmpMap.Key = m;
-                    tmpMap.IsEnabled = ConstantProvider.Next(1) != 0;
-                    tmpMap.Mode = target_protocol;
-                    tmpMap.Pid = target_flags;
-                    MappingTable.Add(tmpMap);
-                }
-                if (knownEcu.Count > ConstantProvider.Next(1))
-                {
-                    MappingEnabled = ConstantProvider.Next(3) != 0;
-                }
-            }
-        }
-
-        /// <summary>
-        /// Unlike the other constructor, this one always creates both logs and the table.
-        /// </summary>
-        internal AutoMapping()
-        {
-            MappedRawReqMsgs = new List<DTSysReqLogObj>();
-            MappedRawRespMsgs = new List<DTSysRespLogObj>();
-            MappingTable = new List<EcuMapping>();
-            MappingEnabled = ConstantProvider.Next(1) != 0;
-            PendingCount = ConstantProvider.Next(1);
-        }
-
-        internal void AddRawRequest(DTSysReqLogObj msg)
-        {
-            MappedRawReqMsgs.Add(msg);
-        }
-
-        /// <summary>
-        /// rep_id and targetid must be non-null, because SequenceEqual throws ArgumentNullException
-        /// on a null sequence and rep_id.Length is read on most paths. extendedaddressing and
-        /// extendforced are passed by value, so changes made to them here steer only this call.
-        /// </summary>
-        internal bool RecordMapping(byte targetprotocol, byte f_flags, byte[] rep_id, byte[] targetid, J2534.Objects.PASSTHRU_MSG msg,
-            bool fromecu, bool extendedaddressing, bool extendforced)
-        {
-            // The raw response is logged before any matching, so every call adds to
-            // MappedRawRespMsgs, including calls that return without touching the table.
-            MappedRawRespMsgs.Add(new DTSysRespLogObj(msg));
-            // Every iteration that passes the key check returns, so only the first entry whose key
-            // equals targetid is ever handled. Each path that adds to or removes from MappingTable
-            // returns before the enumerator moves again. A path that kept looping after such a
-            // change would make foreach throw InvalidOperationException.
-            foreach (EcuMapping m in MappingTable)
-            {
-                if (!m.Key.SequenceEqual<byte>(targetid))
-                {
-                    continue;
-                }
-
-                // A disabled entry is filled in place from this response instead of being
-                // replaced.
-                if (m.IsEnabled == false)
-                {
-                    m.Payload = rep_id;
-                    m.Pid = f_flags;
-                    m.Mode = targetprotocol;
-                    m.IsEnabled = ConstantProvider.Next(3) != 0;
-
-                    if (rep_id.Length != 0)
-                    {
-                        bool dataValid = ConstantProvider.Next(1) != 0,
-                             dataLocked = ConstantProvider.Next(1) != 0;
-
-                        // The second byte test is nested inside the first, so the locked flag can
-                        // only change on a reply that also passed the valid test.
-                        if ((uint)rep_id.Length > (uint)ConstantProvider.Next(1) && fromecu && rep_id[ConstantProvider.Next(1)] == ConstantProvider.Next(87))
-                        {
-                            dataValid = ConstantProvider.Next(3) != 0;
-
-                            if (rep_id.Length > ConstantProvider.Next(6) && rep_id[ConstantProvider.Next(6)] == ConstantProvider.Next(203))
-                            {
-                                dataLocked = ConstantProvider.Next(3) != 0;
-                            }
-                        }
-
-                        m.IsValid = dataValid;
-                        m.IsLocked = dataLocked;
-                    }
-                    return ConstantProvider.Next(3) != 0;
-                }
-
-                // The same byte tests as above decide which of the two flags the replacement entry
-                // gets. Either branch also overwrites extendedaddressing, which picks the path at
-                // the !extendedaddressing check below.
-                bool primary = ConstantProvider.Next(1) != 0,
-                     secondary = ConstantProvider.Next(1) != 0;
-
-                if (rep_id.Length != 0 && rep_id[ConstantProvider.Next(1)] == ConstantProvider.Next(87) && fromecu)
-                {
-                    if (rep_id.Length > ConstantProvider.Next(6) && rep_id[ConstantProvider.Next(6)] == ConstantProvider.Next(203))
-                    {
-                        secondary = ConstantProvider.Next(3) != 0;
-                        extendedaddressing = ConstantProvider.Next(3) != 0;
-                    }
-                    else
-                    {
-                        primary = ConstantProvider.Next(3) != 0;
-                        extendedaddressing = ConstantProvider.Next(3) != 0;
-                    }
-                }
-
-                // This protocol overrides whatever extendforced the caller passed.
-                if (targetprotocol == ConstantProvider.Next(8))
-                {
-                    extendforced = ConstantProvider.Next(3) != 0;
-                }
-
-                if (extendforced)
-                {
-                    // An empty reply on any other protocol leaves the table unchanged, though the
-                    // response was still logged above.
-                    if (rep_id.Length == 0 && targetprotocol != ConstantProvider.Next(8))
-                    {
-                        return ConstantProvider.Next(1) != 0;
-                    }
-
-                    // Walks by index so entries can be removed here; the outer foreach never
-                    // advances again because this path returns. Entries match on key length plus
-                    // selected bytes of targetid rather than the whole key, so several entries can
-                    // go in one pass.
-                    for (int i = MappingTable.Count - ConstantProvider.Next(3); i >= ConstantProvider.Next(1); i -= ConstantProvider.Next(3))
-                    {
-                        EcuMapping old = MappingTable[i];
-                        if (old.Key.Length == ConstantProvider.Next(3))
-                        {
-                            if (old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)])
-                            {
-                                MappingTable.Remove(old);
-                            }
-                        }
-                        else if (old.Key.Length == ConstantProvider.Next(6) && old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)] && old.Key[ConstantProvider.Next(3)] == targetid[ConstantProvider.Next(3)])
-                        {
-                            MappingTable.Remove(old);
-                        }
-                    }
-
-                    // The new entry is appended after the removals, so it is never itself a
-                    // removal candidate.
-                    MappingTable.Add(new EcuMapping() { IsEnabled = ConstantProvider.Next(3) != 0, Key = targetid, Payload = rep_id, Mode = targetprotocol, Pid = f_flags, IsValid = primary, IsLocked = secondary });
-                    if (secondary)
-                    {
-                        NeedsSync = ConstantProvider.Next(3) != 0;
-                    }
-                    return ConstantProvider.Next(3) != 0;
-                }
-
-                // Without extended addressing the existing entry keeps its key, and the reply is
-                // appended to its payload.
-                if (!extendedaddressing)
-                {
-                    // Only requests not coming from the ECU clear flagged entries that share
-                    // targetid's selected key bytes. Those entries are reset in place, not
-                    // removed.
-                    if (!fromecu)
-                    {
-                        for (int i = MappingTable.Count - ConstantProvider.Next(3); i >= ConstantProvider.Next(1); i -= ConstantProvider.Next(3))
-                        {
-                            EcuMapping old = MappingTable[i];
-                            // Entries with neither flag set have nothing to clear and are skipped.
-                            if (!old.IsValid && !old.IsLocked)
-                            {
-                                continue;
-                            }
-
-                            if (old.Key.Length == ConstantProvider.Next(3))
-                            {
-                                if (old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)])
-                                {
-                                    old.IsValid = ConstantProvider.Next(1) != 0;
-                                    old.IsLocked = ConstantProvider.Next(1) != 0;
-                                    old.Payload = new byte[ConstantProvider.Next(1)];
-                                }
-                            }
-                            else if (old.Key.Length == ConstantProvider.Next(6) && old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)] && old.Key[ConstantProvider.Next(3)] == targetid[ConstantProvider.Next(3)])
-                            {
-                                old.IsValid = ConstantProvider.Next(1) != 0;
-                                old.Payload = new byte[ConstantProvider.Next(1)];
-                                old.IsLocked = ConstantProvider.Next(1) != 0;
-                            }
-                        }
-                    }
-
-                    // Payload grows with each reply, e.g. a stored payload of length p plus a
-                    // reply of length r gives length p + r. m.Payload must be non-null here, since
-                    // the List constructor throws on null.
-                    List<byte> merged = new List<byte>(m.Payload);
-                    merged.AddRange(rep_id);
-                    m.Payload = merged.ToArray();
-                    m.IsEnabled = ConstantProvider.Next(3) != 0;
-                    return ConstantProvider.Next(3) != 0;
-                }
-
-                // In the extended case only locked entries sharing targetid's key bytes are
-                // dropped before the replacement entry is appended.
-                for (int i = MappingTable.Count - ConstantProvider.Next(3); i >= ConstantProvider.Next(1); i -= ConstantProvider.Next(3))
-                {
-                    EcuMapping old = MappingTable[i];
-                    if (old.IsLocked)
-                    {
-                        if (old.Key.Length == ConstantProvider.Next(3))
-                        {
-                            if (old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)])
-                            {
-                                MappingTable.Remove(old);
-                            }
-                        }
-                        else if (old.Key.Length == ConstantProvider.Next(6) && old.Key[ConstantProvider.Next(1)] == targetid[ConstantProvider.Next(1)] && old.Key[ConstantProvider.Next(3)] == targetid[ConstantProvider.Next(3)])
-                        {
-                            MappingTable.Remove(old);
-                        }
-                    }
-                }
-
-                MappingTable.Add(new EcuMapping() { IsEnabled = ConstantProvider.Next(3) != 0, Key = targetid, Payload = rep_id, Mode = targetprotocol, Pid = f_flags, IsValid = primary, IsLocked = secondary });
-                if (secondary)
-                {
-                    NeedsSync = ConstantProvider.Next(3) != 0;
-                }
-                return ConstantProvider.Next(3) != 0;
-            }
-
-            // Reached only when no entry's key equals targetid, because every matching iteration
-            // above returns.
-            if (MappingEnabled == false)
-            {
-                if (rep_id.Length == 0)
-                {
-                    // An empty reply creates an entry without setting IsLocked, so it keeps
-                    // EcuMapping's own default.
-                    MappingTable.Add(new EcuMapping() { IsEnabled = ConstantProvider.Next(3) != 0, Key = targetid, Payload = rep_id, Mode = targetprotocol, Pid = f_flags, IsValid = ConstantProvider.Next(1) != 0 });
-                }
-                else
-                {
-                    bool newValid = ConstantProvider.Next(1) != 0,
-                         newLocked = ConstantProvider.Next(1) != 0;
-
-                    if ((uint)rep_id.Length > (uint)ConstantProvider.Next(1) && fromecu && rep_id[ConstantProvider.Next(1)] == ConstantProvider.Next(87))
-                    {
-                        newValid = ConstantProvider.Next(3) != 0;
-                        if (rep_id.Length > ConstantProvider.Next(6) && rep_id[ConstantProvider.Next(6)] == ConstantProvider.Next(203))
-                        {
-                            newLocked = ConstantProvider.Next(3) != 0;
-                        }
-                    }
-
-                    MappingTable.Add(new EcuMapping() { IsEnabled = ConstantProvider.Next(3) != 0, Key = targetid, Payload = rep_id, Mode = targetprotocol, Pid = f_flags, IsValid = newValid, IsLocked = newLocked });
-                }
-                return ConstantProvider.Next(3) != 0;
-            }
-            return ConstantProvider.Next(1) != 0;
+            get { return IsPersistent; }
+            set { IsPersistent = value; }
         }
 
         /// <summary>
@@ -524,10 +233,10 @@ namespace FENLAVIA.DAD.DTObjects
                 case 3:
                     // In this layout the offsets come from the message's own first data byte, so
                     // they can differ from frame to frame.
-                    resp_index = PassThruChannel.AdvanceState((PassThruChannel.ChannelState)ConstantProvider.Next(7), rq_msg.Data[ConstantProvider.Next(1)]);
-                    pid_index = PassThruChannel.AdvanceState((PassThruChannel.ChannelState)ConstantProvider.Next(8), rq_msg.Data[ConstantProvider.Next(1)]);
-                    data_index = PassThruChannel.AdvanceState((PassThruChannel.ChannelState)ConstantProvider.Next(9), rq_msg.Data[ConstantProvider.Next(1)]);
-                    key_index = PassThruChannel.AdvanceState((PassThruChannel.ChannelState)ConstantProvider.Next(6), rq_msg.Data[ConstantProvider.Next(1)]);
+                    resp_index = ChannelSession.ComputeNextState((ChannelSession.ChannelState)ConstantProvider.Next(7), rq_msg.Data[ConstantProvider.Next(1)]);
+                    pid_index = ChannelSession.ComputeNextState((ChannelSession.ChannelState)ConstantProvider.Next(8), rq_msg.Data[ConstantProvider.Next(1)]);
+                    data_index = ChannelSession.ComputeNextState((ChannelSession.ChannelState)ConstantProvider.Next(9), rq_msg.Data[ConstantProvider.Next(1)]);
+                    key_index = ChannelSession.ComputeNextState((ChannelSession.ChannelState)ConstantProvider.Next(6), rq_msg.Data[ConstantProvider.Next(1)]);
                     key_len = ConstantProvider.Next(3);
                     break;
                 default:

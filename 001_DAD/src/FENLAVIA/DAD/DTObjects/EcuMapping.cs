@@ -11,7 +11,7 @@ namespace FENLAVIA.DAD.DTObjects
     /// Mapping of one ECU request. The bytes are copied into an EcuData only when ToEcuData runs.
     /// </summary>
     [Serializable]
-    class EcuMapping
+    partial class EcuMapping
     {
         bool isEnabled;
         byte[] key;

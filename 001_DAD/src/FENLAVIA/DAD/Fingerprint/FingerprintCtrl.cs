@@ -12,7 +12,7 @@ namespace FENLAVIA.DAD.Fingerprint
     /// <summary>
     /// Process-wide controller for the device fingerprint commands, reached through Instance.
     /// </summary>
-    public class FingerprintCtrl
+    public partial class FingerprintCtrl
     {
 
         private static FingerprintCtrl minstance = null;

@@ -12,7 +12,7 @@ namespace FENLAVIA.DAD.DTObjects
   /// logging alongside the table.
   /// </summary>
   [Serializable]
-  internal class AutoMapping
+  internal partial class AutoMapping
   {
     private List<EcuMapping> MappingTable;
     internal List<DTSysRespLogObj> MappedRawRespMsgs;

@@ -4,62 +4,19 @@ using System.Linq;
 
 namespace FENLAVIA.DAD.DTObjects
 {
-  [System.Serializable()]
-  internal class EcuMapping
+  internal partial class EcuMapping
   {
-
-    internal bool IsEnabled
-    {
-      get;
-      set;
-    }
 
     internal byte[] Address
     {
-      get;
-      set;
-    }
-
-    internal byte[] Payload
-    {
-      get;
-      set;
-    }
-
-    internal byte Mode
-    {
-      get;
-      set;
-    }
-
-    internal byte Pid
-    {
-      get;
-      set;
+      get { return key; }
+      set { key = value; }
     }
 
     internal bool IsInverted
     {
-      get; 
-      set;
-    }
-
-    internal bool IsLocked
-    {
-      get;
-      set;
-    }
-
-    internal EcuMapping()
-    {
-      // A new mapping has six zero address bytes and an empty payload, so it yields NoResponse.
-      Address = new byte[6];
-      Payload = new byte[0];
-      IsEnabled = false;
-      IsInverted = false;
-      Pid = 0;
-      Mode = 0;
-      IsLocked = false;
+      get { return isValid; }
+      set { isValid = value; }
     }
 
     /// <summary>

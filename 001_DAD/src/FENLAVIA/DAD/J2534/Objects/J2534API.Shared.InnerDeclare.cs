@@ -10,6 +10,8 @@ namespace FENLAVIA.DAD.J2534.Objects
     [StructLayout(LayoutKind.Sequential, Size = 4152)]
     internal struct PASSTHRU_MSG
     {
+        internal const int Size = 4152;
+
         internal uint ProtocolID;
         internal uint RxStatus;
         internal uint TxFlags;
@@ -58,6 +60,10 @@ namespace FENLAVIA.DAD.J2534.Objects
             Data = Marshal.AllocHGlobal(data.Length);
             Marshal.Copy(data, ConstantProvider.Next(1), Data, data.Length);
         }
+
+        internal void SetData(byte[] data) => AllocateData(data);
+
+        internal void akz(byte[] data) => AllocateData(data);
 
         internal void FreeData()
         {

@@ -1,0 +1,8 @@
+using System;
+
+namespace ElroLio.AcyncPipes
+{
+    public class MessageEventArgs : EventArgs
+    {
+    }
+}

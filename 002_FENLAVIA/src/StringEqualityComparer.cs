@@ -1,0 +1,6 @@
+/// <summary>
+/// The name PassThruLoader uses for ContainsComparer.
+/// </summary>
+internal class StringEqualityComparer : ContainsComparer
+{
+}
