@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 using ElroLio.IIMClean;
-using System.Management;
 using Microsoft.Win32;
 
 internal partial class DeviceFinder2
@@ -95,21 +94,20 @@ internal partial class DeviceFinder2
 	}
 
 	/// <summary>
-	/// The serial ports of paired Bluetooth devices: Port is the COM name in the port's "(COMn)"
-	/// caption, Address the device address that ends its BTHENUM instance id, and Name the device
-	/// name ReadDeviceName finds under that address.
+	/// The devices paired to this system: one for each subkey of the paired-device key, with the
+	/// subkey name as Address and the name ReadDeviceName finds under it.
 	/// </summary>
 	internal List<BluetoothDevice> GetPairedDevices()
 	{
 		List<BluetoothDevice> list = new List<BluetoothDevice>();
-		using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name, PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID LIKE 'BTHENUM%' AND Name LIKE '%(COM%'"))
+		using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(StringTable.Lookup(19820)))
 		{
-			foreach (ManagementBaseObject port in searcher.Get())
+			if (registryKey != null)
 			{
-				string caption = (string)port.GetPropertyValue("Name");
-				string instanceId = (string)port.GetPropertyValue("PNPDeviceID");
-				string address = instanceId.Substring(instanceId.LastIndexOf('&') + 1).Split('_')[0];
-				list.Add(new BluetoothDevice { Name = ReadDeviceName(address), Port = caption.Substring(caption.LastIndexOf('(') + 1).TrimEnd(')'), Address = address });
+				foreach (string address in registryKey.GetSubKeyNames())
+				{
+					list.Add(new BluetoothDevice { Name = ReadDeviceName(address), Address = address });
+				}
 			}
 		}
 		return list;

@@ -53,6 +53,17 @@ internal partial class DiagnosticLog
     private const string Separator = ",";
     private static DiagnosticLog instance = new DiagnosticLog();
 
+    /// <summary>
+    /// The buffers exist from the start; the channel labels are the names of the channel kinds.
+    /// </summary>
+    private DiagnosticLog()
+    {
+        primaryLabel = ChannelKind.Primary.ToString();
+        secondaryLabel = ChannelKind.Secondary.ToString();
+        tertiaryLabel = ChannelKind.Tertiary.ToString();
+        Reset();
+    }
+
     internal static DiagnosticLog Instance
     {
         get

@@ -129,6 +129,17 @@ namespace FENLAVIA.DAD
             set => _lastDtOpenFunctionSucceeded = value;
         }
 
+        /// <summary>
+        /// The window callbacks read the window's state on its own thread; the proscribed
+        /// characters are the letters a VIN never holds (I, O and Q).
+        /// </summary>
+        public IMClean()
+        {
+            _isEnabledCallback = new UiCallback(GetIsEnabled);
+            _valuesCallback = new UiCallback(GetValues);
+            _proscribedVinChars = new[] { 'I', 'O', 'Q' };
+        }
+
         #region Public Methods
 
         #region Configuration
