@@ -39,11 +39,11 @@ internal class J2534Session
     private byte[] buffer;
     internal byte[] Buffer
     {
-        get { return this.buffer; }
-        set { this.buffer = value; }
+        get { return AdapterSession.Instance.Buffer; }
+        set { AdapterSession.Instance.Buffer = value; }
     }
               
-    internal bool Enabled;             
+    internal ref bool Enabled => ref AdapterSession.Instance.isReady;
     internal bool Locked;             
 
     private ElroLio.IIMClean.DT_Product product;
@@ -137,11 +137,13 @@ internal class J2534Session
         }
     }
 
-    internal uint Limit;
-    internal uint Offset;
-    internal uint Length;
-    internal uint Flags;
-    internal uint Mask; 
+    // The buffer, the handles and Enabled are stored in AdapterSession, where the 002 channels and
+    // the shared PassThruChannelBase read them (field pairs matched by their reset and call sites).
+    internal ref uint Limit => ref AdapterSession.Instance.emptyHandle;
+    internal ref uint Offset => ref AdapterSession.Instance.channelFlags;
+    internal ref uint Length => ref AdapterSession.Instance.messageFlags;
+    internal ref uint Flags => ref AdapterSession.Instance.filterId;
+    internal ref uint Mask => ref AdapterSession.Instance.lastError;
     internal bool HasUpdate; 
     internal bool HasAdmin;  
     internal string InstallDir; 

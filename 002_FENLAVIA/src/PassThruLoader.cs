@@ -62,17 +62,19 @@ internal class PassThruLoader
     internal CloseDeviceDelegate closeDeviceFn;
     internal ConnectDelegate connectFn;
     internal DisconnectDelegate disconnectFn;
-    internal WriteMessagesDelegate writeMessagesFn;
-    internal ReadMessagesDelegate readMessagesFn;
-    internal StartPeriodicMsgDelegate startPeriodicMsgFn;
-    internal StopPeriodicMsgDelegate stopPeriodicMsgFn;
-    internal StartMsgFilterDelegate startMsgFilterFn;
-    internal SetFilterDelegate setFilterFn;
-    internal StopMsgFilterDelegate stopMsgFilterFn;
+    // The channel entry points are the slots PassThruSupport binds when IMClean opens the device,
+    // paired by export and signature: writeMessagesFn reads (PassThruReadMsgs), readMessagesFn writes.
+    internal WriteMessagesDelegate writeMessagesFn { get { return PassThruSupport.Instance.PassThruReadMsgs is { } f ? new WriteMessagesDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruReadMsgs = value is null ? null : new PassThruSupport.ReadMsgsDelegate( value ); } }
+    internal ReadMessagesDelegate readMessagesFn { get { return PassThruSupport.Instance.PassThruWriteMsgs is { } f ? new ReadMessagesDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruWriteMsgs = value is null ? null : new PassThruSupport.WriteMsgsDelegate( value ); } }
+    internal StartPeriodicMsgDelegate startPeriodicMsgFn { get { return PassThruSupport.Instance.PassThruReadMsg is { } f ? new StartPeriodicMsgDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruReadMsg = value is null ? null : new PassThruSupport.ReadMsgDelegate( value ); } }
+    internal StopPeriodicMsgDelegate stopPeriodicMsgFn { get { return PassThruSupport.Instance.PassThruIoctlNoData is { } f ? new StopPeriodicMsgDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruIoctlNoData = value is null ? null : new PassThruSupport.IoctlNoDataDelegate( value ); } }
+    internal StartMsgFilterDelegate startMsgFilterFn { get { return PassThruSupport.Instance.PassThruStartMsgFilter is { } f ? new StartMsgFilterDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruStartMsgFilter = value is null ? null : new PassThruSupport.StartMsgFilterDelegate( value ); } }
+    internal SetFilterDelegate setFilterFn { get { return PassThruSupport.Instance.PassThruStartPeriodic is { } f ? new SetFilterDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruStartPeriodic = value is null ? null : new PassThruSupport.StartPeriodicDelegate( value ); } }
+    internal StopMsgFilterDelegate stopMsgFilterFn { get { return PassThruSupport.Instance.PassThruStopMsgFilter is { } f ? new StopMsgFilterDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruStopMsgFilter = value is null ? null : new PassThruSupport.StopMsgFilterDelegate( value ); } }
     internal SetVoltageDelegate setVoltageFn;
     internal ReadVersionDelegate readVersionFn;
     internal GetLastErrorDelegate getLastErrorFn;
-    internal IoctlDelegate ioctlFn;
+    internal IoctlDelegate ioctlFn { get { return PassThruSupport.Instance.PassThruIoctlBuffers is { } f ? new IoctlDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruIoctlBuffers = value is null ? null : new PassThruSupport.IoctlBuffersDelegate( value ); } }
     internal ScanDevicesDelegate scanDevicesFn;
     internal ClearCacheDelegate clearCacheFn;
     internal GetDeviceDetailsDelegate getDeviceDetailsFn;
@@ -576,6 +578,8 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     internal int ConnectChannel( uint deviceId, uint protocolId, uint flags, uint baudrate, ref uint channelId )
     {
+        // Channels are connected and listed by PassThruSupport, which holds the opened device.
+        return PassThruSupport.Instance.ConnectChannel( deviceId, protocolId, flags, baudrate, ref channelId );
         this.deviceStatusEnteredMutex.WaitOne();
         int retVal = ConstantProvider.buv( 129 );
         if( this.connectFn == null )
@@ -622,6 +626,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     internal int DisconnectChannel( uint channelId )
     {
+        return PassThruSupport.Instance.DisconnectChannel( channelId );
         this.deviceStatusEnteredMutex.WaitOne();
         if( !this.activeChannels.Contains( channelId ) )
         {

@@ -307,7 +307,7 @@ internal partial class PassThruChannelBase
 
     protected internal IList<byte[]> CloneBuffers(IList<byte[]> buffers)
     {
-        ProtocolConstants.ResultCodes.OperationKind kind = (ProtocolConstants.ResultCodes.OperationKind)DiagnosticSession.Instance.TransferHandle;
+        ProtocolConstants.ResultCodes.OperationKind kind = (ProtocolConstants.ResultCodes.OperationKind)ConnectionController.Instance.ResponseHandle;
         // The two unsigned subtractions are range tests: (uint)(k - a) > b holds when k lies
         // outside a..a+b, and (uint)(k - c) <= d holds when k lies inside c..c+d, because a k
         // below the lower bound wraps to a huge unsigned value. The buffers come back untouched
@@ -333,7 +333,7 @@ internal partial class PassThruChannelBase
 
     protected internal byte[] ExtractPayload(PASSTHRU_MSG message)
     {
-        ProtocolConstants.ResultCodes.OperationKind kind = (ProtocolConstants.ResultCodes.OperationKind)DiagnosticSession.Instance.TransferHandle;
+        ProtocolConstants.ResultCodes.OperationKind kind = (ProtocolConstants.ResultCodes.OperationKind)ConnectionController.Instance.ResponseHandle;
         // This is the same kind test as in CloneBuffers. Those kinds get a result built from two
         // data bytes, and every other kind gets one, so both methods must change together.
         if ((uint)((int)(uint)kind - ConstantProvider.GetValue(3)) > (uint)ConstantProvider.GetValue(7)
@@ -770,19 +770,19 @@ internal partial class PassThruChannelBase
         // The periodic message is stopped first because ReleaseFilter does nothing once
         // ConnectHandle or ChannelId holds uint.MaxValue.
         ReleaseFilter();
-        DiagnosticSession.Instance.ShutdownSession();
+        ConnectionController.Instance.Shutdown();
     }
 
     internal void Reset()
     {
-        // Same order as Disconnect, so the periodic message is stopped while the handles are still
+        // Same order as Close, so the periodic message is stopped while the handles are still
         // set.
         ReleaseFilter();
-        DiagnosticSession.Instance.ResetChannel();
+        ConnectionController.Instance.ReleaseCurrent();
     }
 
     internal ElroLio.IIMClean.DT_Com_Result GetLastResult()
     {
-        return DiagnosticSession.Instance.ExecuteRequest();
+        return ConnectionController.Instance.GetResult();
     }
 }
