@@ -8,10 +8,7 @@ internal abstract class J2534_Error_Codes
 {
     internal const uint STATUS_NOERROR = 0x00;
     internal const uint ERR_NOT_SUPPORTED = 0x01;
-    internal const uint ERR_INVALID_CHANNEL_ID = 0x02;
     internal const uint ERR_INVALID_PROTOCOL_ID = 0x03;
-    internal const uint ERR_NULL_PARAMETER = 0x04;
-    internal const uint ERR_INVALID_IOCTL_VALUE = 0x05;
     internal const uint ERR_INVALID_FLAGS = 0x06;
     internal const uint ERR_FAILED = 0x07;
     internal const uint ERR_DEVICE_NOT_CONNECTED = 0x08;
@@ -24,14 +21,6 @@ internal abstract class J2534_Error_Codes
     internal const uint ERR_INVALID_IOCTL_ID = 0x0F;
     internal const uint ERR_BUFFER_EMPTY = 0x10;
     internal const uint ERR_BUFFER_FULL = 0x11;
-    internal const uint ERR_BUFFER_OVERFLOW = 0x12;
-    internal const uint ERR_PIN_INVALID = 0x13;
-    internal const uint ERR_CHANNEL_IN_USE = 0x14;
-    internal const uint ERR_MSG_PROTOCOL_ID = 0x15;
-    internal const uint ERR_INVALID_FILTER_ID = 0x16;
-    internal const uint ERR_NO_FLOW_CONTROL = 0x17;
-    internal const uint ERR_NOT_UNIQUE = 0x18;
-    internal const uint ERR_INVALID_BAUDRATE = 0x19;
     internal const uint ERR_INVALID_DEVICE_ID = 0x1A;
     internal const uint ERR_INVALID_TIMESTAMP = 0x1B;
     internal const uint ERR_INVALID_PARAMETER = 0x1C;

@@ -12,34 +12,13 @@ namespace ElroLio.IIMClean
 
     /// <summary>
     /// Fingerprint command codes, the same values as ProtocolConstants.PacketType and
-    /// ProtocolConstants.CommandCode. The range checks expect the first member to be the lowest
-    /// and the last the highest.
+    /// ProtocolConstants.CommandCode; the codes are cast from numbers. The range checks expect the
+    /// first member to be the lowest code and the last the highest.
     /// </summary>
     public enum FingerprintCommand : uint
     {
         GetInfo = 1u,
         InitReader = GetInfo,
-        Command2 = 2u,
-        Command18 = 18u,
-        Command32 = 32u,
-        Command33 = 33u,
-        Command34 = 34u,
-        Command35 = 35u,
-        Command36 = 36u,
-        Command37 = 37u,
-        Command38 = 38u,
-        Command64 = 64u,
-        Command65 = 65u,
-        Command80 = 80u,
-        Command81 = 81u,
-        Command82 = 82u,
-        Command83 = 83u,
-        Command96 = 96u,
-        Command97 = 97u,
-        Command112 = 112u,
-        Command113 = 113u,
-        Command65281 = 65281u,
-        Command65282 = 65282u,
         DevCtrl_Poll = 65283u,
         selfTest = DevCtrl_Poll
     }
