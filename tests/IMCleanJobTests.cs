@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DT.HDiag.MainFrame;
+using Ionic.Zip;
 using ElroLio.IIMClean;
 using FENLAVIA.DAD;
 using Xunit;
@@ -111,5 +115,29 @@ public class IMCleanJobTests
         Assert.Equal(2500, iMClean.MaxWaitTime);
         Assert.Equal(StringTable.Lookup(17157), iMClean.Port);
         Assert.NotNull(iMClean.OBDProtocol);
+    }
+
+    [Fact]
+    public void CloseArchivesTheLogsOnceADeviceSerialIsKnown()
+    {
+        string logs = Path.Combine(Util.GetProgramDataFolder, "Logs");
+        string[] before = Directory.Exists(logs) ? Directory.GetFiles(logs, "*.dad") : new string[0];
+        J2534Session.Instance.Title = "SERIAL";
+        try
+        {
+            iMClean.GetVoltage();
+            iMClean.Close();
+
+            string archive = Directory.GetFiles(logs, "*.dad").Except(before).Single();
+            using (ZipFile zip = ZipFile.Read(archive))
+            {
+                Assert.Equal(5, zip.Count);
+            }
+            File.Delete(archive);
+        }
+        finally
+        {
+            J2534Session.Instance.Title = null;
+        }
     }
 }

@@ -73,8 +73,8 @@ internal class J2534Session
     private string title;
     internal string Title 
     { 
-        get { return this.title; }
-        set { this.title = value; }
+        get { return AdapterSession.Instance.SerialNumber; }
+        set { AdapterSession.Instance.SerialNumber = value; }
     }
                 
     private string key;
@@ -137,8 +137,9 @@ internal class J2534Session
         }
     }
 
-    // The buffer, the handles and Enabled are stored in AdapterSession, where the 002 channels and
-    // the shared PassThruChannelBase read them (field pairs matched by their reset and call sites).
+    // The buffer, the handles, Enabled and the serial in Title are stored in AdapterSession, where
+    // the 002 channels, the shared PassThruChannelBase and DiagnosticLog read them (field pairs
+    // matched by their reset and call sites).
     internal ref uint Limit => ref AdapterSession.Instance.emptyHandle;
     internal ref uint Offset => ref AdapterSession.Instance.channelFlags;
     internal ref uint Length => ref AdapterSession.Instance.messageFlags;

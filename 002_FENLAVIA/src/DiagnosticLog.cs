@@ -303,8 +303,8 @@ internal partial class DiagnosticLog
                 catch (Exception)
                 {
                     Instance.SendWarning("Failed Archiving Logs", "Unable to create directory for archiving", true);
+                    return;
                 }
-                return;
             }
 
             // Buffers map to files as follows: mappings to the ErrorLogName file, Summary to
