@@ -113,6 +113,7 @@ public class IMCleanJobTests
 
         iMClean.MaxWaitTime = 2500;
         Assert.Equal(2500, iMClean.MaxWaitTime);
+        Assert.Equal(2500u, AdapterSession.Instance.EffectiveTimeout);
         Assert.Equal(StringTable.Lookup(17157), iMClean.Port);
         Assert.NotNull(iMClean.OBDProtocol);
     }

@@ -217,15 +217,19 @@ internal class AdapterSession
         }
     }
 
+    /// <summary>
+    /// UseFallback and Timeout are J2534Session's extended flag (inverted: the fallback timeout is
+    /// its extended timeout) and its Timeout, which IMClean sets.
+    /// </summary>
     internal bool UseFallback
     {
         get
         {
-            return this.useFallback;
+            return !J2534Session.Instance.IsExtended;
         }
         set
         {
-            this.useFallback = value;
+            J2534Session.Instance.IsExtended = !value;
         }
     }
 
@@ -245,11 +249,11 @@ internal class AdapterSession
     {
         get
         {
-            return this.timeout;
+            return J2534Session.Instance.Timeout;
         }
         set
         {
-            this.timeout = value;
+            J2534Session.Instance.Timeout = value;
         }
     }
 
