@@ -32,6 +32,13 @@ public class Form1Tests
         DiagnosticRunner runner = new DiagnosticRunner();
 
         runner.ResetIMClean();
+        Assert.False(runner.IsReady);
+        Assert.False(runner.IsActive);
+        Assert.Equal("error, unable to open device", runner.StatusText);
+
         runner.RunAsync().Wait();
+        Assert.False(runner.IsReady);
+        Assert.False(runner.IsActive);
+        Assert.Equal("error, unable to open device", runner.StatusText);
     }
 }

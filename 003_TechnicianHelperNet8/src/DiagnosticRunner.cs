@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using ElroLio.IIMClean;
 using FENLAVIA.DAD;
 
 /// <summary>
@@ -24,16 +25,26 @@ internal class DiagnosticRunner
 
 	internal async Task RunAsync()
 	{
+		IsActive = true;
 		IMClean iMClean = new IMClean();
-		iMClean.Open();
+		SetStatus(iMClean.Open());
 		iMClean.Close();
+		IsActive = false;
 	}
 
 	internal void ResetIMClean()
 	{
+		IsActive = true;
 		IMClean iMClean = new IMClean();
-		iMClean.Open();
+		SetStatus(iMClean.Open());
 		iMClean.Close();
+		IsActive = false;
+	}
+
+	private void SetStatus(DT_Com_Result result)
+	{
+		IsReady = result == DT_Com_Result.Success;
+		StatusText = IsReady ? "device ready" : "error, unable to open device";
 	}
 
 	internal bool IsReady;
