@@ -8,9 +8,12 @@ internal class InstallChecks
     /// </summary>
     internal static bool IsDaInstalled()
     {
-        if (Registry.LocalMachine.OpenSubKey("SOFTWARE\\Drew Technologies, Inc.\\IM_DA_net8", false) == null)
+        using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Drew Technologies, Inc.\\IM_DA_net8", false))
         {
-            return false;
+            if (key == null)
+            {
+                return false;
+            }
         }
         return true;
     }
@@ -20,9 +23,12 @@ internal class InstallChecks
     /// </summary>
     internal static bool IsDtInstalled()
     {
-        if (Registry.LocalMachine.OpenSubKey("SOFTWARE\\Drew Technologies, Inc.\\IM_DT_net8", false) == null)
+        using (RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Drew Technologies, Inc.\\IM_DT_net8", false))
         {
-            return false;
+            if (key == null)
+            {
+                return false;
+            }
         }
         return true;
     }
