@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using ElroLio.IIMClean;
 using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
+using FENLAVIA.DAD.J2534.Objects;
 using Xunit;
 
 public class LibraryRulesTests
@@ -32,6 +34,17 @@ public class LibraryRulesTests
         internal uint ProbeBy001Name()
         {
             return StartFilter();
+        }
+
+        /// <summary>
+        /// The frames the next read returns, in place of the driver.
+        /// </summary>
+        internal PASSTHRU_MSG[] Frames;
+
+        protected internal override uint ReadMessages(uint timeout)
+        {
+            Messages = Frames;
+            return (uint)Frames.Length;
         }
     }
 
@@ -76,5 +89,34 @@ public class LibraryRulesTests
         Assert.Equal(empty.ToEcuData().CommResult, empty.CreateEcuData().CommResult);
         Assert.Equal(invalid.ToEcuData().CommResult, invalid.CreateEcuData().CommResult);
         Assert.NotEqual(DT_Com_Result.Success, invalid.ToEcuData().CommResult);
+    }
+
+    [Fact]
+    public void AMappingWhereNoUnitAnsweredIsNotReportedAsSuccess()
+    {
+        AutoMapping silent = new AutoMapping(new List<byte[]> { new byte[] { 0x10 }, new byte[] { 0x18 } }, 1, 0);
+
+        Assert.Equal(DT_Com_Result.NoResponse, silent.BuildComResponse().CommResult);
+    }
+
+    [Fact]
+    public void AReadWithoutTheExpectedReplyIsReportedApartFromAMatch()
+    {
+        NamedChannel channel = new NamedChannel();
+        PASSTHRU_MSG[] saved = AdapterSession.Instance.Messages;
+        PASSTHRU_MSG[] frames = { new PASSTHRU_MSG(64), new PASSTHRU_MSG(64) };
+        try
+        {
+            channel.Frames = frames;
+            uint noMatch = channel.HasMatchingFrame(1, 10);
+            frames[ConstantProvider.GetValue(1)].DataSize = 32;
+            frames[ConstantProvider.GetValue(1)].Data[ConstantProvider.GetValue(5)] = (byte)ConstantProvider.GetValue(119);
+
+            Assert.NotEqual(channel.HasMatchingFrame(1, 10), noMatch);
+        }
+        finally
+        {
+            AdapterSession.Instance.Messages = saved;
+        }
     }
 }

@@ -586,7 +586,7 @@ internal partial class PassThruChannelBase
             num2 += (short)ConstantProvider.GetValue(3);
         }
 
-        return (uint)ConstantProvider.GetValue(1);
+        return (uint)ConstantProvider.GetValue(3);
     }
 
     protected void BuildCanMessage(short length, short header, byte data0, byte data1, byte data2, byte data3, byte data4, byte data5, byte data6, byte data7)

@@ -502,9 +502,9 @@ namespace FENLAVIA.DAD.DTObjects
                 if (currEcu.CommResult != default(ElroLio.IIMClean.DT_Com_Result))
                 {
                     // The first non-default result replaces lastResult while lastResult still
-                    // holds this value. The break then ends the scan, so the three flags may
-                    // reflect only the entries up to that one.
-                    if ((int)lastResult == ConstantProvider.Next(20))
+                    // holds its starting value. The break then ends the scan, so the three flags
+                    // may reflect only the entries up to that one.
+                    if ((int)lastResult == ConstantProvider.Next(1))
                     {
                         lastResult = currEcu.CommResult;
                         break;

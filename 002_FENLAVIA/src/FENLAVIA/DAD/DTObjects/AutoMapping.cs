@@ -619,8 +619,9 @@ namespace FENLAVIA.DAD.DTObjects
           anyFailed = ConstantProvider.buv(3) != 0;
         else
           anyOther = ConstantProvider.buv(3) != 0;
-        // The first non-zero unit result is adopted only while the combined result equals buv(20).
-        if (ecuData.CommResult != 0 && (int) dtComResult == ConstantProvider.buv(20))
+        // The first non-zero unit result is adopted while the combined result still holds its
+        // starting value.
+        if (ecuData.CommResult != 0 && (int) dtComResult == ConstantProvider.buv(1))
         {
           dtComResult = ecuData.CommResult;
           break;
