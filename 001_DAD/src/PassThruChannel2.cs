@@ -26,6 +26,7 @@ internal class PassThruChannel2 : PassThruChannelBase {
             StartMessageStream();
             return true;
         }
+        PassThruSupport.Instance.DisconnectChannel(ChannelId);
         DeviceHandle = 0;
         if (OpenChannel(DeviceHandle) != 0u) {
             PassThruSupport.Instance.DisconnectChannel(ChannelId);
@@ -42,6 +43,7 @@ internal class PassThruChannel2 : PassThruChannelBase {
             StartMessageStream();
             return true;
         }
+        PassThruSupport.Instance.DisconnectChannel(ChannelId);
         DeviceHandle = 0;
         if (OpenChannel(DeviceHandle, initialize) != 0u) {
             PassThruSupport.Instance.DisconnectChannel(ChannelId);

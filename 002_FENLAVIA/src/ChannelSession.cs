@@ -152,6 +152,7 @@ internal class ChannelSession : PassThruChannelBase
         if (status == 0)
             return true;
 
+        PassThruLoader.Instance.DisconnectChannel(ChannelId);
         DeviceId = 0;
         status = ConnectAndInit(DeviceId, false);
         if (status != 0)
@@ -178,6 +179,7 @@ internal class ChannelSession : PassThruChannelBase
         if (status == 0)
             return true;
 
+        PassThruLoader.Instance.DisconnectChannel(ChannelId);
         DeviceId = 0;
         status = ConnectAndInit(DeviceId, true, fiveBaudInit);
         // Same two-step retry as ConnectFastInit, but with configuration and an optional five-baud
@@ -302,6 +304,7 @@ internal class ChannelSession : PassThruChannelBase
         PassThruLoader.Instance.ioctlFn(ChannelId, SetConfigIoctl, listPtr, IntPtr.Zero);
 
         Marshal.FreeHGlobal(configPtr);
+        Marshal.FreeHGlobal(listPtr);
         status = ProbeConnection(ConstantProvider.buv(143));
         return status;
     }

@@ -52,6 +52,7 @@ internal partial class ProtocolSession : PassThruChannelBase
         DeviceId = (uint)ConstantProvider.buv(325);
         if ((result = OpenChannel(DeviceId)) != 0u)
         {
+            PassThruLoader.Instance.DisconnectChannel(ChannelId);
             DeviceId = (uint)ConstantProvider.buv(1);
             if ((result = OpenChannel(DeviceId)) != 0u)
             {
