@@ -206,7 +206,7 @@ internal class CanDriver : PassThruChannelBase {
                 PassThruSupport.Instance.PassThruReadMsgs(ChannelId, received, ref count, (uint)ConstantProvider.Next(76));
                 // DataSize is tested first, so the short-circuit keeps the Data index within the
                 // received length.
-                if (count != 0 && received[ConstantProvider.Next(1)].DataSize >= (uint)ConstantProvider.Next(9) && received[ConstantProvider.Next(1)].Data[ConstantProvider.Next(9)] == ConstantProvider.Next(64)) {
+                if (count != 0 && received[ConstantProvider.Next(1)].DataSize > (uint)ConstantProvider.Next(9) && received[ConstantProvider.Next(1)].Data[ConstantProvider.Next(9)] == ConstantProvider.Next(64)) {
                     // A byte read from the reply picks the slot, so slot can be 0 to 255 and
                     // ScratchBuffer must cover that whole range.
                     int slot = received[ConstantProvider.Next(1)].Data[ConstantProvider.Next(7)];

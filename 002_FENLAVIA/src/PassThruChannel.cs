@@ -223,7 +223,7 @@ internal class PassThruChannel : PassThruChannelBase {
         // A reply counts only when it is long enough to hold the checked byte and that byte
         // matches. Its addressed slot in PayloadBuffer is then incremented, and the reply is added
         // to the responder count.
-        if (count != 0u && received[ConstantProvider.Get (1)].DataSize >= (uint)ConstantProvider.Get (9) && received[ConstantProvider.Get (1)].Data[ConstantProvider.Get (9)] == ConstantProvider.Get (66)) {
+        if (count != 0u && received[ConstantProvider.Get (1)].DataSize > (uint)ConstantProvider.Get (9) && received[ConstantProvider.Get (1)].Data[ConstantProvider.Get (9)] == ConstantProvider.Get (66)) {
           PayloadBuffer[received[ConstantProvider.Get (1)].Data[ConstantProvider.Get (7)]] += (byte)ConstantProvider.Get (3);
           responses += ConstantProvider.Get (3);
         }
