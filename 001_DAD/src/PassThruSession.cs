@@ -232,7 +232,7 @@ internal class PassThruSession : PassThruChannelBase
         {
             receivedCount = (uint)ConstantProvider.Next(3);
             PassThruSupport.Instance.PassThruReadMsgs(ChannelId, received, ref receivedCount, (uint)ConstantProvider.Next(76));
-            if (receivedCount != 0 && received[ConstantProvider.Next(1)].DataSize >= (uint)ConstantProvider.Next(9) && received[ConstantProvider.Next(1)].Data[ConstantProvider.Next(9)] == ConstantProvider.Next(64))
+            if (receivedCount != 0 && received[ConstantProvider.Next(1)].DataSize > (uint)ConstantProvider.Next(9) && received[ConstantProvider.Next(1)].Data[ConstantProvider.Next(9)] == ConstantProvider.Next(64))
             {
                 // Marks the slot indexed by a byte of the reply. Repeated replies from one address
                 // hit the same slot but still add to responders.
