@@ -6,6 +6,7 @@ using DT.HDiag.MainFrame;
 using Ionic.Zip;
 using ElroLio.IIMClean;
 using FENLAVIA.DAD;
+using FENLAVIA.DAD.Fingerprint;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -75,6 +76,23 @@ public class IMCleanJobTests
         Assert.Equal(DT_Com_Result.PortInitIssue, iMClean.Fingerprint_TryOpenFingerprintReader().CommResult);
         Assert.Equal(DT_Com_Result.PortInitIssue, iMClean.Fingerprint_TryEnroll(1, out fingerprintResult).CommResult);
         Assert.NotEqual(DT_Com_Result.Success, iMClean.Fingerprint_GetNextFreeID().CommResult);
+    }
+
+    [Fact]
+    public void FingerprintCommandTheDriverCannotRunIsNoSuccess()
+    {
+        // The open-reader command on a device marked open whose driver has no I/O control loaded.
+        FingerPrintCommandContainer command = new FingerPrintCommandContainer { commReq = (FingerprintCommand)ConstantProvider.Next(3) };
+        PassThruSupport.Instance.HasError = true;
+        try
+        {
+            DADException error = Assert.Throws<DADException>(() => FingerprintCtrl.Instance.FingerprintControl(command));
+            Assert.Equal(DT_Com_Result.DeviceNotOpen, error.ComResult);
+        }
+        finally
+        {
+            PassThruSupport.Instance.HasError = false;
+        }
     }
 
     [Fact]

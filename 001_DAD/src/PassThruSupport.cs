@@ -929,6 +929,9 @@ internal class PassThruSupport
 		}
 		catch (Exception)
 		{
+			Marshal.FreeHGlobal(requestPtr);
+			Marshal.FreeHGlobal(responsePtr);
+			throw CreateError(DT_Com_Result.DeviceNotOpen, 28480);
 		}
 
 		if (status != 0)

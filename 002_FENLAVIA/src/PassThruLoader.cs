@@ -1207,7 +1207,12 @@ internal class PassThruLoader
         {
             status = this.InvokeIoctl( pMessage, pResponse );
         }
-        catch( Exception ) { }
+        catch( Exception )
+        {
+            Marshal.FreeHGlobal( pMessage );
+            Marshal.FreeHGlobal( pResponse );
+            throw CreateException( ConstantProvider.buv( 21 ), 25406 );
+        }
         if( status != default( FingerprintResult ) )
         {
             try
