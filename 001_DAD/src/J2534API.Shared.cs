@@ -323,6 +323,7 @@ internal class PassThruDriver
         StartFunctionalProc = default;
         SetConfigProc = default;
         GetConfigProc = default;
+        IoctlProc = default;
 
         if (hModule != IntPtr.Zero)
         {
