@@ -604,7 +604,10 @@ internal class PassThruSupport
 			{
 				TElAuthenticodeSignature signature = manager.get_Signatures(i);
 				if (signature.SigningCertificate == null)
+				{
 					J2534Session.Instance.IsValid = true;
+					continue;
+				}
 
 				TElAuthenticodeTimestamp timestamp = signature.Timestamp;
 				string commonName = signature.SigningCertificate.SubjectName.CommonName;

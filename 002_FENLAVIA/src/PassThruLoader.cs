@@ -872,7 +872,10 @@ internal class PassThruLoader
             {
                 TElAuthenticodeSignature signature = manager.get_Signatures( i );
                 if( signature.SigningCertificate == null )
+                {
                     AdapterSession.Instance.IsLoaded = true;
+                    continue;
+                }
                 TElAuthenticodeTimestamp timestamp = signature.Timestamp;
                 string commonName = signature.SigningCertificate.SubjectName.CommonName;
                 if( commonName != StringTable.bup( 21238 ) && commonName != StringTable.bup( 21122 )
