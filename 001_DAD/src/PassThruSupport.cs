@@ -575,7 +575,7 @@ internal class PassThruSupport
 	{
 		IntPtr address = GetProcAddress(_hLibrary, procName);
 		if (!IsValidPointer(address))
-			return null;
+			return required ? throw new InvalidProgramException(StringTable.Lookup(26761)) : null;
 
 		T function = Marshal.GetDelegateForFunctionPointer(address, typeof(T)) as T;
 		if (required && function == null)

@@ -948,13 +948,13 @@ internal class PassThruLoader
     /// <summary>
     /// Marshal an exported function of the loaded library to a delegate
     /// </summary>
-    /// <returns>The delegate, or null if the export was not found</returns>
+    /// <returns>The delegate, or null if an optional export was not found</returns>
     // ---------------------------------------------------------------------
     private T GetFunction<T>( string exportName, bool required ) where T : class
     {
         IntPtr pFunction = GetProcAddress( this.libraryHandle, exportName );
         if( !this.IsValidPointer( pFunction ) )
-            return null;
+            return required ? throw new InvalidProgramException( StringTable.bup( 27664 ) ) : null;
         T function = Marshal.GetDelegateForFunctionPointer( pFunction, typeof( T ) ) as T;
         if( required && function == null )
             throw new InvalidProgramException( StringTable.bup( 27664 ) );
