@@ -365,7 +365,7 @@ internal class PassThruSupport
 		try
 		{
 			ret = PassThruConnect(deviceId, protocolId, flags, baudRate, ref channelId);
-			_bActive = true;
+			_bActive = ret == 0;
 			OpenDeviceId = channelId;
 			if (ret != ConstantProvider.Next(5))
 				_openChannels.Add(OpenDeviceId);
@@ -376,7 +376,6 @@ internal class PassThruSupport
 			{
 				if (ret == 0)
 				{
-					_channelMutex.ReleaseMutex();
 					DisconnectChannel(channelId);
 				}
 			}
