@@ -549,6 +549,10 @@ internal class PassThruSupport
 		{
 			DiagnosticLogger.Instance.SendPipeMessage(StringTable.Lookup(25085), StringTable.Lookup(25004), e, MessageType.Error);
 		}
+		finally
+		{
+			driverKey.Close();
+		}
 	}
 
 	internal uint SelectDevice(DeviceEntry entry)

@@ -824,6 +824,10 @@ internal class PassThruLoader
         {
             DiagnosticLog.Instance.SendPipeNotice( StringTable.bup( 22517 ), StringTable.bup( 22425 ), ex, MessageType.Debug );
         }
+        finally
+        {
+            driver.Close();
+        }
     }
 
     #endregion
