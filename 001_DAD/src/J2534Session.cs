@@ -191,10 +191,11 @@ internal class J2534Session
 
         this.Entries = new System.Collections.Generic.List<string>();
         this.Buffer = new byte[ConstantProvider.Next(6)];
+        Microsoft.Win32.RegistryKey _key = null;
         try
         {
             // 32-bit apps need to be informed that they're looking for 64-bit reg keys...
-            Microsoft.Win32.RegistryKey _key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Drew Technologies\J25334.MT20.GUI.Drew.IMClean", ConstantProvider.Next(1) != 0);
+            _key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Drew Technologies\J25334.MT20.GUI.Drew.IMClean", ConstantProvider.Next(1) != 0);
             // OpenSubKey returns null when the key is absent, so this call then throws and the
             // catch below handles it.
             string _appDir = (string)_key.GetValue("AppDirectory");
@@ -222,6 +223,7 @@ internal class J2534Session
             // Only Version is reset on failure. Fields assigned before the throw keep the registry
             // values they already received.
             this.Version = string.Empty;
+            _key?.Close();
             DiagnosticLogger.Instance.SendErrorWithException("IMClean_PortName_Log_File_Path", "Initialize_Driver()", ex);
         }
 

@@ -325,11 +325,11 @@ internal class AdapterSession
         this.isSupported = false;
         this.warnings = new List<string>();
         this.Buffer = new byte[0x40];
+        Microsoft.Win32.RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine;
         // The defaults above stay in place for any field the block does not reach before an
         // exception.
         try
         {
-            Microsoft.Win32.RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine;
             // A missing key makes OpenSubKey return null, so the next line throws into the catch
             // below.
             registryKey = registryKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\IMClean.exe");
@@ -352,6 +352,7 @@ internal class AdapterSession
         {
             // An empty ApiVersion is what remains after any failure in the registry read.
             this.ApiVersion = string.Empty;
+            registryKey?.Close();
             DiagnosticLog.Instance.LogErrorMessage("IMClean Driver: constructor w", "Error fetching database state!", ex);
         }
         // Runs whether or not the registry read failed, so Messages is never null after
