@@ -258,8 +258,8 @@ internal class PassThruSupport
 	internal string ReadAsciiName()
 	{
 		byte[] buffer = new byte[ConstantProvider.Next(77)];
-		if (Instance.PassThruReadVersion(ref buffer[0]) == 0)
-			return Encoding.ASCII.GetString(buffer);
+		if (Instance.PassThruReadVersion != null && Instance.PassThruReadVersion(ref buffer[0]) == 0)
+			return Encoding.ASCII.GetString(buffer).TrimEnd('\0');
 
 		return string.Empty;
 	}

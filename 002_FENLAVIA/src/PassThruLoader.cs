@@ -465,9 +465,9 @@ internal class PassThruLoader
     internal string ReadAsciiVersion()
     {
         byte[] errorDescription = new byte[80];
-        if( PassThruLoader.Instance.getLastErrorFn(
+        if( PassThruLoader.Instance.getLastErrorFn != null && PassThruLoader.Instance.getLastErrorFn(
                 ref errorDescription[0] ) == (int)J2534_Status.STATUS_NOERROR )
-            return Encoding.ASCII.GetString( errorDescription );
+            return Encoding.ASCII.GetString( errorDescription ).TrimEnd( '\0' );
         return string.Empty;
     }
 
