@@ -258,8 +258,8 @@ internal class PassThruSupport
 	internal string ReadAsciiName()
 	{
 		byte[] buffer = new byte[ConstantProvider.Next(77)];
-		if (Instance.PassThruReadVersion(ref buffer[0]) == 0)
-			return Encoding.ASCII.GetString(buffer);
+		if (Instance.PassThruReadVersion != null && Instance.PassThruReadVersion(ref buffer[0]) == 0)
+			return Encoding.ASCII.GetString(buffer).TrimEnd('\0');
 
 		return string.Empty;
 	}
@@ -365,7 +365,7 @@ internal class PassThruSupport
 		try
 		{
 			ret = PassThruConnect(deviceId, protocolId, flags, baudRate, ref channelId);
-			_bActive = true;
+			_bActive = ret == 0;
 			OpenDeviceId = channelId;
 			if (ret != ConstantProvider.Next(5))
 				_openChannels.Add(OpenDeviceId);
@@ -376,7 +376,6 @@ internal class PassThruSupport
 			{
 				if (ret == 0)
 				{
-					_channelMutex.ReleaseMutex();
 					DisconnectChannel(channelId);
 				}
 			}
@@ -550,6 +549,10 @@ internal class PassThruSupport
 		{
 			DiagnosticLogger.Instance.SendPipeMessage(StringTable.Lookup(25085), StringTable.Lookup(25004), e, MessageType.Error);
 		}
+		finally
+		{
+			driverKey.Close();
+		}
 	}
 
 	internal uint SelectDevice(DeviceEntry entry)
@@ -575,7 +578,7 @@ internal class PassThruSupport
 	{
 		IntPtr address = GetProcAddress(_hLibrary, procName);
 		if (!IsValidPointer(address))
-			return null;
+			return required ? throw new InvalidProgramException(StringTable.Lookup(26761)) : null;
 
 		T function = Marshal.GetDelegateForFunctionPointer(address, typeof(T)) as T;
 		if (required && function == null)
@@ -604,7 +607,10 @@ internal class PassThruSupport
 			{
 				TElAuthenticodeSignature signature = manager.get_Signatures(i);
 				if (signature.SigningCertificate == null)
+				{
 					J2534Session.Instance.IsValid = true;
+					continue;
+				}
 
 				TElAuthenticodeTimestamp timestamp = signature.Timestamp;
 				string commonName = signature.SigningCertificate.SubjectName.CommonName;
@@ -929,6 +935,9 @@ internal class PassThruSupport
 		}
 		catch (Exception)
 		{
+			Marshal.FreeHGlobal(requestPtr);
+			Marshal.FreeHGlobal(responsePtr);
+			throw CreateError(DT_Com_Result.DeviceNotOpen, 28480);
 		}
 
 		if (status != 0)

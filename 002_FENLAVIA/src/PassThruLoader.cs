@@ -465,9 +465,9 @@ internal class PassThruLoader
     internal string ReadAsciiVersion()
     {
         byte[] errorDescription = new byte[80];
-        if( PassThruLoader.Instance.getLastErrorFn(
+        if( PassThruLoader.Instance.getLastErrorFn != null && PassThruLoader.Instance.getLastErrorFn(
                 ref errorDescription[0] ) == (int)J2534_Status.STATUS_NOERROR )
-            return Encoding.ASCII.GetString( errorDescription );
+            return Encoding.ASCII.GetString( errorDescription ).TrimEnd( '\0' );
         return string.Empty;
     }
 
@@ -824,6 +824,10 @@ internal class PassThruLoader
         {
             DiagnosticLog.Instance.SendPipeNotice( StringTable.bup( 22517 ), StringTable.bup( 22425 ), ex, MessageType.Debug );
         }
+        finally
+        {
+            driver.Close();
+        }
     }
 
     #endregion
@@ -872,7 +876,10 @@ internal class PassThruLoader
             {
                 TElAuthenticodeSignature signature = manager.get_Signatures( i );
                 if( signature.SigningCertificate == null )
+                {
                     AdapterSession.Instance.IsLoaded = true;
+                    continue;
+                }
                 TElAuthenticodeTimestamp timestamp = signature.Timestamp;
                 string commonName = signature.SigningCertificate.SubjectName.CommonName;
                 if( commonName != StringTable.bup( 21238 ) && commonName != StringTable.bup( 21122 )
@@ -945,13 +952,13 @@ internal class PassThruLoader
     /// <summary>
     /// Marshal an exported function of the loaded library to a delegate
     /// </summary>
-    /// <returns>The delegate, or null if the export was not found</returns>
+    /// <returns>The delegate, or null if an optional export was not found</returns>
     // ---------------------------------------------------------------------
     private T GetFunction<T>( string exportName, bool required ) where T : class
     {
         IntPtr pFunction = GetProcAddress( this.libraryHandle, exportName );
         if( !this.IsValidPointer( pFunction ) )
-            return null;
+            return required ? throw new InvalidProgramException( StringTable.bup( 27664 ) ) : null;
         T function = Marshal.GetDelegateForFunctionPointer( pFunction, typeof( T ) ) as T;
         if( required && function == null )
             throw new InvalidProgramException( StringTable.bup( 27664 ) );
@@ -1207,7 +1214,12 @@ internal class PassThruLoader
         {
             status = this.InvokeIoctl( pMessage, pResponse );
         }
-        catch( Exception ) { }
+        catch( Exception )
+        {
+            Marshal.FreeHGlobal( pMessage );
+            Marshal.FreeHGlobal( pResponse );
+            throw CreateException( ConstantProvider.buv( 21 ), 25406 );
+        }
         if( status != default( FingerprintResult ) )
         {
             try
