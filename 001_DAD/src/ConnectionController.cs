@@ -372,7 +372,7 @@ internal class ConnectionController
                 // On failure the library version text is returned as the detail. The buffer start
                 // is passed by ref so native code fills the whole array.
                 var buffer = new byte[ConstantProvider.Next(77)];
-                PassThruSupport.Instance.PassThruReadVersion(ref buffer[0]);
+                PassThruSupport.Instance.PassThruReadVersion?.Invoke(ref buffer[0]);
                 var version = string.Empty;
                 try
                 {
