@@ -754,7 +754,7 @@ internal class DeviceBridge
         entryParts[ConstantProvider.Next(8)] = text;
         string entry = string.Concat(entryParts);
         // The entry is encoded as Base64 of its UTF-8 bytes before it is logged and placed in the
-        // request URI.
+        // request URI, escaped there as Base64 may hold '/', '+' and '='.
         string encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(entry));
         DiagnosticLogger.Instance.LogFunctionStringTrace(
             (DiagnosticLogger.FunctionPropertyTrace) ConstantProvider.Next(27), encoded);
@@ -770,7 +770,7 @@ internal class DeviceBridge
             parts[ConstantProvider.Next(7)] = StringTable.Lookup(27764);
             parts[ConstantProvider.Next(8)] = J2534Session.Instance.Title;
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27764);
-            parts[ConstantProvider.Next(5)] = encoded;
+            parts[ConstantProvider.Next(5)] = Uri.EscapeDataString(encoded);
             request = (HttpWebRequest) WebRequest.Create(new Uri(string.Concat(parts)));
         }
         else
@@ -783,7 +783,7 @@ internal class DeviceBridge
             parts[ConstantProvider.Next(7)] = StringTable.Lookup(27764);
             parts[ConstantProvider.Next(8)] = J2534Session.Instance.Title;
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27764);
-            parts[ConstantProvider.Next(5)] = encoded;
+            parts[ConstantProvider.Next(5)] = Uri.EscapeDataString(encoded);
             request = (HttpWebRequest) WebRequest.Create(new Uri(string.Concat(parts)));
         }
 

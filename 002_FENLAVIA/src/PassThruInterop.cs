@@ -712,7 +712,7 @@ internal class PassThruInterop
         }
 
         // The three fields are joined, encoded as UTF-8 and then Base64, and logged before
-        // sending. The log therefore holds exactly the segment that goes into the URL.
+        // sending. The URL carries that text escaped, as Base64 may hold '/', '+' and '='.
         string value = serialID + StringTable.bup(22781) + time + StringTable.bup(22781) + responseS;
         string encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(value));
         DiagnosticLog.Instance.LogFunctionMessage((DiagnosticLog.FunctionPropertyTrace)ConstantProvider.buv(27), encoded);
@@ -726,7 +726,7 @@ internal class PassThruInterop
             (new Uri(baseAddress
             + StringTable.bup(22322) + action
             + StringTable.bup(22322) + AdapterSession.Instance.SerialNumber
-            + StringTable.bup(22322) + encoded));
+            + StringTable.bup(22322) + Uri.EscapeDataString(encoded)));
         request.AllowWriteStreamBuffering = false;
 
         request.Timeout = ConstantProvider.buv(55);
