@@ -1,6 +1,10 @@
+using System;
+using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Windows.Forms;
+using System.Xml;
 using ElroLio.IIMClean;
 using FENLAVIA.DAD;
 using Microsoft.Win32;
@@ -80,5 +84,29 @@ public class RandomizerFormTests
         form.OnCommProgress(response);
         Assert.Equal(200, data.DataBytes[ConstantProvider.Next(1)]);
         Assert.Equal(100, data.DataBytes[ConstantProvider.Next(3)]);
+    }
+
+    [Fact]
+    public void UploadReadsAFileThatAWriterHoldsOpen()
+    {
+        string path = Path.GetTempFileName();
+        try
+        {
+            using (StreamWriter log = new StreamWriter(path))
+            {
+                log.Write("log");
+                log.Flush();
+                StringBuilder body = new StringBuilder();
+                using (XmlDictionaryWriter writer = XmlDictionaryWriter.CreateDictionaryWriter(XmlWriter.Create(body)))
+                {
+                    new FileBodyWriter(path).WriteBodyContents(writer);
+                }
+                Assert.EndsWith("<Body>" + Convert.ToBase64String(Encoding.ASCII.GetBytes("log")) + "</Body>", body.ToString());
+            }
+        }
+        finally
+        {
+            File.Delete(path);
+        }
     }
 }

@@ -465,8 +465,9 @@ class FileBodyWriter : BodyWriter
         writer.WriteStartElement("Body");
 
         // FileMode.Open throws if the file does not exist, and the whole file is loaded into
-        // memory.
-        using (System.IO.FileStream file = new System.IO.FileStream(BodyToUpload, System.IO.FileMode.Open))
+        // memory. It is opened for reading only, so a read-only file or one that another process
+        // holds open can still be uploaded.
+        using (System.IO.FileStream file = new System.IO.FileStream(BodyToUpload, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
         {
             byte[] buffer = new byte[file.Length];
             file.Read(buffer, 0, buffer.Length);
