@@ -15,6 +15,9 @@ internal class RandomizerForm : Form
 		private FENLAVIA.DAD.IMClean imClean = null;
 		private byte firstValue = 0;
 		private byte secondValue = 0;
+		// One generator for all random bytes: generators made in quick succession share their
+		// time-based seed and so give the same values.
+		private static readonly System.Random random = new System.Random();
 
 		private System.ComponentModel.IContainer components = null;
 		private NumericUpDown numericUpDown1;
@@ -155,12 +158,12 @@ internal class RandomizerForm : Form
 					{
 						// The cast keeps the low eight bits of Random.Next(), so 300 becomes 44.
 						if(checkBox1.Checked)
-							data.DataBytes[ConstantProvider.Next(1)] = (byte)new System.Random().Next();
+							data.DataBytes[ConstantProvider.Next(1)] = (byte)random.Next();
 						else
 							data.DataBytes[ConstantProvider.Next(1)] = (byte)numericUpDown1.Value;
 
 						if(checkBox2.Checked)
-							data.DataBytes[ConstantProvider.Next(3)] = (byte)new System.Random().Next();
+							data.DataBytes[ConstantProvider.Next(3)] = (byte)random.Next();
 						else
 							data.DataBytes[ConstantProvider.Next(3)] = (byte)numericUpDown2.Value;
 					}
