@@ -979,7 +979,7 @@ internal class DeviceBridge
             // without touching the device.
             if (channel != null)
             {
-                return channel.SetConfigParameter(ConstantProvider.Next(7), (uint) ConstantProvider.Next(3));
+                return channel.SetConfigParameter(parameter, value);
             }
         }
 

@@ -898,13 +898,13 @@ internal class PassThruInterop
         return new J2534Result(J2534Result.initialErrCode, "ERR: DLL not loaded.");
     }
 
-    internal static uint ExecuteRequest(PassThruChannelBase channel, int protocol, uint flags)
+    internal static uint ExecuteRequest(PassThruChannelBase channel, int parameter, uint value)
     {
         if (PassThruLoader.Instance.IsAvailable && channel != null)
         {
-            // Sets configuration parameter 3 to 1 on the given channel. Returns FailedStatus when
-            // no device is available or the channel is null.
-            return channel.SetConfigParameter(3, 1);
+            // Sets the given configuration parameter to value on the given channel. Returns
+            // FailedStatus when no device is available or the channel is null.
+            return channel.SetConfigParameter(parameter, value);
         }
         return FailedStatus;
     }
