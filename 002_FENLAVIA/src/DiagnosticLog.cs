@@ -592,8 +592,9 @@ internal partial class DiagnosticLog
                 obj2.ExtraPayLoad = dllPath;
                 obj.SendMessage(MessageSerializers.SerializeMessage(obj2));
                 namedPipeStreamClient.ConnectGate.Close();
+                namedPipeStreamClient.Disconnect();
+                break;
             }
-            namedPipeStreamClient.Disconnect();
         }
     }
 
