@@ -290,8 +290,8 @@ internal partial class DiagnosticLog
             }
 
             // The outer archive name joins this fresh GUID, the Base64 UTF-8 form of the current
-            // UTC time text, Util.LOG_EXTENSION and the per-instance archiveSuffix, so each save
-            // gets a distinct name.
+            // UTC time text (with '_' for '/', which would name a folder), Util.LOG_EXTENSION and
+            // the per-instance archiveSuffix, so each save gets a distinct name.
             string archiveId = Guid.NewGuid().ToString();
             string folder = logsFolder;
             if (!Directory.Exists(folder))
@@ -460,7 +460,7 @@ internal partial class DiagnosticLog
                 pidCalZip.Save(pidCalArchive);
             }
 
-            string archiveFile = Path.Combine(folder, archiveId + "-" + Convert.ToBase64String(Encoding.UTF8.GetBytes(DateTime.Now.ToUniversalTime().ToString())) + Util.LOG_EXTENSION + archiveSuffix);
+            string archiveFile = Path.Combine(folder, archiveId + "-" + Convert.ToBase64String(Encoding.UTF8.GetBytes(DateTime.Now.ToUniversalTime().ToString())).Replace('/', '_') + Util.LOG_EXTENSION + archiveSuffix);
             if (File.Exists(archiveFile))
             {
                 File.Delete(archiveFile);
@@ -732,7 +732,7 @@ internal partial class DiagnosticLog
 
             if (values.Count > 0)
             {
-                stringBuilder.Remove(stringBuilder.Length - 2, 1);
+                stringBuilder.Remove(stringBuilder.Length - 1, 1);
             }
         }
         else
@@ -962,7 +962,7 @@ internal partial class DiagnosticLog
 
             StringBuilder stringBuilder3 = new StringBuilder();
 
-            if (ecuData.Data != null)
+            if (ecuData.Address != null)
             {
                 for (int k = 0; k < ecuData.Address.Length; k++)
                 {
