@@ -15,6 +15,9 @@ internal class RandomizerForm : Form
 		private FENLAVIA.DAD.IMClean imClean = null;
 		private byte firstValue = 0;
 		private byte secondValue = 0;
+		// One generator for all random bytes: generators made in quick succession share their
+		// time-based seed and so give the same values.
+		private static readonly System.Random random = new System.Random();
 
 		private System.ComponentModel.IContainer components = null;
 		private NumericUpDown numericUpDown1;
@@ -155,12 +158,12 @@ internal class RandomizerForm : Form
 					{
 						// The cast keeps the low eight bits of Random.Next(), so 300 becomes 44.
 						if(checkBox1.Checked)
-							data.DataBytes[ConstantProvider.Next(1)] = (byte)new System.Random().Next();
+							data.DataBytes[ConstantProvider.Next(1)] = (byte)random.Next();
 						else
 							data.DataBytes[ConstantProvider.Next(1)] = (byte)numericUpDown1.Value;
 
 						if(checkBox2.Checked)
-							data.DataBytes[ConstantProvider.Next(3)] = (byte)new System.Random().Next();
+							data.DataBytes[ConstantProvider.Next(3)] = (byte)random.Next();
 						else
 							data.DataBytes[ConstantProvider.Next(3)] = (byte)numericUpDown2.Value;
 					}
@@ -465,8 +468,9 @@ class FileBodyWriter : BodyWriter
         writer.WriteStartElement("Body");
 
         // FileMode.Open throws if the file does not exist, and the whole file is loaded into
-        // memory.
-        using (System.IO.FileStream file = new System.IO.FileStream(BodyToUpload, System.IO.FileMode.Open))
+        // memory. It is opened for reading only, so a read-only file or one that another process
+        // holds open can still be uploaded.
+        using (System.IO.FileStream file = new System.IO.FileStream(BodyToUpload, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
         {
             byte[] buffer = new byte[file.Length];
             file.Read(buffer, 0, buffer.Length);
