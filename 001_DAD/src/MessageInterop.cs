@@ -138,18 +138,16 @@ internal static class MessageInterop {
     //============================================
     internal static nint AllocMessageBuffer(PASSTHRU_MSG msg) {
 
-        PASSTHRU_MSG[] wrapper = new PASSTHRU_MSG[ConstantProvider.Next(3)];
-
-        wrapper[ConstantProvider.Next(1)] = msg;
-
-        byte[] bytes = new byte[ConstantProvider.Next(123)];
-
-        System.Buffer.BlockCopy(wrapper, ConstantProvider.Next(1), bytes, ConstantProvider.Next(1), ConstantProvider.Next(123));
-
         // The caller owns this block and must release it with FreeUnmanaged. AllocHGlobal throws
-        // OutOfMemoryException rather than returning zero.
-        nint ptr = Marshal.AllocHGlobal(ConstantProvider.Next(123));
-        Marshal.Copy(bytes, ConstantProvider.Next(1), ptr, ConstantProvider.Next(123));
+        // OutOfMemoryException rather than returning zero; a message that cannot be marshalled
+        // frees the block before the error goes on.
+        nint ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PASSTHRU_MSG)));
+        try {
+            Marshal.StructureToPtr(msg, ptr, false);
+        } catch {
+            Marshal.FreeHGlobal(ptr);
+            throw;
+        }
 
         return ptr;
 
@@ -162,13 +160,19 @@ internal static class MessageInterop {
     //============================================
     internal static nint AllocMessagesBuffer(PASSTHRU_MSG[] msgs) {
 
-        byte[] bytes = new byte[ConstantProvider.Next(123) * msgs.Length];
+        int size = Marshal.SizeOf(typeof(PASSTHRU_MSG));
 
         // The buffer size scales with msgs.Length, and the caller owns the block in the same way
-        // as AllocMessageBuffer.
-        nint ptr = Marshal.AllocHGlobal(ConstantProvider.Next(123) * msgs.Length);
-        System.Buffer.BlockCopy(msgs, ConstantProvider.Next(1), bytes, ConstantProvider.Next(1), msgs.Length * ConstantProvider.Next(123));
-        Marshal.Copy(bytes, ConstantProvider.Next(1), ptr, ConstantProvider.Next(123) * msgs.Length);
+        // as AllocMessageBuffer. Message i is marshalled at i * size.
+        nint ptr = Marshal.AllocHGlobal(size * msgs.Length);
+        try {
+            for(int i = ConstantProvider.Next(1); i < msgs.Length; i += ConstantProvider.Next(3)) {
+                Marshal.StructureToPtr(msgs[i], ptr + i * size, false);
+            }
+        } catch {
+            Marshal.FreeHGlobal(ptr);
+            throw;
+        }
 
         return ptr;
         

@@ -80,27 +80,38 @@ internal static class PassthruMarshal
     }
 
     /// <summary>
-    /// The returned block is unmanaged and is not collected; release it with FreeBuffer.
+    /// The returned block is unmanaged and is not collected; release it with FreeBuffer. A message
+    /// that cannot be marshalled frees the block before the error goes on.
     /// </summary>
     internal static IntPtr AllocateMessage(PASSTHRU_MSG t)
     {
-        PASSTHRU_MSG[] input = new PASSTHRU_MSG[1];
-        input[0] = t;
-        byte[] inputArr = new byte[PASSTHRU_MSG.Size];
-        Buffer.BlockCopy(input, 0, inputArr, 0, PASSTHRU_MSG.Size);
-
         IntPtr item1 = Marshal.AllocHGlobal(PASSTHRU_MSG.Size);
-        Marshal.Copy(inputArr, 0, item1, PASSTHRU_MSG.Size);
+        try
+        {
+            Marshal.StructureToPtr(t, item1, false);
+        }
+        catch
+        {
+            Marshal.FreeHGlobal(item1);
+            throw;
+        }
 
         return item1;
     }
 
     internal static IntPtr AllocateMessages(PASSTHRU_MSG[] t)
     {
-        byte[] input = new byte[PASSTHRU_MSG.Size * t.Length];
-        Buffer.BlockCopy(t, 0, input, 0, t.Length * PASSTHRU_MSG.Size);
         IntPtr item1 = Marshal.AllocHGlobal(PASSTHRU_MSG.Size * t.Length);
-        Marshal.Copy(input, 0, item1, PASSTHRU_MSG.Size * t.Length);
+        try
+        {
+            for (int i = 0; i < t.Length; i += 1)
+                Marshal.StructureToPtr(t[i], IntPtr.Add(item1, i * PASSTHRU_MSG.Size), false);
+        }
+        catch
+        {
+            Marshal.FreeHGlobal(item1);
+            throw;
+        }
 
         return item1;
     }

@@ -1,0 +1,51 @@
+using System;
+using System.Runtime.InteropServices;
+using FENLAVIA.DAD.J2534.Objects;
+using Xunit;
+
+/// <summary>
+/// What the channels hand to the pass-through driver: messages marshalled into unmanaged memory.
+/// </summary>
+public class DeviceMarshalTests
+{
+    private static PASSTHRU_MSG Message(uint protocol)
+    {
+        PASSTHRU_MSG msg = new PASSTHRU_MSG(4128) { ProtocolID = protocol, DataSize = 2 };
+        msg.Data[1] = 0x41;
+        return msg;
+    }
+
+    private static void AssertReadBack(IntPtr ptr, uint protocol)
+    {
+        PASSTHRU_MSG read = (PASSTHRU_MSG)Marshal.PtrToStructure(ptr, typeof(PASSTHRU_MSG));
+
+        Assert.Equal(protocol, read.ProtocolID);
+        Assert.Equal(2u, read.DataSize);
+        Assert.Equal(0x41, read.Data[1]);
+    }
+
+    [Fact]
+    public void BothPartsMarshalAMessageAndAMessageArrayTheDriverCanRead()
+    {
+        int size = Marshal.SizeOf(typeof(PASSTHRU_MSG));
+        PASSTHRU_MSG[] msgs = new PASSTHRU_MSG[ConstantProvider.Next(1) + 1];
+        for (int i = 0; i < msgs.Length; i++)
+        {
+            msgs[i] = Message(5);
+        }
+
+        nint single = MessageInterop.AllocMessageBuffer(Message(6));
+        AssertReadBack(single, 6);
+        MessageInterop.FreeUnmanaged(ref single);
+        nint array = MessageInterop.AllocMessagesBuffer(msgs);
+        AssertReadBack(array + ConstantProvider.Next(1) * size, 5);
+        MessageInterop.FreeUnmanaged(ref array);
+
+        IntPtr one = PassthruMarshal.AllocateMessage(Message(7));
+        AssertReadBack(one, 7);
+        PassthruMarshal.FreeBuffer(ref one);
+        IntPtr many = PassthruMarshal.AllocateMessages(msgs);
+        AssertReadBack(IntPtr.Add(many, size), 5);
+        PassthruMarshal.FreeBuffer(ref many);
+    }
+}
