@@ -8,6 +8,13 @@ using Xunit;
 /// </summary>
 public class DeviceMarshalTests
 {
+    [StructLayout(LayoutKind.Sequential)]
+    private struct Block
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 600)]
+        public byte[] Bytes;
+    }
+
     private static PASSTHRU_MSG Message(uint protocol)
     {
         PASSTHRU_MSG msg = new PASSTHRU_MSG(4128) { ProtocolID = protocol, DataSize = 2 };
@@ -47,5 +54,31 @@ public class DeviceMarshalTests
         IntPtr many = PassthruMarshal.AllocateMessages(msgs);
         AssertReadBack(IntPtr.Add(many, size), 5);
         PassthruMarshal.FreeBuffer(ref many);
+    }
+
+    [Fact]
+    public void DisposingAMarshalerTwiceFreesItsBlocksOnce()
+    {
+        Block block = new Block { Bytes = new byte[600] };
+        int size = Marshal.SizeOf(block);
+        NativeMarshaler marshaler = new NativeMarshaler();
+        UnmanagedMemory memory = new UnmanagedMemory();
+        for (int i = 0; i <= ConstantProvider.Next(1); i++)
+        {
+            marshaler.AllocateStructure(block);
+        }
+        memory.StructureToPointer(block);
+
+        foreach (IDisposable owner in new IDisposable[] { marshaler, memory })
+        {
+            owner.Dispose();
+            // Takes the block just freed; a second Dispose must not free it under its new owner.
+            IntPtr reused = Marshal.AllocHGlobal(size);
+            owner.Dispose();
+            IntPtr next = Marshal.AllocHGlobal(size);
+            Assert.NotEqual(reused, next);
+            Marshal.FreeHGlobal(reused);
+            Marshal.FreeHGlobal(next);
+        }
     }
 }

@@ -43,6 +43,8 @@ internal class NativeMarshaler : IDisposable
 			{
 			}
 		}
+		// Emptied, so a second Dispose does not free these blocks again.
+		allocations.Clear();
 		for (int j = ConstantProvider.Next(1); j < pinnedHandles.Count; j += ConstantProvider.Next(3))
 		{
 			try
@@ -57,6 +59,7 @@ internal class NativeMarshaler : IDisposable
 			{
 			}
 		}
+		pinnedHandles.Clear();
 	}
 
 	/// <summary>

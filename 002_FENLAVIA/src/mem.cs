@@ -28,6 +28,8 @@ class UnmanagedMemory : IDisposable
 
             }
         }
+        // Emptied, so a second Dispose does not free these blocks again.
+        allocs.Clear();
         for (int i = 0; i < gchandles.Count; i++)
         {
             try
@@ -42,6 +44,7 @@ class UnmanagedMemory : IDisposable
             {
             }
         }
+        gchandles.Clear();
     }
     ~UnmanagedMemory()
     {
