@@ -101,6 +101,8 @@ internal class NativeMarshaler : IDisposable
 			{
 				Marshal.DestroyStructure(intPtr, structure.GetType());
 			}
+			// Not recorded yet, so Dispose would never free it.
+			Marshal.FreeHGlobal(intPtr);
 			throw ex;
 		}
 		return result;
@@ -131,8 +133,8 @@ internal class NativeMarshaler : IDisposable
 				{
 					gCHandle.Free();
 				}
-				throw ex;
 			}
+			throw ex;
 		}
 		// The address stays valid until Dispose frees the handle.
 		return gCHandle.AddrOfPinnedObject();

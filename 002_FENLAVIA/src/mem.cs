@@ -96,8 +96,8 @@ class UnmanagedMemory : IDisposable
                 { 
                     g.Free();
                 }
-                throw;
             }
+            throw;
         }
         return g.AddrOfPinnedObject();
     }
