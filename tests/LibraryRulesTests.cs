@@ -1,3 +1,6 @@
+using System;
+using System.Threading;
+using ElroLio.Caching;
 using ElroLio.IIMClean;
 using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
@@ -76,5 +79,35 @@ public class LibraryRulesTests
         Assert.Equal(empty.ToEcuData().CommResult, empty.CreateEcuData().CommResult);
         Assert.Equal(invalid.ToEcuData().CommResult, invalid.CreateEcuData().CommResult);
         Assert.NotEqual(DT_Com_Result.Success, invalid.ToEcuData().CommResult);
+    }
+
+    private static readonly ManualResetEvent collected = new ManualResetEvent(false);
+
+    private static void FailingHandler()
+    {
+        throw new InvalidOperationException("handler");
+    }
+
+    private static void SignallingHandler()
+    {
+        collected.Set();
+    }
+
+    [Fact]
+    public void ACollectedHandlerThatThrowsLeavesTheNextOneRunning()
+    {
+        GCUtils.Collected += FailingHandler;
+        GCUtils.Collected += SignallingHandler;
+        try
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.True(collected.WaitOne(10000));
+        }
+        finally
+        {
+            GCUtils.Collected -= FailingHandler;
+            GCUtils.Collected -= SignallingHandler;
+        }
     }
 }

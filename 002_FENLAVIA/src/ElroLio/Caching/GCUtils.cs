@@ -211,7 +211,12 @@ namespace ElroLio.Caching
                         var n = collectedList.Count;
                         for(var i = 0; i < n; i += 1)
                         {
-                            collectedList[i].Invoke(null);
+                            // A handler that throws neither skips the rest nor ends this thread.
+                            try
+                            {
+                                collectedList[i].Invoke(null);
+                            }
+                            catch { }
                         }
                     }
                 }
