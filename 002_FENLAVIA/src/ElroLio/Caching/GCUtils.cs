@@ -83,7 +83,8 @@ namespace ElroLio.Caching
             }
             int IEqualityComparer<object>.GetHashCode(object x)
             {
-                return x.GetHashCode();
+                // Identity hash, so an item whose own hash changes is still found by Expire.
+                return RuntimeHelpers.GetHashCode(x);
             }
         }
         public static void KeepAlive(object item)
