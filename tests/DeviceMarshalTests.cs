@@ -81,4 +81,22 @@ public class DeviceMarshalTests
             Marshal.FreeHGlobal(next);
         }
     }
+
+    [Fact]
+    public void AConfigArrayMarshalsAtItsRealAddress()
+    {
+        SCONFIG[] config = new SCONFIG[ConstantProvider.Next(1) + 1];
+        config[ConstantProvider.Next(1)].Parameter = 3;
+        config[ConstantProvider.Next(1)].Value = 500000;
+        // The element the loop writes first begins at the program's start offset.
+        int offset = ConstantProvider.Next(1);
+
+        foreach (IntPtr block in new[] { NativeMarshaler.AllocateArray(config), NativeMarshaler.AllocateCountedArray(config, config.Length) })
+        {
+            SCONFIG read = (SCONFIG)Marshal.PtrToStructure(IntPtr.Add(block, offset), typeof(SCONFIG));
+            Marshal.FreeCoTaskMem(block);
+            Assert.Equal(3u, read.Parameter);
+            Assert.Equal(500000u, read.Value);
+        }
+    }
 }

@@ -188,7 +188,7 @@ internal class NativeMarshaler : IDisposable
 		T[] source = array;
 		for (; index < source.Length; index += ConstantProvider.Next(3))
 		{
-			Marshal.StructureToPtr(source[index], (IntPtr)(destination.ToInt32() + offset), ConstantProvider.Next(1) != 0);
+			Marshal.StructureToPtr(source[index], IntPtr.Add(destination, offset), ConstantProvider.Next(1) != 0);
 			offset += size;
 		}
 		return destination;
@@ -209,7 +209,7 @@ internal class NativeMarshaler : IDisposable
 		int offset = ConstantProvider.Next(1);
 		for (; index < count; index += ConstantProvider.Next(3))
 		{
-			Marshal.StructureToPtr(array[index], (IntPtr)(destination.ToInt32() + offset), ConstantProvider.Next(1) != 0);
+			Marshal.StructureToPtr(array[index], IntPtr.Add(destination, offset), ConstantProvider.Next(1) != 0);
 			offset += size;
 		}
 		return destination;
