@@ -52,7 +52,7 @@ public class DeviceMarshalTests
         AssertReadBack(one, 7);
         PassthruMarshal.FreeBuffer(ref one);
         IntPtr many = PassthruMarshal.AllocateMessages(msgs);
-        AssertReadBack(IntPtr.Add(many, size), 5);
+        AssertReadBack(IntPtr.Add(many, ConstantProvider.Next(1) * size), 5);
         PassthruMarshal.FreeBuffer(ref many);
     }
 
