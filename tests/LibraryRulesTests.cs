@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Threading;
+using ElroLio.Caching;
 using ElroLio.IIMClean;
 using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
@@ -117,6 +120,36 @@ public class LibraryRulesTests
         finally
         {
             AdapterSession.Instance.Messages = saved;
+        }
+    }
+
+    private static readonly ManualResetEvent collected = new ManualResetEvent(false);
+
+    private static void FailingHandler()
+    {
+        throw new InvalidOperationException("handler");
+    }
+
+    private static void SignallingHandler()
+    {
+        collected.Set();
+    }
+
+    [Fact]
+    public void ACollectedHandlerThatThrowsLeavesTheNextOneRunning()
+    {
+        GCUtils.Collected += FailingHandler;
+        GCUtils.Collected += SignallingHandler;
+        try
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.True(collected.WaitOne(10000));
+        }
+        finally
+        {
+            GCUtils.Collected -= FailingHandler;
+            GCUtils.Collected -= SignallingHandler;
         }
     }
 }

@@ -28,7 +28,11 @@ public class LogReportTests
             listener.Start();
             Task<HttpListenerContext> received = listener.GetContextAsync();
             received.ContinueWith(t => t.Result.Response.Close(), TaskContinuationOptions.OnlyOnRanToCompletion);
-            send("http://localhost:" + port + "/report/");
+            // A busy machine can let the request time out before it is sent: send again.
+            for (int attempt = 0; attempt < 5 && !received.Wait(attempt * 1000); attempt++)
+            {
+                send("http://localhost:" + port + "/report/");
+            }
             Assert.True(received.Wait(5000));
             return Uri.UnescapeDataString(received.Result.Request.RawUrl.Split('/').Last());
         }

@@ -43,6 +43,8 @@ internal class NativeMarshaler : IDisposable
 			{
 			}
 		}
+		// Emptied, so a second Dispose does not free these blocks again.
+		allocations.Clear();
 		for (int j = ConstantProvider.Next(1); j < pinnedHandles.Count; j += ConstantProvider.Next(3))
 		{
 			try
@@ -57,6 +59,7 @@ internal class NativeMarshaler : IDisposable
 			{
 			}
 		}
+		pinnedHandles.Clear();
 	}
 
 	/// <summary>
@@ -98,6 +101,8 @@ internal class NativeMarshaler : IDisposable
 			{
 				Marshal.DestroyStructure(intPtr, structure.GetType());
 			}
+			// Not recorded yet, so Dispose would never free it.
+			Marshal.FreeHGlobal(intPtr);
 			throw ex;
 		}
 		return result;
@@ -128,8 +133,8 @@ internal class NativeMarshaler : IDisposable
 				{
 					gCHandle.Free();
 				}
-				throw ex;
 			}
+			throw ex;
 		}
 		// The address stays valid until Dispose frees the handle.
 		return gCHandle.AddrOfPinnedObject();
@@ -183,7 +188,7 @@ internal class NativeMarshaler : IDisposable
 		T[] source = array;
 		for (; index < source.Length; index += ConstantProvider.Next(3))
 		{
-			Marshal.StructureToPtr(source[index], (IntPtr)(destination.ToInt32() + offset), ConstantProvider.Next(1) != 0);
+			Marshal.StructureToPtr(source[index], IntPtr.Add(destination, offset), ConstantProvider.Next(1) != 0);
 			offset += size;
 		}
 		return destination;
@@ -204,7 +209,7 @@ internal class NativeMarshaler : IDisposable
 		int offset = ConstantProvider.Next(1);
 		for (; index < count; index += ConstantProvider.Next(3))
 		{
-			Marshal.StructureToPtr(array[index], (IntPtr)(destination.ToInt32() + offset), ConstantProvider.Next(1) != 0);
+			Marshal.StructureToPtr(array[index], IntPtr.Add(destination, offset), ConstantProvider.Next(1) != 0);
 			offset += size;
 		}
 		return destination;

@@ -83,7 +83,8 @@ namespace ElroLio.Caching
             }
             int IEqualityComparer<object>.GetHashCode(object x)
             {
-                return x.GetHashCode();
+                // Identity hash, so an item whose own hash changes is still found by Expire.
+                return RuntimeHelpers.GetHashCode(x);
             }
         }
         public static void KeepAlive(object item)
@@ -211,7 +212,12 @@ namespace ElroLio.Caching
                         var n = collectedList.Count;
                         for(var i = 0; i < n; i += 1)
                         {
-                            collectedList[i].Invoke(null);
+                            // A handler that throws neither skips the rest nor ends this thread.
+                            try
+                            {
+                                collectedList[i].Invoke(null);
+                            }
+                            catch { }
                         }
                     }
                 }
