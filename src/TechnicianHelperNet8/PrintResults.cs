@@ -123,14 +123,14 @@ namespace TechnicianHelperNet8
 
                 // In the failure branch the technician-entered VIN is printed in red. In the
                 // success branch the same line uses the default colour.
-                Paragraph txtVINPopup = section.AddParagraph();
-                txtVINPopup.Format.Font.Color = Colors.Red;
-                txtVINPopup.AddFormattedText("\u00A0\u00A0Technician Entered VIN: " + vehicleQueryResult.userVin);
-                txtVINPopup.AddLineBreak();
+                Paragraph vehicleTechVin = section.AddParagraph();
+                vehicleTechVin.Format.Font.Color = Colors.Red;
+                vehicleTechVin.AddFormattedText("\u00A0\u00A0Technician Entered VIN: " + vehicleQueryResult.userVin);
+                vehicleTechVin.AddLineBreak();
 
-                Paragraph lblVoltagePopup = section.AddParagraph();
-                lblVoltagePopup.AddFormattedText($"\u00A0\u00A0Vehicle Voltage: {vehicleQueryResult.voltage}");
-                lblVoltagePopup.AddLineBreak();
+                Paragraph vehicleVoltage = section.AddParagraph();
+                vehicleVoltage.AddFormattedText($"\u00A0\u00A0Vehicle Voltage: {vehicleQueryResult.voltage}");
+                vehicleVoltage.AddLineBreak();
             }
             else
             {
@@ -209,15 +209,15 @@ namespace TechnicianHelperNet8
                 // in red.
                 if (vehicleQueryResult.permanentDtcs == null)
                 {
-                    Paragraph permenantTroubleCode = section.AddParagraph();
-                    permenantTroubleCode.AddFormattedText("\u00A0\u00A0\u00A0\u00A0Permanent Trouble Codes (DTCs): [not read]");
-                    permenantTroubleCode.AddLineBreak();
+                    Paragraph permanentTroubleCode = section.AddParagraph();
+                    permanentTroubleCode.AddFormattedText("\u00A0\u00A0\u00A0\u00A0Permanent Trouble Codes (DTCs): [not read]");
+                    permanentTroubleCode.AddLineBreak();
                 }
                 else
                 {
-                    Paragraph permenantTroubleCodeCount = section.AddParagraph();
-                    permenantTroubleCodeCount.AddFormattedText($"\u00A0\u00A0\u00A0\u00A0Permanent Trouble Codes (DTCs): {vehicleQueryResult.permanentDtcs.Count}");
-                    permenantTroubleCodeCount.AddLineBreak();
+                    Paragraph permanentTroubleCodeCount = section.AddParagraph();
+                    permanentTroubleCodeCount.AddFormattedText($"\u00A0\u00A0\u00A0\u00A0Permanent Trouble Codes (DTCs): {vehicleQueryResult.permanentDtcs.Count}");
+                    permanentTroubleCodeCount.AddLineBreak();
 
                     foreach (string permanentCode in vehicleQueryResult.permanentDtcs)
                     {
