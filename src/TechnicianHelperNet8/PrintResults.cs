@@ -24,7 +24,7 @@ namespace TechnicianHelperNet8
         /// to the viewer.
         /// </summary>
         private System.IO.Stream memStream;
-        private System.ComponentModel.IContainer components;
+        private IContainer components;
         private PdfViewer pdfViewer1;
 
         /// <summary>
