@@ -14,7 +14,7 @@ internal class DtcCodec
 	internal static string FormatDtcCode(byte highByte, byte lowByte)
 	{
 		string text = string.Empty;
-		int category = (int)(highByte & 0xC0u) >> 6;
+		int category = (highByte & 0xC0) >> 6;
 		switch (category)
 		{
 		case 0:
@@ -31,7 +31,7 @@ internal class DtcCodec
 			break;
 		}
 		int secondDigit = highByte & 0xF;
-		int firstDigit = ((int)(highByte & 0x30u) >> 4) & 0xF;
+		int firstDigit = ((highByte & 0x30) >> 4) & 0xF;
 		text = text + firstDigit.ToString("X") + secondDigit.ToString("X") + lowByte.ToString("X2");
 		return text;
 	}
