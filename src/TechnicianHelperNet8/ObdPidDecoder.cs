@@ -203,7 +203,7 @@ namespace TechnicianHelperNet8
 
             // Codes are byte pairs. With an odd length, the leading byte is skipped: 5 bytes give
             // offset 1 and two codes from bytes 1-2 and 3-4.
-            int msgsCount = dataBytes.Length / 2;
+            int pairCount = dataBytes.Length / 2;
 
             int offset = 0;
             if (dataBytes.Length % 2 == 1) // if it's an odd amount, skip the first byte.
@@ -211,7 +211,7 @@ namespace TechnicianHelperNet8
                 offset = 1;
             }
 
-            for (int i = 0; i < msgsCount; i++)
+            for (int i = 0; i < pairCount; i++)
             {
                 byte b0 = dataBytes[offset + 2 * i],
                               b1 = dataBytes[offset + (2 * i) + 1];
