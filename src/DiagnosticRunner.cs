@@ -3,12 +3,12 @@ using System.Threading.Tasks;
 using ElroLio.IIMClean;
 using FENLAVIA.DAD;
 
-/// <summary>
-/// Adds 0 when IsDtInstalled reports true, then 1 for IsDaInstalled; the list is empty when neither
-/// does.
-/// </summary>
 internal class DiagnosticRunner
 {
+	/// <summary>
+	/// Adds 0 when IsDtInstalled reports true, then 1 for IsDaInstalled; the list is empty when neither
+	/// does.
+	/// </summary>
 	internal List<int> CollectAvailableIds()
 	{
 		List<int> list = new List<int>();
