@@ -193,7 +193,7 @@ internal class DeviceBridge
             return (uint) ConstantProvider.Next(21);
         }
 
-        if (PassThruSupport.Instance.HasError == false)
+        if (PassThruSupport.Instance.IsDeviceOpen == false)
         {
             message = StringTable.Lookup(20238);
             return (uint) ConstantProvider.Next(21);
@@ -224,7 +224,7 @@ internal class DeviceBridge
             return (uint) ConstantProvider.Next(21);
         }
 
-        if (PassThruSupport.Instance.HasError == false)
+        if (PassThruSupport.Instance.IsDeviceOpen == false)
         {
             result = StringTable.Lookup(24371);
             return (uint) ConstantProvider.Next(21);

@@ -66,7 +66,7 @@ internal class PassThruSupport
 	internal const string ConfigApplicationValue = "ConfigApplication";
 	internal const uint DefaultTimeout = 99u;
 
-	private bool _bHasError;
+	private bool _bDeviceOpen;
 	private uint _openDeviceId;
 	private string _deviceName;
 	private DeviceEntry _currentDevice;
@@ -190,10 +190,10 @@ internal class PassThruSupport
 		}
 	}
 
-	internal bool HasError
+	internal bool IsDeviceOpen
 	{
-		get { return _bHasError; }
-		set { _bHasError = value; }
+		get { return _bDeviceOpen; }
+		set { _bDeviceOpen = value; }
 	}
 
 	internal bool IsLoaded => _bActive;
@@ -302,11 +302,11 @@ internal class PassThruSupport
 
 		int ret = PassThruOpenNamed(name, ref deviceId);
 		if (ret == 0)
-			HasError = true;
+			IsDeviceOpen = true;
 		else if (ret == ConstantProvider.Next(22))
 			return ret;
 
-		if (HasError)
+		if (IsDeviceOpen)
 			TryDisconnect();
 
 		return ret;
@@ -319,7 +319,7 @@ internal class PassThruSupport
 
 		int ret = PassThruOpen(handle, ref deviceId);
 		if (ret == 0)
-			HasError = true;
+			IsDeviceOpen = true;
 
 		return ret;
 	}
@@ -336,7 +336,7 @@ internal class PassThruSupport
 				_openChannels.Remove(OpenDeviceId);
 
 			OpenDeviceId = uint.MaxValue;
-			HasError = false;
+			IsDeviceOpen = false;
 		}
 
 		if (_bActive)
@@ -740,7 +740,7 @@ internal class PassThruSupport
 		if (request == null)
 			throw CreateError(DT_Com_Result.InvalidParameter, 28332);
 
-		if (!HasError)
+		if (!IsDeviceOpen)
 			throw CreateError(DT_Com_Result.DeviceNotOpen, 28318);
 
 		ProtocolConstants.PacketType packetType = (ProtocolConstants.PacketType)request.commReq;

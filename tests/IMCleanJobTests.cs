@@ -83,7 +83,7 @@ public class IMCleanJobTests
     {
         // The open-reader command on a device marked open whose driver has no I/O control loaded.
         FingerPrintCommandContainer command = new FingerPrintCommandContainer { commReq = (FingerprintCommand)ConstantProvider.Next(3) };
-        PassThruSupport.Instance.HasError = true;
+        PassThruSupport.Instance.IsDeviceOpen = true;
         try
         {
             DADException error = Assert.Throws<DADException>(() => FingerprintCtrl.Instance.FingerprintControl(command));
@@ -91,7 +91,7 @@ public class IMCleanJobTests
         }
         finally
         {
-            PassThruSupport.Instance.HasError = false;
+            PassThruSupport.Instance.IsDeviceOpen = false;
         }
     }
 

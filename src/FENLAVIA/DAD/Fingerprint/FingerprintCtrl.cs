@@ -102,7 +102,7 @@ namespace FENLAVIA.DAD.Fingerprint
                     break;
                 }
 
-                if (!PassThruSupport.Instance.HasError)
+                if (!PassThruSupport.Instance.IsDeviceOpen)
                 {
                     rslt.resData = null;
                     rslt.commRes = DT_Com_Result.PortInitIssue;
