@@ -187,7 +187,7 @@ internal class DeviceBridge
             return (uint) ConstantProvider.Next(21);
         }
 
-        if (PassThruSupport.Instance.IsLoaded)
+        if (PassThruSupport.Instance.IsChannelConnected)
         {
             message = StringTable.Lookup(20337);
             return (uint) ConstantProvider.Next(21);
@@ -218,7 +218,7 @@ internal class DeviceBridge
             return (uint) ConstantProvider.Next(21);
         }
 
-        if (PassThruSupport.Instance.IsLoaded)
+        if (PassThruSupport.Instance.IsChannelConnected)
         {
             result = StringTable.Lookup(24409);
             return (uint) ConstantProvider.Next(21);

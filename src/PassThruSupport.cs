@@ -56,7 +56,7 @@ internal class PassThruSupport
 	internal GetFunctionTableDelegate PassThruGetFunctionTable;
 
 	private ArrayList _openChannels;
-	private bool _bDriverCtnrInit;
+	private bool _bDriverLoaded;
 	private IntPtr _hLibrary;
 	private Mutex _channelMutex;
 
@@ -73,7 +73,7 @@ internal class PassThruSupport
 	private bool _bSupported;
 	private bool _bVerified;
 
-	private RegistryKey _h = Registry.LocalMachine;
+	private RegistryKey _localMachine = Registry.LocalMachine;
 	private string _strPreferDriverPath = String.Empty;
 
 	[DllImport("kernel32.dll", EntryPoint = "LoadLibrary")]
@@ -151,7 +151,7 @@ internal class PassThruSupport
 		}
 	}
 
-	internal bool IsInitialized => _bDriverCtnrInit;
+	internal bool IsInitialized => _bDriverLoaded;
 
 	internal string LastPath
 	{
@@ -196,7 +196,7 @@ internal class PassThruSupport
 		set { _bDeviceOpen = value; }
 	}
 
-	internal bool IsLoaded => _bActive;
+	internal bool IsChannelConnected => _bActive;
 	internal bool IsActive => _bActive;
 
 	private uint OpenDeviceId
@@ -457,7 +457,7 @@ internal class PassThruSupport
 		RegistryKey ptKey;
 		try
 		{
-			root = _h;
+			root = _localMachine;
 			ptKey = root.OpenSubKey(StringTable.Lookup(23050), false);
 		}
 		catch (Exception e)
@@ -506,8 +506,8 @@ internal class PassThruSupport
 		RegistryKey driverKey;
 		try
 		{
-			keyPath = keyPath.Replace(string.Concat(_h.ToString(), StringTable.Lookup(23609)), string.Empty);
-			driverKey = _h.OpenSubKey(keyPath);
+			keyPath = keyPath.Replace(string.Concat(_localMachine.ToString(), StringTable.Lookup(23609)), string.Empty);
+			driverKey = _localMachine.OpenSubKey(keyPath);
 		}
 		catch (Exception e)
 		{
@@ -557,7 +557,7 @@ internal class PassThruSupport
 
 	internal uint SelectDevice(DeviceEntry entry)
 	{
-		if (_bDriverCtnrInit)
+		if (_bDriverLoaded)
 			return (uint) ConstantProvider.Next(128);
 
 		if (entry == null)
@@ -676,7 +676,7 @@ internal class PassThruSupport
 			J2534Session.Instance.IsReady = false;
 		}
 
-		_bDriverCtnrInit = true;
+		_bDriverLoaded = true;
 		return 0;
 	}
 
@@ -703,7 +703,7 @@ internal class PassThruSupport
 		PassThruGetVersion = null;
 		PassThruGetDeviceInfo = null;
 		PassThruGetNextDevice = null;
-		_bDriverCtnrInit = false;
+		_bDriverLoaded = false;
 		CurrentDevice = null;
 
 		if (_hLibrary != IntPtr.Zero && !FreeLibrary(_hLibrary))
