@@ -10,13 +10,13 @@ internal class DeviceEntry : IComparable
 {
     // Fields
     private string name;
-    private string vendor;
+    private string libraryPath;
     private string path;
-    private string version;
-    private string author;
-    private string comment;
-    private string key;
-    private bool isSelected;
+    private string registryKeyPath;
+    private string manufacturer;
+    private string libraryProductVersion;
+    private string libraryFileVersion;
+    private bool libraryExists;
 
     // Properties
     internal string Name
@@ -30,15 +30,15 @@ internal class DeviceEntry : IComparable
             name = value;
         }
     }
-    internal string Vendor
+    internal string LibraryPath
     {
         get
         {
-            return vendor;
+            return libraryPath;
         }
         set
         {
-            vendor = value;
+            libraryPath = value;
         }
     }
     internal string Path
@@ -52,65 +52,65 @@ internal class DeviceEntry : IComparable
             path = value;
         }
     }
-    internal string Version
+    internal string RegistryKeyPath
     {
         get
         {
-            return version;
+            return registryKeyPath;
         }
         set
         {
-            version = value;
+            registryKeyPath = value;
         }
     }
-    internal string Author
+    internal string Manufacturer
     {
         get
         {
-            return author;
+            return manufacturer;
         }
         set
         {
-            author = value;
+            manufacturer = value;
         }
     }
-    internal string Comment
+    internal string LibraryProductVersion
     {
         get
         {
-            return comment;
+            return libraryProductVersion;
         }
         set
         {
-            comment = value;
+            libraryProductVersion = value;
         }
     }
-    internal string Key
+    internal string LibraryFileVersion
     {
         get
         {
-            return key;
+            return libraryFileVersion;
         }
         set
         {
-            key = value;
+            libraryFileVersion = value;
         }
     }
-    internal bool IsSelected
+    internal bool LibraryExists
     {
-        get { return isSelected; }
-        set { isSelected = value; }
+        get { return libraryExists; }
+        set { libraryExists = value; }
     }
-    internal string driverRegPath { get { return Version; } set { Version = value; } }
+    internal string driverRegPath { get { return RegistryKeyPath; } set { RegistryKeyPath = value; } }
     internal string driverCode { get { return Name; } set { Name = value; } }
-    internal string vendorName { get { return Author; } set { Author = value; } }
-    internal string driverPath { get { return Vendor; } set { Vendor = value; } }
+    internal string vendorName { get { return Manufacturer; } set { Manufacturer = value; } }
+    internal string driverPath { get { return LibraryPath; } set { LibraryPath = value; } }
     internal string exceptionDescription { get { return Path; } set { Path = value; } }
-    internal string driverVersion { get { return Key; } set { Key = value; } }
-    internal string productVersion { get { return Comment; } set { Comment = value; } }
-    internal bool isLoaded { get { return IsSelected; } set { IsSelected = value; } }
-    internal string cec { get { return Name; } }
-    internal string cei { get { return Name; } }
+    internal string driverVersion { get { return LibraryFileVersion; } set { LibraryFileVersion = value; } }
+    internal string productVersion { get { return LibraryProductVersion; } set { LibraryProductVersion = value; } }
+    internal bool isLoaded { get { return LibraryExists; } set { LibraryExists = value; } }
+    internal string driverName { get { return Name; } }
+    internal string displayName { get { return Name; } }
 
     // Methods
     public override string ToString()

@@ -1022,7 +1022,7 @@ internal partial class DiagnosticLog
         {
             if (PassThruLoader.Instance.SelectedDevice != null)
             {
-                empty2 = PassThruLoader.Instance.SelectedDevice.cei.ToString();
+                empty2 = PassThruLoader.Instance.SelectedDevice.displayName.ToString();
             }
         }
 
@@ -1064,7 +1064,7 @@ internal partial class DiagnosticLog
         {
             if (PassThruLoader.Instance.SelectedDevice != null)
             {
-                text2 = PassThruLoader.Instance.SelectedDevice.cei.ToString();
+                text2 = PassThruLoader.Instance.SelectedDevice.displayName.ToString();
             }
         }
 

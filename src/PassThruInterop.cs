@@ -175,9 +175,9 @@ internal class PassThruInterop
             return FailedStatus;
         }
 
-        // Devices whose cec is "J2534" use the J2534 serial query. Every other value goes to the
+        // Devices whose driverName is "J2534" use the J2534 serial query. Every other value goes to the
         // J1939 path.
-        if (PassThruLoader.Instance.SelectedDevice.cec == "J2534")
+        if (PassThruLoader.Instance.SelectedDevice.driverName == "J2534")
         {
             return GetSerialNumberJ2534(out val);
         }
@@ -772,7 +772,7 @@ internal class PassThruInterop
         if (PassThruLoader.Instance.IsAvailable)
         {
             int data = 0;
-            ProductRegistry.ProductInfo entry = ProductRegistry.FindOrCreateProduct(PassThruLoader.Instance.SelectedDevice.cec);
+            ProductRegistry.ProductInfo entry = ProductRegistry.FindOrCreateProduct(PassThruLoader.Instance.SelectedDevice.driverName);
             // A product code of 0 counts as unknown and is reported as a failure with Data 0.
             if (entry.Code == 0)
             {

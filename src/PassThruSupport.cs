@@ -487,7 +487,7 @@ internal class PassThruSupport
 		foreach (string key in keys)
 		{
 			DeviceEntry entry = new DeviceEntry();
-			entry.Version = string.Concat(ptKey.ToString(), StringTable.Lookup(23613), key);
+			entry.RegistryKeyPath = string.Concat(ptKey.ToString(), StringTable.Lookup(23613), key);
 			ReadEntry(ref entry);
 			_alAllDriversFound.Add(entry);
 		}
@@ -499,10 +499,10 @@ internal class PassThruSupport
 
 	private void ReadEntry(ref DeviceEntry entry)
 	{
-		if (entry.Version == null)
+		if (entry.RegistryKeyPath == null)
 			return;
 
-		string keyPath = entry.Version;
+		string keyPath = entry.RegistryKeyPath;
 		RegistryKey driverKey;
 		try
 		{
@@ -525,24 +525,24 @@ internal class PassThruSupport
 				if (valueName == StringTable.Lookup(23940))
 					entry.Name = (string) driverKey.GetValue(valueName);
 				else if (valueName == StringTable.Lookup(24632))
-					entry.Author = (string) driverKey.GetValue(valueName);
+					entry.Manufacturer = (string) driverKey.GetValue(valueName);
 				else if (valueName == StringTable.Lookup(24590))
-					entry.Vendor = (string) driverKey.GetValue(valueName);
+					entry.LibraryPath = (string) driverKey.GetValue(valueName);
 				else if (valueName == StringTable.Lookup(24604))
 					entry.Path = (string) driverKey.GetValue(valueName) ?? string.Empty;
 			}
 
-			if (File.Exists(entry.Vendor))
+			if (File.Exists(entry.LibraryPath))
 			{
-				FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(entry.Vendor);
-				entry.Key = versionInfo?.FileVersion ?? StringTable.Lookup(25066);
-				entry.Comment = versionInfo?.ProductVersion ?? StringTable.Lookup(25066);
-				entry.IsSelected = true;
+				FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(entry.LibraryPath);
+				entry.LibraryFileVersion = versionInfo?.FileVersion ?? StringTable.Lookup(25066);
+				entry.LibraryProductVersion = versionInfo?.ProductVersion ?? StringTable.Lookup(25066);
+				entry.LibraryExists = true;
 			}
 			else
 			{
-				entry.IsSelected = false;
-				entry.Key = entry.Comment = StringTable.Lookup(25066);
+				entry.LibraryExists = false;
+				entry.LibraryFileVersion = entry.LibraryProductVersion = StringTable.Lookup(25066);
 			}
 		}
 		catch (Exception e)
@@ -592,7 +592,7 @@ internal class PassThruSupport
 		J2534Session.Instance.IsValid = false;
 		UnloadLibrary();
 
-		string path = entry.Vendor;
+		string path = entry.LibraryPath;
 		if (path == null || path == string.Empty)
 			throw new ArgumentException(StringTable.Lookup(26054));
 
