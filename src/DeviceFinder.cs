@@ -16,7 +16,7 @@ internal partial class DeviceFinder
     string GetInstallPath(string productName)
     {
         string registryRoot = "", keyPath = "";
-        string InstallPath = "";
+        string installPath = "";
         keyPath = string.Format("", registryRoot, productName);
 
         Microsoft.Win32.RegistryKey key;
@@ -28,7 +28,7 @@ internal partial class DeviceFinder
                 byte[] data = key.GetValue("Path") as byte[];
                 if (data != null)
                 {
-                    InstallPath = System.Text.Encoding.ASCII.GetString(data).Replace("\0", "");
+                    installPath = Encoding.ASCII.GetString(data).Replace("\0", "");
                 }
             }
         }
@@ -40,67 +40,67 @@ internal partial class DeviceFinder
                 key.Dispose();
             }
         }
-        return InstallPath;
+        return installPath;
     }
 
-    public List<BluetoothDevice> GetDevicesForProduct(DT_Product dp)
+    public List<BluetoothDevice> GetDevicesForProduct(DT_Product product)
     {
         ProductRegistry.ProductInfo[] entries;
 
         // Unknown returns an empty list before any ports are enumerated.
-        if (dp == DT_Product.Unknown) { return new List<BluetoothDevice>(); }
+        if (product == DT_Product.Unknown) { return new List<BluetoothDevice>(); }
 
-        List<BluetoothDevice> tmp = Ports();
-        List<BluetoothDevice> res = new List<BluetoothDevice>();
-        if (dp == DT_Product.AutoDetect)
+        List<BluetoothDevice> ports = Ports();
+        List<BluetoothDevice> matches = new List<BluetoothDevice>();
+        if (product == DT_Product.AutoDetect)
         {
             // A port is added once for every catalog entry whose tag prefixes its name, so the
             // same port can appear more than once.
-            foreach (BluetoothDevice truth in tmp)
+            foreach (BluetoothDevice device in ports)
             {
                 entries = ProductRegistry.ActiveProducts;
                 for (int i = 0; i < entries.Length; i++)
                 {
                     ProductRegistry.ProductInfo entry = entries[i];
-                    DiagnosticLog.Instance.LogFunctionMessage(DiagnosticLog.FunctionPropertyTrace.PropertyTrace, "Compare" + truth.Name.Replace("(COM", "") + " against " + "");
-                    if (truth.Name.StartsWith(entry.Tag))
-                    { res.Add(truth); }
+                    DiagnosticLog.Instance.LogFunctionMessage(DiagnosticLog.FunctionPropertyTrace.PropertyTrace, "Compare" + device.Name.Replace("(COM", "") + " against " + "");
+                    if (device.Name.StartsWith(entry.Tag))
+                    { matches.Add(device); }
                 }
             }
         }
         else
         {
             // If no catalog entry is found for the product, the result stays empty.
-            ProductRegistry.ProductInfo entry = ProductRegistry.FindProduct(dp);
-            foreach (BluetoothDevice truth in tmp)
+            ProductRegistry.ProductInfo entry = ProductRegistry.FindProduct(product);
+            foreach (BluetoothDevice device in ports)
             {
                 if (entry != null)
                 {
-                    if (truth.Name.StartsWith(entry.Tag)) { res.Add(truth); }
+                    if (device.Name.StartsWith(entry.Tag)) { matches.Add(device); }
                 }
             }
         }
-        return res;
+        return matches;
     }
 
     /// <summary>
-    /// The paired Bluetooth ports found by DeviceFinder2.GetPairedDevices.
+    /// The paired Bluetooth ports found by BluetoothDeviceFinder.GetPairedDevices.
     /// </summary>
     List<BluetoothDevice> Ports()
     {
-        return DeviceFinder2.Instance.GetPairedDevices().ConvertAll(d => new BluetoothDevice { Name = d.Name, Port = d.Port, Address = d.Address });
+        return BluetoothDeviceFinder.Instance.GetPairedDevices().ConvertAll(d => new BluetoothDevice { Name = d.Name, Port = d.Port, Address = d.Address });
     }
 
-    public List<string> GetDeviceNames(DT_Product dp)
+    public List<string> GetDeviceNames(DT_Product product)
     {
-        List<string> ret = new List<string>();
-        if (dp == DT_Product.Unknown) { return ret; }
+        List<string> names = new List<string>();
+        if (product == DT_Product.Unknown) { return names; }
 
-        foreach (BluetoothDevice n in GetDevicesForProduct(dp))
+        foreach (BluetoothDevice device in GetDevicesForProduct(product))
         {
-            ret.Add(n.Name);
+            names.Add(device.Name);
         }
-        return ret;
+        return names;
     }
 
     public class BluetoothDevice : IBluetoothDevices

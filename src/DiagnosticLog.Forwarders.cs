@@ -21,7 +21,7 @@ internal partial class DiagnosticLog
     internal StringBuilder TraceLog => Errors;
 
     internal void LogFunctionPropertyTrace(FunctionPropertyTrace function, PropertyTrace property) => LogPropertyTrace(function, property);
-    // Twin call sites (DeviceFinder2.cs/DeviceFinder.cs, DeviceBridge.cs/PassThruInterop.cs) pair
+    // Twin call sites (BluetoothDeviceFinder.cs/DeviceFinder.cs, DeviceBridge.cs/PassThruInterop.cs) pair
     // LogFunctionStringTrace with LogFunctionMessage, which leaves LogFunctionText to the other.
     internal void LogFunctionStringTrace(FunctionPropertyTrace function, string message) => LogFunctionMessage(function, message);
     internal void LogFunctionMessageTrace(FunctionPropertyTrace function, string text) => LogFunctionText(function, text);

@@ -451,7 +451,7 @@ namespace FENLAVIA.DAD
             var list = new List<string>();
             // Registry names come first, with all spaces removed, and finder manufacturers are
             // added after them. Duplicates between the two sources are kept.
-            var result = DeviceFinder2.Instance.GetDeviceNames(Product);
+            var result = BluetoothDeviceFinder.Instance.GetDeviceNames(Product);
 
             for (; i < result.Count; i += 1)
             {

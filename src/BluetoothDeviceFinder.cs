@@ -3,7 +3,7 @@ using System.Text;
 using ElroLio.IIMClean;
 using Microsoft.Win32;
 
-internal partial class DeviceFinder2
+internal partial class BluetoothDeviceFinder
 {
 	/// <summary>
 	/// Holds one paired adapter's name, port and address as plain settable values.
@@ -53,18 +53,18 @@ internal partial class DeviceFinder2
 		}
 	}
 
-	private static DeviceFinder2 instance;
+	private static BluetoothDeviceFinder instance;
 
 	/// <summary>
 	/// Created on first access; later calls return the same instance.
 	/// </summary>
-	internal static DeviceFinder2 Instance
+	internal static BluetoothDeviceFinder Instance
 	{
 		get
 		{
 			if (instance == null)
 			{
-				instance = new DeviceFinder2();
+				instance = new BluetoothDeviceFinder();
 			}
 			return instance;
 		}
@@ -76,7 +76,7 @@ internal partial class DeviceFinder2
 	/// </summary>
 	private string ReadDeviceName(string deviceKey)
 	{
-		string text = "";
+		string name = "";
 		string basePath = StringTable.Lookup(19820);
 		string keyPath = string.Format(StringTable.Lookup(19750), basePath, deviceKey);
 		using (RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(keyPath))
@@ -86,11 +86,11 @@ internal partial class DeviceFinder2
 				byte[] value = registryKey.GetValue(StringTable.Lookup(19774)) as byte[];
 				if (value != null)
 				{
-					text = Encoding.ASCII.GetString(value).Replace(StringTable.Lookup(19771), "");
+					name = Encoding.ASCII.GetString(value).Replace(StringTable.Lookup(19771), "");
 				}
 			}
 		}
-		return text;
+		return name;
 	}
 
 	/// <summary>
@@ -124,43 +124,43 @@ internal partial class DeviceFinder2
 		{
 			return new List<BluetoothDevice>();
 		}
-		List<BluetoothDevice> list = GetPairedDevices();
-		List<BluetoothDevice> list2 = new List<BluetoothDevice>();
+		List<BluetoothDevice> pairedDevices = GetPairedDevices();
+		List<BluetoothDevice> matches = new List<BluetoothDevice>();
 		if (product == DT_Product.ALL)
 		{
-			foreach (BluetoothDevice item in list)
+			foreach (BluetoothDevice device in pairedDevices)
 			{
-				ProductRegistry.ProductInfo[] array = ProductRegistry.ActiveProducts;
-				for (int i = ConstantProvider.Next(1); i < array.Length; i += ConstantProvider.Next(3))
+				ProductRegistry.ProductInfo[] products = ProductRegistry.ActiveProducts;
+				for (int i = ConstantProvider.Next(1); i < products.Length; i += ConstantProvider.Next(3))
 				{
-					ProductRegistry.ProductInfo productInfo = array[i];
+					ProductRegistry.ProductInfo productInfo = products[i];
 					// Traced once for every device and product pair checked, not once per device.
-					DiagnosticLogger.Instance.LogFunctionStringTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(28), StringTable.Lookup(20477) + item.Name.Replace(StringTable.Lookup(20386), "").Replace(StringTable.Lookup(20384), "") + StringTable.Lookup(20414));
+					DiagnosticLogger.Instance.LogFunctionStringTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(28), StringTable.Lookup(20477) + device.Name.Replace(StringTable.Lookup(20386), "").Replace(StringTable.Lookup(20384), "") + StringTable.Lookup(20414));
 					// A device whose name starts with more than one product marker is added once
 					// per match.
-					if (item.Name.StartsWith(productInfo.Marker))
+					if (device.Name.StartsWith(productInfo.Marker))
 					{
-						list2.Add(item);
+						matches.Add(device);
 					}
 				}
 			}
 		}
 		else
 		{
-			ProductRegistry.ProductInfo productInfo2 = ProductRegistry.FindProduct(product);
-			foreach (BluetoothDevice item2 in list)
+			ProductRegistry.ProductInfo productInfo = ProductRegistry.FindProduct(product);
+			foreach (BluetoothDevice device in pairedDevices)
 			{
 				// When no product info is found, nothing is added and the result is empty.
-				if (productInfo2 != null)
+				if (productInfo != null)
 				{
-					if (product != DT_Product.ALL && item2.Name.StartsWith(productInfo2.Marker))
+					if (product != DT_Product.ALL && device.Name.StartsWith(productInfo.Marker))
 					{
-						list2.Add(item2);
+						matches.Add(device);
 					}
 				}
 			}
 		}
-		return list2;
+		return matches;
 	}
 
 	public List<string> GetDeviceNames(DT_Product product)
