@@ -137,8 +137,7 @@ internal class ConnectionController
             return (ElroLio.IIMClean.DT_Com_Result)ConstantProvider.Next(32);
         }
 
-        var text = string.Empty;
-        return ExecuteQuery(J2534Session.Instance.Product, J2534Session.Instance.Text, out text);
+        return ExecuteQuery(J2534Session.Instance.Product, J2534Session.Instance.Text, out _);
     }
 
     internal ElroLio.IIMClean.DT_Com_Result GetResultWithMessage(out string message)
@@ -268,9 +267,9 @@ internal class ConnectionController
                 PassThruSupport.Instance.DeviceName = string.Empty;
                 comResult = (ElroLio.IIMClean.DT_Com_Result)ConstantProvider.Next(21);
             }
-            catch (InvalidProgramException idpe)
+            catch (InvalidProgramException programException)
             {
-                DiagnosticLogger.Instance.SendNotice(StringTable.Lookup(22924), StringTable.Lookup(22935) + idpe.Message);
+                DiagnosticLogger.Instance.SendNotice(StringTable.Lookup(22924), StringTable.Lookup(22935) + programException.Message);
                 comResult = (ElroLio.IIMClean.DT_Com_Result)ConstantProvider.Next(21);
             }
             catch (Exception ex)
@@ -338,9 +337,9 @@ internal class ConnectionController
                     return (uint)ConstantProvider.Next(21);
                 }
             }
-            catch (InvalidProgramException ipe)
+            catch (InvalidProgramException programException)
             {
-                DiagnosticLogger.Instance.SendNotice(StringTable.Lookup(23549), StringTable.Lookup(23410) + ipe.Message);
+                DiagnosticLogger.Instance.SendNotice(StringTable.Lookup(23549), StringTable.Lookup(23410) + programException.Message);
                 return (uint)ConstantProvider.Next(21);
             }
             catch (Exception)
