@@ -17,7 +17,7 @@ internal class RandomizerForm : Form
 		private byte secondValue = 0;
 		// One generator for all random bytes: generators made in quick succession share their
 		// time-based seed and so give the same values.
-		private static readonly System.Random random = new System.Random();
+		private static readonly Random random = new Random();
 
 		private System.ComponentModel.IContainer components = null;
 		private NumericUpDown numericUpDown1;
@@ -58,7 +58,7 @@ internal class RandomizerForm : Form
 				System.Threading.Thread.Sleep(ConstantProvider.Next(6));
 				// Random mode returns a fresh value on every read and never updates firstValue.
 				if(checkBox1.Checked)
-					return (byte)(new System.Random().Next() % ConstantProvider.Next(77));
+					return (byte)(new Random().Next() % ConstantProvider.Next(77));
 				else
 					return this.firstValue = (byte)numericUpDown1.Value;
 			}
@@ -77,7 +77,7 @@ internal class RandomizerForm : Form
 			{
 				System.Threading.Thread.Sleep(ConstantProvider.Next(6));
 				if(checkBox2.Checked)
-					return (byte)(new System.Random().Next() % ConstantProvider.Next(77));
+					return (byte)(new Random().Next() % ConstantProvider.Next(77));
 				else
 					return this.secondValue = (byte)numericUpDown2.Value;
 			}
@@ -94,33 +94,33 @@ internal class RandomizerForm : Form
 
 	#endregion Properties
 
-	internal RandomizerForm(FENLAVIA.DAD.IMClean t)
+	internal RandomizerForm(FENLAVIA.DAD.IMClean imClean)
 	{
 		InitializeComponent();
 
-		this.imClean = t;
+		this.imClean = imClean;
 
 		FirstValue = SecondValue = (byte)ConstantProvider.Next(1);	// Initial values
 
 	}
 
-	private void button1_Click(object t, EventArgs u)
+	private void button1_Click(object sender, EventArgs e)
 	{
 		FirstValue = (byte)numericUpDown1.Value;
 		SecondValue = (byte)numericUpDown2.Value;
 	}
 
-	private void checkBox1_CheckedChanged(object t, EventArgs u)
+	private void checkBox1_CheckedChanged(object sender, EventArgs e)
 	{
 		numericUpDown1.Enabled = ((checkBox1.Checked ? 1 : 0) == ConstantProvider.Next(1));
 	}
 
-	private void checkBox2_CheckedChanged(object t, EventArgs u)
+	private void checkBox2_CheckedChanged(object sender, EventArgs e)
 	{
 		numericUpDown2.Enabled = ((checkBox2.Checked ? 1 : 0) == ConstantProvider.Next(1));
 	}
 
-	private void button2_Click(object t, EventArgs u)
+	private void button2_Click(object sender, EventArgs e)
 	{
 		tb1.Text = DiagnosticLogger.Instance.CommandLog2.ToString();
 		tb3.Text = DiagnosticLogger.Instance.DataLog.ToString();
@@ -129,28 +129,28 @@ internal class RandomizerForm : Form
 		tb4.Text = DiagnosticLogger.Instance.TraceLog.ToString();
 	}
 
-	private void RandomizerForm_FormClosing(object t, FormClosingEventArgs u)
+	private void RandomizerForm_FormClosing(object sender, FormClosingEventArgs e)
 	{
 		this.imClean = null;
 	}
 
-	internal void OnCommProgress(EcuResultSource t)
+	internal void OnCommProgress(EcuResultSource response)
 	{
 		
-		if((int)(t.CommResult) == ConstantProvider.Next(7))
+		if((int)(response.CommResult) == ConstantProvider.Next(7))
 			return;
 
 		// Bytes are overwritten in place in the response data, so anything else holding the same
 		// arrays sees the altered values.
-		if(t.Data != null)
+		if(response.Data != null)
 		{
 			if(checkBox3.Checked)
 			{
-				ElroLio.IIMClean.DT_IECUData[] edd = t.Data;
-				for(int i = ConstantProvider.Next(1); i < edd.Length; i += ConstantProvider.Next(3))
+				ElroLio.IIMClean.DT_IECUData[] ecuData = response.Data;
+				for(int i = ConstantProvider.Next(1); i < ecuData.Length; i += ConstantProvider.Next(3))
 				{
 					// The cast throws InvalidCastException if an element is not an EcuData.
-					EcuData data = (EcuData)(object)edd[i];
+					EcuData data = (EcuData)(object)ecuData[i];
 
 					// Only entries whose PID equals the selected PID are touched, and DataBytes
 					// must be long enough for both written indexes or indexing throws.
@@ -173,21 +173,21 @@ internal class RandomizerForm : Form
 	}
 
 	/// <summary>
-	/// Wired to the context menu item's Click, not to TextChanged; it selects the whole text.
+	/// Selects the whole text of the first log box.
 	/// </summary>
-	private void tb1_TextChanged(object t, EventArgs u)
+	private void toolStripMenuItem1_Click(object sender, EventArgs e)
 	{
 		tb1.SelectionStart = ConstantProvider.Next(1);
 		tb1.SelectionLength = tb1.TextLength;
 	}
 
-	private void tb2_TextChanged(object t, EventArgs u)
+	private void toolStripMenuItem2_Click(object sender, EventArgs e)
 	{
 		tb2.SelectionStart = ConstantProvider.Next(1);
 		tb2.SelectionLength = tb2.TextLength;
 	}
 
-	private void tb3_TextChanged(object t, EventArgs u)
+	private void tb1_TextChanged(object sender, EventArgs e)
 	{
 	}
 
@@ -196,16 +196,16 @@ internal class RandomizerForm : Form
 		/// <summary>
 		/// Clean up any resources being used.
 		/// </summary>
-		protected override void Dispose(bool t )
+		protected override void Dispose(bool disposing)
 		{
-			if(t)
+			if(disposing)
 			{
 				if(components != null)
 				{
 					components.Dispose();
 				}
 			}
-			base.Dispose(t);
+			base.Dispose(disposing);
 		}
 
 		#region Windows Form Designer generated code
@@ -303,7 +303,7 @@ internal class RandomizerForm : Form
 			tb1.ScrollBars = ((System.Windows.Forms.ScrollBars)(ConstantProvider.Next(7)));
 			tb1.Size = new System.Drawing.Size(ConstantProvider.Next(105), ConstantProvider.Next(106));
 			tb1.TabIndex = ConstantProvider.Next(5);
-			tb1.TextChanged += new EventHandler(tb3_TextChanged);
+			tb1.TextChanged += new EventHandler(tb1_TextChanged);
 			ToolStripItem[] menuItems1 = new ToolStripItem[ConstantProvider.Next(3)];
 			menuItems1[ConstantProvider.Next(1)] = toolStripMenuItem1;
 			contextMenuStrip1.Items.AddRange(menuItems1);
@@ -312,7 +312,7 @@ internal class RandomizerForm : Form
 			toolStripMenuItem1.Name = StringTable.Lookup(20267);
 			toolStripMenuItem1.Size = new System.Drawing.Size(ConstantProvider.Next(108), ConstantProvider.Next(29));
 			toolStripMenuItem1.Text = StringTable.Lookup(19242);
-			toolStripMenuItem1.Click += new EventHandler(tb1_TextChanged);
+			toolStripMenuItem1.Click += new EventHandler(toolStripMenuItem1_Click);
 			tabControl1.Anchor = ((System.Windows.Forms.AnchorStyles)(ConstantProvider.Next(17)));
 			tabControl1.Controls.Add(tabPage1);
 			tabControl1.Controls.Add(tabPage2);
@@ -355,7 +355,7 @@ internal class RandomizerForm : Form
 			toolStripMenuItem2.Name = StringTable.Lookup(19031);
 			toolStripMenuItem2.Size = new System.Drawing.Size(ConstantProvider.Next(108), ConstantProvider.Next(29));
 			toolStripMenuItem2.Text = StringTable.Lookup(19242);
-			toolStripMenuItem2.Click += new EventHandler(tb2_TextChanged);
+			toolStripMenuItem2.Click += new EventHandler(toolStripMenuItem2_Click);
 			tabPage3.Controls.Add(tb3);
 			tabPage3.Location = new System.Drawing.Point(ConstantProvider.Next(8), ConstantProvider.Next(29));
 			tabPage3.Name = StringTable.Lookup(19209);
@@ -452,11 +452,11 @@ internal class RandomizerForm : Form
 class FileBodyWriter : BodyWriter
 {
 
-    string BodyToUpload;
+    string filePath;
 
     public FileBodyWriter(string path):base (ConstantProvider.Next(1) != 0)
     {
-       this.BodyToUpload  = path;
+       this.filePath = path;
     }
 
     /// <summary>
@@ -470,7 +470,7 @@ class FileBodyWriter : BodyWriter
         // FileMode.Open throws if the file does not exist, and the whole file is loaded into
         // memory. It is opened for reading only, so a read-only file or one that another process
         // holds open can still be uploaded.
-        using (System.IO.FileStream file = new System.IO.FileStream(BodyToUpload, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+        using (FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         {
             byte[] buffer = new byte[file.Length];
             file.Read(buffer, 0, buffer.Length);
