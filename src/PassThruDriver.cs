@@ -67,19 +67,19 @@ internal class PassThruDriver
         }
     }
 
-    private uint functionPresents;
-    private string? m_sLastErrorString;
+    private uint errorCode;
+    private string? libraryPath;
 
     private uint ErrorCode
     {
-        get => functionPresents;
-        set => functionPresents = value;
+        get => errorCode;
+        set => errorCode = value;
     }
 
     internal string? LibraryPath
     {
-        get => m_sLastErrorString;
-        set => m_sLastErrorString = value;
+        get => libraryPath;
+        set => libraryPath = value;
     }
 
 
@@ -137,10 +137,8 @@ internal class PassThruDriver
     /// Replaces any loaded driver. If binding fails part way, delegates bound before the failure
     /// stay set and the rest stay cleared.
     /// </summary>
-    private uint EstablishAPI(string driverDll)
+    private uint EstablishAPI(string dllToLoad)
     {
-        string dllToLoad = driverDll;
-
         // Must run before LoadLibrary so the old handle is freed and no delegate still points into
         // it.
         UnloadLibrary();
