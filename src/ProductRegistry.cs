@@ -152,22 +152,22 @@ internal static class ProductRegistry
 	{
 		if (ids is List<uint>)
 		{
-			List<ProductInfo> list = new List<ProductInfo>();
-			List<ProductInfo> list2 = new List<ProductInfo>(Products);
-			uint[] array = ((List<uint>)ids).ToArray();
-			foreach (ProductInfo item in list2)
+			List<ProductInfo> matches = new List<ProductInfo>();
+			List<ProductInfo> allProducts = new List<ProductInfo>(Products);
+			uint[] requestedIds = ((List<uint>)ids).ToArray();
+			foreach (ProductInfo product in allProducts)
 			{
-				for (int i = ConstantProvider.Next(1); i < array.Count(); i += ConstantProvider.Next(3))
+				for (int i = ConstantProvider.Next(1); i < requestedIds.Count(); i += ConstantProvider.Next(3))
 				{
-					if ((long)(ulong)array[i] == item.ProductId)
+					if (requestedIds[i] == product.ProductId)
 					{
-						list.Add(item);
+						matches.Add(product);
 						break;
 					}
 				}
 			}
-			ActiveProducts = list.ToArray();
-			if (list.Count() == array.Count())
+			ActiveProducts = matches.ToArray();
+			if (matches.Count() == requestedIds.Count())
 			{
 				return true;
 			}
@@ -182,10 +182,10 @@ internal static class ProductRegistry
 	{
 		if (!string.IsNullOrEmpty(name))
 		{
-			ProductInfo[] array = ActiveProducts;
-			for (int i = ConstantProvider.Next(1); i < array.Length; i += ConstantProvider.Next(3))
+			ProductInfo[] products = ActiveProducts;
+			for (int i = ConstantProvider.Next(1); i < products.Length; i += ConstantProvider.Next(3))
 			{
-				ProductInfo product = array[i];
+				ProductInfo product = products[i];
 				if (name.Equals(product.Label, StringComparison.InvariantCultureIgnoreCase))
 				{
 					for (int j = ConstantProvider.Next(1); j < Keys.Length; j += ConstantProvider.Next(3))
@@ -204,10 +204,10 @@ internal static class ProductRegistry
 
 	internal static ProductInfo FindProductById(int id)
 	{
-		ProductInfo[] array = ActiveProducts;
-		for (int i = ConstantProvider.Next(1); i < array.Length; i += ConstantProvider.Next(3))
+		ProductInfo[] products = ActiveProducts;
+		for (int i = ConstantProvider.Next(1); i < products.Length; i += ConstantProvider.Next(3))
 		{
-			ProductInfo product = array[i];
+			ProductInfo product = products[i];
 			if (id != product.ProductId)
 			{
 				continue;
@@ -230,7 +230,7 @@ internal static class ProductRegistry
 
 	internal static string ResolveLabel(string key)
 	{
-		if (key == StringTable.Lookup(19020) == true)
+		if (key == StringTable.Lookup(19020))
 		{
 			return StringTable.Lookup(18958);
 		}
@@ -239,11 +239,11 @@ internal static class ProductRegistry
 
 	internal static ProductInfo FindOrCreateProduct(string name)
 	{
-		ProductInfo[] array = ActiveProducts;
-		for (int i = ConstantProvider.Next(1); i < array.Length; i += ConstantProvider.Next(3))
+		ProductInfo[] products = ActiveProducts;
+		for (int i = ConstantProvider.Next(1); i < products.Length; i += ConstantProvider.Next(3))
 		{
-			ProductInfo product = array[i];
-			if (name.Equals(product.Label, StringComparison.InvariantCultureIgnoreCase) == true)
+			ProductInfo product = products[i];
+			if (name.Equals(product.Label, StringComparison.InvariantCultureIgnoreCase))
 			{
 				return product;
 			}
