@@ -681,8 +681,7 @@ namespace FENLAVIA.DAD
                     return returnValue;
                 }
 
-                var success = NoError;
-                DiagnosticLogger.Instance.LogFunctionMessageTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(1), string.Concat(success.ToString(), StringTable.Lookup(23521), DeviceBridge.BuildDefaultLabel()));
+                DiagnosticLogger.Instance.LogFunctionMessageTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(1), string.Concat(NoError.ToString(), StringTable.Lookup(23521), DeviceBridge.BuildDefaultLabel()));
 
                 returnValue = NoError;
             }
@@ -1015,13 +1014,11 @@ namespace FENLAVIA.DAD
                 DiagnosticLogger.Instance.SendNotice(StringTable.Lookup(25035), StringTable.Lookup(25254));
             }
 
-            response = new GenericResponse<DT_SelfTestRes>
+            return new GenericResponse<DT_SelfTestRes>
             {
                 Data = code != 0 ? SelfTestFailed : SelfTestPassed,
                 CommResult = NoError
             };
-
-            return response;
         }
 
         /// <summary>
