@@ -16,12 +16,12 @@ namespace FENLAVIA.DAD.Fingerprint
     {
 
         private static FingerprintCtrl minstance = null;
-        private bool sigActive = false;
+        private bool readerReady = false;
 
-        private bool SigActive
+        private bool ReaderReady
         {
-            get { return sigActive; }
-            set { sigActive = value; }
+            get { return readerReady; }
+            set { readerReady = value; }
         }
         /// <summary>
         /// Created lazily on first access with no locking.
@@ -48,7 +48,7 @@ namespace FENLAVIA.DAD.Fingerprint
 
             try
             {
-                if (!SigActive)
+                if (!ReaderReady)
                 {
                     FingerPrintCommandContainer container = new FingerPrintCommandContainer();
                     container.reqArg1 = 0;
@@ -62,7 +62,7 @@ namespace FENLAVIA.DAD.Fingerprint
 
                     // Set only after a successful probe. No shown code clears it, so each instance
                     // probes at most once after success.
-                    SigActive = true;
+                    ReaderReady = true;
                 }
 
                 // rslt is replaced, so the caller sees only the result for cmd, not the probe's.
