@@ -92,25 +92,25 @@ internal class PassThruSupport
 	{
 		add
 		{
-			StatusEventHandler tmpEvent = mOnStatusChanged;
+			StatusEventHandler current = mOnStatusChanged;
 			StatusEventHandler comparand;
 			do
 			{
-				comparand = tmpEvent;
-				StatusEventHandler value2 = (StatusEventHandler) Delegate.Combine(comparand, value);
-				tmpEvent = Interlocked.CompareExchange(ref mOnStatusChanged, value2, comparand);
-			} while (tmpEvent != comparand);
+				comparand = current;
+				StatusEventHandler updated = (StatusEventHandler) Delegate.Combine(comparand, value);
+				current = Interlocked.CompareExchange(ref mOnStatusChanged, updated, comparand);
+			} while (current != comparand);
 		}
 		remove
 		{
-			StatusEventHandler tmpEvent = mOnStatusChanged;
+			StatusEventHandler current = mOnStatusChanged;
 			StatusEventHandler comparand;
 			do
 			{
-				comparand = tmpEvent;
-				StatusEventHandler value2 = (StatusEventHandler) Delegate.Remove(comparand, value);
-				tmpEvent = Interlocked.CompareExchange(ref mOnStatusChanged, value2, comparand);
-			} while (tmpEvent != comparand);
+				comparand = current;
+				StatusEventHandler updated = (StatusEventHandler) Delegate.Remove(comparand, value);
+				current = Interlocked.CompareExchange(ref mOnStatusChanged, updated, comparand);
+			} while (current != comparand);
 		}
 	}
 
@@ -118,25 +118,25 @@ internal class PassThruSupport
 	{
 		add
 		{
-			ErrorEventHandler tmpEvent = mOnErrorOccurred;
+			ErrorEventHandler current = mOnErrorOccurred;
 			ErrorEventHandler comparand;
 			do
 			{
-				comparand = tmpEvent;
-				ErrorEventHandler value2 = (ErrorEventHandler) Delegate.Combine(comparand, value);
-				tmpEvent = Interlocked.CompareExchange(ref mOnErrorOccurred, value2, comparand);
-			} while (tmpEvent != comparand);
+				comparand = current;
+				ErrorEventHandler updated = (ErrorEventHandler) Delegate.Combine(comparand, value);
+				current = Interlocked.CompareExchange(ref mOnErrorOccurred, updated, comparand);
+			} while (current != comparand);
 		}
 		remove
 		{
-			ErrorEventHandler tmpEvent = mOnErrorOccurred;
+			ErrorEventHandler current = mOnErrorOccurred;
 			ErrorEventHandler comparand;
 			do
 			{
-				comparand = tmpEvent;
-				ErrorEventHandler value2 = (ErrorEventHandler) Delegate.Remove(comparand, value);
-				tmpEvent = Interlocked.CompareExchange(ref mOnErrorOccurred, value2, comparand);
-			} while (tmpEvent != comparand);
+				comparand = current;
+				ErrorEventHandler updated = (ErrorEventHandler) Delegate.Remove(comparand, value);
+				current = Interlocked.CompareExchange(ref mOnErrorOccurred, updated, comparand);
+			} while (current != comparand);
 		}
 	}
 
