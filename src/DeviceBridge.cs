@@ -187,13 +187,13 @@ internal class DeviceBridge
             return (uint) ConstantProvider.Next(21);
         }
 
-        if (PassThruSupport.Instance.IsLoaded)
+        if (PassThruSupport.Instance.IsChannelConnected)
         {
             message = StringTable.Lookup(20337);
             return (uint) ConstantProvider.Next(21);
         }
 
-        if (PassThruSupport.Instance.HasError == false)
+        if (PassThruSupport.Instance.IsDeviceOpen == false)
         {
             message = StringTable.Lookup(20238);
             return (uint) ConstantProvider.Next(21);
@@ -218,13 +218,13 @@ internal class DeviceBridge
             return (uint) ConstantProvider.Next(21);
         }
 
-        if (PassThruSupport.Instance.IsLoaded)
+        if (PassThruSupport.Instance.IsChannelConnected)
         {
             result = StringTable.Lookup(24409);
             return (uint) ConstantProvider.Next(21);
         }
 
-        if (PassThruSupport.Instance.HasError == false)
+        if (PassThruSupport.Instance.IsDeviceOpen == false)
         {
             result = StringTable.Lookup(24371);
             return (uint) ConstantProvider.Next(21);

@@ -56,7 +56,7 @@ internal class PassThruSupport
 	internal GetFunctionTableDelegate PassThruGetFunctionTable;
 
 	private ArrayList _openChannels;
-	private bool _bDriverCtnrInit;
+	private bool _bDriverLoaded;
 	private IntPtr _hLibrary;
 	private Mutex _channelMutex;
 
@@ -66,14 +66,14 @@ internal class PassThruSupport
 	internal const string ConfigApplicationValue = "ConfigApplication";
 	internal const uint DefaultTimeout = 99u;
 
-	private bool _bHasError;
+	private bool _bDeviceOpen;
 	private uint _openDeviceId;
 	private string _deviceName;
 	private DeviceEntry _currentDevice;
 	private bool _bSupported;
 	private bool _bVerified;
 
-	private RegistryKey _h = Registry.LocalMachine;
+	private RegistryKey _localMachine = Registry.LocalMachine;
 	private string _strPreferDriverPath = String.Empty;
 
 	[DllImport("kernel32.dll", EntryPoint = "LoadLibrary")]
@@ -92,25 +92,25 @@ internal class PassThruSupport
 	{
 		add
 		{
-			StatusEventHandler tmpEvent = mOnStatusChanged;
+			StatusEventHandler current = mOnStatusChanged;
 			StatusEventHandler comparand;
 			do
 			{
-				comparand = tmpEvent;
-				StatusEventHandler value2 = (StatusEventHandler) Delegate.Combine(comparand, value);
-				tmpEvent = Interlocked.CompareExchange(ref mOnStatusChanged, value2, comparand);
-			} while (tmpEvent != comparand);
+				comparand = current;
+				StatusEventHandler updated = (StatusEventHandler) Delegate.Combine(comparand, value);
+				current = Interlocked.CompareExchange(ref mOnStatusChanged, updated, comparand);
+			} while (current != comparand);
 		}
 		remove
 		{
-			StatusEventHandler tmpEvent = mOnStatusChanged;
+			StatusEventHandler current = mOnStatusChanged;
 			StatusEventHandler comparand;
 			do
 			{
-				comparand = tmpEvent;
-				StatusEventHandler value2 = (StatusEventHandler) Delegate.Remove(comparand, value);
-				tmpEvent = Interlocked.CompareExchange(ref mOnStatusChanged, value2, comparand);
-			} while (tmpEvent != comparand);
+				comparand = current;
+				StatusEventHandler updated = (StatusEventHandler) Delegate.Remove(comparand, value);
+				current = Interlocked.CompareExchange(ref mOnStatusChanged, updated, comparand);
+			} while (current != comparand);
 		}
 	}
 
@@ -118,25 +118,25 @@ internal class PassThruSupport
 	{
 		add
 		{
-			ErrorEventHandler tmpEvent = mOnErrorOccurred;
+			ErrorEventHandler current = mOnErrorOccurred;
 			ErrorEventHandler comparand;
 			do
 			{
-				comparand = tmpEvent;
-				ErrorEventHandler value2 = (ErrorEventHandler) Delegate.Combine(comparand, value);
-				tmpEvent = Interlocked.CompareExchange(ref mOnErrorOccurred, value2, comparand);
-			} while (tmpEvent != comparand);
+				comparand = current;
+				ErrorEventHandler updated = (ErrorEventHandler) Delegate.Combine(comparand, value);
+				current = Interlocked.CompareExchange(ref mOnErrorOccurred, updated, comparand);
+			} while (current != comparand);
 		}
 		remove
 		{
-			ErrorEventHandler tmpEvent = mOnErrorOccurred;
+			ErrorEventHandler current = mOnErrorOccurred;
 			ErrorEventHandler comparand;
 			do
 			{
-				comparand = tmpEvent;
-				ErrorEventHandler value2 = (ErrorEventHandler) Delegate.Remove(comparand, value);
-				tmpEvent = Interlocked.CompareExchange(ref mOnErrorOccurred, value2, comparand);
-			} while (tmpEvent != comparand);
+				comparand = current;
+				ErrorEventHandler updated = (ErrorEventHandler) Delegate.Remove(comparand, value);
+				current = Interlocked.CompareExchange(ref mOnErrorOccurred, updated, comparand);
+			} while (current != comparand);
 		}
 	}
 
@@ -151,7 +151,7 @@ internal class PassThruSupport
 		}
 	}
 
-	internal bool IsInitialized => _bDriverCtnrInit;
+	internal bool IsInitialized => _bDriverLoaded;
 
 	internal string LastPath
 	{
@@ -190,13 +190,13 @@ internal class PassThruSupport
 		}
 	}
 
-	internal bool HasError
+	internal bool IsDeviceOpen
 	{
-		get { return _bHasError; }
-		set { _bHasError = value; }
+		get { return _bDeviceOpen; }
+		set { _bDeviceOpen = value; }
 	}
 
-	internal bool IsLoaded => _bActive;
+	internal bool IsChannelConnected => _bActive;
 	internal bool IsActive => _bActive;
 
 	private uint OpenDeviceId
@@ -302,11 +302,11 @@ internal class PassThruSupport
 
 		int ret = PassThruOpenNamed(name, ref deviceId);
 		if (ret == 0)
-			HasError = true;
+			IsDeviceOpen = true;
 		else if (ret == ConstantProvider.Next(22))
 			return ret;
 
-		if (HasError)
+		if (IsDeviceOpen)
 			TryDisconnect();
 
 		return ret;
@@ -319,7 +319,7 @@ internal class PassThruSupport
 
 		int ret = PassThruOpen(handle, ref deviceId);
 		if (ret == 0)
-			HasError = true;
+			IsDeviceOpen = true;
 
 		return ret;
 	}
@@ -336,7 +336,7 @@ internal class PassThruSupport
 				_openChannels.Remove(OpenDeviceId);
 
 			OpenDeviceId = uint.MaxValue;
-			HasError = false;
+			IsDeviceOpen = false;
 		}
 
 		if (_bActive)
@@ -457,7 +457,7 @@ internal class PassThruSupport
 		RegistryKey ptKey;
 		try
 		{
-			root = _h;
+			root = _localMachine;
 			ptKey = root.OpenSubKey(StringTable.Lookup(23050), false);
 		}
 		catch (Exception e)
@@ -487,7 +487,7 @@ internal class PassThruSupport
 		foreach (string key in keys)
 		{
 			DeviceEntry entry = new DeviceEntry();
-			entry.Version = string.Concat(ptKey.ToString(), StringTable.Lookup(23613), key);
+			entry.RegistryKeyPath = string.Concat(ptKey.ToString(), StringTable.Lookup(23613), key);
 			ReadEntry(ref entry);
 			_alAllDriversFound.Add(entry);
 		}
@@ -499,15 +499,15 @@ internal class PassThruSupport
 
 	private void ReadEntry(ref DeviceEntry entry)
 	{
-		if (entry.Version == null)
+		if (entry.RegistryKeyPath == null)
 			return;
 
-		string keyPath = entry.Version;
+		string keyPath = entry.RegistryKeyPath;
 		RegistryKey driverKey;
 		try
 		{
-			keyPath = keyPath.Replace(string.Concat(_h.ToString(), StringTable.Lookup(23609)), string.Empty);
-			driverKey = _h.OpenSubKey(keyPath);
+			keyPath = keyPath.Replace(string.Concat(_localMachine.ToString(), StringTable.Lookup(23609)), string.Empty);
+			driverKey = _localMachine.OpenSubKey(keyPath);
 		}
 		catch (Exception e)
 		{
@@ -525,24 +525,24 @@ internal class PassThruSupport
 				if (valueName == StringTable.Lookup(23940))
 					entry.Name = (string) driverKey.GetValue(valueName);
 				else if (valueName == StringTable.Lookup(24632))
-					entry.Author = (string) driverKey.GetValue(valueName);
+					entry.Manufacturer = (string) driverKey.GetValue(valueName);
 				else if (valueName == StringTable.Lookup(24590))
-					entry.Vendor = (string) driverKey.GetValue(valueName);
+					entry.LibraryPath = (string) driverKey.GetValue(valueName);
 				else if (valueName == StringTable.Lookup(24604))
 					entry.Path = (string) driverKey.GetValue(valueName) ?? string.Empty;
 			}
 
-			if (File.Exists(entry.Vendor))
+			if (File.Exists(entry.LibraryPath))
 			{
-				FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(entry.Vendor);
-				entry.Key = versionInfo?.FileVersion ?? StringTable.Lookup(25066);
-				entry.Comment = versionInfo?.ProductVersion ?? StringTable.Lookup(25066);
-				entry.IsSelected = true;
+				FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo(entry.LibraryPath);
+				entry.LibraryFileVersion = versionInfo?.FileVersion ?? StringTable.Lookup(25066);
+				entry.LibraryProductVersion = versionInfo?.ProductVersion ?? StringTable.Lookup(25066);
+				entry.LibraryExists = true;
 			}
 			else
 			{
-				entry.IsSelected = false;
-				entry.Key = entry.Comment = StringTable.Lookup(25066);
+				entry.LibraryExists = false;
+				entry.LibraryFileVersion = entry.LibraryProductVersion = StringTable.Lookup(25066);
 			}
 		}
 		catch (Exception e)
@@ -557,7 +557,7 @@ internal class PassThruSupport
 
 	internal uint SelectDevice(DeviceEntry entry)
 	{
-		if (_bDriverCtnrInit)
+		if (_bDriverLoaded)
 			return (uint) ConstantProvider.Next(128);
 
 		if (entry == null)
@@ -592,7 +592,7 @@ internal class PassThruSupport
 		J2534Session.Instance.IsValid = false;
 		UnloadLibrary();
 
-		string path = entry.Vendor;
+		string path = entry.LibraryPath;
 		if (path == null || path == string.Empty)
 			throw new ArgumentException(StringTable.Lookup(26054));
 
@@ -676,7 +676,7 @@ internal class PassThruSupport
 			J2534Session.Instance.IsReady = false;
 		}
 
-		_bDriverCtnrInit = true;
+		_bDriverLoaded = true;
 		return 0;
 	}
 
@@ -703,7 +703,7 @@ internal class PassThruSupport
 		PassThruGetVersion = null;
 		PassThruGetDeviceInfo = null;
 		PassThruGetNextDevice = null;
-		_bDriverCtnrInit = false;
+		_bDriverLoaded = false;
 		CurrentDevice = null;
 
 		if (_hLibrary != IntPtr.Zero && !FreeLibrary(_hLibrary))
@@ -740,7 +740,7 @@ internal class PassThruSupport
 		if (request == null)
 			throw CreateError(DT_Com_Result.InvalidParameter, 28332);
 
-		if (!HasError)
+		if (!IsDeviceOpen)
 			throw CreateError(DT_Com_Result.DeviceNotOpen, 28318);
 
 		ProtocolConstants.PacketType packetType = (ProtocolConstants.PacketType)request.commReq;
