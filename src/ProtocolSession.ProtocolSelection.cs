@@ -73,15 +73,15 @@ internal partial class ProtocolSession : PassThruChannelBase
             // handler is picked, Channel keeps its previous value and the zero result stands.
             if (AdapterSession.Instance.Buffer != null && AdapterSession.Instance.Buffer.Length == ConstantProvider.buv(6))
             {
-                // Each key pair maps to one handler. Two pairs select PassThruChannel2, and four
+                // Each key pair maps to one handler. Two pairs select Iso9141Channel, and four
                 // pairs sharing a first byte select ChannelSession.
                 if (AdapterSession.Instance.Buffer[ConstantProvider.buv(1)] == ConstantProvider.buv(22) && AdapterSession.Instance.Buffer[ConstantProvider.buv(3)] == ConstantProvider.buv(22))
                 {
-                    Channel = new PassThruChannel2();
+                    Channel = new Iso9141Channel();
                 }
                 else if (AdapterSession.Instance.Buffer[ConstantProvider.buv(1)] == ConstantProvider.buv(228) && AdapterSession.Instance.Buffer[ConstantProvider.buv(3)] == ConstantProvider.buv(228))
                 {
-                    Channel = new PassThruChannel2();
+                    Channel = new Iso9141Channel();
                 }
                 else if (AdapterSession.Instance.Buffer[ConstantProvider.buv(1)] == ConstantProvider.buv(223) && AdapterSession.Instance.Buffer[ConstantProvider.buv(3)] == ConstantProvider.buv(303))
                 {

@@ -32,9 +32,9 @@ internal partial class ProtocolSession : PassThruChannelBase
       {
         // Both identification bytes must match as a pair for a branch to choose its handler.
         if (J2534Session.Instance.Buffer[ConstantProvider.Next(1)] == ConstantProvider.Next(22) && J2534Session.Instance.Buffer[ConstantProvider.Next(3)] == ConstantProvider.Next(22))
-          this.Handler = (PassThruChannelBase) new PassThruChannel2();
+          this.Handler = (PassThruChannelBase) new Iso9141Channel();
         else if (J2534Session.Instance.Buffer[ConstantProvider.Next(1)] == ConstantProvider.Next(226) && J2534Session.Instance.Buffer[ConstantProvider.Next(3)] == ConstantProvider.Next(226))
-          this.Handler = (PassThruChannelBase) new PassThruChannel2();
+          this.Handler = (PassThruChannelBase) new Iso9141Channel();
         else if (J2534Session.Instance.Buffer[ConstantProvider.Next(1)] == ConstantProvider.Next(221) && J2534Session.Instance.Buffer[ConstantProvider.Next(3)] == ConstantProvider.Next(301))
           this.Handler = (PassThruChannelBase) new ChannelSession();
         else if (J2534Session.Instance.Buffer[ConstantProvider.Next(1)] == ConstantProvider.Next(221) && J2534Session.Instance.Buffer[ConstantProvider.Next(3)] == ConstantProvider.Next(193))

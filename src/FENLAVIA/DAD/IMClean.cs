@@ -2084,7 +2084,7 @@ namespace FENLAVIA.DAD
                 }
                 else if (prefix == StringTable.Lookup(27385))
                 {
-                    _channel = new PassThruChannel3();
+                    _channel = new J1850PwmChannel();
 
                     if (_channel.TryConnect())
                     {
@@ -2093,7 +2093,7 @@ namespace FENLAVIA.DAD
                 }
                 else if (prefix == StringTable.Lookup(27378))
                 {
-                    _channel = new PassThruChannel4();
+                    _channel = new J1850VpwChannel();
 
                     if (_channel.TryConnect())
                     {
@@ -2128,7 +2128,7 @@ namespace FENLAVIA.DAD
                 }
                 else if (prefix == StringTable.Lookup(27266))
                 {
-                    _channel = new PassThruChannel2();
+                    _channel = new Iso9141Channel();
 
                     if (_channel.TryConnect())
                     {
@@ -2141,7 +2141,7 @@ namespace FENLAVIA.DAD
                     // decides the next step: one code adopts the probe as the channel as is, and
                     // another starts two reconnect attempts. Any other outcome falls through to
                     // the next entry.
-                    PassThruChannelBase probe = new PassThruChannel2();
+                    PassThruChannelBase probe = new Iso9141Channel();
 
                     if (probe.TryDisconnect())
                     {

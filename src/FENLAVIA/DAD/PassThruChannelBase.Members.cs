@@ -7,7 +7,7 @@ namespace FENLAVIA.DAD;
 
 /// <summary>
 /// The channels derive from this base under two sets of names: the 001 channels (CanDriver,
-/// PassThruChannel2, PassThruSession and the 001 halves of PassThruChannel3/PassThruChannel4) use
+/// Iso9141Channel, PassThruSession and the 001 halves of J1850PwmChannel/J1850VpwChannel) use
 /// TryConnect, MapMessage, StartFilter, TxMessage and so on, the 002 channels IsReady,
 /// CreateMapping and the names of the other part of this class. Each member is declared once and
 /// its other name joins it: virtual pairs forward to each other, so a call by either name runs
@@ -51,7 +51,7 @@ internal partial class PassThruChannelBase
     internal uint ReadStatus => ConnectHandle;
 
     /// <summary>
-    /// Set by PassThruChannel2.TryDisconnect for its caller (IMClean) to choose the next step.
+    /// Set by Iso9141Channel.TryDisconnect for its caller (IMClean) to choose the next step.
     /// </summary>
     internal uint LastError { get; set; }
 
@@ -88,7 +88,7 @@ internal partial class PassThruChannelBase
     /// <summary>
     /// The connect with the flag set: CanDriver.TryConnect(true) runs OpenChannelFallback, the twin
     /// of 002 PassThruChannel.TryDisconnect, which PassThruChannel.IsReady(true) calls.
-    /// PassThruChannel2 overrides it with its probe connect.
+    /// Iso9141Channel overrides it with its probe connect.
     /// </summary>
     internal virtual bool TryDisconnect()
     {
@@ -142,9 +142,9 @@ internal partial class PassThruChannelBase
 
     /// <summary>
     /// The probe has six names: QuerySupportedPids, StartFilter (001 channels), ProbeConnection
-    /// (ChannelSession), VerifyConnection (PassThruChannel), GetDevice (PassThruChannel3) and
-    /// __nc52c5cb159fd21bc7eede5ba (PassThruChannel4). A channel overrides one of them (the merged
-    /// PassThruChannel3 and PassThruChannel4 one per part); a call by any name runs that override,
+    /// (ChannelSession), VerifyConnection (PassThruChannel), GetDevice (J1850PwmChannel) and
+    /// __nc52c5cb159fd21bc7eede5ba (J1850VpwChannel). A channel overrides one of them (the merged
+    /// J1850PwmChannel and J1850VpwChannel one per part); a call by any name runs that override,
     /// and ProbeSupportedPids runs when the channel overrides none.
     /// </summary>
     protected internal virtual uint QuerySupportedPids()

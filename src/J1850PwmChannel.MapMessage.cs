@@ -5,7 +5,7 @@ using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 using FENLAVIA.DAD.J2534.Objects;
 
-internal partial class PassThruChannel3 : PassThruChannelBase
+internal partial class J1850PwmChannel : PassThruChannelBase
 {
     internal const int DefaultProtocol = 1;
 
@@ -428,7 +428,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
     /// </summary>
     private uint ResendInterval = (uint)ConstantProvider.Next(332);
 
-    public PassThruChannel3()
+    public J1850PwmChannel()
     {
     }
 }

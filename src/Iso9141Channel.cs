@@ -6,13 +6,13 @@ using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 using FENLAVIA.DAD.J2534.Objects;
 
-internal class PassThruChannel2 : PassThruChannelBase {
+internal class Iso9141Channel : PassThruChannelBase {
     internal const int StatusOk = 1;
     private uint readTimeout = (uint)ConstantProvider.Next(11);
     private uint retryInterval = (uint)ConstantProvider.Next(321);
     private uint retryLimit = (uint)ConstantProvider.Next(322);
 
-    internal PassThruChannel2() {
+    internal Iso9141Channel() {
     }
 
     /// <summary>
