@@ -18,7 +18,7 @@ internal partial class J1850PwmChannel : PassThruChannelBase
         this.DeviceHandle = (uint)ConstantProvider.Next(1);
         this.ProtocolId = (uint)ConstantProvider.Next(6);
 
-        if (this.ExecuteWithFallback(this.DeviceHandle) != 0U)
+        if (this.ConnectAndProbe(this.DeviceHandle) != 0U)
         {
             PassThruSupport.Instance.DisconnectChannel(this.ChannelId);
             this.ChannelId = uint.MaxValue;
@@ -29,7 +29,7 @@ internal partial class J1850PwmChannel : PassThruChannelBase
         return ConstantProvider.Next(3) != 0;
     }
 
-    internal override bool TryConnect(bool t)
+    internal override bool TryConnect(bool reconnect)
     {
         return this.TryConnect();
     }
@@ -56,33 +56,33 @@ internal partial class J1850PwmChannel : PassThruChannelBase
         return this.SendAndCollect(command, new List<byte>(address), data, timeOut);
     }
 
-    internal override AutoMapping MapMessageBytesPayloads(int command, IList<byte> data, IList<byte[]> data2, uint timeOut)
+    internal override AutoMapping MapMessageBytesPayloads(int command, IList<byte> data, IList<byte[]> payloads, uint timeOut)
     {
-        return this.SendAndCollect(command, data, data2, timeOut);
+        return this.SendAndCollect(command, data, payloads, timeOut);
     }
 
     private uint ConfigureChannel(uint deviceId)
     {
         SCONFIG req = default(SCONFIG);
         SCONFIG_LIST reqlist = default(SCONFIG_LIST);
-        GCHandle hName = default(GCHandle);
+        GCHandle byteArrayHandle = default(GCHandle);
         PASSTHRU_MSG MaskMsg = new PASSTHRU_MSG(ConstantProvider.Next(70));
         PASSTHRU_MSG PatternMsg = new PASSTHRU_MSG(ConstantProvider.Next(70));
-        byte[] subTxMsg = new byte[ConstantProvider.Next(3)];
-        SBYTE_ARRAY txMsg = default(SBYTE_ARRAY);
-        uint cics = this.ChannelId;
-        IntPtr iptr1 = IntPtr.Zero;
-        IntPtr iptr2 = IntPtr.Zero;
+        byte[] byteArrayBytes = new byte[ConstantProvider.Next(3)];
+        SBYTE_ARRAY byteArray = default(SBYTE_ARRAY);
+        uint channelId = this.ChannelId;
+        IntPtr configListPtr = IntPtr.Zero;
+        IntPtr byteArrayPtr = IntPtr.Zero;
 
         try
         {
             // ChannelId is stored even when the connect fails, so TryConnect can still disconnect
             // whatever id came back.
-            uint num2 = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, deviceId, (uint)ConstantProvider.Next(331), ref cics);
-            this.ChannelId = cics;
-            if (num2 != 0U)
+            uint status = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, deviceId, (uint)ConstantProvider.Next(331), ref channelId);
+            this.ChannelId = channelId;
+            if (status != 0U)
             {
-                return num2;
+                return status;
             }
 
             req.Parameter = (uint)ConstantProvider.Next(8);
@@ -91,9 +91,9 @@ internal partial class J1850PwmChannel : PassThruChannelBase
             IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG>(req));
             Marshal.StructureToPtr<SCONFIG>(req, configPtr, ConstantProvider.Next(3) != 0);
             reqlist.ConfigPtr = configPtr;
-            iptr1 = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(reqlist));
-            Marshal.StructureToPtr<SCONFIG_LIST>(reqlist, iptr1, ConstantProvider.Next(3) != 0);
-            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), iptr1, IntPtr.Zero);
+            configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(reqlist));
+            Marshal.StructureToPtr<SCONFIG_LIST>(reqlist, configListPtr, ConstantProvider.Next(3) != 0);
+            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
 
             this.MessageFlags = (uint)ConstantProvider.Next(1);
             MaskMsg.ProtocolID = this.ProtocolId;
@@ -127,13 +127,13 @@ internal partial class J1850PwmChannel : PassThruChannelBase
             PatternMsg.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
             PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref MaskMsg, ref PatternMsg, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
 
-            subTxMsg[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(193);
-            txMsg.NumOfBytes = (uint)ConstantProvider.Next(3);
-            hName = GCHandle.Alloc(subTxMsg, (GCHandleType)ConstantProvider.Next(7));
-            txMsg.BytePtr = hName.AddrOfPinnedObject();
-            iptr2 = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(reqlist));
-            Marshal.StructureToPtr<SBYTE_ARRAY>(txMsg, iptr2, ConstantProvider.Next(3) != 0);
-            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), iptr2, IntPtr.Zero);
+            byteArrayBytes[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(193);
+            byteArray.NumOfBytes = (uint)ConstantProvider.Next(3);
+            byteArrayHandle = GCHandle.Alloc(byteArrayBytes, (GCHandleType)ConstantProvider.Next(7));
+            byteArray.BytePtr = byteArrayHandle.AddrOfPinnedObject();
+            byteArrayPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(reqlist));
+            Marshal.StructureToPtr<SBYTE_ARRAY>(byteArray, byteArrayPtr, ConstantProvider.Next(3) != 0);
+            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), byteArrayPtr, IntPtr.Zero);
             PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
             PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
 
@@ -141,18 +141,18 @@ internal partial class J1850PwmChannel : PassThruChannelBase
             // block frees just the two list buffers.
             Marshal.FreeHGlobal(reqlist.ConfigPtr);
             reqlist.ConfigPtr = IntPtr.Zero;
-            hName.Free();
-            return num2;
+            byteArrayHandle.Free();
+            return status;
         }
         finally
         {
-            if (iptr1 != IntPtr.Zero)
+            if (configListPtr != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(iptr1);
+                Marshal.FreeHGlobal(configListPtr);
             }
-            if (iptr2 != IntPtr.Zero)
+            if (byteArrayPtr != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(iptr2);
+                Marshal.FreeHGlobal(byteArrayPtr);
             }
         }
     }
@@ -161,13 +161,13 @@ internal partial class J1850PwmChannel : PassThruChannelBase
     /// A setup failure is reported as one fixed code rather than the driver's own status. On
     /// success the result is whatever StartFilter returns.
     /// </summary>
-    internal uint ExecuteWithFallback(uint num)
+    internal uint ConnectAndProbe(uint deviceId)
     {
         uint result;
-        uint num2;
+        uint status;
 
-        num2 = this.ConfigureChannel(num);
-        if (num2 != 0U)
+        status = this.ConfigureChannel(deviceId);
+        if (status != 0U)
         {
             result = (uint)ConstantProvider.Next(22);
         }
@@ -183,17 +183,17 @@ internal partial class J1850PwmChannel : PassThruChannelBase
     /// finishes with StartFilterById. An early connect failure returns before anything is
     /// allocated.
     /// </summary>
-    internal uint ReadMessages2()
+    internal uint RepeatChannelSetup()
     {
         SCONFIG req = default(SCONFIG);
         SCONFIG_LIST reqlist = default(SCONFIG_LIST);
-        SBYTE_ARRAY txMsg = default(SBYTE_ARRAY);
+        SBYTE_ARRAY byteArray = default(SBYTE_ARRAY);
         byte[] byteList = new byte[ConstantProvider.Next(3)];
-        uint cics = this.ChannelId;
+        uint channelId = this.ChannelId;
 
         this.ProtocolId = (uint)ConstantProvider.Next(6);
-        uint result = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, this.DeviceHandle, (uint)ConstantProvider.Next(331), ref cics);
-        this.ChannelId = cics;
+        uint result = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, this.DeviceHandle, (uint)ConstantProvider.Next(331), ref channelId);
+        this.ChannelId = channelId;
         if (result != 0U)
         {
             return result;
@@ -239,12 +239,12 @@ internal partial class J1850PwmChannel : PassThruChannelBase
         PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref this.TxMessage, ref this.RxMessage, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
 
         byteList[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(193);
-        txMsg.NumOfBytes = (uint)ConstantProvider.Next(3);
+        byteArray.NumOfBytes = (uint)ConstantProvider.Next(3);
         // The array stays pinned only until the ioctl that reads it has returned.
         GCHandle gCHandle = GCHandle.Alloc(byteList, (GCHandleType)ConstantProvider.Next(7));
-        txMsg.BytePtr = gCHandle.AddrOfPinnedObject();
-        IntPtr bytesPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SBYTE_ARRAY>(txMsg));
-        Marshal.StructureToPtr<SBYTE_ARRAY>(txMsg, bytesPtr, ConstantProvider.Next(3) != 0);
+        byteArray.BytePtr = gCHandle.AddrOfPinnedObject();
+        IntPtr bytesPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SBYTE_ARRAY>(byteArray));
+        Marshal.StructureToPtr<SBYTE_ARRAY>(byteArray, bytesPtr, ConstantProvider.Next(3) != 0);
         PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), bytesPtr, IntPtr.Zero);
         gCHandle.Free();
 
@@ -266,7 +266,7 @@ internal partial class J1850PwmChannel : PassThruChannelBase
 
     internal uint WriteMessageWithTimeout(int command, IList<byte> data, uint timeOut)
     {
-        uint i = (uint)ConstantProvider.Next(3);
+        uint messageCount = (uint)ConstantProvider.Next(3);
         int count = ConstantProvider.Next(1);
         byte[] commandParams = new byte[ConstantProvider.Next(22)];
         // This ioctl is issued before every write, ahead of filling the message.
@@ -296,7 +296,7 @@ internal partial class J1850PwmChannel : PassThruChannelBase
                 commandParams[ConstantProvider.Next(8)], commandParams[ConstantProvider.Next(9)]);
         }
 
-        return (uint)this.ExecuteApi(ref i, timeOut);
+        return (uint)this.ExecuteApi(ref messageCount, timeOut);
     }
 
     /// <summary>
@@ -317,9 +317,9 @@ internal partial class J1850PwmChannel : PassThruChannelBase
     /// while the unit reports pending replies, up to maxWaitTime and a multiple of the session
     /// timeout.
     /// </summary>
-    private AutoMapping SendAndCollect(int command, IList<byte> data, IList<byte[]> data2, uint timeOut)
+    private AutoMapping SendAndCollect(int command, IList<byte> data, IList<byte[]> payloads, uint timeOut)
     {
-        data2 = this.CopyPayloads(data2);
+        payloads = this.CopyPayloads(payloads);
         uint waitTime = J2534Session.Instance.EffectiveTimeout;
         uint maxWaitTime = (uint)ConstantProvider.Next(56);
         new EcuResultSource();
@@ -335,7 +335,7 @@ internal partial class J1850PwmChannel : PassThruChannelBase
             throw new ApplicationException(StringTable.Lookup(27814));
         }
 
-        AutoMapping returnValue = new AutoMapping(data2, (byte)command, data[ConstantProvider.Next(1)]);
+        AutoMapping returnValue = new AutoMapping(payloads, (byte)command, data[ConstantProvider.Next(1)]);
         // The channel is disconnected before the first write, and a failed write returns the
         // still-empty mapping without waiting.
         this.Disconnect();
@@ -358,8 +358,8 @@ internal partial class J1850PwmChannel : PassThruChannelBase
             }
 
             // Resends happen only once elapsed time passes timesSent sampling periods, and never
-            // after ResendInterval, so a slow unit gets repeats early but none late in the wait.
-            if (totalMilliseconds > timesSent * (long)this.SamplingRate && totalMilliseconds < this.ResendInterval)
+            // after ResendWindow, so a slow unit gets repeats early but none late in the wait.
+            if (totalMilliseconds > timesSent * (long)this.ResendInterval && totalMilliseconds < this.ResendWindow)
             {
                 this.WriteMessage(command, data);
                 timesSent += ConstantProvider.Next(3);
@@ -421,12 +421,12 @@ internal partial class J1850PwmChannel : PassThruChannelBase
     /// <summary>
     /// Spacing between resends: each repeat waits one more period than the last.
     /// </summary>
-    private uint SamplingRate = (uint)ConstantProvider.Next(330);
+    private uint ResendInterval = (uint)ConstantProvider.Next(330);
 
     /// <summary>
     /// No resends are made once elapsed time passes this.
     /// </summary>
-    private uint ResendInterval = (uint)ConstantProvider.Next(332);
+    private uint ResendWindow = (uint)ConstantProvider.Next(332);
 
     public J1850PwmChannel()
     {

@@ -63,8 +63,6 @@ namespace FENLAVIA.DAD.J2534.Objects
 
         internal void SetData(byte[] data) => AllocateData(data);
 
-        internal void akz(byte[] data) => AllocateData(data);
-
         internal void FreeData()
         {
             // Resetting Data to zero means a repeat FreeData on this copy frees nothing.
