@@ -399,7 +399,7 @@ internal class ConnectionController
                 return new J2534ResultAdapter((uint)ConstantProvider.Next(87), version);
             }
 
-            var counter = DeviceBridge.RequestCounter();
+            var counter = DeviceBridge.GetProductId();
             if (counter.CommResult == default(ElroLio.IIMClean.DT_Com_Result))
             {
                 J2534Session.Instance.Mode = counter.Data;

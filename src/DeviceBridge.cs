@@ -53,14 +53,14 @@ internal class DeviceBridge
                     target[index] = J2534Session.Instance.Buffer[index];
                 }
 
-                string status_String = string.Empty;
+                string status = string.Empty;
                 if (J2534Session.Instance.Enabled)
                 {
-                    status_String = StringTable.Lookup(17880);
+                    status = StringTable.Lookup(17880);
                 }
                 else
                 {
-                    status_String = StringTable.Lookup(17827);
+                    status = StringTable.Lookup(17827);
                 }
 
                 // A zero byte gets a fixed lookup string instead of being formatted.
@@ -70,7 +70,7 @@ internal class DeviceBridge
                 string second = target[ConstantProvider.Next(3)] == 0
                     ? StringTable.Lookup(17850)
                     : target[ConstantProvider.Next(3)].ToString(StringTable.Lookup(17852));
-                return status_String + first + second;
+                return status + first + second;
             }
             case 3U:
             {
@@ -630,9 +630,9 @@ internal class DeviceBridge
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27452);
             parts[ConstantProvider.Next(5)] = J2534Session.Instance.Version;
             parts[ConstantProvider.Next(21)] = StringTable.Lookup(27452);
-            // The counter's Data is used whatever its CommResult says. On failure it is the
-            // default value set in RequestCounter.
-            parts[ConstantProvider.Next(22)] = RequestCounter().Data.ToString();
+            // The product id is used whatever its CommResult says. On failure it is the
+            // default value set in GetProductId.
+            parts[ConstantProvider.Next(22)] = GetProductId().Data.ToString();
             request = (HttpWebRequest) WebRequest.Create(new Uri(string.Concat(parts)));
         }
         else
@@ -647,7 +647,7 @@ internal class DeviceBridge
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27452);
             parts[ConstantProvider.Next(5)] = J2534Session.Instance.Version;
             parts[ConstantProvider.Next(21)] = StringTable.Lookup(27452);
-            parts[ConstantProvider.Next(22)] = RequestCounter().Data.ToString();
+            parts[ConstantProvider.Next(22)] = GetProductId().Data.ToString();
             request = (HttpWebRequest) WebRequest.Create(new Uri(string.Concat(parts)));
         }
 
@@ -843,7 +843,7 @@ internal class DeviceBridge
         return result;
     }
 
-    internal static GenericResponse<int> RequestCounter()
+    internal static GenericResponse<int> GetProductId()
     {
         if (PassThruSupport.Instance.IsInitialized)
         {

@@ -1373,7 +1373,7 @@ namespace FENLAVIA.DAD
         {
             DiagnosticLogger.Instance.LogFunctionTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(47));
 
-            var ret = DeviceBridge.RequestCounter();
+            var ret = DeviceBridge.GetProductId();
 
             DiagnosticLogger.Instance.LogFunctionMessageTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(47), ret.CommResult.ToString() + " with reading of " + ret.Data.ToString());
 
@@ -1406,7 +1406,7 @@ namespace FENLAVIA.DAD
                 }
                 else
                 {
-                    DeviceBridge.RequestCounter();
+                    DeviceBridge.GetProductId();
 
                     ret.Data = UnknownCommunicationMode;
                 }
