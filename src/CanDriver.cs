@@ -24,24 +24,22 @@ internal class CanDriver : PassThruChannelBase {
     internal override bool TryConnect() {
         return TryConnect(ConstantProvider.Next(1) != 0);
     }
-    internal override bool TryConnect(bool useFallback) {
-        // The fallback differs only in the extra DeviceHandle bits set before ConfigureChannel.
-        return useFallback ? OpenChannelFallback() : OpenChannel();
+    internal override bool TryConnect(bool extendedIds) {
+        // The extended-ID open differs only in the extra DeviceHandle bits set before ConfigureChannel.
+        return extendedIds ? OpenExtendedIdChannel() : OpenChannel();
     }
     internal override FENLAVIA.DAD.DTObjects.AutoMapping MapMessage(int mode, byte pid, uint timeout) {
-        int requestMode = mode;
         byte[] request = new byte[ConstantProvider.Next(3)];
         request[ConstantProvider.Next(1)] = pid;
-        return ExchangeMessages(requestMode, new List<byte>(request), new List<byte[]>(), timeout);
+        return ExchangeMessages(mode, new List<byte>(request), new List<byte[]>(), timeout);
     }
     internal override FENLAVIA.DAD.DTObjects.AutoMapping MapMessageBytes(int mode, IList<byte> request, uint timeout) {
         return ExchangeMessages(mode, request, new List<byte[]>(), timeout);
     }
     internal override FENLAVIA.DAD.DTObjects.AutoMapping MapMessagePayloads(int mode, byte pid, IList<byte[]> payloads, uint timeout) {
-        int requestMode = mode;
         byte[] request = new byte[ConstantProvider.Next(3)];
         request[ConstantProvider.Next(1)] = pid;
-        return ExchangeMessages(requestMode, new List<byte>(request), payloads, timeout);
+        return ExchangeMessages(mode, new List<byte>(request), payloads, timeout);
     }
     internal override FENLAVIA.DAD.DTObjects.AutoMapping MapMessageBytesPayloads(int mode, IList<byte> request, IList<byte[]> payloads, uint timeout) {
         return ExchangeMessages(mode, request, payloads, timeout);
@@ -60,11 +58,11 @@ internal class CanDriver : PassThruChannelBase {
         }
         return ConstantProvider.Next(3) != 0;
     }
-    internal bool OpenChannelFallback() {
+    internal bool OpenExtendedIdChannel() {
         DeviceHandle = (uint)ConstantProvider.Next(1);
         ProtocolId = (uint)ConstantProvider.Next(5);
         // OR-ing in the same mask that ConfigureChannel tests makes (flags & mask) == mask always
-        // true, so the fallback path always goes through ConnectExtendedIds.
+        // true, so this path always goes through ConnectExtendedIds.
         DeviceHandle |= (uint)ConstantProvider.Next(73);
         if (ConfigureChannel(DeviceHandle) == 0)
             return ConstantProvider.Next(3) != 0;
@@ -550,39 +548,39 @@ internal class CanDriver : PassThruChannelBase {
             return new FENLAVIA.DAD.DTObjects.AutoMapping();
 
         mapping = new FENLAVIA.DAD.DTObjects.AutoMapping();
-        ConnectionState[] entries = new ConnectionState[request.Count()];
+        PidEntry[] entries = new PidEntry[request.Count()];
         for (int entry = ConstantProvider.Next(1); entry < entries.Length; entry += ConstantProvider.Next(3)) {
             entries[entry] = Tables.CodeTable.GetEntry(request[entry]);
 
-            // Entries that are neither connected nor enabled are skipped but stay in the array
+            // Entries that neither need a probe nor are enabled are skipped but stay in the array
             // passed to ProcessFilterMessage.
-            if (!entries[entry].IsConnected && !entries[entry].IsEnabled)
+            if (!entries[entry].NeedsProbe && !entries[entry].IsEnabled)
                 continue;
 
             byte[] single = new byte[ConstantProvider.Next(3)];
-            single[ConstantProvider.Next(1)] = entries[entry].Level;
+            single[ConstantProvider.Next(1)] = entries[entry].Id;
             EcuResultSource result = ExchangeMessages(mode, single, payloads, timeout).BuildComResponse();
             if (result.CommResult == (ElroLio.IIMClean.DT_Com_Result)0 || (int)result.CommResult == ConstantProvider.Next(6)) {
                 if (result.Data.Length != 0) {
                     for (int item = ConstantProvider.Next(1); item < result.Data.Length; item += ConstantProvider.Next(3))
                         if (result.Data[item].Data.Length != 0 && ((EcuData)(object)result.Data[item]).CommResult == (ElroLio.IIMClean.DT_Com_Result)0) {
-                            // The length of the first successful data item is stored as Timeout. A
-                            // Timeout still at zero afterwards means no item gave usable data.
-                            entries[entry].Timeout = (byte)result.Data[item].Data.Length;
+                            // The length of the first successful data item is stored as DataLength. A
+                            // DataLength still at zero afterwards means no item gave usable data.
+                            entries[entry].DataLength = (byte)result.Data[item].Data.Length;
                             entries[entry].IsEnabled = ConstantProvider.Next(1) != 0;
                             break;
                         }
 
-                    // If the exchange succeeded but nothing set Timeout, this throws
-                    // FormatException naming the level.
-                    if (entries[entry].Timeout == 0) {
-                        byte level = entries[entry].Level;
-                        throw new System.FormatException(StringTable.Lookup(23492) + level.ToString(StringTable.Lookup(23309)));
+                    // If the exchange succeeded but nothing set DataLength, this throws
+                    // FormatException naming the id.
+                    if (entries[entry].DataLength == 0) {
+                        byte level = entries[entry].Id;
+                        throw new FormatException(StringTable.Lookup(23492) + level.ToString(StringTable.Lookup(23309)));
                     }
                 }
-            } else if (entries[entry].Timeout == 0) {
-                byte level = entries[entry].Level;
-                throw new System.FormatException(StringTable.Lookup(23492) + level.ToString(StringTable.Lookup(23309)));
+            } else if (entries[entry].DataLength == 0) {
+                byte level = entries[entry].Id;
+                throw new FormatException(StringTable.Lookup(23492) + level.ToString(StringTable.Lookup(23309)));
             }
         }
 

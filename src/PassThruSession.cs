@@ -442,18 +442,18 @@ internal class PassThruSession : PassThruChannelBase
                 return new AutoMapping();
             }
             tmpSetup = new AutoMapping();
-            ConnectionState[] states = new ConnectionState[Command.Count()];
+            PidEntry[] states = new PidEntry[Command.Count()];
             for (int i = ConstantProvider.Next(1); i < states.Length; i += ConstantProvider.Next(3))
             {
                 states[i] = Tables.CodeTable.GetEntry(Command[i]);
-                // Entries that are neither connected nor enabled are not probed and keep their
+                // Entries that neither need a probe nor are enabled are not probed and keep their
                 // table state.
-                if (!states[i].IsConnected && !states[i].IsEnabled)
+                if (!states[i].NeedsProbe && !states[i].IsEnabled)
                 {
                     continue;
                 }
                 byte[] single = new byte[ConstantProvider.Next(3)];
-                single[ConstantProvider.Next(1)] = states[i].Level;
+                single[ConstantProvider.Next(1)] = states[i].Id;
                 // Nested call with a one-byte command. It always takes the single-byte branch, so
                 // this recursion goes one level deep.
                 EcuResultSource result = ExecuteRequest(Protocol, single, mask, lengthToAccept).BuildComResponse();
@@ -466,23 +466,23 @@ internal class PassThruSession : PassThruChannelBase
                             if (result.Data[j].Data.Length != 0 && ((EcuData)(object)result.Data[j]).CommResult == default(DT_Com_Result))
                             {
                                 // The entry takes the length of the first successful data item as
-                                // its Timeout and is marked enabled.
-                                states[i].Timeout = (byte)result.Data[j].Data.Length;
+                                // its DataLength and is marked enabled.
+                                states[i].DataLength = (byte)result.Data[j].Data.Length;
                                 states[i].IsEnabled = ConstantProvider.Next(1) != 0;
                                 break;
                             }
                         }
-                        // An entry still without a Timeout after a usable reply, or after a failed
+                        // An entry still without a DataLength after a usable reply, or after a failed
                         // one, stops the whole request with FormatException.
-                        if (states[i].Timeout == 0)
+                        if (states[i].DataLength == 0)
                         {
-                            throw new FormatException(StringTable.Lookup(27197) + states[i].Level.ToString(StringTable.Lookup(27636)));
+                            throw new FormatException(StringTable.Lookup(27197) + states[i].Id.ToString(StringTable.Lookup(27636)));
                         }
                     }
                 }
-                else if (states[i].Timeout == 0)
+                else if (states[i].DataLength == 0)
                 {
-                    throw new FormatException(StringTable.Lookup(27197) + states[i].Level.ToString(StringTable.Lookup(27636)));
+                    throw new FormatException(StringTable.Lookup(27197) + states[i].Id.ToString(StringTable.Lookup(27636)));
                 }
             }
             response = SubmitPayload(Protocol, Command);

@@ -86,7 +86,7 @@ internal partial class PassThruChannelBase
     }
 
     /// <summary>
-    /// The connect with the flag set: CanDriver.TryConnect(true) runs OpenChannelFallback, the twin
+    /// The connect with the flag set: CanDriver.TryConnect(true) runs OpenExtendedIdChannel, the twin
     /// of 002 PassThruChannel.TryDisconnect, which PassThruChannel.IsReady(true) calls.
     /// Iso9141Channel overrides it with its probe connect.
     /// </summary>

@@ -32,7 +32,7 @@ namespace FENLAVIA.DAD.DTObjects
         /// tgt_ecu_data is passed by value. When it is null a local array is built from
         /// rq_target_id, which must then be non-null, and the caller's reference is not replaced.
         /// </summary>
-        internal bool ProcessFilterMessage(byte rq_target_protocol, byte[] rq_target_id, J2534.Objects.PASSTHRU_MSG rq_msg, ConnectionState[] tgt_ecu_data)
+        internal bool ProcessFilterMessage(byte rq_target_protocol, byte[] rq_target_id, J2534.Objects.PASSTHRU_MSG rq_msg, PidEntry[] tgt_ecu_data)
         {
             if (rq_msg.DataSize < (uint)ConstantProvider.Next(1))
             {
@@ -78,7 +78,7 @@ namespace FENLAVIA.DAD.DTObjects
 
             if (tgt_ecu_data == null)
             {
-                tgt_ecu_data = new ConnectionState[rq_target_id.Length];
+                tgt_ecu_data = new PidEntry[rq_target_id.Length];
                 for (int x = ConstantProvider.Next(1); x < rq_target_id.Length; x += ConstantProvider.Next(3))
                 {
                     tgt_ecu_data[x] = Tables.CodeTable.GetEntry(rq_target_id[x]);
@@ -99,12 +99,12 @@ namespace FENLAVIA.DAD.DTObjects
                         PendingCount = (ptrk - ConstantProvider.Next(3));
                     }
 
-                    // found_ecu changes only when some entry's Level equals the ECU byte, and the
+                    // found_ecu changes only when some entry's Id equals the ECU byte, and the
                     // scan stops at the first such entry.
                     bool found_ecu = (byte)ConstantProvider.Next(1) != 0;
                     for (int x = ConstantProvider.Next(1); x < tgt_ecu_data.Length; x += ConstantProvider.Next(3))
                     {
-                        if (tgt_ecu_data[x].Level == rq_msg.Data[ecu_index])
+                        if (tgt_ecu_data[x].Id == rq_msg.Data[ecu_index])
                         {
                             found_ecu = (byte)ConstantProvider.Next(3) != 0;
                             break;
@@ -127,9 +127,9 @@ namespace FENLAVIA.DAD.DTObjects
 
                         for (int x = ConstantProvider.Next(1); x < tgt_ecu_data.Length; x += ConstantProvider.Next(3))
                         {
-                            ConnectionState tmp_mapped_ecu = tgt_ecu_data[x];
+                            PidEntry tmp_mapped_ecu = tgt_ecu_data[x];
 
-                            if (ecu_found_byte == tmp_mapped_ecu.Level)
+                            if (ecu_found_byte == tmp_mapped_ecu.Id)
                             {
                                 if (tmp_mapped_ecu.IsEnabled)
                                 {
@@ -138,21 +138,21 @@ namespace FENLAVIA.DAD.DTObjects
                                     break;
                                 }
 
-                                // The matched ECU's Timeout sets the copy length. Array.Copy
+                                // The matched ECU's DataLength sets the copy length. Array.Copy
                                 // throws ArgumentException if Data holds fewer bytes than the
                                 // cursor plus that length.
-                                byte[] cleaned_data = new byte[tmp_mapped_ecu.Timeout];
+                                byte[] cleaned_data = new byte[tmp_mapped_ecu.DataLength];
                                 byte[] key_data = new byte[key_len];
                                 // The cursor is advanced inside the call, before copying. With the
                                 // cursor at c and a step k, the payload is read from c + k and the
-                                // cursor ends at c + k + Timeout.
-                                Array.Copy(rq_msg.Data, current_msg_index += ConstantProvider.Next(3), cleaned_data, ConstantProvider.Next(1), tmp_mapped_ecu.Timeout);
+                                // cursor ends at c + k + DataLength.
+                                Array.Copy(rq_msg.Data, current_msg_index += ConstantProvider.Next(3), cleaned_data, ConstantProvider.Next(1), tmp_mapped_ecu.DataLength);
                                 Array.Copy(rq_msg.Data, key_index, key_data, ConstantProvider.Next(1), key_len);
 
-                                // The ECU's Level is passed as the flags byte. The result is
+                                // The ECU's Id is passed as the flags byte. The result is
                                 // ignored, so one unrecorded reply does not stop the walk.
-                                RecordMapping(rq_target_protocol, tmp_mapped_ecu.Level, cleaned_data, key_data, rq_msg, ConstantProvider.Next(1) != 0, ConstantProvider.Next(3) != 0, ConstantProvider.Next(1) != 0);
-                                current_msg_index += tmp_mapped_ecu.Timeout;
+                                RecordMapping(rq_target_protocol, tmp_mapped_ecu.Id, cleaned_data, key_data, rq_msg, ConstantProvider.Next(1) != 0, ConstantProvider.Next(3) != 0, ConstantProvider.Next(1) != 0);
+                                current_msg_index += tmp_mapped_ecu.DataLength;
                                 handled = (byte)ConstantProvider.Next(3) != 0;
                                 break;
                             }
