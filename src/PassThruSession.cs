@@ -19,7 +19,7 @@ internal class PassThruSession : PassThruChannelBase
     /// Wait passed to every ReadMessagesUpTo call in ExecuteRequest, so it sets how often the
     /// timeout and pending checks run.
     /// </summary>
-    private uint TIME_FOR_ELM_SETUP = (uint)ConstantProvider.Next(11);
+    private uint readTimeout = (uint)ConstantProvider.Next(11);
     internal PassThruSession()
     {
         // Sized once. ConnectExtended clears it before each probe and indexes it by a byte taken
@@ -33,18 +33,18 @@ internal class PassThruSession : PassThruChannelBase
     }
 
     /// <summary>
-    /// The flag only chooses the connect path. CheckLinkRetry forces the extended-addressing bit,
-    /// CheckLinkAcknowledged leaves it clear.
+    /// The flag only chooses the connect path. OpenExtendedIdChannel forces the extended-addressing bit,
+    /// OpenStandardIdChannel leaves it clear.
     /// </summary>
-    internal override bool TryConnect(bool elm)
+    internal override bool TryConnect(bool extendedIds)
     {
-        if (elm)
+        if (extendedIds)
         {
-            return CheckLinkRetry();
+            return OpenExtendedIdChannel();
         }
         else
         {
-            return CheckLinkAcknowledged();
+            return OpenStandardIdChannel();
         }
     }
 
@@ -52,35 +52,35 @@ internal class PassThruSession : PassThruChannelBase
     /// Wraps the single request byte in a short array so it reaches the single-byte branch of
     /// ExecuteRequest, whose length test matches this array size.
     /// </summary>
-    internal override AutoMapping MapMessage(int Protocol, byte Message, uint lengthToAccept)
+    internal override AutoMapping MapMessage(int protocol, byte pid, uint timeout)
     {
-        byte[] Message1 = new byte[ConstantProvider.Next(3)];
-        Message1[ConstantProvider.Next(1)] = Message;
-        return ExecuteRequest(Protocol, new List<byte>(Message1), new List<byte[]>(), lengthToAccept);
+        byte[] request = new byte[ConstantProvider.Next(3)];
+        request[ConstantProvider.Next(1)] = pid;
+        return ExecuteRequest(protocol, new List<byte>(request), new List<byte[]>(), timeout);
     }
 
-    internal override AutoMapping MapMessageBytes(int Protocol, IList<byte> Command, uint lengthToAccept)
+    internal override AutoMapping MapMessageBytes(int protocol, IList<byte> command, uint timeout)
     {
-        return ExecuteRequest(Protocol, Command, new List<byte[]>(), lengthToAccept);
+        return ExecuteRequest(protocol, command, new List<byte[]>(), timeout);
     }
 
-    internal override AutoMapping MapMessagePayloads(int Protocol, byte Message, IList<byte[]> mask, uint lengthToAccept)
+    internal override AutoMapping MapMessagePayloads(int protocol, byte pid, IList<byte[]> payloads, uint timeout)
     {
-        byte[] Message1 = new byte[ConstantProvider.Next(3)];
-        Message1[ConstantProvider.Next(1)] = Message;
-        return ExecuteRequest(Protocol, new List<byte>(Message1), mask, lengthToAccept);
+        byte[] request = new byte[ConstantProvider.Next(3)];
+        request[ConstantProvider.Next(1)] = pid;
+        return ExecuteRequest(protocol, new List<byte>(request), payloads, timeout);
     }
 
-    internal override AutoMapping MapMessageBytesPayloads(int Protocol, IList<byte> Command, IList<byte[]> mask, uint lengthToAccept)
+    internal override AutoMapping MapMessageBytesPayloads(int protocol, IList<byte> command, IList<byte[]> payloads, uint timeout)
     {
-        return ExecuteRequest(Protocol, Command, mask, lengthToAccept);
+        return ExecuteRequest(protocol, command, payloads, timeout);
     }
 
     /// <summary>
     /// On a failed open the channel is disconnected and ChannelId reset, so a later attempt starts
     /// with no channel.
     /// </summary>
-    internal bool CheckLinkAcknowledged()
+    internal bool OpenStandardIdChannel()
     {
         DeviceHandle = (uint)ConstantProvider.Next(1);
         ProtocolId = (uint)ConstantProvider.Next(5);
@@ -93,7 +93,7 @@ internal class PassThruSession : PassThruChannelBase
         return ConstantProvider.Next(1) != 0;
     }
 
-    internal bool CheckLinkRetry()
+    internal bool OpenExtendedIdChannel()
     {
         DeviceHandle = (uint)ConstantProvider.Next(1);
         ProtocolId = (uint)ConstantProvider.Next(5);
@@ -115,70 +115,70 @@ internal class PassThruSession : PassThruChannelBase
     /// </summary>
     private uint ConnectStandard(uint flags)
     {
-        PASSTHRU_MSG MaskMsg_IO = new PASSTHRU_MSG(ConstantProvider.Next(70));
-        PASSTHRU_MSG OutputMsg_IO = new PASSTHRU_MSG(ConstantProvider.Next(70));
-        PASSTHRU_MSG InputMsg_IO = new PASSTHRU_MSG(ConstantProvider.Next(70));
-        uint tmpChannel = ChannelId;
-        uint response = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref tmpChannel);
-        ChannelId = tmpChannel;
+        PASSTHRU_MSG mask = new PASSTHRU_MSG(ConstantProvider.Next(70));
+        PASSTHRU_MSG pattern = new PASSTHRU_MSG(ConstantProvider.Next(70));
+        PASSTHRU_MSG flowControl = new PASSTHRU_MSG(ConstantProvider.Next(70));
+        uint channel = ChannelId;
+        uint response = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref channel);
+        ChannelId = channel;
         if (response != 0)
         {
             return response;
         }
         MessageFlags = (uint)ConstantProvider.Next(19);
 
-        MaskMsg_IO.ProtocolID = ProtocolId;
-        MaskMsg_IO.TxFlags = MessageFlags;
-        MaskMsg_IO.DataSize = (uint)ConstantProvider.Next(8);
-        MaskMsg_IO.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(77);
-        MaskMsg_IO.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(77);
-        MaskMsg_IO.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(77);
-        MaskMsg_IO.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(77);
+        mask.ProtocolID = ProtocolId;
+        mask.TxFlags = MessageFlags;
+        mask.DataSize = (uint)ConstantProvider.Next(8);
+        mask.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(77);
+        mask.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(77);
+        mask.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(77);
+        mask.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(77);
 
-        OutputMsg_IO.ProtocolID = ProtocolId;
-        OutputMsg_IO.TxFlags = MessageFlags;
-        OutputMsg_IO.DataSize = (uint)ConstantProvider.Next(8);
-        OutputMsg_IO.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
-        OutputMsg_IO.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(1);
-        OutputMsg_IO.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(21);
-        OutputMsg_IO.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(300);
+        pattern.ProtocolID = ProtocolId;
+        pattern.TxFlags = MessageFlags;
+        pattern.DataSize = (uint)ConstantProvider.Next(8);
+        pattern.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
+        pattern.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(1);
+        pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(21);
+        pattern.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(300);
 
-        InputMsg_IO.ProtocolID = ProtocolId;
-        InputMsg_IO.TxFlags = MessageFlags;
-        InputMsg_IO.DataSize = (uint)ConstantProvider.Next(8);
-        InputMsg_IO.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
-        InputMsg_IO.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(1);
-        InputMsg_IO.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(21);
-        InputMsg_IO.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(292);
+        flowControl.ProtocolID = ProtocolId;
+        flowControl.TxFlags = MessageFlags;
+        flowControl.DataSize = (uint)ConstantProvider.Next(8);
+        flowControl.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
+        flowControl.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(1);
+        flowControl.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(21);
+        flowControl.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(292);
 
         NativeMarshaler marshaler = new NativeMarshaler();
-        marshaler.AllocateStructure(MaskMsg_IO);
-        marshaler.AllocateStructure(OutputMsg_IO);
-        marshaler.AllocateStructure(InputMsg_IO);
+        marshaler.AllocateStructure(mask);
+        marshaler.AllocateStructure(pattern);
+        marshaler.AllocateStructure(flowControl);
 
-        SCONFIG[] IOCTL_COMMANDS = new SCONFIG[ConstantProvider.Next(7)];
-        IOCTL_COMMANDS[ConstantProvider.Next(1)].Parameter = (uint)ConstantProvider.Next(129);
-        IOCTL_COMMANDS[ConstantProvider.Next(1)].Value = (uint)ConstantProvider.Next(9);
-        IOCTL_COMMANDS[ConstantProvider.Next(3)].Parameter = (uint)ConstantProvider.Next(160);
-        IOCTL_COMMANDS[ConstantProvider.Next(3)].Value = (uint)ConstantProvider.Next(325);
-        SCONFIG_LIST tmpList = new SCONFIG_LIST();
-        tmpList.NumOfParams = (uint)ConstantProvider.Next(6);
+        SCONFIG[] config = new SCONFIG[ConstantProvider.Next(7)];
+        config[ConstantProvider.Next(1)].Parameter = (uint)ConstantProvider.Next(129);
+        config[ConstantProvider.Next(1)].Value = (uint)ConstantProvider.Next(9);
+        config[ConstantProvider.Next(3)].Parameter = (uint)ConstantProvider.Next(160);
+        config[ConstantProvider.Next(3)].Value = (uint)ConstantProvider.Next(325);
+        SCONFIG_LIST configList = new SCONFIG_LIST();
+        configList.NumOfParams = (uint)ConstantProvider.Next(6);
         // The array and the list structure are unmanaged blocks. Both are released right after the
         // ioctl call, whatever it returns.
-        tmpList.ConfigPtr = NativeMarshaler.AllocateArray(IOCTL_COMMANDS);
-        IntPtr listPtr = Marshal.AllocHGlobal(Marshal.SizeOf(tmpList));
-        Marshal.StructureToPtr(tmpList, listPtr, ConstantProvider.Next(3) != 0);
+        configList.ConfigPtr = NativeMarshaler.AllocateArray(config);
+        IntPtr listPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
+        Marshal.StructureToPtr(configList, listPtr, ConstantProvider.Next(3) != 0);
         response = (uint)PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(6), listPtr, IntPtr.Zero);
-        Marshal.FreeHGlobal(tmpList.ConfigPtr);
+        Marshal.FreeHGlobal(configList.ConfigPtr);
         Marshal.FreeHGlobal(listPtr);
 
-        // Each pass steps the same data byte in the input and output patterns. That byte, masked,
+        // Each pass steps the same data byte in the flow-control and pattern messages. That byte, masked,
         // also picks the MessageIds slot, so each filter gets its own id.
-        while (InputMsg_IO.Data[ConstantProvider.Next(7)] < ConstantProvider.Next(300) && response == 0)
+        while (flowControl.Data[ConstantProvider.Next(7)] < ConstantProvider.Next(300) && response == 0)
         {
-            response = (uint)PassThruSupport.Instance.PassThruStartMsgFilter(ChannelId, (uint)ConstantProvider.Next(7), ref MaskMsg_IO, ref OutputMsg_IO, ref InputMsg_IO, ref MessageIds[InputMsg_IO.Data[ConstantProvider.Next(7)] & ConstantProvider.Next(17)]);
-            InputMsg_IO.Data[ConstantProvider.Next(7)] += (byte)ConstantProvider.Next(3);
-            OutputMsg_IO.Data[ConstantProvider.Next(7)] += (byte)ConstantProvider.Next(3);
+            response = (uint)PassThruSupport.Instance.PassThruStartMsgFilter(ChannelId, (uint)ConstantProvider.Next(7), ref mask, ref pattern, ref flowControl, ref MessageIds[flowControl.Data[ConstantProvider.Next(7)] & ConstantProvider.Next(17)]);
+            flowControl.Data[ConstantProvider.Next(7)] += (byte)ConstantProvider.Next(3);
+            pattern.Data[ConstantProvider.Next(7)] += (byte)ConstantProvider.Next(3);
         }
         return response;
     }
@@ -189,38 +189,38 @@ internal class PassThruSession : PassThruChannelBase
     /// </summary>
     private uint ConnectExtended(uint flags)
     {
-        PASSTHRU_MSG MaskMsg_IO = new PASSTHRU_MSG(ConstantProvider.Next(70));
-        PASSTHRU_MSG OutputMsg_IO = new PASSTHRU_MSG(ConstantProvider.Next(70));
-        PASSTHRU_MSG InputMsg_IO = new PASSTHRU_MSG(ConstantProvider.Next(70));
+        PASSTHRU_MSG mask = new PASSTHRU_MSG(ConstantProvider.Next(70));
+        PASSTHRU_MSG pattern = new PASSTHRU_MSG(ConstantProvider.Next(70));
+        PASSTHRU_MSG flowControl = new PASSTHRU_MSG(ConstantProvider.Next(70));
         PASSTHRU_MSG[] received = new PASSTHRU_MSG[ConstantProvider.Next(3)];
         uint response, receivedCount;
         int responders = ConstantProvider.Next(1);
-        uint tmpChannel = ChannelId;
-        response = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, (uint)ConstantProvider.Next(5), flags, (uint)ConstantProvider.Next(326), ref tmpChannel);
-        ChannelId = tmpChannel;
+        uint channel = ChannelId;
+        response = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, (uint)ConstantProvider.Next(5), flags, (uint)ConstantProvider.Next(326), ref channel);
+        ChannelId = channel;
         if (response != 0)
         {
             return response;
         }
         MessageFlags = (uint)ConstantProvider.Next(73);
 
-        MaskMsg_IO.ProtocolID = ProtocolId;
-        MaskMsg_IO.TxFlags = MessageFlags;
-        MaskMsg_IO.DataSize = (uint)ConstantProvider.Next(8);
-        MaskMsg_IO.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(77);
-        MaskMsg_IO.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(77);
-        MaskMsg_IO.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-        MaskMsg_IO.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
+        mask.ProtocolID = ProtocolId;
+        mask.TxFlags = MessageFlags;
+        mask.DataSize = (uint)ConstantProvider.Next(8);
+        mask.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(77);
+        mask.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(77);
+        mask.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+        mask.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
 
-        OutputMsg_IO.ProtocolID = ProtocolId;
-        OutputMsg_IO.TxFlags = MessageFlags;
-        OutputMsg_IO.DataSize = (uint)ConstantProvider.Next(8);
-        OutputMsg_IO.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(45);
-        OutputMsg_IO.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(147);
-        OutputMsg_IO.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-        OutputMsg_IO.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
+        pattern.ProtocolID = ProtocolId;
+        pattern.TxFlags = MessageFlags;
+        pattern.DataSize = (uint)ConstantProvider.Next(8);
+        pattern.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(45);
+        pattern.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(147);
+        pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+        pattern.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
 
-        PassThruSupport.Instance.PassThruStartPeriodic(ChannelId, (uint)ConstantProvider.Next(3), ref MaskMsg_IO, ref OutputMsg_IO, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
+        PassThruSupport.Instance.PassThruStartPeriodic(ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
         // Clears earlier marks so only addresses that answer this probe count as responders.
         ArrayHelper.FillStrided(ref ScratchBuffer, (byte)ConstantProvider.Next(1), ScratchBuffer.Length);
         MapMessage(ConstantProvider.Next(3), (byte)ConstantProvider.Next(1));
@@ -257,53 +257,53 @@ internal class PassThruSession : PassThruChannelBase
             return (uint)ConstantProvider.Next(3);
         }
 
-        response = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref tmpChannel);
-        ChannelId = tmpChannel;
+        response = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref channel);
+        ChannelId = channel;
         if (response != 0)
         {
             return response;
         }
 
-        SCONFIG[] IOCTL_COMMANDS = new SCONFIG[ConstantProvider.Next(7)];
-        IOCTL_COMMANDS[ConstantProvider.Next(1)].Parameter = (uint)ConstantProvider.Next(24);
-        IOCTL_COMMANDS[ConstantProvider.Next(1)].Value = (uint)ConstantProvider.Next(9);
-        IOCTL_COMMANDS[ConstantProvider.Next(3)].Parameter = (uint)ConstantProvider.Next(119);
-        IOCTL_COMMANDS[ConstantProvider.Next(3)].Value = (uint)ConstantProvider.Next(9);
-        IOCTL_COMMANDS[ConstantProvider.Next(3)].Parameter = (uint)ConstantProvider.Next(160);
-        IOCTL_COMMANDS[ConstantProvider.Next(3)].Value = (uint)ConstantProvider.Next(325);
-        SCONFIG_LIST tmpList = new SCONFIG_LIST();
-        tmpList.NumOfParams = (uint)ConstantProvider.Next(7);
-        tmpList.ConfigPtr = NativeMarshaler.AllocateArray(IOCTL_COMMANDS);
-        IntPtr listPtr = Marshal.AllocHGlobal(Marshal.SizeOf(tmpList));
-        Marshal.StructureToPtr(tmpList, listPtr, ConstantProvider.Next(3) != 0);
+        SCONFIG[] config = new SCONFIG[ConstantProvider.Next(7)];
+        config[ConstantProvider.Next(1)].Parameter = (uint)ConstantProvider.Next(24);
+        config[ConstantProvider.Next(1)].Value = (uint)ConstantProvider.Next(9);
+        config[ConstantProvider.Next(3)].Parameter = (uint)ConstantProvider.Next(119);
+        config[ConstantProvider.Next(3)].Value = (uint)ConstantProvider.Next(9);
+        config[ConstantProvider.Next(3)].Parameter = (uint)ConstantProvider.Next(160);
+        config[ConstantProvider.Next(3)].Value = (uint)ConstantProvider.Next(325);
+        SCONFIG_LIST configList = new SCONFIG_LIST();
+        configList.NumOfParams = (uint)ConstantProvider.Next(7);
+        configList.ConfigPtr = NativeMarshaler.AllocateArray(config);
+        IntPtr listPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
+        Marshal.StructureToPtr(configList, listPtr, ConstantProvider.Next(3) != 0);
         response = (uint)PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(6), listPtr, IntPtr.Zero);
-        Marshal.FreeHGlobal(tmpList.ConfigPtr);
+        Marshal.FreeHGlobal(configList.ConfigPtr);
         Marshal.FreeHGlobal(listPtr);
         MessageFlags = (uint)ConstantProvider.Next(327);
 
-        MaskMsg_IO.ProtocolID = ProtocolId;
-        MaskMsg_IO.TxFlags = MessageFlags;
-        MaskMsg_IO.DataSize = (uint)ConstantProvider.Next(8);
-        MaskMsg_IO.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(77);
-        MaskMsg_IO.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(77);
-        MaskMsg_IO.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(77);
-        MaskMsg_IO.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(77);
+        mask.ProtocolID = ProtocolId;
+        mask.TxFlags = MessageFlags;
+        mask.DataSize = (uint)ConstantProvider.Next(8);
+        mask.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(77);
+        mask.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(77);
+        mask.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(77);
+        mask.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(77);
 
-        OutputMsg_IO.ProtocolID = ProtocolId;
-        OutputMsg_IO.TxFlags = MessageFlags;
-        OutputMsg_IO.DataSize = (uint)ConstantProvider.Next(8);
-        OutputMsg_IO.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(45);
-        OutputMsg_IO.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(147);
-        OutputMsg_IO.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(145);
-        OutputMsg_IO.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
+        pattern.ProtocolID = ProtocolId;
+        pattern.TxFlags = MessageFlags;
+        pattern.DataSize = (uint)ConstantProvider.Next(8);
+        pattern.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(45);
+        pattern.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(147);
+        pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(145);
+        pattern.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
 
-        InputMsg_IO.ProtocolID = ProtocolId;
-        InputMsg_IO.TxFlags = MessageFlags;
-        InputMsg_IO.DataSize = (uint)ConstantProvider.Next(8);
-        InputMsg_IO.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(45);
-        InputMsg_IO.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(147);
-        InputMsg_IO.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-        InputMsg_IO.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(145);
+        flowControl.ProtocolID = ProtocolId;
+        flowControl.TxFlags = MessageFlags;
+        flowControl.DataSize = (uint)ConstantProvider.Next(8);
+        flowControl.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(45);
+        flowControl.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(147);
+        flowControl.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+        flowControl.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(145);
 
         int address = ConstantProvider.Next(1);
         // filterIndex advances only when a filter is installed, so MessageIds fills from the start
@@ -312,11 +312,11 @@ internal class PassThruSession : PassThruChannelBase
         {
             if (ScratchBuffer[address] != 0)
             {
-                // The responding address goes into different data positions of the output and
-                // input patterns.
-                OutputMsg_IO.Data[ConstantProvider.Next(7)] = (byte)address;
-                InputMsg_IO.Data[ConstantProvider.Next(6)] = (byte)address;
-                PassThruSupport.Instance.PassThruStartMsgFilter(ChannelId, (uint)ConstantProvider.Next(7), ref MaskMsg_IO, ref OutputMsg_IO, ref InputMsg_IO, ref MessageIds[filterIndex++]);
+                // The responding address goes into different data positions of the pattern and
+                // flow-control messages.
+                pattern.Data[ConstantProvider.Next(7)] = (byte)address;
+                flowControl.Data[ConstantProvider.Next(6)] = (byte)address;
+                PassThruSupport.Instance.PassThruStartMsgFilter(ChannelId, (uint)ConstantProvider.Next(7), ref mask, ref pattern, ref flowControl, ref MessageIds[filterIndex++]);
             }
         }
         return response;
@@ -373,37 +373,37 @@ internal class PassThruSession : PassThruChannelBase
         return response;
     }
 
-    internal uint SubmitPayload(int Protocol, IList<byte> Command)
+    internal uint SubmitPayload(int protocol, IList<byte> command)
     {
-        return SendFrame(Protocol, Command, (uint)ConstantProvider.Next(11));
+        return SendFrame(protocol, command, (uint)ConstantProvider.Next(11));
     }
 
     /// <summary>
     /// Command bytes are copied into a fixed buffer, so a command longer than it throws
     /// IndexOutOfRangeException. Shorter commands leave the rest zero.
     /// </summary>
-    internal uint SendFrame(int Protocol, IList<byte> Command, uint lengthToAccept)
+    internal uint SendFrame(int protocol, IList<byte> command, uint timeout)
     {
         uint status = (uint)ConstantProvider.Next(3);
         PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
         byte[] payload = new byte[ConstantProvider.Next(22)];
         int i = ConstantProvider.Next(1);
-        for (; i < Command.Count(); i += ConstantProvider.Next(3))
+        for (; i < command.Count(); i += ConstantProvider.Next(3))
         {
-            payload[i] = Command[i];
+            payload[i] = command[i];
         }
         // The unsigned subtraction tests a small protocol range in one comparison, and values
         // below the range wrap high and fail it. Those protocols and two others use the plain
         // command length, all others a longer one.
-        if ((uint)(Protocol - ConstantProvider.Next(7)) <= (uint)ConstantProvider.Next(3) || Protocol == ConstantProvider.Next(21) || Protocol == ConstantProvider.Next(20))
+        if ((uint)(protocol - ConstantProvider.Next(7)) <= (uint)ConstantProvider.Next(3) || protocol == ConstantProvider.Next(21) || protocol == ConstantProvider.Next(20))
         {
-            FillFlowControlMessage(Command.Count, (byte)Protocol, payload[ConstantProvider.Next(1)], payload[ConstantProvider.Next(3)], payload[ConstantProvider.Next(6)], payload[ConstantProvider.Next(7)], payload[ConstantProvider.Next(8)], payload[ConstantProvider.Next(9)]);
+            FillFlowControlMessage(command.Count, (byte)protocol, payload[ConstantProvider.Next(1)], payload[ConstantProvider.Next(3)], payload[ConstantProvider.Next(6)], payload[ConstantProvider.Next(7)], payload[ConstantProvider.Next(8)], payload[ConstantProvider.Next(9)]);
         }
         else
         {
-            FillFlowControlMessage(Command.Count + ConstantProvider.Next(3), (byte)Protocol, payload[ConstantProvider.Next(1)], payload[ConstantProvider.Next(3)], payload[ConstantProvider.Next(6)], payload[ConstantProvider.Next(7)], payload[ConstantProvider.Next(8)], payload[ConstantProvider.Next(9)]);
+            FillFlowControlMessage(command.Count + ConstantProvider.Next(3), (byte)protocol, payload[ConstantProvider.Next(1)], payload[ConstantProvider.Next(3)], payload[ConstantProvider.Next(6)], payload[ConstantProvider.Next(7)], payload[ConstantProvider.Next(8)], payload[ConstantProvider.Next(9)]);
         }
-        return (uint)ExecuteApi(ref status, lengthToAccept);
+        return (uint)ExecuteApi(ref status, timeout);
     }
 
     /// <summary>
@@ -423,10 +423,10 @@ internal class PassThruSession : PassThruChannelBase
     /// That length is probed directly. Longer commands resolve each entry's state first, then are
     /// sent as one.
     /// </summary>
-    private AutoMapping ExecuteRequest(int Protocol, IList<byte> Command, IList<byte[]> mask, uint lengthToAccept)
+    private AutoMapping ExecuteRequest(int protocol, IList<byte> command, IList<byte[]> payloads, uint requestTimeout)
     {
         uint response;
-        AutoMapping tmpSetup;
+        AutoMapping mapping;
         uint received, index;
         new EcuResultSource();
         // Runs before every request, including the nested per-entry requests below.
@@ -435,17 +435,17 @@ internal class PassThruSession : PassThruChannelBase
         uint maxTimeout = (uint)ConstantProvider.Next(93);
         uint idleCount = (uint)ConstantProvider.Next(1);
 
-        if (Command.Count() != ConstantProvider.Next(3))
+        if (command.Count() != ConstantProvider.Next(3))
         {
-            if (Command.Count() <= ConstantProvider.Next(3))
+            if (command.Count() <= ConstantProvider.Next(3))
             {
                 return new AutoMapping();
             }
-            tmpSetup = new AutoMapping();
-            PidEntry[] states = new PidEntry[Command.Count()];
+            mapping = new AutoMapping();
+            PidEntry[] states = new PidEntry[command.Count()];
             for (int i = ConstantProvider.Next(1); i < states.Length; i += ConstantProvider.Next(3))
             {
-                states[i] = Tables.CodeTable.GetEntry(Command[i]);
+                states[i] = Tables.CodeTable.GetEntry(command[i]);
                 // Entries that neither need a probe nor are enabled are not probed and keep their
                 // table state.
                 if (!states[i].NeedsProbe && !states[i].IsEnabled)
@@ -456,7 +456,7 @@ internal class PassThruSession : PassThruChannelBase
                 single[ConstantProvider.Next(1)] = states[i].Id;
                 // Nested call with a one-byte command. It always takes the single-byte branch, so
                 // this recursion goes one level deep.
-                EcuResultSource result = ExecuteRequest(Protocol, single, mask, lengthToAccept).BuildComResponse();
+                EcuResultSource result = ExecuteRequest(protocol, single, payloads, requestTimeout).BuildComResponse();
                 if (result.CommResult == default(DT_Com_Result) || (int)result.CommResult == ConstantProvider.Next(6))
                 {
                     if (result.Data.Length != 0)
@@ -485,7 +485,7 @@ internal class PassThruSession : PassThruChannelBase
                     throw new FormatException(StringTable.Lookup(27197) + states[i].Id.ToString(StringTable.Lookup(27636)));
                 }
             }
-            response = SubmitPayload(Protocol, Command);
+            response = SubmitPayload(protocol, command);
             if (response == 0)
             {
                 DateTime sendTime = DateTime.Now;
@@ -493,27 +493,27 @@ internal class PassThruSession : PassThruChannelBase
                 // back once the timeout passes.
                 while (new TimeSpan(DateTime.Now.Ticks - sendTime.Ticks).TotalMilliseconds < timeout)
                 {
-                    received = ReadMessagesUpTo(TIME_FOR_ELM_SETUP);
+                    received = ReadMessagesUpTo(readTimeout);
                     for (index = (uint)ConstantProvider.Next(1); index < received; index += (uint)ConstantProvider.Next(3))
                     {
-                        tmpSetup.ProcessFilterMessage((byte)Protocol, Command.ToArray(), Messages[(int)index], states);
+                        mapping.ProcessFilterMessage((byte)protocol, command.ToArray(), Messages[(int)index], states);
                     }
-                    if (tmpSetup.MappingEnabled && tmpSetup.HasAnyEnabledMapping() && !tmpSetup.HasAnySecondaryMapping())
+                    if (mapping.MappingEnabled && mapping.HasAnyEnabledMapping() && !mapping.HasAnySecondaryMapping())
                     {
-                        return tmpSetup;
+                        return mapping;
                     }
                 }
-                return tmpSetup;
+                return mapping;
             }
             DiagnosticLogger.Instance.AppendSessionLogLine(StringTable.Lookup(27635) + response.ToString());
-            return tmpSetup;
+            return mapping;
         }
 
-        tmpSetup = new AutoMapping(mask, (byte)Protocol, Command[ConstantProvider.Next(1)]);
-        response = SubmitPayload(Protocol, Command);
+        mapping = new AutoMapping(payloads, (byte)protocol, command[ConstantProvider.Next(1)]);
+        response = SubmitPayload(protocol, command);
         if (response != 0)
         {
-            return tmpSetup;
+            return mapping;
         }
         DateTime startTime = DateTime.Now;
         DateTime lastResponse = DateTime.Now;
@@ -524,16 +524,16 @@ internal class PassThruSession : PassThruChannelBase
         {
             if (ElapsedMilliseconds(startTime) > timeout)
             {
-                return tmpSetup;
+                return mapping;
             }
-            received = ReadMessagesUpTo(TIME_FOR_ELM_SETUP);
+            received = ReadMessagesUpTo(readTimeout);
             for (index = (uint)ConstantProvider.Next(1); index < received; index += (uint)ConstantProvider.Next(3))
             {
-                tmpSetup.ParseResponse((byte)Protocol, Command[ConstantProvider.Next(1)], Messages[(int)index], ref lastResponse);
+                mapping.ParseResponse((byte)protocol, command[ConstantProvider.Next(1)], Messages[(int)index], ref lastResponse);
             }
             // While answers are pending the idle checks are skipped, so a slow unit is not taken
             // as silent.
-            if (tmpSetup.PendingCount > ConstantProvider.Next(1))
+            if (mapping.PendingCount > ConstantProvider.Next(1))
             {
                 double sinceResponse = new TimeSpan(DateTime.Now.Ticks - lastResponse.Ticks).TotalMilliseconds;
                 // Extends only while the timeout is under both a multiple of the session timeout
@@ -541,8 +541,8 @@ internal class PassThruSession : PassThruChannelBase
                 // adds a fixed amount.
                 if (timeout < (uint)(ConstantProvider.Next(7) * (int)J2534Session.Instance.EffectiveTimeout)
                     && timeout < maxTimeout
-                    && timeout - TIME_FOR_ELM_SETUP > (uint)ConstantProvider.Next(1)
-                    && sinceResponse > (uint)((int)timeout - ConstantProvider.Next(6) * (int)TIME_FOR_ELM_SETUP))
+                    && timeout - readTimeout > (uint)ConstantProvider.Next(1)
+                    && sinceResponse > (uint)((int)timeout - ConstantProvider.Next(6) * (int)readTimeout))
                 {
                     timeout += (uint)ConstantProvider.Next(203);
                 }
@@ -555,34 +555,34 @@ internal class PassThruSession : PassThruChannelBase
             else
             {
                 idleCount += (uint)ConstantProvider.Next(3);
-                if (tmpSetup.MappingEnabled)
+                if (mapping.MappingEnabled)
                 {
-                    if (tmpSetup.HasAnyEnabledMapping() && !tmpSetup.HasAnySecondaryMapping())
+                    if (mapping.HasAnyEnabledMapping() && !mapping.HasAnySecondaryMapping())
                     {
                         // One more read before returning a complete mapping picks up late frames.
                         // The mapping is logged and returned only if that read is empty.
-                        received = ReadMessagesUpTo(TIME_FOR_ELM_SETUP);
+                        received = ReadMessagesUpTo(readTimeout);
                         if (received > (uint)ConstantProvider.Next(1))
                         {
                             for (index = (uint)ConstantProvider.Next(1); index < received; index += (uint)ConstantProvider.Next(3))
                             {
-                                tmpSetup.ParseResponse((byte)Protocol, Command[ConstantProvider.Next(1)], Messages[(int)index], ref lastResponse);
+                                mapping.ParseResponse((byte)protocol, command[ConstantProvider.Next(1)], Messages[(int)index], ref lastResponse);
                             }
                         }
                         else
                         {
-                            DiagnosticLogger.Instance.AddAutoMapping(tmpSetup);
-                            return tmpSetup;
+                            DiagnosticLogger.Instance.AddAutoMapping(mapping);
+                            return mapping;
                         }
                     }
                 }
-                else if (idleCount >= (uint)ConstantProvider.Next(6) && tmpSetup.PendingCount == 0 && !tmpSetup.HasAnySecondaryMapping())
+                else if (idleCount >= (uint)ConstantProvider.Next(6) && mapping.PendingCount == 0 && !mapping.HasAnySecondaryMapping())
                 {
-                    return tmpSetup;
+                    return mapping;
                 }
             }
         }
-        return tmpSetup;
+        return mapping;
     }
 
     internal enum ChannelState : int
