@@ -51,10 +51,9 @@ internal partial class J1850VpwChannel : PassThruChannelBase
 
     internal override AutoMapping MapMessage(int service, byte identifier, uint timeout)
     {
-        int service2 = service;
-        byte[] array = new byte[ConstantProvider.Next(3)];
-        array[ConstantProvider.Next(1)] = identifier;
-        return CollectMappings(service2, new List<byte>(array), new List<byte[]>(), timeout);
+        byte[] request = new byte[ConstantProvider.Next(3)];
+        request[ConstantProvider.Next(1)] = identifier;
+        return CollectMappings(service, new List<byte>(request), new List<byte[]>(), timeout);
     }
 
     internal override AutoMapping MapMessageBytes(int service, IList<byte> request, uint timeout)
@@ -64,10 +63,9 @@ internal partial class J1850VpwChannel : PassThruChannelBase
 
     internal override AutoMapping MapMessagePayloads(int service, byte identifier, IList<byte[]> payloads, uint timeout)
     {
-        int service2 = service;
-        byte[] array = new byte[ConstantProvider.Next(3)];
-        array[ConstantProvider.Next(1)] = identifier;
-        return CollectMappings(service2, new List<byte>(array), payloads, timeout);
+        byte[] request = new byte[ConstantProvider.Next(3)];
+        request[ConstantProvider.Next(1)] = identifier;
+        return CollectMappings(service, new List<byte>(request), payloads, timeout);
     }
 
     internal override AutoMapping MapMessageBytesPayloads(int service, IList<byte> request, IList<byte[]> payloads, uint timeout)
@@ -133,21 +131,21 @@ internal partial class J1850VpwChannel : PassThruChannelBase
 
     internal uint SendPayloadTimed(int service, IList<byte> payload, uint timeout)
     {
-        uint status = (uint)ConstantProvider.Next(3);
+        uint messageCount = (uint)ConstantProvider.Next(3);
         PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
         // Payload bytes go into a fixed-size zeroed buffer, so a payload longer than the buffer
         // throws IndexOutOfRangeException and unused trailing slots stay zero.
-        byte[] array = new byte[ConstantProvider.Next(22)];
-        int num = ConstantProvider.Next(1);
-        for (; num < payload.Count(); num += ConstantProvider.Next(3))
-            array[num] = payload[num];
+        byte[] data = new byte[ConstantProvider.Next(22)];
+        int index = ConstantProvider.Next(1);
+        for (; index < payload.Count(); index += ConstantProvider.Next(3))
+            data[index] = payload[index];
         // The unsigned cast turns a two-sided range check into one compare: a service below the
         // lower bound wraps to a large value and fails it.
         if ((uint)(service - ConstantProvider.Next(7)) <= (uint)ConstantProvider.Next(3) || service == ConstantProvider.Next(21) || service == ConstantProvider.Next(20))
-            FillFlowControlMessage(payload.Count, (byte)service, array[ConstantProvider.Next(1)], array[ConstantProvider.Next(3)], array[ConstantProvider.Next(6)], array[ConstantProvider.Next(7)], array[ConstantProvider.Next(8)], array[ConstantProvider.Next(9)]);
+            FillFlowControlMessage(payload.Count, (byte)service, data[ConstantProvider.Next(1)], data[ConstantProvider.Next(3)], data[ConstantProvider.Next(6)], data[ConstantProvider.Next(7)], data[ConstantProvider.Next(8)], data[ConstantProvider.Next(9)]);
         else
-            FillFlowControlMessage(payload.Count + ConstantProvider.Next(3), (byte)service, array[ConstantProvider.Next(1)], array[ConstantProvider.Next(3)], array[ConstantProvider.Next(6)], array[ConstantProvider.Next(7)], array[ConstantProvider.Next(8)], array[ConstantProvider.Next(9)]);
-        return (uint)ExecuteApi(ref status, timeout);
+            FillFlowControlMessage(payload.Count + ConstantProvider.Next(3), (byte)service, data[ConstantProvider.Next(1)], data[ConstantProvider.Next(3)], data[ConstantProvider.Next(6)], data[ConstantProvider.Next(7)], data[ConstantProvider.Next(8)], data[ConstantProvider.Next(9)]);
+        return (uint)ExecuteApi(ref messageCount, timeout);
     }
 
     protected internal override uint StartFilter()

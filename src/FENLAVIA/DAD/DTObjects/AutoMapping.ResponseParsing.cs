@@ -43,9 +43,9 @@ namespace FENLAVIA.DAD.DTObjects
             // Matching positive responses later subtract from it.
             if (((int)rq_msg.RxStatus & ConstantProvider.Next(6)) == ConstantProvider.Next(6))
             {
-                int current_ptrk = PendingCount;
+                int pending = PendingCount;
 
-                PendingCount = (current_ptrk + ConstantProvider.Next(3));
+                PendingCount = (pending + ConstantProvider.Next(3));
                 return ConstantProvider.Next(1) != 0;
             }
 
@@ -94,9 +94,9 @@ namespace FENLAVIA.DAD.DTObjects
                     // without enough extra data leave it unchanged.
                     if (rq_msg.ExtraDataIndex > (uint)ConstantProvider.Next(48) && PendingCount > ConstantProvider.Next(1))
                     {
-                        int ptrk = PendingCount;
+                        int pending = PendingCount;
 
-                        PendingCount = (ptrk - ConstantProvider.Next(3));
+                        PendingCount = (pending - ConstantProvider.Next(3));
                     }
 
                     // found_ecu changes only when some entry's Id equals the ECU byte, and the
@@ -187,9 +187,9 @@ namespace FENLAVIA.DAD.DTObjects
 
             if (((int)rq_msg.RxStatus & ConstantProvider.Next(6)) == ConstantProvider.Next(6))
             {
-                int ptrq = PendingCount;
+                int pending = PendingCount;
 
-                PendingCount = (ptrq + ConstantProvider.Next(3));
+                PendingCount = (pending + ConstantProvider.Next(3));
                 return ConstantProvider.Next(1) != 0;
             }
 
@@ -260,18 +260,18 @@ namespace FENLAVIA.DAD.DTObjects
                     {
                         if (rq_msg.ExtraDataIndex > (uint)ConstantProvider.Next(48) && PendingCount > ConstantProvider.Next(1))
                         {
-                            int ptrq = PendingCount;
+                            int pending = PendingCount;
 
-                            PendingCount = (ptrq - ConstantProvider.Next(3));
+                            PendingCount = (pending - ConstantProvider.Next(3));
                         }
                     }
                     else if ((int)rq_msg.ProtocolID == ConstantProvider.Next(7) || (int)rq_msg.ProtocolID == ConstantProvider.Next(8))
                     {
                         if (PendingCount > ConstantProvider.Next(1))
                         {
-                            int ptrq = PendingCount;
+                            int pending = PendingCount;
 
-                            PendingCount = (ptrq - ConstantProvider.Next(3));
+                            PendingCount = (pending - ConstantProvider.Next(3));
                         }
                     }
 
