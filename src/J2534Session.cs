@@ -187,7 +187,7 @@ internal class J2534Session
         this.Product = (ElroLio.IIMClean.DT_Product)ConstantProvider.Next(49);
         this.InstallDir = string.Empty;
 
-        this.Timestamp = System.DateTime.Now;
+        this.Timestamp = DateTime.Now;
 
         this.Entries = new System.Collections.Generic.List<string>();
         this.Buffer = new byte[ConstantProvider.Next(6)];

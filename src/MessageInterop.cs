@@ -218,33 +218,33 @@ internal static class MessageInterop {
         // DataSize, ExtraDataIndex, then Data. BitConverter emits each value in the machine's byte
         // order, and offset advances by each field's actual width.
         bytes = BitConverter.GetBytes(msg.ProtocolID);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         bytes = BitConverter.GetBytes(msg.RxStatus);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         bytes = BitConverter.GetBytes(msg.TxFlags);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         bytes = BitConverter.GetBytes(msg.Timestamp);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         bytes = BitConverter.GetBytes(msg.DataSize);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         bytes = BitConverter.GetBytes(msg.ExtraDataIndex);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         // The whole Data array is appended. If it does not fit in result, Array.Copy throws
         // ArgumentException, and a null Data throws ArgumentNullException.
         bytes = msg.Data;
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         return result;
@@ -264,11 +264,11 @@ internal static class MessageInterop {
             byte[] bytes = SerializeMessage(msgs[i]);
             // Each message's slot starts at i times its own serialized length, so the slots line
             // up only while every message serializes to the same length.
-            System.Array.Copy(bytes, ConstantProvider.Next(1), result, i * bytes.Length, bytes.Length);
+            Array.Copy(bytes, ConstantProvider.Next(1), result, i * bytes.Length, bytes.Length);
         }
 
         return result;
 
     }//<--------END SerializeMessages------------------------
 
-}//<---------------END IM_cleansed--------------
+}//<---------------END MessageInterop--------------
