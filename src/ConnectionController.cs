@@ -27,11 +27,11 @@ internal class ConnectionController
     {
         get
         {
-            return J2534Session.Instance.Limit;
+            return J2534Session.Instance.MessageHandle;
         }
         set
         {
-            J2534Session.Instance.Limit = value;
+            J2534Session.Instance.MessageHandle = value;
         }
     }
 
@@ -72,18 +72,18 @@ internal class ConnectionController
     }
 
     /// <summary>
-    /// Backed by Mask, the field OpenDevice fills by ref, so a successful open sets this handle
+    /// Backed by J2534Session.SessionHandle, the field OpenDevice fills by ref, so a successful open sets this handle
     /// directly.
     /// </summary>
     internal uint SessionHandle
     {
         get
         {
-            return J2534Session.Instance.Mask;
+            return J2534Session.Instance.SessionHandle;
         }
         set
         {
-            J2534Session.Instance.Mask = value;
+            J2534Session.Instance.SessionHandle = value;
         }
     }
 
@@ -367,7 +367,7 @@ internal class ConnectionController
         if (SessionHandle == uint.MaxValue)
         {
             // OpenDevice writes the new handle into Mask, which is SessionHandle.
-            if (new J2534ResultAdapter((uint)PassThruSupport.Instance.OpenDevice(PassThruSupport.Instance.DeviceName, ref J2534Session.Instance.Mask)).ErrCode != 0)
+            if (new J2534ResultAdapter((uint)PassThruSupport.Instance.OpenDevice(PassThruSupport.Instance.DeviceName, ref J2534Session.Instance.SessionHandle)).ErrCode != 0)
             {
                 // On failure the library version text is returned as the detail. The buffer start
                 // is passed by ref so native code fills the whole array.

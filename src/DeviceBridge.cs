@@ -167,7 +167,7 @@ internal class DeviceBridge
         title = firmwareVersion.Substring(
             firmwareVersion.IndexOf(StringTable.Lookup(19664)) + ConstantProvider.Next(8),
             ConstantProvider.Next(18));
-        session.Title = title;
+        session.SerialNumber = title;
         if (keepSession == false)
         {
             ConnectionController.Instance.CloseSession();
@@ -616,17 +616,17 @@ internal class DeviceBridge
         }
 
         HttpWebRequest request;
-        // A non-empty InstallDir replaces Settings.Default.BaseURI as the start of the URI. The
+        // A non-empty ServiceAddress replaces Settings.Default.BaseURI as the start of the URI. The
         // remaining parts are the same in both branches.
-        if (J2534Session.Instance.InstallDir != string.Empty)
+        if (J2534Session.Instance.ServiceAddress != string.Empty)
         {
             string action = StringTable.Lookup(27474);
             string[] parts = new string[ConstantProvider.Next(32)];
-            parts[ConstantProvider.Next(1)] = J2534Session.Instance.InstallDir;
+            parts[ConstantProvider.Next(1)] = J2534Session.Instance.ServiceAddress;
             parts[ConstantProvider.Next(3)] = StringTable.Lookup(27452);
             parts[ConstantProvider.Next(6)] = action;
             parts[ConstantProvider.Next(7)] = StringTable.Lookup(27452);
-            parts[ConstantProvider.Next(8)] = J2534Session.Instance.Title;
+            parts[ConstantProvider.Next(8)] = J2534Session.Instance.SerialNumber;
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27452);
             parts[ConstantProvider.Next(5)] = J2534Session.Instance.Version;
             parts[ConstantProvider.Next(21)] = StringTable.Lookup(27452);
@@ -643,7 +643,7 @@ internal class DeviceBridge
             parts[ConstantProvider.Next(3)] = StringTable.Lookup(27452);
             parts[ConstantProvider.Next(6)] = action;
             parts[ConstantProvider.Next(7)] = StringTable.Lookup(27452);
-            parts[ConstantProvider.Next(8)] = J2534Session.Instance.Title;
+            parts[ConstantProvider.Next(8)] = J2534Session.Instance.SerialNumber;
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27452);
             parts[ConstantProvider.Next(5)] = J2534Session.Instance.Version;
             parts[ConstantProvider.Next(21)] = StringTable.Lookup(27452);
@@ -760,15 +760,15 @@ internal class DeviceBridge
             (DiagnosticLogger.FunctionPropertyTrace) ConstantProvider.Next(27), encoded);
 
         HttpWebRequest request;
-        if (J2534Session.Instance.InstallDir != string.Empty)
+        if (J2534Session.Instance.ServiceAddress != string.Empty)
         {
             string action = StringTable.Lookup(27754);
             string[] parts = new string[ConstantProvider.Next(21)];
-            parts[ConstantProvider.Next(1)] = J2534Session.Instance.InstallDir;
+            parts[ConstantProvider.Next(1)] = J2534Session.Instance.ServiceAddress;
             parts[ConstantProvider.Next(3)] = StringTable.Lookup(27764);
             parts[ConstantProvider.Next(6)] = action;
             parts[ConstantProvider.Next(7)] = StringTable.Lookup(27764);
-            parts[ConstantProvider.Next(8)] = J2534Session.Instance.Title;
+            parts[ConstantProvider.Next(8)] = J2534Session.Instance.SerialNumber;
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27764);
             parts[ConstantProvider.Next(5)] = Uri.EscapeDataString(encoded);
             request = (HttpWebRequest) WebRequest.Create(new Uri(string.Concat(parts)));
@@ -781,7 +781,7 @@ internal class DeviceBridge
             parts[ConstantProvider.Next(3)] = StringTable.Lookup(27764);
             parts[ConstantProvider.Next(6)] = action;
             parts[ConstantProvider.Next(7)] = StringTable.Lookup(27764);
-            parts[ConstantProvider.Next(8)] = J2534Session.Instance.Title;
+            parts[ConstantProvider.Next(8)] = J2534Session.Instance.SerialNumber;
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27764);
             parts[ConstantProvider.Next(5)] = Uri.EscapeDataString(encoded);
             request = (HttpWebRequest) WebRequest.Create(new Uri(string.Concat(parts)));

@@ -71,7 +71,7 @@ internal class J2534Session
         set { this.tags = value; } 
     }
     private string title;
-    internal string Title 
+    internal string SerialNumber 
     { 
         get { return AdapterSession.Instance.SerialNumber; }
         set { AdapterSession.Instance.SerialNumber = value; }
@@ -137,17 +137,17 @@ internal class J2534Session
         }
     }
 
-    // The buffer, the handles, Enabled and the serial in Title are stored in AdapterSession, where
+    // The buffer, the handles, Enabled and the serial in SerialNumber are stored in AdapterSession, where
     // the 002 channels, the shared PassThruChannelBase and DiagnosticLog read them (field pairs
     // matched by their reset and call sites).
-    internal ref uint Limit => ref AdapterSession.Instance.emptyHandle;
+    internal ref uint MessageHandle => ref AdapterSession.Instance.emptyHandle;
     internal ref uint Offset => ref AdapterSession.Instance.channelFlags;
     internal ref uint Length => ref AdapterSession.Instance.messageFlags;
     internal ref uint Flags => ref AdapterSession.Instance.filterId;
-    internal ref uint Mask => ref AdapterSession.Instance.lastError;
-    internal bool HasUpdate; 
+    internal ref uint SessionHandle => ref AdapterSession.Instance.lastError;
+    internal bool UseProtocolSelection; 
     internal bool HasAdmin;  
-    internal string InstallDir; 
+    internal string ServiceAddress; 
     internal uint Revision; 
     internal uint Build; 
     internal System.Collections.Generic.List<string> Entries;    
@@ -183,55 +183,55 @@ internal class J2534Session
         this.HasAdmin = ConstantProvider.Next(1) != 0;
         this.Build = (uint)ConstantProvider.Next(1);
         this.Revision = (uint)ConstantProvider.Next(1);
-        this.HasUpdate = ConstantProvider.Next(1) != 0;
+        this.UseProtocolSelection = ConstantProvider.Next(1) != 0;
         this.Product = (ElroLio.IIMClean.DT_Product)ConstantProvider.Next(49);
-        this.InstallDir = string.Empty;
+        this.ServiceAddress = string.Empty;
 
         this.Timestamp = DateTime.Now;
 
         this.Entries = new System.Collections.Generic.List<string>();
         this.Buffer = new byte[ConstantProvider.Next(6)];
-        Microsoft.Win32.RegistryKey _key = null;
+        Microsoft.Win32.RegistryKey registryKey = null;
         try
         {
             // 32-bit apps need to be informed that they're looking for 64-bit reg keys...
-            _key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Drew Technologies\J25334.MT20.GUI.Drew.IMClean", ConstantProvider.Next(1) != 0);
+            registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Drew Technologies\J25334.MT20.GUI.Drew.IMClean", ConstantProvider.Next(1) != 0);
             // OpenSubKey returns null when the key is absent, so this call then throws and the
             // catch below handles it.
-            string _appDir = (string)_key.GetValue("AppDirectory");
+            string appDir = (string)registryKey.GetValue("AppDirectory");
 
-            // A missing value leaves InstallDir as an empty string rather than null.
-            this.InstallDir = (string)_key.GetValue("IMClean_PortName") ?? string.Empty;
+            // A missing value leaves ServiceAddress as an empty string rather than null.
+            this.ServiceAddress = (string)registryKey.GetValue("IMClean_PortName") ?? string.Empty;
 
             // The (int) unbox only succeeds for a DWORD value; any other stored type throws
             // InvalidCastException, which is caught below.
-            this.HasUpdate = (uint)(int)_key.GetValue("Use_Diagnostic_Protocol_Selection", ConstantProvider.Next(1)) > (uint)ConstantProvider.Next(1);
+            this.UseProtocolSelection = (uint)(int)registryKey.GetValue("Use_Diagnostic_Protocol_Selection", ConstantProvider.Next(1)) > (uint)ConstantProvider.Next(1);
 
             // A null or nonexistent AppDirectory makes this throw, so fields assigned after this
             // point keep their defaults.
-            this.Version = System.Diagnostics.FileVersionInfo.GetVersionInfo(_appDir).FileVersion;
+            this.Version = System.Diagnostics.FileVersionInfo.GetVersionInfo(appDir).FileVersion;
 
-            _appDir = System.IO.Path.Combine(_appDir, "Log Files");
+            appDir = System.IO.Path.Combine(appDir, "Log Files");
 
-            this.Revision = (uint)(int)_key.GetValue("IMClean_PortName_DUT_RX_Ack_ms", ConstantProvider.Next(1));
-            this.HasAdmin = (uint)(int)_key.GetValue("IMClean_PortName_DUT_Debug_Log", ConstantProvider.Next(1)) > (uint)ConstantProvider.Next(1);
-            this.Build = (uint)(int)_key.GetValue("IMClean_PortName_TOOL_Tx_Ack_ms", ConstantProvider.Next(1));
-            _key.Close();
+            this.Revision = (uint)(int)registryKey.GetValue("IMClean_PortName_DUT_RX_Ack_ms", ConstantProvider.Next(1));
+            this.HasAdmin = (uint)(int)registryKey.GetValue("IMClean_PortName_DUT_Debug_Log", ConstantProvider.Next(1)) > (uint)ConstantProvider.Next(1);
+            this.Build = (uint)(int)registryKey.GetValue("IMClean_PortName_TOOL_Tx_Ack_ms", ConstantProvider.Next(1));
+            registryKey.Close();
         }
         catch (Exception ex)
         {
             // Only Version is reset on failure. Fields assigned before the throw keep the registry
             // values they already received.
             this.Version = string.Empty;
-            _key?.Close();
+            registryKey?.Close();
             DiagnosticLogger.Instance.SendErrorWithException("IMClean_PortName_Log_File_Path", "Initialize_Driver()", ex);
         }
 
         this.messages = new FENLAVIA.DAD.J2534.Objects.PASSTHRU_MSG[ConstantProvider.Next(24)];
         // The step must be positive or this loop never ends.
-        for (int _i = ConstantProvider.Next(1); _i < this.messages.Length; _i += ConstantProvider.Next(3))
+        for (int i = ConstantProvider.Next(1); i < this.messages.Length; i += ConstantProvider.Next(3))
         {
-            this.messages[_i] = new FENLAVIA.DAD.J2534.Objects.PASSTHRU_MSG(ConstantProvider.Next(70));
+            this.messages[i] = new FENLAVIA.DAD.J2534.Objects.PASSTHRU_MSG(ConstantProvider.Next(70));
         }
     }
 
@@ -242,9 +242,9 @@ internal class J2534Session
     internal ElroLio.IIMClean.DT_IGenericResponse<bool> LoadResponse()
     {
         this.messages = new FENLAVIA.DAD.J2534.Objects.PASSTHRU_MSG[ConstantProvider.Next(24)];
-        for (int _i = ConstantProvider.Next(1); _i < this.messages.Length; _i += ConstantProvider.Next(3))
+        for (int i = ConstantProvider.Next(1); i < this.messages.Length; i += ConstantProvider.Next(3))
         {
-            this.messages[_i] = new FENLAVIA.DAD.J2534.Objects.PASSTHRU_MSG(ConstantProvider.Next(70));
+            this.messages[i] = new FENLAVIA.DAD.J2534.Objects.PASSTHRU_MSG(ConstantProvider.Next(70));
         }
 
         ConnectionController.Instance.ReleaseMessageHandle();
@@ -252,7 +252,7 @@ internal class J2534Session
         this.Length = (uint)ConstantProvider.Next(1);
         this.Offset = (uint)ConstantProvider.Next(1);
         // The limit is set to the largest uint value when the state is reset.
-        this.Limit = uint.MaxValue;
+        this.MessageHandle = uint.MaxValue;
         this.Buffer = new byte[ConstantProvider.Next(6)];
         this.Flags = (uint)ConstantProvider.Next(1);
         // This goes through Instance, not this. When called on a separately constructed session,

@@ -141,7 +141,7 @@ public class IMCleanJobTests
     {
         string logs = Path.Combine(Util.GetProgramDataFolder, "Logs");
         string[] before = Directory.Exists(logs) ? Directory.GetFiles(logs, "*.dad") : new string[0];
-        J2534Session.Instance.Title = "SERIAL";
+        J2534Session.Instance.SerialNumber = "SERIAL";
         try
         {
             iMClean.GetVoltage();
@@ -156,7 +156,7 @@ public class IMCleanJobTests
         }
         finally
         {
-            J2534Session.Instance.Title = null;
+            J2534Session.Instance.SerialNumber = null;
         }
     }
 }

@@ -48,10 +48,10 @@ public class LogReportTests
         try
         {
             J2534Session.Instance.Version = "1.0";
-            J2534Session.Instance.Title = "SERIAL";
+            J2534Session.Instance.SerialNumber = "SERIAL";
             Assert.Contains(entry, LastSegmentReceived(address =>
             {
-                J2534Session.Instance.InstallDir = address;
+                J2534Session.Instance.ServiceAddress = address;
                 // The stand-in's timeout (its key, in ms) may end the wait for the reply, and the
                 // failure file then opens with the stand-in's file mode, which throws.
                 Record.Exception(() => DeviceBridge.SendLogEntry("???", "source", "text"));
@@ -67,8 +67,8 @@ public class LogReportTests
         finally
         {
             J2534Session.Instance.Version = string.Empty;
-            J2534Session.Instance.InstallDir = string.Empty;
-            J2534Session.Instance.Title = null;
+            J2534Session.Instance.ServiceAddress = string.Empty;
+            J2534Session.Instance.SerialNumber = null;
             AdapterSession.Instance.ApiVersion = string.Empty;
             AdapterSession.Instance.installPath = string.Empty;
         }

@@ -341,7 +341,7 @@ namespace FENLAVIA.DAD
             // The identity is read only when no serial is cached in Title. GetFirmwareVersion
             // fills that cache, and after it this block is skipped, so version and region stay
             // null.
-            if (string.IsNullOrEmpty(J2534Session.Instance.Title))
+            if (string.IsNullOrEmpty(J2534Session.Instance.SerialNumber))
             {
                 try
                 {
@@ -379,7 +379,7 @@ namespace FENLAVIA.DAD
                 }
 
                 DiagnosticLogger.Instance.LogFunctionStringTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(27), StringTable.Lookup(18914));
-                DeviceBridge.SendLogEntry(J2534Session.Instance.Title, version, region);
+                DeviceBridge.SendLogEntry(J2534Session.Instance.SerialNumber, version, region);
                 DiagnosticLogger.Instance.LogStringMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(6), (ProtocolConstants.StatusMapper.Phase)(uint)ConstantProvider.Next(20), StringTable.Lookup(18887));
             }
 
@@ -878,7 +878,7 @@ namespace FENLAVIA.DAD
             if (serial != string.Empty)
             {
                 // update the cache with the actual values
-                J2534Session.Instance.Title = serial;
+                J2534Session.Instance.SerialNumber = serial;
                 J2534Session.Instance.Key = version.Trim('\0');
                 J2534Session.Instance.Owner = owner.Trim('\0');
                 J2534Session.Instance.Region = region.Trim('\0');
