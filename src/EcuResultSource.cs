@@ -75,7 +75,7 @@ static class ArrayHelper
 }
 static class EmbeddedAssemblyResolver
 {
-    private static object obj;
+    private static object syncRoot;
     private static Dictionary<string, bool> nullCache;
     private static Dictionary<string, string> assemblyNames;
     private static Dictionary<string, string> symbolNames;
@@ -85,8 +85,7 @@ static class EmbeddedAssemblyResolver
     {
         // A null culture compares as an empty name, so a neutral request matches a neutral
         // assembly.
-        var cultureName = culture == null ? "" : culture.Name;
-        return cultureName;
+        return culture == null ? "" : culture.Name;
     }
 
     private static System.Reflection.Assembly FindLoadedAssembly(System.Reflection.AssemblyName requestedAssemblyName)
@@ -109,10 +108,10 @@ static class EmbeddedAssemblyResolver
     private static void CopyTo(Stream source, Stream destination)
     {
         var buffer = new byte[ConstantProvider.Next(335)];
-        int chars;
-        while ((chars = source.Read(buffer, 0, buffer.Length)) != 0)
+        int bytesRead;
+        while ((bytesRead = source.Read(buffer, 0, buffer.Length)) != 0)
         {
-            destination.Write(buffer, 0, chars);
+            destination.Write(buffer, 0, bytesRead);
         }
     }
 
@@ -124,12 +123,12 @@ static class EmbeddedAssemblyResolver
         if (resourceName.EndsWith(StringTable.Lookup(25117)))
         {
             using (var resourceStream = currentAssembly.GetManifestResourceStream(resourceName))
-            using (var gzipStream = new System.IO.Compression.DeflateStream(resourceStream, System.IO.Compression.CompressionMode.Decompress))
+            using (var deflateStream = new System.IO.Compression.DeflateStream(resourceStream, System.IO.Compression.CompressionMode.Decompress))
             {
                 // The data is copied out because both the resource stream and the deflate stream
                 // are disposed when these using blocks end.
                 var memStream = new MemoryStream();
-                CopyTo(gzipStream, memStream);
+                CopyTo(deflateStream, memStream);
 
                 // The copy leaves the position at the end; ReadStream reads from the current
                 // position, so it must be rewound.
@@ -138,8 +137,7 @@ static class EmbeddedAssemblyResolver
             }
         }
 
-        var stream = currentAssembly.GetManifestResourceStream(resourceName);
-        return stream;
+        return currentAssembly.GetManifestResourceStream(resourceName);
     }
 
     private static Stream LoadStream(Dictionary<string, string> resourceNames, string key)
@@ -198,13 +196,13 @@ static class EmbeddedAssemblyResolver
 
     public static System.Reflection.Assembly ResolveAssembly(object sender, ResolveEventArgs arg)
     {
-        var obj1 = obj;
+        var lockObject = syncRoot;
         bool lockWasTaken = false;
         // The lock guards only the cache lookup; resolution runs unlocked, so two threads may
         // resolve the same name at once.
         try
         {
-            System.Threading.Monitor.Enter(obj1, ref lockWasTaken);
+            System.Threading.Monitor.Enter(lockObject, ref lockWasTaken);
             if (nullCache.ContainsKey(arg.Name))
             {
                 return null;
@@ -212,7 +210,7 @@ static class EmbeddedAssemblyResolver
         }
         finally
         {
-            if (lockWasTaken) System.Threading.Monitor.Exit(obj1);
+            if (lockWasTaken) System.Threading.Monitor.Exit(lockObject);
         }
 
         // The already-loaded check comes first, so an assembly already in the domain is returned
@@ -227,18 +225,18 @@ static class EmbeddedAssemblyResolver
         assembly = ReadFromEmbeddedResources(assemblyNames, symbolNames, requestedAssemblyName);
         if (assembly == null)
         {
-            var obj2 = obj;
-            bool lockWasTaken2 = false;
+            var failureLockObject = syncRoot;
+            bool failureLockTaken = false;
             try
             {
-                System.Threading.Monitor.Enter(obj2, ref lockWasTaken2);
+                System.Threading.Monitor.Enter(failureLockObject, ref failureLockTaken);
                 // Records the failure so later requests for this exact name return null at the
                 // check above without searching again.
                 nullCache[arg.Name] = true;
             }
             finally
             {
-                if (lockWasTaken2) System.Threading.Monitor.Exit(obj2);
+                if (failureLockTaken) System.Threading.Monitor.Exit(failureLockObject);
             }
 
             // Falls back to a normal load only for retargetable names. The failure entry is
@@ -257,7 +255,7 @@ static class EmbeddedAssemblyResolver
     /// </summary>
     static EmbeddedAssemblyResolver()
     {
-        obj = new object();
+        syncRoot = new object();
         nullCache = new Dictionary<string, bool>();
         assemblyNames = new Dictionary<string, string>();
         assemblyNames.Add(StringTable.Lookup(25410), StringTable.Lookup(25398));
