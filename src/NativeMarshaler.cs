@@ -79,30 +79,30 @@ internal class NativeMarshaler : IDisposable
 	internal IntPtr AllocateStructure(object structure)
 	{
 		IntPtr result = default(IntPtr);
-		bool flag = ConstantProvider.Next(1) != 0;
-		IntPtr intPtr = IntPtr.Zero;
+		bool copied = ConstantProvider.Next(1) != 0;
+		IntPtr block = IntPtr.Zero;
 		try
 		{
-			intPtr = Marshal.AllocHGlobal(Marshal.SizeOf(structure));
-			Marshal.StructureToPtr(structure, intPtr, ConstantProvider.Next(1) != 0);
-			result = intPtr;
+			block = Marshal.AllocHGlobal(Marshal.SizeOf(structure));
+			Marshal.StructureToPtr(structure, block, ConstantProvider.Next(1) != 0);
+			result = block;
 			// Recorded only after the copy succeeds, so Dispose frees the block with the type it
 			// was written as.
 			allocations.Add(new AllocationRecord
 			{
-				pointer = intPtr,
+				pointer = block,
 				structureType = structure.GetType()
 			});
-			flag = ConstantProvider.Next(3) != 0;
+			copied = ConstantProvider.Next(3) != 0;
 		}
 		catch (Exception ex)
 		{
-			if (flag && intPtr != IntPtr.Zero)
+			if (copied && block != IntPtr.Zero)
 			{
-				Marshal.DestroyStructure(intPtr, structure.GetType());
+				Marshal.DestroyStructure(block, structure.GetType());
 			}
 			// Not recorded yet, so Dispose would never free it.
-			Marshal.FreeHGlobal(intPtr);
+			Marshal.FreeHGlobal(block);
 			throw ex;
 		}
 		return result;
@@ -116,28 +116,28 @@ internal class NativeMarshaler : IDisposable
 	/// <returns>Address of the pinned object.</returns>
 	internal IntPtr PinObject(object target)
 	{
-		GCHandle gCHandle = default(GCHandle);
-		bool flag = ConstantProvider.Next(1) != 0;
+		GCHandle handle = default(GCHandle);
+		bool pinned = ConstantProvider.Next(1) != 0;
 		try
 		{
 			// Pinning throws for objects that are not blittable.
-			gCHandle = GCHandle.Alloc(target, GCHandleType.Pinned);
-			pinnedHandles.Add(gCHandle);
-			flag = ConstantProvider.Next(3) != 0;
+			handle = GCHandle.Alloc(target, GCHandleType.Pinned);
+			pinnedHandles.Add(handle);
+			pinned = ConstantProvider.Next(3) != 0;
 		}
 		catch (Exception ex)
 		{
-			if (flag)
+			if (pinned)
 			{
-				if (gCHandle.IsAllocated)
+				if (handle.IsAllocated)
 				{
-					gCHandle.Free();
+					handle.Free();
 				}
 			}
 			throw ex;
 		}
 		// The address stays valid until Dispose frees the handle.
-		return gCHandle.AddrOfPinnedObject();
+		return handle.AddrOfPinnedObject();
 	}
 
 	/// <summary>
@@ -149,10 +149,10 @@ internal class NativeMarshaler : IDisposable
 	{
 		for (int i = ConstantProvider.Next(1); i < pinnedHandles.Count; i += ConstantProvider.Next(3))
 		{
-			GCHandle gCHandle = (GCHandle)pinnedHandles[i];
+			GCHandle handle = (GCHandle)pinnedHandles[i];
 			// Linear search; when nothing matches, the returned default handle has IsAllocated
 			// false.
-			if (pointer == gCHandle.AddrOfPinnedObject())
+			if (pointer == handle.AddrOfPinnedObject())
 			{
 				return (GCHandle)pinnedHandles[i];
 			}
@@ -185,10 +185,9 @@ internal class NativeMarshaler : IDisposable
 		int index = ConstantProvider.Next(1);
 		IntPtr destination = Marshal.AllocCoTaskMem(array.Length * size);
 		int offset = ConstantProvider.Next(1);
-		T[] source = array;
-		for (; index < source.Length; index += ConstantProvider.Next(3))
+		for (; index < array.Length; index += ConstantProvider.Next(3))
 		{
-			Marshal.StructureToPtr(source[index], IntPtr.Add(destination, offset), ConstantProvider.Next(1) != 0);
+			Marshal.StructureToPtr(array[index], IntPtr.Add(destination, offset), ConstantProvider.Next(1) != 0);
 			offset += size;
 		}
 		return destination;
