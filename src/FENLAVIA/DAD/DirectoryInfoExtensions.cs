@@ -8,19 +8,19 @@ namespace FENLAVIA.DAD
         /// Searches only the top directory; pass true to the other overload to include
         /// subdirectories.
         /// </summary>
-        public static int DeleteFiles(this System.IO.DirectoryInfo di, string searchPattern)
+        public static int DeleteFiles(this DirectoryInfo directory, string searchPattern)
         {
-            return DeleteFiles(di, searchPattern, false);
+            return DeleteFiles(directory, searchPattern, false);
         }
 
-        public static int DeleteFiles(this System.IO.DirectoryInfo di, string searchPattern, bool includeSubdirs)
+        public static int DeleteFiles(this DirectoryInfo directory, string searchPattern, bool includeSubdirs)
         {
             int numFilesDeleted = 0;
             // Counts files as they are deleted; if Delete throws, the exception propagates and
             // files already removed stay removed.
-            foreach (var fi in di.GetFiles(searchPattern, includeSubdirs ? System.IO.SearchOption.AllDirectories : System.IO.SearchOption.TopDirectoryOnly))
+            foreach (var file in directory.GetFiles(searchPattern, includeSubdirs ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly))
             {
-                fi.Delete();
+                file.Delete();
                 numFilesDeleted++;
             }
             return numFilesDeleted;

@@ -7,55 +7,52 @@ namespace FENLAVIA.DAD
     public static class GenericMarshal
     {
         //converts any struc to an IntPtr
-        public static IntPtr MarshalFrom<T>(T t)
+        public static IntPtr MarshalFrom<T>(T structure)
         {
-            IntPtr returnLocation = new IntPtr();
-            IntPtr p = IntPtr.Zero;
+            IntPtr block = IntPtr.Zero;
             try
             {
                 // The caller owns this block and must free it with FreeHGlobal, for example
                 // through MarshalTo.
-                p = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(T)));
+                block = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(T)));
             }
             catch (OutOfMemoryException)
             {
                 // Both failure paths return IntPtr.Zero, so callers must check for it.
-                return returnLocation;
+                return IntPtr.Zero;
             }
 
             try
             {
-                Marshal.StructureToPtr(t, p, false);
+                Marshal.StructureToPtr(structure, block, false);
             }
             catch (ArgumentException)
             {
-                Marshal.FreeHGlobal(p);
-                p = IntPtr.Zero;
-                returnLocation = p;
-                return returnLocation;
+                Marshal.FreeHGlobal(block);
+                return IntPtr.Zero;
             }
 
-            return p;
+            return block;
         }
 
         //converts any struc from an IntPtr
-        public static T MarshalTo<T>(IntPtr pOtherway)
+        public static T MarshalTo<T>(IntPtr pointer)
         {
             // The block is freed whether or not reading succeeds, so the pointer must come from
             // AllocHGlobal and is invalid afterwards.
             try
             {
-                T returnme = (T)Marshal.PtrToStructure(pOtherway, typeof(T));
-                Marshal.FreeHGlobal(pOtherway);
-                pOtherway = IntPtr.Zero;
-                return returnme;
+                T result = (T)Marshal.PtrToStructure(pointer, typeof(T));
+                Marshal.FreeHGlobal(pointer);
+                pointer = IntPtr.Zero;
+                return result;
             }
             catch (Exception ex)
             {
-                if (pOtherway != IntPtr.Zero)
+                if (pointer != IntPtr.Zero)
                 {
-                    Marshal.FreeHGlobal(pOtherway);
-                    pOtherway = IntPtr.Zero;
+                    Marshal.FreeHGlobal(pointer);
+                    pointer = IntPtr.Zero;
                 }
                 throw;
             }
