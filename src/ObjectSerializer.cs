@@ -3,7 +3,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 
 internal static class ObjectSerializer {
-	public static byte[] Serialize<T0>(T0 value)
+	public static byte[] Serialize<T>(T value)
 	{
 		byte[] result = null;
 		BinaryFormatter binaryFormatter = new BinaryFormatter();

@@ -16,15 +16,15 @@ internal partial class ProtocolSession : PassThruChannelBase
   /// </summary>
   private uint ResolveHandler(uint deviceId)
   {
-    uint num = (uint) ConstantProvider.Next(1);
-    int num1;
+    uint status = (uint) ConstantProvider.Next(1);
+    int configureFailed;
     // A zero result leads to the identification check. Any other result takes the failed-open path
     // below.
-    if ((num = this.ConfigureChannel(deviceId)) == 0U)
-      num1 = 0;
+    if ((status = this.ConfigureChannel(deviceId)) == 0U)
+      configureFailed = 0;
     else
-      num1 = 1;
-    if (num1 == 0)
+      configureFailed = 1;
+    if (configureFailed == 0)
     {
       // When the buffer is null or the wrong length, Handler keeps its previous value and the zero
       // status is returned.
@@ -49,27 +49,27 @@ internal partial class ProtocolSession : PassThruChannelBase
         {
           // An unrecognised identification clears Handler and replaces the zero status.
           this.Handler = (PassThruChannelBase) null;
-          num = (uint) ConstantProvider.Next(1);
+          status = (uint) ConstantProvider.Next(1);
         }
       }
-      return num;
+      return status;
     }
-    int num3;
+    int notEnabled;
     // The failure code depends on whether this session is already marked connected. Handler is
     // cleared either way.
     if (this.IsEnabled)
-      num3 = 0;
+      notEnabled = 0;
     else
-      num3 = 1;
-    if (num3 == 0)
+      notEnabled = 1;
+    if (notEnabled == 0)
     {
       this.Handler = (PassThruChannelBase) null;
-      num = (uint) ConstantProvider.Next(1);
-      return num;
+      status = (uint) ConstantProvider.Next(1);
+      return status;
     }
     this.Handler = (PassThruChannelBase) null;
-    num = (uint) ConstantProvider.Next(34);
-    return num;
+    status = (uint) ConstantProvider.Next(34);
+    return status;
   }
 
   internal enum ChannelStatus
