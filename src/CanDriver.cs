@@ -12,7 +12,7 @@ internal class CanDriver : PassThruChannelBase {
     internal const int DriverType = 1;
     private uint responseTimeout = (uint)ConstantProvider.Next(11);
     /// <summary>
-    /// Construtor for the IIMCleanDriver
+    /// Constructor for the CanDriver
     /// </summary>
     internal CanDriver() {
         ScratchBuffer = new byte[ConstantProvider.Next(73)];
