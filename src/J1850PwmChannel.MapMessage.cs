@@ -63,11 +63,11 @@ internal partial class J1850PwmChannel : PassThruChannelBase
 
     private uint ConfigureChannel(uint deviceId)
     {
-        SCONFIG req = default(SCONFIG);
-        SCONFIG_LIST reqlist = default(SCONFIG_LIST);
+        SCONFIG config = default(SCONFIG);
+        SCONFIG_LIST configList = default(SCONFIG_LIST);
         GCHandle byteArrayHandle = default(GCHandle);
-        PASSTHRU_MSG MaskMsg = new PASSTHRU_MSG(ConstantProvider.Next(70));
-        PASSTHRU_MSG PatternMsg = new PASSTHRU_MSG(ConstantProvider.Next(70));
+        PASSTHRU_MSG mask = new PASSTHRU_MSG(ConstantProvider.Next(70));
+        PASSTHRU_MSG pattern = new PASSTHRU_MSG(ConstantProvider.Next(70));
         byte[] byteArrayBytes = new byte[ConstantProvider.Next(3)];
         SBYTE_ARRAY byteArray = default(SBYTE_ARRAY);
         uint channelId = this.ChannelId;
@@ -85,53 +85,53 @@ internal partial class J1850PwmChannel : PassThruChannelBase
                 return status;
             }
 
-            req.Parameter = (uint)ConstantProvider.Next(8);
-            req.Value = (uint)ConstantProvider.Next(145);
-            reqlist.NumOfParams = (uint)ConstantProvider.Next(3);
-            IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG>(req));
-            Marshal.StructureToPtr<SCONFIG>(req, configPtr, ConstantProvider.Next(3) != 0);
-            reqlist.ConfigPtr = configPtr;
-            configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(reqlist));
-            Marshal.StructureToPtr<SCONFIG_LIST>(reqlist, configListPtr, ConstantProvider.Next(3) != 0);
+            config.Parameter = (uint)ConstantProvider.Next(8);
+            config.Value = (uint)ConstantProvider.Next(145);
+            configList.NumOfParams = (uint)ConstantProvider.Next(3);
+            IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG>(config));
+            Marshal.StructureToPtr<SCONFIG>(config, configPtr, ConstantProvider.Next(3) != 0);
+            configList.ConfigPtr = configPtr;
+            configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(configList));
+            Marshal.StructureToPtr<SCONFIG_LIST>(configList, configListPtr, ConstantProvider.Next(3) != 0);
             PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
 
             this.MessageFlags = (uint)ConstantProvider.Next(1);
-            MaskMsg.ProtocolID = this.ProtocolId;
-            MaskMsg.TxFlags = this.MessageFlags;
-            MaskMsg.DataSize = (uint)ConstantProvider.Next(7);
-            MaskMsg.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
-            MaskMsg.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(320);
-            MaskMsg.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-            PatternMsg.ProtocolID = this.ProtocolId;
-            PatternMsg.TxFlags = this.MessageFlags;
-            PatternMsg.DataSize = (uint)ConstantProvider.Next(7);
-            PatternMsg.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
-            PatternMsg.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(150);
-            PatternMsg.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+            mask.ProtocolID = this.ProtocolId;
+            mask.TxFlags = this.MessageFlags;
+            mask.DataSize = (uint)ConstantProvider.Next(7);
+            mask.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
+            mask.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(320);
+            mask.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+            pattern.ProtocolID = this.ProtocolId;
+            pattern.TxFlags = this.MessageFlags;
+            pattern.DataSize = (uint)ConstantProvider.Next(7);
+            pattern.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
+            pattern.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(150);
+            pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
             // Registers a mask/pattern pair and writes the returned id into a FilterIds slot. The
             // second pair below reuses the same two messages and overwrites the same header fields
             // and byte positions, then fills a different slot.
-            PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref MaskMsg, ref PatternMsg, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(1)]);
+            PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(1)]);
 
-            MaskMsg.ProtocolID = this.ProtocolId;
-            MaskMsg.TxFlags = this.MessageFlags;
-            MaskMsg.DataSize = (uint)ConstantProvider.Next(7);
-            MaskMsg.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
-            MaskMsg.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(77);
-            MaskMsg.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-            PatternMsg.ProtocolID = this.ProtocolId;
-            PatternMsg.TxFlags = this.MessageFlags;
-            PatternMsg.DataSize = (uint)ConstantProvider.Next(7);
-            PatternMsg.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
-            PatternMsg.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(145);
-            PatternMsg.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-            PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref MaskMsg, ref PatternMsg, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
+            mask.ProtocolID = this.ProtocolId;
+            mask.TxFlags = this.MessageFlags;
+            mask.DataSize = (uint)ConstantProvider.Next(7);
+            mask.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
+            mask.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(77);
+            mask.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+            pattern.ProtocolID = this.ProtocolId;
+            pattern.TxFlags = this.MessageFlags;
+            pattern.DataSize = (uint)ConstantProvider.Next(7);
+            pattern.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
+            pattern.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(145);
+            pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+            PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
 
             byteArrayBytes[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(193);
             byteArray.NumOfBytes = (uint)ConstantProvider.Next(3);
             byteArrayHandle = GCHandle.Alloc(byteArrayBytes, (GCHandleType)ConstantProvider.Next(7));
             byteArray.BytePtr = byteArrayHandle.AddrOfPinnedObject();
-            byteArrayPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(reqlist));
+            byteArrayPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(configList));
             Marshal.StructureToPtr<SBYTE_ARRAY>(byteArray, byteArrayPtr, ConstantProvider.Next(3) != 0);
             PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), byteArrayPtr, IntPtr.Zero);
             PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
@@ -139,8 +139,8 @@ internal partial class J1850PwmChannel : PassThruChannelBase
 
             // The config buffer and pinned handle are released only on this path. The finally
             // block frees just the two list buffers.
-            Marshal.FreeHGlobal(reqlist.ConfigPtr);
-            reqlist.ConfigPtr = IntPtr.Zero;
+            Marshal.FreeHGlobal(configList.ConfigPtr);
+            configList.ConfigPtr = IntPtr.Zero;
             byteArrayHandle.Free();
             return status;
         }
@@ -185,8 +185,8 @@ internal partial class J1850PwmChannel : PassThruChannelBase
     /// </summary>
     internal uint RepeatChannelSetup()
     {
-        SCONFIG req = default(SCONFIG);
-        SCONFIG_LIST reqlist = default(SCONFIG_LIST);
+        SCONFIG config = default(SCONFIG);
+        SCONFIG_LIST configList = default(SCONFIG_LIST);
         SBYTE_ARRAY byteArray = default(SBYTE_ARRAY);
         byte[] byteList = new byte[ConstantProvider.Next(3)];
         uint channelId = this.ChannelId;
@@ -199,14 +199,14 @@ internal partial class J1850PwmChannel : PassThruChannelBase
             return result;
         }
 
-        req.Parameter = (uint)ConstantProvider.Next(8);
-        req.Value = (uint)ConstantProvider.Next(145);
-        reqlist.NumOfParams = (uint)ConstantProvider.Next(3);
-        IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG>(req));
-        Marshal.StructureToPtr<SCONFIG>(req, configPtr, ConstantProvider.Next(3) != 0);
-        reqlist.ConfigPtr = configPtr;
-        IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(reqlist));
-        Marshal.StructureToPtr<SCONFIG_LIST>(reqlist, ptr, ConstantProvider.Next(3) != 0);
+        config.Parameter = (uint)ConstantProvider.Next(8);
+        config.Value = (uint)ConstantProvider.Next(145);
+        configList.NumOfParams = (uint)ConstantProvider.Next(3);
+        IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG>(config));
+        Marshal.StructureToPtr<SCONFIG>(config, configPtr, ConstantProvider.Next(3) != 0);
+        configList.ConfigPtr = configPtr;
+        IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(configList));
+        Marshal.StructureToPtr<SCONFIG_LIST>(configList, ptr, ConstantProvider.Next(3) != 0);
         PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), ptr, IntPtr.Zero);
         this.MessageFlags = (uint)ConstantProvider.Next(1);
 
@@ -250,8 +250,8 @@ internal partial class J1850PwmChannel : PassThruChannelBase
 
         PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
         PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
-        Marshal.FreeHGlobal(reqlist.ConfigPtr);
-        reqlist.ConfigPtr = IntPtr.Zero;
+        Marshal.FreeHGlobal(configList.ConfigPtr);
+        configList.ConfigPtr = IntPtr.Zero;
         Marshal.FreeHGlobal(ptr);
         Marshal.FreeHGlobal(bytesPtr);
 
