@@ -44,7 +44,7 @@ internal class ChannelSession : PassThruChannelBase
 
     /// <summary>
     /// The per-read timeout and the resend step carry the values the sibling channels give them
-    /// (J1850PwmChannel, J1850VpwChannel). initPayload, the fast and five-baud init request, has
+    /// (PassThruChannel3, PassThruChannel4). initPayload, the fast and five-baud init request, has
     /// no counterpart in any other channel and is not set here.
     /// </summary>
     internal ChannelSession()

@@ -2084,7 +2084,7 @@ namespace FENLAVIA.DAD
                 }
                 else if (prefix == StringTable.Lookup(27385))
                 {
-                    _channel = new J1850PwmChannel();
+                    _channel = new PassThruChannel3();
 
                     if (_channel.TryConnect())
                     {
@@ -2093,7 +2093,7 @@ namespace FENLAVIA.DAD
                 }
                 else if (prefix == StringTable.Lookup(27378))
                 {
-                    _channel = new J1850VpwChannel();
+                    _channel = new PassThruChannel4();
 
                     if (_channel.TryConnect())
                     {

@@ -7,7 +7,7 @@ namespace FENLAVIA.DAD;
 
 /// <summary>
 /// The channels derive from this base under two sets of names: the 001 channels (CanDriver,
-/// Iso9141Channel, PassThruSession and the 001 halves of J1850PwmChannel/J1850VpwChannel) use
+/// Iso9141Channel, PassThruSession and the 001 halves of PassThruChannel3/PassThruChannel4) use
 /// TryConnect, MapMessage, StartFilter, TxMessage and so on, the 002 channels IsReady,
 /// CreateMapping and the names of the other part of this class. Each member is declared once and
 /// its other name joins it: virtual pairs forward to each other, so a call by either name runs
@@ -142,9 +142,9 @@ internal partial class PassThruChannelBase
 
     /// <summary>
     /// The probe has six names: QuerySupportedPids, StartFilter (001 channels), ProbeConnection
-    /// (ChannelSession), VerifyConnection (PassThruChannel), GetDevice (J1850PwmChannel) and
-    /// __nc52c5cb159fd21bc7eede5ba (J1850VpwChannel). A channel overrides one of them (the merged
-    /// J1850PwmChannel and J1850VpwChannel one per part); a call by any name runs that override,
+    /// (ChannelSession), VerifyConnection (PassThruChannel), GetDevice (PassThruChannel3) and
+    /// __nc52c5cb159fd21bc7eede5ba (PassThruChannel4). A channel overrides one of them (the merged
+    /// PassThruChannel3 and PassThruChannel4 one per part); a call by any name runs that override,
     /// and ProbeSupportedPids runs when the channel overrides none.
     /// </summary>
     protected internal virtual uint QuerySupportedPids()

@@ -4,7 +4,7 @@ using System.Linq;
 using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 
-internal partial class J1850VpwChannel : PassThruChannelBase
+internal partial class PassThruChannel4 : PassThruChannelBase
 {
     internal enum ConnectionState
     {
@@ -22,7 +22,7 @@ internal partial class J1850VpwChannel : PassThruChannelBase
 
     private uint resendWindow = (uint)ConstantProvider.Next(332);
 
-    internal J1850VpwChannel()
+    internal PassThruChannel4()
     {
     }
 

@@ -7,7 +7,7 @@ using System.Linq;
 using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 
-internal partial class J1850VpwChannel : PassThruChannelBase {
+internal partial class PassThruChannel4 : PassThruChannelBase {
     internal const int ReadyFlag = 1;
 
     private uint pollTimeout = (uint)ConstantProvider.buv(11);

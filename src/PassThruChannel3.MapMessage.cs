@@ -5,7 +5,7 @@ using FENLAVIA.DAD;
 using FENLAVIA.DAD.DTObjects;
 using FENLAVIA.DAD.J2534.Objects;
 
-internal partial class J1850PwmChannel : PassThruChannelBase
+internal partial class PassThruChannel3 : PassThruChannelBase
 {
     internal const int DefaultProtocol = 1;
 
@@ -428,7 +428,7 @@ internal partial class J1850PwmChannel : PassThruChannelBase
     /// </summary>
     private uint ResendWindow = (uint)ConstantProvider.Next(332);
 
-    public J1850PwmChannel()
+    public PassThruChannel3()
     {
     }
 }

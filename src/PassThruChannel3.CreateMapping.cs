@@ -10,7 +10,7 @@ using FENLAVIA.DAD.J2534.Objects;
 /// Drives one pass-thru CAN channel. It connects, applies a configuration parameter, installs two
 /// filters and then sends requests and maps the replies into an AutoMapping.
 /// </summary>
-internal partial class J1850PwmChannel : PassThruChannelBase
+internal partial class PassThruChannel3 : PassThruChannelBase
 {
 	#region Variables
 	internal const int DefaultVersion = 1;
