@@ -53,14 +53,14 @@ internal class DeviceBridge
                     target[index] = J2534Session.Instance.Buffer[index];
                 }
 
-                string status_String = string.Empty;
+                string status = string.Empty;
                 if (J2534Session.Instance.Enabled)
                 {
-                    status_String = StringTable.Lookup(17880);
+                    status = StringTable.Lookup(17880);
                 }
                 else
                 {
-                    status_String = StringTable.Lookup(17827);
+                    status = StringTable.Lookup(17827);
                 }
 
                 // A zero byte gets a fixed lookup string instead of being formatted.
@@ -70,7 +70,7 @@ internal class DeviceBridge
                 string second = target[ConstantProvider.Next(3)] == 0
                     ? StringTable.Lookup(17850)
                     : target[ConstantProvider.Next(3)].ToString(StringTable.Lookup(17852));
-                return status_String + first + second;
+                return status + first + second;
             }
             case 3U:
             {
@@ -167,7 +167,7 @@ internal class DeviceBridge
         title = firmwareVersion.Substring(
             firmwareVersion.IndexOf(StringTable.Lookup(19664)) + ConstantProvider.Next(8),
             ConstantProvider.Next(18));
-        session.Title = title;
+        session.SerialNumber = title;
         if (keepSession == false)
         {
             ConnectionController.Instance.CloseSession();
@@ -616,23 +616,23 @@ internal class DeviceBridge
         }
 
         HttpWebRequest request;
-        // A non-empty InstallDir replaces Settings.Default.BaseURI as the start of the URI. The
+        // A non-empty ServiceAddress replaces Settings.Default.BaseURI as the start of the URI. The
         // remaining parts are the same in both branches.
-        if (J2534Session.Instance.InstallDir != string.Empty)
+        if (J2534Session.Instance.ServiceAddress != string.Empty)
         {
             string action = StringTable.Lookup(27474);
             string[] parts = new string[ConstantProvider.Next(32)];
-            parts[ConstantProvider.Next(1)] = J2534Session.Instance.InstallDir;
+            parts[ConstantProvider.Next(1)] = J2534Session.Instance.ServiceAddress;
             parts[ConstantProvider.Next(3)] = StringTable.Lookup(27452);
             parts[ConstantProvider.Next(6)] = action;
             parts[ConstantProvider.Next(7)] = StringTable.Lookup(27452);
-            parts[ConstantProvider.Next(8)] = J2534Session.Instance.Title;
+            parts[ConstantProvider.Next(8)] = J2534Session.Instance.SerialNumber;
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27452);
             parts[ConstantProvider.Next(5)] = J2534Session.Instance.Version;
             parts[ConstantProvider.Next(21)] = StringTable.Lookup(27452);
-            // The counter's Data is used whatever its CommResult says. On failure it is the
-            // default value set in RequestCounter.
-            parts[ConstantProvider.Next(22)] = RequestCounter().Data.ToString();
+            // The product id is used whatever its CommResult says. On failure it is the
+            // default value set in GetProductId.
+            parts[ConstantProvider.Next(22)] = GetProductId().Data.ToString();
             request = (HttpWebRequest) WebRequest.Create(new Uri(string.Concat(parts)));
         }
         else
@@ -643,11 +643,11 @@ internal class DeviceBridge
             parts[ConstantProvider.Next(3)] = StringTable.Lookup(27452);
             parts[ConstantProvider.Next(6)] = action;
             parts[ConstantProvider.Next(7)] = StringTable.Lookup(27452);
-            parts[ConstantProvider.Next(8)] = J2534Session.Instance.Title;
+            parts[ConstantProvider.Next(8)] = J2534Session.Instance.SerialNumber;
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27452);
             parts[ConstantProvider.Next(5)] = J2534Session.Instance.Version;
             parts[ConstantProvider.Next(21)] = StringTable.Lookup(27452);
-            parts[ConstantProvider.Next(22)] = RequestCounter().Data.ToString();
+            parts[ConstantProvider.Next(22)] = GetProductId().Data.ToString();
             request = (HttpWebRequest) WebRequest.Create(new Uri(string.Concat(parts)));
         }
 
@@ -760,15 +760,15 @@ internal class DeviceBridge
             (DiagnosticLogger.FunctionPropertyTrace) ConstantProvider.Next(27), encoded);
 
         HttpWebRequest request;
-        if (J2534Session.Instance.InstallDir != string.Empty)
+        if (J2534Session.Instance.ServiceAddress != string.Empty)
         {
             string action = StringTable.Lookup(27754);
             string[] parts = new string[ConstantProvider.Next(21)];
-            parts[ConstantProvider.Next(1)] = J2534Session.Instance.InstallDir;
+            parts[ConstantProvider.Next(1)] = J2534Session.Instance.ServiceAddress;
             parts[ConstantProvider.Next(3)] = StringTable.Lookup(27764);
             parts[ConstantProvider.Next(6)] = action;
             parts[ConstantProvider.Next(7)] = StringTable.Lookup(27764);
-            parts[ConstantProvider.Next(8)] = J2534Session.Instance.Title;
+            parts[ConstantProvider.Next(8)] = J2534Session.Instance.SerialNumber;
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27764);
             parts[ConstantProvider.Next(5)] = Uri.EscapeDataString(encoded);
             request = (HttpWebRequest) WebRequest.Create(new Uri(string.Concat(parts)));
@@ -781,7 +781,7 @@ internal class DeviceBridge
             parts[ConstantProvider.Next(3)] = StringTable.Lookup(27764);
             parts[ConstantProvider.Next(6)] = action;
             parts[ConstantProvider.Next(7)] = StringTable.Lookup(27764);
-            parts[ConstantProvider.Next(8)] = J2534Session.Instance.Title;
+            parts[ConstantProvider.Next(8)] = J2534Session.Instance.SerialNumber;
             parts[ConstantProvider.Next(9)] = StringTable.Lookup(27764);
             parts[ConstantProvider.Next(5)] = Uri.EscapeDataString(encoded);
             request = (HttpWebRequest) WebRequest.Create(new Uri(string.Concat(parts)));
@@ -843,7 +843,7 @@ internal class DeviceBridge
         return result;
     }
 
-    internal static GenericResponse<int> RequestCounter()
+    internal static GenericResponse<int> GetProductId()
     {
         if (PassThruSupport.Instance.IsInitialized)
         {

@@ -65,11 +65,11 @@ internal static class MessageInterop {
     internal static MPASSTHRU_RO_MSG[] ToMarshalMessages(PASSTHRU_MSG[] msgs) {
 
         // Each element gets the same header fields as the read-only copy, plus its Data passed
-        // through akz.
+        // through AllocateData.
         MPASSTHRU_RO_MSG[] result = new MPASSTHRU_RO_MSG[msgs.Length];
 
         for(int i = ConstantProvider.Next(1); i < msgs.Length; i += ConstantProvider.Next(3)) {
-            result[i].akz(msgs[i].Data);
+            result[i].AllocateData(msgs[i].Data);
             result[i].DataSize = msgs[i].DataSize;
             result[i].Timestamp = msgs[i].Timestamp;
             result[i].ExtraDataIndex = msgs[i].ExtraDataIndex;
@@ -97,7 +97,7 @@ internal static class MessageInterop {
         result.ProtocolID = msg.ProtocolID;
         result.Timestamp = msg.Timestamp;
         result.TxFlags = msg.TxFlags;
-        result.akz(msg.Data);
+        result.AllocateData(msg.Data);
 
         return result;
 
@@ -218,33 +218,33 @@ internal static class MessageInterop {
         // DataSize, ExtraDataIndex, then Data. BitConverter emits each value in the machine's byte
         // order, and offset advances by each field's actual width.
         bytes = BitConverter.GetBytes(msg.ProtocolID);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         bytes = BitConverter.GetBytes(msg.RxStatus);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         bytes = BitConverter.GetBytes(msg.TxFlags);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         bytes = BitConverter.GetBytes(msg.Timestamp);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         bytes = BitConverter.GetBytes(msg.DataSize);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         bytes = BitConverter.GetBytes(msg.ExtraDataIndex);
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         // The whole Data array is appended. If it does not fit in result, Array.Copy throws
         // ArgumentException, and a null Data throws ArgumentNullException.
         bytes = msg.Data;
-        System.Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
+        Array.Copy(bytes, ConstantProvider.Next(1), result, offset, bytes.Length);
         offset += bytes.Length;
 
         return result;
@@ -264,11 +264,11 @@ internal static class MessageInterop {
             byte[] bytes = SerializeMessage(msgs[i]);
             // Each message's slot starts at i times its own serialized length, so the slots line
             // up only while every message serializes to the same length.
-            System.Array.Copy(bytes, ConstantProvider.Next(1), result, i * bytes.Length, bytes.Length);
+            Array.Copy(bytes, ConstantProvider.Next(1), result, i * bytes.Length, bytes.Length);
         }
 
         return result;
 
     }//<--------END SerializeMessages------------------------
 
-}//<---------------END IM_cleansed--------------
+}//<---------------END MessageInterop--------------

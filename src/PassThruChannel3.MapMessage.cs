@@ -18,7 +18,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         this.DeviceHandle = (uint)ConstantProvider.Next(1);
         this.ProtocolId = (uint)ConstantProvider.Next(6);
 
-        if (this.ExecuteWithFallback(this.DeviceHandle) != 0U)
+        if (this.ConnectAndProbe(this.DeviceHandle) != 0U)
         {
             PassThruSupport.Instance.DisconnectChannel(this.ChannelId);
             this.ChannelId = uint.MaxValue;
@@ -29,7 +29,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         return ConstantProvider.Next(3) != 0;
     }
 
-    internal override bool TryConnect(bool t)
+    internal override bool TryConnect(bool reconnect)
     {
         return this.TryConnect();
     }
@@ -56,103 +56,103 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         return this.SendAndCollect(command, new List<byte>(address), data, timeOut);
     }
 
-    internal override AutoMapping MapMessageBytesPayloads(int command, IList<byte> data, IList<byte[]> data2, uint timeOut)
+    internal override AutoMapping MapMessageBytesPayloads(int command, IList<byte> data, IList<byte[]> payloads, uint timeOut)
     {
-        return this.SendAndCollect(command, data, data2, timeOut);
+        return this.SendAndCollect(command, data, payloads, timeOut);
     }
 
     private uint ConfigureChannel(uint deviceId)
     {
-        SCONFIG req = default(SCONFIG);
-        SCONFIG_LIST reqlist = default(SCONFIG_LIST);
-        GCHandle hName = default(GCHandle);
-        PASSTHRU_MSG MaskMsg = new PASSTHRU_MSG(ConstantProvider.Next(70));
-        PASSTHRU_MSG PatternMsg = new PASSTHRU_MSG(ConstantProvider.Next(70));
-        byte[] subTxMsg = new byte[ConstantProvider.Next(3)];
-        SBYTE_ARRAY txMsg = default(SBYTE_ARRAY);
-        uint cics = this.ChannelId;
-        IntPtr iptr1 = IntPtr.Zero;
-        IntPtr iptr2 = IntPtr.Zero;
+        SCONFIG config = default(SCONFIG);
+        SCONFIG_LIST configList = default(SCONFIG_LIST);
+        GCHandle byteArrayHandle = default(GCHandle);
+        PASSTHRU_MSG mask = new PASSTHRU_MSG(ConstantProvider.Next(70));
+        PASSTHRU_MSG pattern = new PASSTHRU_MSG(ConstantProvider.Next(70));
+        byte[] byteArrayBytes = new byte[ConstantProvider.Next(3)];
+        SBYTE_ARRAY byteArray = default(SBYTE_ARRAY);
+        uint channelId = this.ChannelId;
+        IntPtr configListPtr = IntPtr.Zero;
+        IntPtr byteArrayPtr = IntPtr.Zero;
 
         try
         {
             // ChannelId is stored even when the connect fails, so TryConnect can still disconnect
             // whatever id came back.
-            uint num2 = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, deviceId, (uint)ConstantProvider.Next(331), ref cics);
-            this.ChannelId = cics;
-            if (num2 != 0U)
+            uint status = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, deviceId, (uint)ConstantProvider.Next(331), ref channelId);
+            this.ChannelId = channelId;
+            if (status != 0U)
             {
-                return num2;
+                return status;
             }
 
-            req.Parameter = (uint)ConstantProvider.Next(8);
-            req.Value = (uint)ConstantProvider.Next(145);
-            reqlist.NumOfParams = (uint)ConstantProvider.Next(3);
-            IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG>(req));
-            Marshal.StructureToPtr<SCONFIG>(req, configPtr, ConstantProvider.Next(3) != 0);
-            reqlist.ConfigPtr = configPtr;
-            iptr1 = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(reqlist));
-            Marshal.StructureToPtr<SCONFIG_LIST>(reqlist, iptr1, ConstantProvider.Next(3) != 0);
-            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), iptr1, IntPtr.Zero);
+            config.Parameter = (uint)ConstantProvider.Next(8);
+            config.Value = (uint)ConstantProvider.Next(145);
+            configList.NumOfParams = (uint)ConstantProvider.Next(3);
+            IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG>(config));
+            Marshal.StructureToPtr<SCONFIG>(config, configPtr, ConstantProvider.Next(3) != 0);
+            configList.ConfigPtr = configPtr;
+            configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(configList));
+            Marshal.StructureToPtr<SCONFIG_LIST>(configList, configListPtr, ConstantProvider.Next(3) != 0);
+            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
 
             this.MessageFlags = (uint)ConstantProvider.Next(1);
-            MaskMsg.ProtocolID = this.ProtocolId;
-            MaskMsg.TxFlags = this.MessageFlags;
-            MaskMsg.DataSize = (uint)ConstantProvider.Next(7);
-            MaskMsg.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
-            MaskMsg.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(320);
-            MaskMsg.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-            PatternMsg.ProtocolID = this.ProtocolId;
-            PatternMsg.TxFlags = this.MessageFlags;
-            PatternMsg.DataSize = (uint)ConstantProvider.Next(7);
-            PatternMsg.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
-            PatternMsg.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(150);
-            PatternMsg.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+            mask.ProtocolID = this.ProtocolId;
+            mask.TxFlags = this.MessageFlags;
+            mask.DataSize = (uint)ConstantProvider.Next(7);
+            mask.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
+            mask.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(320);
+            mask.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+            pattern.ProtocolID = this.ProtocolId;
+            pattern.TxFlags = this.MessageFlags;
+            pattern.DataSize = (uint)ConstantProvider.Next(7);
+            pattern.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
+            pattern.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(150);
+            pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
             // Registers a mask/pattern pair and writes the returned id into a FilterIds slot. The
             // second pair below reuses the same two messages and overwrites the same header fields
             // and byte positions, then fills a different slot.
-            PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref MaskMsg, ref PatternMsg, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(1)]);
+            PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(1)]);
 
-            MaskMsg.ProtocolID = this.ProtocolId;
-            MaskMsg.TxFlags = this.MessageFlags;
-            MaskMsg.DataSize = (uint)ConstantProvider.Next(7);
-            MaskMsg.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
-            MaskMsg.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(77);
-            MaskMsg.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-            PatternMsg.ProtocolID = this.ProtocolId;
-            PatternMsg.TxFlags = this.MessageFlags;
-            PatternMsg.DataSize = (uint)ConstantProvider.Next(7);
-            PatternMsg.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
-            PatternMsg.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(145);
-            PatternMsg.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-            PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref MaskMsg, ref PatternMsg, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
+            mask.ProtocolID = this.ProtocolId;
+            mask.TxFlags = this.MessageFlags;
+            mask.DataSize = (uint)ConstantProvider.Next(7);
+            mask.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
+            mask.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(77);
+            mask.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+            pattern.ProtocolID = this.ProtocolId;
+            pattern.TxFlags = this.MessageFlags;
+            pattern.DataSize = (uint)ConstantProvider.Next(7);
+            pattern.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
+            pattern.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(145);
+            pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
+            PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
 
-            subTxMsg[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(193);
-            txMsg.NumOfBytes = (uint)ConstantProvider.Next(3);
-            hName = GCHandle.Alloc(subTxMsg, (GCHandleType)ConstantProvider.Next(7));
-            txMsg.BytePtr = hName.AddrOfPinnedObject();
-            iptr2 = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(reqlist));
-            Marshal.StructureToPtr<SBYTE_ARRAY>(txMsg, iptr2, ConstantProvider.Next(3) != 0);
-            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), iptr2, IntPtr.Zero);
+            byteArrayBytes[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(193);
+            byteArray.NumOfBytes = (uint)ConstantProvider.Next(3);
+            byteArrayHandle = GCHandle.Alloc(byteArrayBytes, (GCHandleType)ConstantProvider.Next(7));
+            byteArray.BytePtr = byteArrayHandle.AddrOfPinnedObject();
+            byteArrayPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(configList));
+            Marshal.StructureToPtr<SBYTE_ARRAY>(byteArray, byteArrayPtr, ConstantProvider.Next(3) != 0);
+            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), byteArrayPtr, IntPtr.Zero);
             PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
             PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
 
             // The config buffer and pinned handle are released only on this path. The finally
             // block frees just the two list buffers.
-            Marshal.FreeHGlobal(reqlist.ConfigPtr);
-            reqlist.ConfigPtr = IntPtr.Zero;
-            hName.Free();
-            return num2;
+            Marshal.FreeHGlobal(configList.ConfigPtr);
+            configList.ConfigPtr = IntPtr.Zero;
+            byteArrayHandle.Free();
+            return status;
         }
         finally
         {
-            if (iptr1 != IntPtr.Zero)
+            if (configListPtr != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(iptr1);
+                Marshal.FreeHGlobal(configListPtr);
             }
-            if (iptr2 != IntPtr.Zero)
+            if (byteArrayPtr != IntPtr.Zero)
             {
-                Marshal.FreeHGlobal(iptr2);
+                Marshal.FreeHGlobal(byteArrayPtr);
             }
         }
     }
@@ -161,13 +161,13 @@ internal partial class PassThruChannel3 : PassThruChannelBase
     /// A setup failure is reported as one fixed code rather than the driver's own status. On
     /// success the result is whatever StartFilter returns.
     /// </summary>
-    internal uint ExecuteWithFallback(uint num)
+    internal uint ConnectAndProbe(uint deviceId)
     {
         uint result;
-        uint num2;
+        uint status;
 
-        num2 = this.ConfigureChannel(num);
-        if (num2 != 0U)
+        status = this.ConfigureChannel(deviceId);
+        if (status != 0U)
         {
             result = (uint)ConstantProvider.Next(22);
         }
@@ -183,30 +183,30 @@ internal partial class PassThruChannel3 : PassThruChannelBase
     /// finishes with StartFilterById. An early connect failure returns before anything is
     /// allocated.
     /// </summary>
-    internal uint ReadMessages2()
+    internal uint RepeatChannelSetup()
     {
-        SCONFIG req = default(SCONFIG);
-        SCONFIG_LIST reqlist = default(SCONFIG_LIST);
-        SBYTE_ARRAY txMsg = default(SBYTE_ARRAY);
+        SCONFIG config = default(SCONFIG);
+        SCONFIG_LIST configList = default(SCONFIG_LIST);
+        SBYTE_ARRAY byteArray = default(SBYTE_ARRAY);
         byte[] byteList = new byte[ConstantProvider.Next(3)];
-        uint cics = this.ChannelId;
+        uint channelId = this.ChannelId;
 
         this.ProtocolId = (uint)ConstantProvider.Next(6);
-        uint result = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, this.DeviceHandle, (uint)ConstantProvider.Next(331), ref cics);
-        this.ChannelId = cics;
+        uint result = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, this.DeviceHandle, (uint)ConstantProvider.Next(331), ref channelId);
+        this.ChannelId = channelId;
         if (result != 0U)
         {
             return result;
         }
 
-        req.Parameter = (uint)ConstantProvider.Next(8);
-        req.Value = (uint)ConstantProvider.Next(145);
-        reqlist.NumOfParams = (uint)ConstantProvider.Next(3);
-        IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG>(req));
-        Marshal.StructureToPtr<SCONFIG>(req, configPtr, ConstantProvider.Next(3) != 0);
-        reqlist.ConfigPtr = configPtr;
-        IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(reqlist));
-        Marshal.StructureToPtr<SCONFIG_LIST>(reqlist, ptr, ConstantProvider.Next(3) != 0);
+        config.Parameter = (uint)ConstantProvider.Next(8);
+        config.Value = (uint)ConstantProvider.Next(145);
+        configList.NumOfParams = (uint)ConstantProvider.Next(3);
+        IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG>(config));
+        Marshal.StructureToPtr<SCONFIG>(config, configPtr, ConstantProvider.Next(3) != 0);
+        configList.ConfigPtr = configPtr;
+        IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(configList));
+        Marshal.StructureToPtr<SCONFIG_LIST>(configList, ptr, ConstantProvider.Next(3) != 0);
         PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), ptr, IntPtr.Zero);
         this.MessageFlags = (uint)ConstantProvider.Next(1);
 
@@ -239,19 +239,19 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref this.TxMessage, ref this.RxMessage, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
 
         byteList[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(193);
-        txMsg.NumOfBytes = (uint)ConstantProvider.Next(3);
+        byteArray.NumOfBytes = (uint)ConstantProvider.Next(3);
         // The array stays pinned only until the ioctl that reads it has returned.
         GCHandle gCHandle = GCHandle.Alloc(byteList, (GCHandleType)ConstantProvider.Next(7));
-        txMsg.BytePtr = gCHandle.AddrOfPinnedObject();
-        IntPtr bytesPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SBYTE_ARRAY>(txMsg));
-        Marshal.StructureToPtr<SBYTE_ARRAY>(txMsg, bytesPtr, ConstantProvider.Next(3) != 0);
+        byteArray.BytePtr = gCHandle.AddrOfPinnedObject();
+        IntPtr bytesPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SBYTE_ARRAY>(byteArray));
+        Marshal.StructureToPtr<SBYTE_ARRAY>(byteArray, bytesPtr, ConstantProvider.Next(3) != 0);
         PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), bytesPtr, IntPtr.Zero);
         gCHandle.Free();
 
         PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
         PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
-        Marshal.FreeHGlobal(reqlist.ConfigPtr);
-        reqlist.ConfigPtr = IntPtr.Zero;
+        Marshal.FreeHGlobal(configList.ConfigPtr);
+        configList.ConfigPtr = IntPtr.Zero;
         Marshal.FreeHGlobal(ptr);
         Marshal.FreeHGlobal(bytesPtr);
 
@@ -266,7 +266,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 
     internal uint WriteMessageWithTimeout(int command, IList<byte> data, uint timeOut)
     {
-        uint i = (uint)ConstantProvider.Next(3);
+        uint messageCount = (uint)ConstantProvider.Next(3);
         int count = ConstantProvider.Next(1);
         byte[] commandParams = new byte[ConstantProvider.Next(22)];
         // This ioctl is issued before every write, ahead of filling the message.
@@ -296,7 +296,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
                 commandParams[ConstantProvider.Next(8)], commandParams[ConstantProvider.Next(9)]);
         }
 
-        return (uint)this.ExecuteApi(ref i, timeOut);
+        return (uint)this.ExecuteApi(ref messageCount, timeOut);
     }
 
     /// <summary>
@@ -317,9 +317,9 @@ internal partial class PassThruChannel3 : PassThruChannelBase
     /// while the unit reports pending replies, up to maxWaitTime and a multiple of the session
     /// timeout.
     /// </summary>
-    private AutoMapping SendAndCollect(int command, IList<byte> data, IList<byte[]> data2, uint timeOut)
+    private AutoMapping SendAndCollect(int command, IList<byte> data, IList<byte[]> payloads, uint timeOut)
     {
-        data2 = this.CopyPayloads(data2);
+        payloads = this.CopyPayloads(payloads);
         uint waitTime = J2534Session.Instance.EffectiveTimeout;
         uint maxWaitTime = (uint)ConstantProvider.Next(56);
         new EcuResultSource();
@@ -335,7 +335,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
             throw new ApplicationException(StringTable.Lookup(27814));
         }
 
-        AutoMapping returnValue = new AutoMapping(data2, (byte)command, data[ConstantProvider.Next(1)]);
+        AutoMapping returnValue = new AutoMapping(payloads, (byte)command, data[ConstantProvider.Next(1)]);
         // The channel is disconnected before the first write, and a failed write returns the
         // still-empty mapping without waiting.
         this.Disconnect();
@@ -358,8 +358,8 @@ internal partial class PassThruChannel3 : PassThruChannelBase
             }
 
             // Resends happen only once elapsed time passes timesSent sampling periods, and never
-            // after ResendInterval, so a slow unit gets repeats early but none late in the wait.
-            if (totalMilliseconds > timesSent * (long)this.SamplingRate && totalMilliseconds < this.ResendInterval)
+            // after ResendWindow, so a slow unit gets repeats early but none late in the wait.
+            if (totalMilliseconds > timesSent * (long)this.ResendInterval && totalMilliseconds < this.ResendWindow)
             {
                 this.WriteMessage(command, data);
                 timesSent += ConstantProvider.Next(3);
@@ -421,12 +421,12 @@ internal partial class PassThruChannel3 : PassThruChannelBase
     /// <summary>
     /// Spacing between resends: each repeat waits one more period than the last.
     /// </summary>
-    private uint SamplingRate = (uint)ConstantProvider.Next(330);
+    private uint ResendInterval = (uint)ConstantProvider.Next(330);
 
     /// <summary>
     /// No resends are made once elapsed time passes this.
     /// </summary>
-    private uint ResendInterval = (uint)ConstantProvider.Next(332);
+    private uint ResendWindow = (uint)ConstantProvider.Next(332);
 
     public PassThruChannel3()
     {

@@ -341,7 +341,7 @@ namespace FENLAVIA.DAD
             // The identity is read only when no serial is cached in Title. GetFirmwareVersion
             // fills that cache, and after it this block is skipped, so version and region stay
             // null.
-            if (string.IsNullOrEmpty(J2534Session.Instance.Title))
+            if (string.IsNullOrEmpty(J2534Session.Instance.SerialNumber))
             {
                 try
                 {
@@ -379,7 +379,7 @@ namespace FENLAVIA.DAD
                 }
 
                 DiagnosticLogger.Instance.LogFunctionStringTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(27), StringTable.Lookup(18914));
-                DeviceBridge.SendLogEntry(J2534Session.Instance.Title, version, region);
+                DeviceBridge.SendLogEntry(J2534Session.Instance.SerialNumber, version, region);
                 DiagnosticLogger.Instance.LogStringMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(6), (ProtocolConstants.StatusMapper.Phase)(uint)ConstantProvider.Next(20), StringTable.Lookup(18887));
             }
 
@@ -877,7 +877,7 @@ namespace FENLAVIA.DAD
             if (serial != string.Empty)
             {
                 // update the cache with the actual values
-                J2534Session.Instance.Title = serial;
+                J2534Session.Instance.SerialNumber = serial;
                 J2534Session.Instance.Key = version.Trim('\0');
                 J2534Session.Instance.Owner = owner.Trim('\0');
                 J2534Session.Instance.Region = region.Trim('\0');
@@ -1370,7 +1370,7 @@ namespace FENLAVIA.DAD
         {
             DiagnosticLogger.Instance.LogFunctionTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(47));
 
-            var ret = DeviceBridge.RequestCounter();
+            var ret = DeviceBridge.GetProductId();
 
             DiagnosticLogger.Instance.LogFunctionMessageTrace((DiagnosticLogger.FunctionPropertyTrace)ConstantProvider.Next(47), ret.CommResult.ToString() + " with reading of " + ret.Data.ToString());
 
@@ -1403,7 +1403,7 @@ namespace FENLAVIA.DAD
                 }
                 else
                 {
-                    DeviceBridge.RequestCounter();
+                    DeviceBridge.GetProductId();
 
                     ret.Data = UnknownCommunicationMode;
                 }
@@ -2125,7 +2125,7 @@ namespace FENLAVIA.DAD
                 }
                 else if (prefix == StringTable.Lookup(27266))
                 {
-                    _channel = new PassThruChannel2();
+                    _channel = new Iso9141Channel();
 
                     if (_channel.TryConnect())
                     {
@@ -2138,7 +2138,7 @@ namespace FENLAVIA.DAD
                     // decides the next step: one code adopts the probe as the channel as is, and
                     // another starts two reconnect attempts. Any other outcome falls through to
                     // the next entry.
-                    PassThruChannelBase probe = new PassThruChannel2();
+                    PassThruChannelBase probe = new Iso9141Channel();
 
                     if (probe.TryDisconnect())
                     {

@@ -7,7 +7,7 @@ namespace FENLAVIA.DAD;
 
 /// <summary>
 /// The channels derive from this base under two sets of names: the 001 channels (CanDriver,
-/// PassThruChannel2, PassThruSession and the 001 halves of PassThruChannel3/PassThruChannel4) use
+/// Iso9141Channel, PassThruSession and the 001 halves of PassThruChannel3/PassThruChannel4) use
 /// TryConnect, MapMessage, StartFilter, TxMessage and so on, the 002 channels IsReady,
 /// CreateMapping and the names of the other part of this class. Each member is declared once and
 /// its other name joins it: virtual pairs forward to each other, so a call by either name runs
@@ -51,7 +51,7 @@ internal partial class PassThruChannelBase
     internal uint ReadStatus => ConnectHandle;
 
     /// <summary>
-    /// Set by PassThruChannel2.TryDisconnect for its caller (IMClean) to choose the next step.
+    /// Set by Iso9141Channel.TryDisconnect for its caller (IMClean) to choose the next step.
     /// </summary>
     internal uint LastError { get; set; }
 
@@ -86,9 +86,9 @@ internal partial class PassThruChannelBase
     }
 
     /// <summary>
-    /// The connect with the flag set: CanDriver.TryConnect(true) runs OpenChannelFallback, the twin
+    /// The connect with the flag set: CanDriver.TryConnect(true) runs OpenExtendedIdChannel, the twin
     /// of 002 PassThruChannel.TryDisconnect, which PassThruChannel.IsReady(true) calls.
-    /// PassThruChannel2 overrides it with its probe connect.
+    /// Iso9141Channel overrides it with its probe connect.
     /// </summary>
     internal virtual bool TryDisconnect()
     {
