@@ -345,7 +345,7 @@ internal class ChannelSession : PassThruChannelBase
         status = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, FastInitIoctl, txPtr, respPtr);
         // NumberOfMessages is passed by reference, and the scan below trusts the count it comes
         // back with.
-        PassThruLoader.Instance.writeMessagesFn(ChannelId, RXMsgs, ref NumberOfMessages, (uint)ConstantProvider.buv(2));
+        PassThruLoader.Instance.readMessagesFn(ChannelId, RXMsgs, ref NumberOfMessages, (uint)ConstantProvider.buv(2));
         RespMsg[0] = (PASSTHRU_MSG)Marshal.PtrToStructure(respPtr, typeof(PASSTHRU_MSG));
         StoreKeyBytes(RespMsg[0]);
 

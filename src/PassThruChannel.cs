@@ -219,7 +219,7 @@ internal class PassThruChannel : PassThruChannelBase {
         // count is passed by ref and comes back as the number of messages returned, so it must be
         // reset before every call. A zero return ends the loop.
         count = (uint)ConstantProvider.Get (3);
-        PassThruLoader.Instance.writeMessagesFn (ChannelId, received, ref count, (uint)ConstantProvider.Get (78));
+        PassThruLoader.Instance.readMessagesFn (ChannelId, received, ref count, (uint)ConstantProvider.Get (78));
         // A reply counts only when it is long enough to hold the checked byte and that byte
         // matches. Its addressed slot in PayloadBuffer is then incremented, and the reply is added
         // to the responder count.

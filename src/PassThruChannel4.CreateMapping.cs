@@ -94,7 +94,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase {
         DateTime startTime = DateTime.Now;
         // count is passed by ref. Its value after the call bounds the logging loop and is what
         // gets returned.
-        int result = PassThruLoader.Instance.writeMessagesFn.Invoke(this.ChannelId, this.Messages, ref count, timeout);
+        int result = PassThruLoader.Instance.readMessagesFn.Invoke(this.ChannelId, this.Messages, ref count, timeout);
         TimeSpan elapsed = new TimeSpan(DateTime.Now.Ticks - startTime.Ticks);
         Console.WriteLine(StringTable.bup(24609) + elapsed.TotalMilliseconds.ToString() + StringTable.bup(25024) + count.ToString());
         // Only this result code throws. Other failure codes fall through with whatever count the

@@ -41,11 +41,11 @@ internal class PassThruLoader
     internal const string ConfigApplicationKey = "ConfigApplication";
     internal const uint DefaultTimeout = 99u;
 
-    private RegistryKey registryMainKey = Microsoft.Win32.Registry.LocalMachine;
+    private RegistryKey registryMainKey = Registry.LocalMachine;
 
     private ArrayList driverDataArrayList = new ArrayList();
     private bool isActive;
-    private bool isDriverListObtained = false;
+    private bool isLibraryLoaded = false;
     private string selectedFunctionLibrary = "";
     private ArrayList activeChannels;
     private IntPtr libraryHandle;
@@ -63,9 +63,9 @@ internal class PassThruLoader
     internal ConnectDelegate connectFn;
     internal DisconnectDelegate disconnectFn;
     // The channel entry points are the slots PassThruSupport binds when IMClean opens the device,
-    // paired by export and signature: writeMessagesFn reads (PassThruReadMsgs), readMessagesFn writes.
-    internal WriteMessagesDelegate writeMessagesFn { get { return PassThruSupport.Instance.PassThruReadMsgs is { } f ? new WriteMessagesDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruReadMsgs = value is null ? null : new PassThruSupport.ReadMsgsDelegate( value ); } }
-    internal ReadMessagesDelegate readMessagesFn { get { return PassThruSupport.Instance.PassThruWriteMsgs is { } f ? new ReadMessagesDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruWriteMsgs = value is null ? null : new PassThruSupport.WriteMsgsDelegate( value ); } }
+    // paired by export and signature: readMessagesFn with PassThruReadMsgs, writeMessagesFn with PassThruWriteMsgs.
+    internal ReadMessagesDelegate readMessagesFn { get { return PassThruSupport.Instance.PassThruReadMsgs is { } f ? new ReadMessagesDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruReadMsgs = value is null ? null : new PassThruSupport.ReadMsgsDelegate( value ); } }
+    internal WriteMessagesDelegate writeMessagesFn { get { return PassThruSupport.Instance.PassThruWriteMsgs is { } f ? new WriteMessagesDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruWriteMsgs = value is null ? null : new PassThruSupport.WriteMsgsDelegate( value ); } }
     internal StartPeriodicMsgDelegate startPeriodicMsgFn { get { return PassThruSupport.Instance.PassThruReadMsg is { } f ? new StartPeriodicMsgDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruReadMsg = value is null ? null : new PassThruSupport.ReadMsgDelegate( value ); } }
     internal StopPeriodicMsgDelegate stopPeriodicMsgFn { get { return PassThruSupport.Instance.PassThruIoctlNoData is { } f ? new StopPeriodicMsgDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruIoctlNoData = value is null ? null : new PassThruSupport.IoctlNoDataDelegate( value ); } }
     internal StartMsgFilterDelegate startMsgFilterFn { get { return PassThruSupport.Instance.PassThruStartMsgFilter is { } f ? new StartMsgFilterDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruStartMsgFilter = value is null ? null : new PassThruSupport.StartMsgFilterDelegate( value ); } }
@@ -118,7 +118,7 @@ internal class PassThruLoader
     internal delegate int DisconnectDelegate(
         [MarshalAs( UnmanagedType.U4 )]
         uint ChannelID );
-    internal delegate int WriteMessagesDelegate(
+    internal delegate int ReadMessagesDelegate(
         [MarshalAs( UnmanagedType.U4 )]
         uint ChannelID,
         [In, Out]
@@ -126,7 +126,7 @@ internal class PassThruLoader
         ref uint pNumMsgs,
         [MarshalAs( UnmanagedType.U4 )]
         uint Timeout );
-    internal delegate int ReadMessagesDelegate(
+    internal delegate int WriteMessagesDelegate(
         [MarshalAs( UnmanagedType.U4 )]
         uint ChannelID,
         [In, Out]
@@ -254,7 +254,7 @@ internal class PassThruLoader
     {
         get
         {
-            return this.isDriverListObtained;
+            return this.isLibraryLoaded;
         }
     }
 
@@ -429,7 +429,7 @@ internal class PassThruLoader
     /// </summary>
     /// <param name="e">Event arguments</param>
     // ---------------------------------------------------------------------
-    internal virtual void __NotifyUpdateDriverData( EventArgs e )
+    internal virtual void OnDevicesLoaded( EventArgs e )
     {
         if( this.DevicesLoaded != null )
             this.DevicesLoaded( this, null );
@@ -440,7 +440,7 @@ internal class PassThruLoader
     /// </summary>
     /// <param name="e">Event arguments</param>
     // ---------------------------------------------------------------------
-    internal virtual void __NotifyUpdateDriverState( EventArgs e )
+    internal virtual void OnLibraryUnloaded( EventArgs e )
     {
         if( this.LibraryUnloaded != null )
             this.LibraryUnloaded( this, null );
@@ -462,7 +462,7 @@ internal class PassThruLoader
     /// empty string if it was not available
     /// </returns>
     // ---------------------------------------------------------------------
-    internal string ReadAsciiVersion()
+    internal string ReadLastError()
     {
         byte[] errorDescription = new byte[80];
         if( PassThruLoader.Instance.getLastErrorFn != null && PassThruLoader.Instance.getLastErrorFn(
@@ -485,7 +485,7 @@ internal class PassThruLoader
             this.getNextDeviceFn( IntPtr.Zero, ref deviceId, IntPtr.Zero );
         }
         catch( Exception ) { return false; }
-        this.__NotifyUpdateDriverState( null );
+        this.OnLibraryUnloaded( null );
         return true;
     }
 
@@ -684,7 +684,7 @@ internal class PassThruLoader
         {
             this.driverDataArrayList.Clear();
         }
-        this.__NotifyUpdateDriverData( null );
+        this.OnDevicesLoaded( null );
     }
 
     private int ReadDeviceRegistry( string[] drivers )
@@ -702,7 +702,7 @@ internal class PassThruLoader
             DiagnosticLog.Instance.SendPipeNotice( StringTable.bup( 23395 ), StringTable.bup( 23312 ), ex, MessageType.Debug );
             return -1;
         }
-        ArrayList al = new ArrayList();
+        ArrayList matchingNames = new ArrayList();
 
         if( driverInfos == null )
         {
@@ -717,25 +717,25 @@ internal class PassThruLoader
             if( drivers == null )
             {
                 if( ProductRegistry.Aliases.Contains<string>( driverName, new StringEqualityComparer() ) )
-                        al.Add( driverName );
+                        matchingNames.Add( driverName );
             }
             else
             {
                 if( drivers.Contains<string>( driverName, new StringEqualityComparer() ) )
-                        al.Add( driverName );
+                        matchingNames.Add( driverName );
             }
         }
-        driverNames = (string[])al.ToArray( typeof( string ) );
+        driverNames = (string[])matchingNames.ToArray( typeof( string ) );
         for( int i = 0; i < driverNames.Length; i++ )
         {
             string driverName = driverNames[i];
-            DeviceEntry jreg = new DeviceEntry();
+            DeviceEntry device = new DeviceEntry();
 
-            jreg.driverRegPath = string.Concat( driverInfos.ToString(),
+            device.driverRegPath = string.Concat( driverInfos.ToString(),
                     StringTable.bup( 21733 ), driverName );
 
-            this.LoadDeviceAttributes( ref jreg );
-            this.driverDataArrayList.Add( jreg );
+            this.LoadDeviceAttributes( ref device );
+            this.driverDataArrayList.Add( device );
         }
 
         driverInfos.Close();
@@ -744,9 +744,9 @@ internal class PassThruLoader
         return this.driverDataArrayList.Count;
     }
 
-    private void AddDevice( DeviceEntry jreg )
+    private void AddDevice( DeviceEntry device )
     {
-        driverDataArrayList.Add( jreg );
+        driverDataArrayList.Add( device );
     }
 
     /// <summary>
@@ -835,7 +835,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     internal uint SelectDevice( DeviceEntry driverReg )
     {
-        if( this.isDriverListObtained )
+        if( this.isLibraryLoaded )
             return (uint)ConstantProvider.buv( 130 );
 
         if( driverReg == null )
@@ -912,8 +912,8 @@ internal class PassThruLoader
         this.closeDeviceFn = this.GetFunction<CloseDeviceDelegate>( StringTable.bup( 28099 ), true );
         this.connectFn = this.GetFunction<ConnectDelegate>( StringTable.bup( 28125 ), true );
         this.disconnectFn = this.GetFunction<DisconnectDelegate>( StringTable.bup( 28144 ), true );
-        this.writeMessagesFn = this.GetFunction<WriteMessagesDelegate>( StringTable.bup( 28037 ), true );
-        this.readMessagesFn = this.GetFunction<ReadMessagesDelegate>( StringTable.bup( 28074 ), true );
+        this.readMessagesFn = this.GetFunction<ReadMessagesDelegate>( StringTable.bup( 28037 ), true );
+        this.writeMessagesFn = this.GetFunction<WriteMessagesDelegate>( StringTable.bup( 28074 ), true );
         this.startPeriodicMsgFn = this.GetFunction<StartPeriodicMsgDelegate>( StringTable.bup( 28083 ), true );
         this.stopPeriodicMsgFn = this.GetFunction<StopPeriodicMsgDelegate>( StringTable.bup( 28014 ), true );
         this.startMsgFilterFn = this.GetFunction<StartMsgFilterDelegate>( StringTable.bup( 27929 ), true );
@@ -945,7 +945,7 @@ internal class PassThruLoader
         {
             AdapterSession.Instance.IsOpen = false;
         }
-        this.isDriverListObtained = true;
+        this.isLibraryLoaded = true;
         return 0;
     }
 
@@ -976,8 +976,8 @@ internal class PassThruLoader
         this.closeDeviceFn = null;
         this.connectFn = null;
         this.disconnectFn = null;
-        this.writeMessagesFn = null;
         this.readMessagesFn = null;
+        this.writeMessagesFn = null;
         this.startPeriodicMsgFn = null;
         this.stopPeriodicMsgFn = null;
         this.startMsgFilterFn = null;
@@ -993,7 +993,7 @@ internal class PassThruLoader
         this.getDeviceInfoFn = null;
         this.getNextDeviceFn = null;
         this.SelectedDevice = null;
-        this.isDriverListObtained = false;
+        this.isLibraryLoaded = false;
         if( this.libraryHandle != IntPtr.Zero )
         {
             if( !FreeLibrary( this.libraryHandle ) )

@@ -174,7 +174,7 @@ internal partial class PassThruChannelBase
         // num is passed by ref and afterwards bounds the logging loop, so the count written back
         // decides how many entries are logged and returned. Only the one compared result code
         // throws; every other result returns num as it stands.
-        if (PassThruLoader.Instance.writeMessagesFn(ChannelId, Messages, ref num, (uint)ConstantProvider.GetValue(74)) == ConstantProvider.GetValue(22))
+        if (PassThruLoader.Instance.readMessagesFn(ChannelId, Messages, ref num, (uint)ConstantProvider.GetValue(74)) == ConstantProvider.GetValue(22))
         {
             throw new Exception(StringTable.GetString(28130));
         }
@@ -194,7 +194,7 @@ internal partial class PassThruChannelBase
         // Works like the parameterless overload but takes a caller timeout and throws
         // InvalidOperationException instead of Exception. A caller catching one type will not
         // catch the other.
-        if (PassThruLoader.Instance.writeMessagesFn(ChannelId, Messages, ref num, timeout) == ConstantProvider.GetValue(22))
+        if (PassThruLoader.Instance.readMessagesFn(ChannelId, Messages, ref num, timeout) == ConstantProvider.GetValue(22))
         {
             throw new InvalidOperationException(StringTable.GetString(26993));
         }
@@ -212,7 +212,7 @@ internal partial class PassThruChannelBase
         // The first message is logged before the call, so the log shows the frame even when
         // sending fails. count is passed in and out by ref.
         DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(3), AdapterSession.Instance.messageFlags, Messages[ConstantProvider.GetValue(1)]);
-        J2534Result result = new J2534Result((uint)PassThruLoader.Instance.readMessagesFn(ChannelId, Messages, ref count, timeout));
+        J2534Result result = new J2534Result((uint)PassThruLoader.Instance.writeMessagesFn(ChannelId, Messages, ref count, timeout));
         if ((int)result.ErrCode == ConstantProvider.GetValue(22))
         {
             throw new InvalidOperationException(StringTable.GetString(26928));
