@@ -197,9 +197,7 @@ internal partial class DiagnosticLog
     /// </summary>
     internal void ResetAndKeepFiles()
     {
-        bool keepFiles = true;
-
-        Reset(keepFiles);
+        Reset(keepFiles: true);
     }
 
     /// <summary>
@@ -562,7 +560,7 @@ internal partial class DiagnosticLog
     /// </summary>
     private void OnSendArchiveNotice(object sender, DoWorkEventArgs e)
     {
-        string filenameonly = (string)((object[])e.Argument)[0];
+        string archiveFile = (string)((object[])e.Argument)[0];
         string serialNumber = (string)((object[])e.Argument)[1];
         bool isEnabled = (bool)((object[])e.Argument)[2];
         string dllPath = (string)((object[])e.Argument)[3];
@@ -581,16 +579,15 @@ internal partial class DiagnosticLog
             Thread.Sleep(10);
             if (namedPipeStreamClient.IsConnected)
             {
-                NamedPipeStreamClient obj = namedPipeStreamClient;
-                DTMessage obj2 = new DTMessage(MessageType.CON_SUCCESS_LOG_FILE);
+                DTMessage notice = new DTMessage(MessageType.CON_SUCCESS_LOG_FILE);
                 // The SerialNumber field carries the serial, the literal 1 and the status code.
                 // Serial "123" with status 4 gives "123|1|DC_4".
-                obj2.SerialNumber = serialNumber + "|1|DC_" + AdapterSession.Instance.StatusCode.ToString();
-                obj2.IsConnected = isEnabled;
-                obj2.WarningTitle = string.Empty;
-                obj2.SystemFile = filenameonly;
-                obj2.ExtraPayLoad = dllPath;
-                obj.SendMessage(MessageSerializers.SerializeMessage(obj2));
+                notice.SerialNumber = serialNumber + "|1|DC_" + AdapterSession.Instance.StatusCode.ToString();
+                notice.IsConnected = isEnabled;
+                notice.WarningTitle = string.Empty;
+                notice.SystemFile = archiveFile;
+                notice.ExtraPayLoad = dllPath;
+                namedPipeStreamClient.SendMessage(MessageSerializers.SerializeMessage(notice));
                 namedPipeStreamClient.ConnectGate.Close();
                 namedPipeStreamClient.Disconnect();
                 break;
@@ -614,13 +611,13 @@ internal partial class DiagnosticLog
     /// </summary>
     internal void LogPassThruFrame(ChannelKind channel, ProtocolConstants.ResultCodes.OperationKind operation, PASSTHRU_MSG message)
     {
-        byte[] array = new byte[(int)message.DataSize];
-        for (int i = 0; i < array.Length; i++)
+        byte[] data = new byte[(int)message.DataSize];
+        for (int i = 0; i < data.Length; i++)
         {
-            array[i] = message.Data[i];
+            data[i] = message.Data[i];
         }
 
-        WriteMessageLine(channel, operation, array);
+        WriteMessageLine(channel, operation, data);
     }
 
     /// <summary>
@@ -765,8 +762,7 @@ internal partial class DiagnosticLog
                 }
                 else if (item.Length == 2)
                 {
-                    StringBuilder stringBuilder2 = stringBuilder;
-                    string[] obj = new string[5]
+                    string[] parts = new string[5]
                     {
                         "<",
                         item[0].ToString("X"),
@@ -774,7 +770,7 @@ internal partial class DiagnosticLog
                         item[1].ToString("X"),
                         ">"
                     };
-                    stringBuilder2.Append(string.Concat(obj));
+                    stringBuilder.Append(string.Concat(parts));
                 }
 
                 stringBuilder.Append(" ");
@@ -803,66 +799,65 @@ internal partial class DiagnosticLog
     /// </summary>
     internal void LogByteListTrace(FunctionPropertyTrace function, byte channel, IList<byte> values, IList<byte[]> patterns)
     {
-        StringBuilder stringBuilder = new StringBuilder();
-        StringBuilder stringBuilder2 = new StringBuilder();
+        StringBuilder valuesText = new StringBuilder();
+        StringBuilder patternsText = new StringBuilder();
         if (values != null)
         {
             foreach (byte item in values)
             {
-                stringBuilder.Append(item.ToString("X"));
-                stringBuilder.Append(" ");
+                valuesText.Append(item.ToString("X"));
+                valuesText.Append(" ");
             }
 
             if (values.Count > 0)
             {
-                stringBuilder.Remove(stringBuilder.Length - 1, 1);
+                valuesText.Remove(valuesText.Length - 1, 1);
             }
         }
         else
         {
-            stringBuilder.Append("<NULL>");
+            valuesText.Append("<NULL>");
         }
 
         if (patterns != null)
         {
-            foreach (byte[] item2 in patterns)
+            foreach (byte[] pattern in patterns)
             {
-                if (item2.Length == 0)
+                if (pattern.Length == 0)
                 {
-                    stringBuilder2.Append("<INVALID LENGTH>");
+                    patternsText.Append("<INVALID LENGTH>");
                 }
-                else if (item2.Length == 1)
+                else if (pattern.Length == 1)
                 {
-                    stringBuilder2.Append("<" + item2[0].ToString("X") + ">");
+                    patternsText.Append("<" + pattern[0].ToString("X") + ">");
                 }
-                else if (item2.Length == 2)
+                else if (pattern.Length == 2)
                 {
-                    StringBuilder stringBuilder3 = stringBuilder2;
-                    string[] obj = new string[5]
+                    string[] parts = new string[5]
                     {
                         "<",
-                        item2[0].ToString("X"),
+                        pattern[0].ToString("X"),
                         ",",
-                        item2[1].ToString("X"),
+                        pattern[1].ToString("X"),
                         ">"
                     };
-                    stringBuilder3.Append(string.Concat(obj));
+                    patternsText.Append(string.Concat(parts));
                 }
 
-                stringBuilder2.Append(" ");
+                patternsText.Append(" ");
             }
 
             if (patterns.Count > 0)
             {
-                stringBuilder2.Remove(stringBuilder2.Length - 1, 1);
+                patternsText.Remove(patternsText.Length - 1, 1);
             }
         }
         else
         {
-            stringBuilder2.Append("<NULL>");
+            patternsText.Append("<NULL>");
         }
 
-        WriteDriverEntry(string.Format("{0}.{1}(<{2}>,{3})", function.ToString(), channel.ToString("X"), stringBuilder.ToString(), stringBuilder2.ToString()));
+        WriteDriverEntry(string.Format("{0}.{1}(<{2}>,{3})", function.ToString(), channel.ToString("X"), valuesText.ToString(), patternsText.ToString()));
     }
 
     internal void LogFunctionTrace(FunctionPropertyTrace function)
@@ -927,7 +922,6 @@ internal partial class DiagnosticLog
 
     internal void LogDecimalResponse(FunctionPropertyTrace function, GenericResponse<decimal> response)
     {
-        _ = response.Data;
         WriteDriverEntry(function.ToString() + ": Voltage Level = " + response.Data.ToString());
     }
 
@@ -950,27 +944,27 @@ internal partial class DiagnosticLog
         for (int i = 0; i < response.Data.Length; num++, i++)
         {
             DT_IECUData ecuData = response.Data[i];
-            StringBuilder stringBuilder2 = new StringBuilder();
+            StringBuilder patternText = new StringBuilder();
 
             if (ecuData.Data != null)
             {
                 for (int j = 0; j < ecuData.Data.Length; j++)
                 {
-                    stringBuilder2.Append(ecuData.Data[j].ToString("X2") + ", ");
+                    patternText.Append(ecuData.Data[j].ToString("X2") + ", ");
                 }
             }
 
-            StringBuilder stringBuilder3 = new StringBuilder();
+            StringBuilder addressText = new StringBuilder();
 
             if (ecuData.Address != null)
             {
                 for (int k = 0; k < ecuData.Address.Length; k++)
                 {
-                    stringBuilder3.Append(ecuData.Address[k].ToString("X2") + ", ");
+                    addressText.Append(ecuData.Address[k].ToString("X2") + ", ");
                 }
             }
 
-            stringBuilder.Append(num + ") OBD Address: " + stringBuilder3.ToString().Trim() + "; Pattern: " + stringBuilder2.ToString().Trim());
+            stringBuilder.Append(num + ") OBD Address: " + addressText.ToString().Trim() + "; Pattern: " + patternText.ToString().Trim());
             // No newline follows the last element.
             if (i + 1 == response.Data.Length)
             {
@@ -989,16 +983,15 @@ internal partial class DiagnosticLog
     /// </summary>
     internal string FormatHexDump(byte[] data, uint length)
     {
-        long num = 0L;
-        byte[] array = data;
+        long count = 0L;
         StringBuilder stringBuilder = new StringBuilder();
-        for (int i = 0; i < array.Length; i++)
+        for (int i = 0; i < data.Length; i++)
         {
-            byte b = array[i];
-            if (num <= (long)length)
+            byte b = data[i];
+            if (count <= length)
             {
                 stringBuilder.Append(b.ToString("X2") + " ");
-                num++;
+                count++;
                 continue;
             }
 
@@ -1014,20 +1007,20 @@ internal partial class DiagnosticLog
     /// </summary>
     internal string BuildHeader(StringBuilder details, string message, bool includeBanner = true)
     {
-        string empty = string.Empty;
-        string empty2 = string.Empty;
+        string title = string.Empty;
+        string deviceLine = string.Empty;
         StringBuilder stringBuilder = new StringBuilder();
-        empty = "IMCLEAN DRIVER EXCEPTION REPORT";
+        title = "IMCLEAN DRIVER EXCEPTION REPORT";
         if (Assembly.GetEntryAssembly() != null)
         {
             if (PassThruLoader.Instance.SelectedDevice != null)
             {
-                empty2 = PassThruLoader.Instance.SelectedDevice.cei.ToString();
+                deviceLine = PassThruLoader.Instance.SelectedDevice.cei.ToString();
             }
         }
 
-        stringBuilder.AppendLine(empty);
-        stringBuilder.AppendLine(empty2);
+        stringBuilder.AppendLine(title);
+        stringBuilder.AppendLine(deviceLine);
 
         if (includeBanner)
         {
@@ -1058,18 +1051,18 @@ internal partial class DiagnosticLog
     internal void WriteSummary()
     {
         this.Summary.Clear();
-        string text = "ElroLio DIAGNOSTIC LOG FILE";
-        string text2 = string.Empty;
+        string title = "ElroLio DIAGNOSTIC LOG FILE";
+        string deviceLine = string.Empty;
         if (Assembly.GetEntryAssembly() != null)
         {
             if (PassThruLoader.Instance.SelectedDevice != null)
             {
-                text2 = PassThruLoader.Instance.SelectedDevice.cei.ToString();
+                deviceLine = PassThruLoader.Instance.SelectedDevice.cei.ToString();
             }
         }
 
-        this.Summary.AppendLine(text);
-        this.Summary.AppendLine(text2);
+        this.Summary.AppendLine(title);
+        this.Summary.AppendLine(deviceLine);
         this.Summary.AppendLine(string.Empty);
         this.Summary.AppendLine(string.Empty);
         this.Summary.AppendLine(StringTable.bup(26323));
@@ -1091,27 +1084,23 @@ internal partial class DiagnosticLog
         {
             try
             {
-                using (List<string>.Enumerator enumerator = this.attachedFiles.GetEnumerator())
+                foreach (string file in this.attachedFiles)
                 {
-                    while (enumerator.MoveNext())
+                    // Each file is copied to a temp name built from the tick count, decoded
+                    // from the copy, and the copy is then deleted. A failure on one file skips
+                    // only that file.
+                    try
                     {
-                        string text4 = enumerator.Current;
-                        // Each file is copied to a temp name built from the tick count, decoded
-                        // from the copy, and the copy is then deleted. A failure on one file skips
-                        // only that file.
-                        try
-                        {
-                            this.Summary.AppendLine();
-                            this.Summary.AppendLine();
-                            this.Summary.AppendLine("<TarceLogs-File>" + text4);
-                            string text3 = Path.Combine(Path.GetTempPath(), DateTime.Now.Ticks.ToString());
-                            File.Copy(text4, text3);
-                            this.Summary.Append(this.ReadEncodedLogFile(text3));
-                            File.Delete(text3);
-                        }
-                        catch
-                        {
-                        }
+                        this.Summary.AppendLine();
+                        this.Summary.AppendLine();
+                        this.Summary.AppendLine("<TarceLogs-File>" + file);
+                        string tempCopy = Path.Combine(Path.GetTempPath(), DateTime.Now.Ticks.ToString());
+                        File.Copy(file, tempCopy);
+                        this.Summary.Append(this.ReadEncodedLogFile(tempCopy));
+                        File.Delete(tempCopy);
+                    }
+                    catch
+                    {
                     }
                 }
                 this.Summary.AppendLine();
@@ -1163,11 +1152,11 @@ internal partial class DiagnosticLog
     {
         TimeSpan timeSpan = default;
         NamedPipeStreamClient namedPipeStreamClient = new NamedPipeStreamClient("IIMCS_LOGGER_PIPE");
-        DateTime now = DateTime.Now;
+        DateTime start = DateTime.Now;
         while (true)
         {
-            DateTime now2 = DateTime.Now;
-            timeSpan = new TimeSpan(now2.Ticks - now.Ticks);
+            DateTime now = DateTime.Now;
+            timeSpan = new TimeSpan(now.Ticks - start.Ticks);
             if (timeSpan.TotalSeconds >= 5.0)
             {
                 break;
@@ -1204,8 +1193,7 @@ internal partial class DiagnosticLog
 
         if (exception == null)
         {
-            StringBuilder obj = Errors;
-            string[] obj2 = new string[5]
+            string[] line = new string[5]
             {
                 DateTime.Now.ToString(),
                 Separator,
@@ -1213,11 +1201,10 @@ internal partial class DiagnosticLog
                 ": ",
                 message
             };
-            obj.AppendLine(string.Concat(obj2));
+            Errors.AppendLine(string.Concat(line));
             return;
         }
-        StringBuilder obj3 = Errors;
-        string[] obj4 = new string[7]
+        string[] parts = new string[7]
         {
             DateTime.Now.ToString(),
             Separator,
@@ -1227,7 +1214,7 @@ internal partial class DiagnosticLog
             ": ",
             exception.Message
         };
-        obj3.AppendLine(string.Concat(obj4));
+        Errors.AppendLine(string.Concat(parts));
     }
 
     /// <summary>
@@ -1238,11 +1225,11 @@ internal partial class DiagnosticLog
     {
         TimeSpan timeSpan = default;
         NamedPipeStreamClient namedPipeStreamClient = new NamedPipeStreamClient("IIMCS_TRACE_PIPE");
-        DateTime now = DateTime.Now;
+        DateTime start = DateTime.Now;
         while (true)
         {
-            DateTime now2 = DateTime.Now;
-            timeSpan = new TimeSpan(now2.Ticks - now.Ticks);
+            DateTime now = DateTime.Now;
+            timeSpan = new TimeSpan(now.Ticks - start.Ticks);
             if (timeSpan.TotalSeconds >= 5.0)
             {
                 break;
@@ -1251,19 +1238,17 @@ internal partial class DiagnosticLog
             Thread.Sleep(10);
             if (namedPipeStreamClient.IsConnected)
             {
-                NamedPipeStreamClient obj = namedPipeStreamClient;
-                DTMessage obj2 = new DTMessage(MessageType.TRACE);
-                obj2.WarningTitle = title;
-                obj2.WarningMsg = message;
-                obj.SendMessage(MessageSerializers.SerializeMessage(obj2));
+                DTMessage notice = new DTMessage(MessageType.TRACE);
+                notice.WarningTitle = title;
+                notice.WarningMsg = message;
+                namedPipeStreamClient.SendMessage(MessageSerializers.SerializeMessage(notice));
                 namedPipeStreamClient.ConnectGate.Close();
                 namedPipeStreamClient.Disconnect();
                 break;
             }
         }
 
-        StringBuilder obj3 = Errors;
-        string[] obj4 = new string[5]
+        string[] parts = new string[5]
         {
             DateTime.Now.ToString(),
             Separator,
@@ -1271,7 +1256,7 @@ internal partial class DiagnosticLog
             ": ",
             message
         };
-        obj3.AppendLine(string.Concat(obj4));
+        Errors.AppendLine(string.Concat(parts));
     }
 
     /// <summary>
@@ -1383,16 +1368,15 @@ internal partial class DiagnosticLog
     /// </summary>
     private byte[] DecodeEventData(byte[] data, long length)
     {
-        byte[] array = new byte[data.Length];
+        byte[] decoded = new byte[data.Length];
 
         for (int i = 0; i != length; i++)
         {
-            array[i] = data[i];
-            array[i] ^= logKey[i % logKey.Length];
+            decoded[i] = data[i];
+            decoded[i] ^= logKey[i % logKey.Length];
         }
 
-        Encoding.ASCII.GetString(array);
-        return array;
+        return decoded;
     }
     #endregion
 
