@@ -434,14 +434,14 @@ internal class DiagnosticSession
                 return new J2534Result((uint)ConstantProvider.buv(89), errorText);
             }
 
-            GenericResponse<int> lastResult = PassThruInterop.GetLastResult();
-            if (lastResult.CommResult == DT_Com_Result.OK)
+            GenericResponse<int> productCode = PassThruInterop.GetProductCode();
+            if (productCode.CommResult == DT_Com_Result.OK)
             {
-                AdapterSession.Instance.StatusCode = lastResult.Data;
+                AdapterSession.Instance.StatusCode = productCode.Data;
             }
             else
             {
-                // If the last result cannot be read, the status code falls back to RetryCount.
+                // If the product code cannot be read, the status code falls back to RetryCount.
                 AdapterSession.Instance.StatusCode = AdapterSession.RetryCount;
             }
         }

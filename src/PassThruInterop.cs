@@ -114,15 +114,15 @@ internal class PassThruInterop
         // open.
         if (DiagnosticSession.Instance.SessionHandle == uint.MaxValue)
         {
-            string IIMInfoMsg = string.Empty;
-            cRslt = DiagnosticSession.Instance.ExecuteRequestWithMessage(out IIMInfoMsg);
+            string sessionMessage = string.Empty;
+            cRslt = DiagnosticSession.Instance.ExecuteRequestWithMessage(out sessionMessage);
             sessionWasOpen = false;
             if (cRslt != DT_Com_Result.DT_CR_SUCCESS)
             {
                 throw new DADException
                 {
                     ComResult = cRslt,
-                    ExtraResultInfo = IIMInfoMsg
+                    ExtraResultInfo = sessionMessage
                 };
             }
         }
@@ -151,7 +151,7 @@ internal class PassThruInterop
         return (uint)rslt;
     }
 
-    internal static uint GetDeviceInfo(out string val)
+    internal static uint GetSerialNumber(out string val)
     {
         val = string.Empty;
 
@@ -189,7 +189,7 @@ internal class PassThruInterop
     {
         val = string.Empty;
 
-        // Same guard order as GetDeviceInfo. The channel is passed on unchanged as the input value
+        // Same guard order as GetSerialNumber. The channel is passed on unchanged as the input value
         // of the hardware query.
         if (!PassThruLoader.Instance.IsAvailable)
         {
@@ -222,7 +222,7 @@ internal class PassThruInterop
     }
 
     // Configuration command with channel # for output
-    private static uint ReadHWDetails(uint t, out string val)
+    private static uint ReadHWDetails(uint channel, out string val)
     {
         SBYTE_ARRAY outputInformation = default;
 
@@ -231,7 +231,7 @@ internal class PassThruInterop
         outputInformation.NumOfBytes = (uint)ConstantProvider.buv(77);
         // The array is pinned so its address, stored in BytePtr, stays valid while the native call
         // writes into it. It must be freed only after the string is read below.
-        GCHandle pmsgBytes = GCHandle.Alloc(hwDetails, GCHandleType.Pinned);
+        GCHandle pinnedBytes = GCHandle.Alloc(hwDetails, GCHandleType.Pinned);
 
         val = StringTable.bup(16389);
         IntPtr pAppInput = IntPtr.Zero;
@@ -243,15 +243,15 @@ internal class PassThruInterop
         pAppOutput = Marshal.AllocHGlobal(Marshal.SizeOf(outputInformation));
 
         // Set byte pointer
-        outputInformation.BytePtr = pmsgBytes.AddrOfPinnedObject();
+        outputInformation.BytePtr = pinnedBytes.AddrOfPinnedObject();
 
         // copy value from safe(managed) structure to unsafe(ummanaged) structure
         Marshal.StructureToPtr(outputInformation, pAppOutput, false);
 
         pAppInput = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(int)));
-        // The caller's code goes in as a 4-byte integer through the input pointer, while the ioctl
+        // The channel goes in as a 4-byte integer through the input pointer, while the ioctl
         // id itself is always buv(37).
-        Marshal.WriteInt32(pAppInput, (int)t);
+        Marshal.WriteInt32(pAppInput, (int)channel);
 
         // PtrToStringAnsi stops at the first NUL, so val is what the device wrote before its
         // terminator. Without a session, val keeps its default text and rslt stays buv(20).
@@ -269,7 +269,7 @@ internal class PassThruInterop
         Marshal.FreeHGlobal(pAppInput);
 
         // release Byte pointer memory, release memory addresses held by GCHandle
-        pmsgBytes.Free();
+        pinnedBytes.Free();
 
         return rslt;
     }
@@ -281,7 +281,7 @@ internal class PassThruInterop
         byte[] msgBytes = new byte[ConstantProvider.buv(78)];
 
         outputInformation.NumOfBytes = (uint)ConstantProvider.buv(78);
-        GCHandle pmsgBytes = GCHandle.Alloc(msgBytes, GCHandleType.Pinned);
+        GCHandle pinnedBytes = GCHandle.Alloc(msgBytes, GCHandleType.Pinned);
 
         val = StringTable.bup(16778);
         IntPtr pAppOutput = IntPtr.Zero;
@@ -289,7 +289,7 @@ internal class PassThruInterop
         uint rslt = (uint)ConstantProvider.buv(20);
 
         // Set byte pointer
-        outputInformation.BytePtr = pmsgBytes.AddrOfPinnedObject();
+        outputInformation.BytePtr = pinnedBytes.AddrOfPinnedObject();
 
         // make pointer to general structure with data
         pAppOutput = Marshal.AllocHGlobal(Marshal.SizeOf(outputInformation));
@@ -310,7 +310,7 @@ internal class PassThruInterop
         Marshal.FreeHGlobal(pAppOutput);
 
         // release Byte pointer memory, release memory addresses held by GCHandle
-        pmsgBytes.Free();
+        pinnedBytes.Free();
 
         return rslt;
     }
@@ -322,10 +322,10 @@ internal class PassThruInterop
         byte[] fwUpdateInfo = new byte[ConstantProvider.buv(79)];
 
         outputInformation.NumOfBytes = (uint)ConstantProvider.buv(79);
-        GCHandle pmsgBytes = GCHandle.Alloc(fwUpdateInfo, GCHandleType.Pinned);
+        GCHandle pinnedBytes = GCHandle.Alloc(fwUpdateInfo, GCHandleType.Pinned);
 
         // Set byte pointer
-        outputInformation.BytePtr = pmsgBytes.AddrOfPinnedObject();
+        outputInformation.BytePtr = pinnedBytes.AddrOfPinnedObject();
 
         IntPtr pAppOutput = IntPtr.Zero;
 
@@ -348,7 +348,7 @@ internal class PassThruInterop
             if ((int)rslt == ConstantProvider.buv(30))
             {
                 Marshal.FreeHGlobal(pAppOutput);
-                pmsgBytes.Free();
+                pinnedBytes.Free();
                 return rslt;
             }
 
@@ -364,7 +364,7 @@ internal class PassThruInterop
         Marshal.FreeHGlobal(pAppOutput);
 
         // release Byte pointer memory, release memory addresses held by GCHandle
-        pmsgBytes.Free();
+        pinnedBytes.Free();
 
         return rslt;
     }
@@ -627,14 +627,14 @@ internal class PassThruInterop
             : Settings.Default.BaseURI;
         string action = StringTable.bup(23846);
 
-        // GetLastResult gives 0 when no device or product code is known, and that 0 is still sent
+        // GetProductCode gives 0 when no device or product code is known, and that 0 is still sent
         // as the last segment.
         var request = (HttpWebRequest)WebRequest.Create
             (new Uri(baseAddress
             + StringTable.bup(24264) + action
             + StringTable.bup(24264) + AdapterSession.Instance.SerialNumber
             + StringTable.bup(24264) + AdapterSession.Instance.ApiVersion
-            + StringTable.bup(24264) + GetLastResult().Data.ToString()));
+            + StringTable.bup(24264) + GetProductCode().Data.ToString()));
         request.AllowWriteStreamBuffering = false;
 
         // Both timeouts are in milliseconds.
@@ -767,7 +767,7 @@ internal class PassThruInterop
         }
     }
 
-    internal static GenericResponse<int> GetLastResult()
+    internal static GenericResponse<int> GetProductCode()
     {
         if (PassThruLoader.Instance.IsAvailable)
         {
@@ -808,15 +808,15 @@ internal class PassThruInterop
         commMode = (DT_CommunicationMode)(-1);
         if (PassThruLoader.Instance.IsAvailable)
         {
-            string diagSPName = string.Empty;
-            DT_Com_Result commResult = DiagnosticSession.Instance.ExecuteRequestWithMessage(out diagSPName);
+            string message = string.Empty;
+            DT_Com_Result commResult = DiagnosticSession.Instance.ExecuteRequestWithMessage(out message);
 
             if (commResult != DT_Com_Result.DT_CR_SUCCESS)
             {
                 throw new DADException
                 {
                     ComResult = commResult,
-                    ExtraResultInfo = diagSPName
+                    ExtraResultInfo = message
                 };
             }
 
@@ -859,15 +859,15 @@ internal class PassThruInterop
             }
             // Marshal.SizeOf of the boxed int 4 is 4, so this is a 4-byte slot for the Int32 read
             // below.
-            nint ipwIn = Marshal.AllocHGlobal(Marshal.SizeOf(4));
-            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, (uint)flag, IntPtr.Zero, ipwIn);
+            nint pOutput = Marshal.AllocHGlobal(Marshal.SizeOf(4));
+            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, (uint)flag, IntPtr.Zero, pOutput);
             if (rslt == 0)
             {
-                value = (uint)Marshal.ReadInt32(ipwIn, 0);
-                Marshal.FreeHGlobal(ipwIn);
+                value = (uint)Marshal.ReadInt32(pOutput, 0);
+                Marshal.FreeHGlobal(pOutput);
                 return new J2534Result();
             }
-            Marshal.FreeHGlobal(ipwIn);
+            Marshal.FreeHGlobal(pOutput);
             return new J2534Result(rslt, "ERR: SetSampleRate(" + ((uint)flag).ToString() + ") failed.");
         }
         return new J2534Result(J2534Result.initialErrCode, "ERR: DLL not loaded.");
@@ -898,7 +898,7 @@ internal class PassThruInterop
         return new J2534Result(J2534Result.initialErrCode, "ERR: DLL not loaded.");
     }
 
-    internal static uint ExecuteRequest(PassThruChannelBase channel, int parameter, uint value)
+    internal static uint SetConfigParameter(PassThruChannelBase channel, int parameter, uint value)
     {
         if (PassThruLoader.Instance.IsAvailable && channel != null)
         {
