@@ -101,7 +101,6 @@ internal class DiagnosticSession
         this.SessionHandle = uint.MaxValue;
         this.RequestHandle = uint.MaxValue;
         this.TransferHandle = uint.MaxValue;
-        return;
     }
     #endregion
 
@@ -116,7 +115,7 @@ internal class DiagnosticSession
     {
         get
         {
-            if (!(instance is object))
+            if (instance == null)
             {
                 instance = new DiagnosticSession();
             }
@@ -194,12 +193,12 @@ internal class DiagnosticSession
             }
         }
 
-        if (!(PassThruLoader.Instance.SelectedDevice is object))
+        if (PassThruLoader.Instance.SelectedDevice == null)
         {
             try
             {
                 PassThruLoader.Instance.DeviceName = adapterName;
-                if (!(product == DT_Product.None))
+                if (product != DT_Product.None)
                 {
                     ProductRegistry.ProductInfo entry = ProductRegistry.FindProductById((int)product);
                     PassThruLoader.Instance.LoadDevices(new string[] { entry.Name });
@@ -344,11 +343,11 @@ internal class DiagnosticSession
     private uint SelectDefaultDevice()
     {
         ProductRegistry.ProductInfo entry = default;
-        if (!(PassThruLoader.Instance.SelectedDevice is object))
+        if (PassThruLoader.Instance.SelectedDevice == null)
         {
             try
             {
-                if (!(AdapterSession.Instance.Product == DT_Product.None))
+                if (AdapterSession.Instance.Product != DT_Product.None)
                 {
                     entry = ProductRegistry.FindProductById((int)AdapterSession.Instance.Product);
                     PassThruLoader.Instance.LoadDevices(new string[] { entry.Name });
@@ -463,7 +462,6 @@ internal class DiagnosticSession
         this.SessionHandle = uint.MaxValue;
         this.RequestHandle = uint.MaxValue;
         PassThruLoader.Instance.UnloadLibraryBindings();
-        return;
     }
 
     /// <summary>
