@@ -289,13 +289,13 @@ internal static class AssemblyResolver
 /// Per-call state. Each boolean property sets or clears one bit of flags and leaves the other bits
 /// unchanged.
 /// </summary>
-internal sealed class MethodCallInfo : CodeMap
+internal sealed class MethodCallInfo : MethodCallInfoBase
 {
-    public fh flags;
+    public MethodCallFlags flags;
 
-    public gb[] entries;
+    public MethodCallEntry[] entries;
 
-    public gd[] descriptors;
+    public MethodCallDescriptor[] descriptors;
 
     public int limit;
 
@@ -313,113 +313,113 @@ internal sealed class MethodCallInfo : CodeMap
 
     public string targetName;
 
-    internal fo owner;
+    internal MethodCallOwner owner;
 
     internal global::System.Reflection.MethodBase method;
 
-    public bool UsesFlag32
+    public bool IsResponse
     {
         get
         {
-            return (this.flags & fh.ci_Response) == fh.ci_Response;
+            return (this.flags & MethodCallFlags.ci_Response) == MethodCallFlags.ci_Response;
         }
         set
         {
             if (value)
             {
-                this.flags |= fh.ci_Response;
+                this.flags |= MethodCallFlags.ci_Response;
                 return;
             }
-            this.flags &= ~fh.ci_Response;
+            this.flags &= ~MethodCallFlags.ci_Response;
         }
     }
 
-    public bool UsesFlag64
+    public bool IsCompleted
     {
         get
         {
-            return (this.flags & fh.ci_Completed) == fh.ci_Completed;
+            return (this.flags & MethodCallFlags.ci_Completed) == MethodCallFlags.ci_Completed;
         }
         set
         {
             if (value)
             {
-                this.flags |= fh.ci_Completed;
+                this.flags |= MethodCallFlags.ci_Completed;
                 return;
             }
-            this.flags &= ~fh.ci_Completed;
+            this.flags &= ~MethodCallFlags.ci_Completed;
         }
     }
 
-    public bool UsesFlag16
+    public bool IsCancelled
     {
         get
         {
-            return (this.flags & fh.ci_Cancelled) == fh.ci_Cancelled;
+            return (this.flags & MethodCallFlags.ci_Cancelled) == MethodCallFlags.ci_Cancelled;
         }
         set
         {
             if (value)
             {
-                this.flags |= fh.ci_Cancelled;
+                this.flags |= MethodCallFlags.ci_Cancelled;
                 return;
             }
-            this.flags &= ~fh.ci_Cancelled;
+            this.flags &= ~MethodCallFlags.ci_Cancelled;
         }
     }
 
-    public bool UsesFlag256
+    public bool IsPending
     {
         get
         {
-            return (this.flags & fh.ci_Pending) == fh.ci_Pending;
+            return (this.flags & MethodCallFlags.ci_Pending) == MethodCallFlags.ci_Pending;
         }
         set
         {
             if (value)
             {
-                this.flags |= fh.ci_Pending;
+                this.flags |= MethodCallFlags.ci_Pending;
                 return;
             }
-            this.flags &= ~fh.ci_Pending;
+            this.flags &= ~MethodCallFlags.ci_Pending;
         }
     }
 
-    public bool UsesFlag512
+    public bool IsForward
     {
         get
         {
-            return (this.flags & fh.ka_Forward) == fh.ka_Forward;
+            return (this.flags & MethodCallFlags.ka_Forward) == MethodCallFlags.ka_Forward;
         }
         set
         {
             if (value)
             {
-                this.flags |= fh.ka_Forward;
+                this.flags |= MethodCallFlags.ka_Forward;
                 return;
             }
-            this.flags &= ~fh.ka_Forward;
+            this.flags &= ~MethodCallFlags.ka_Forward;
         }
     }
 
-    public bool UsesFlag128
+    public bool IsAsync
     {
         get
         {
-            return (this.flags & fh.ci_Async) == fh.ci_Async;
+            return (this.flags & MethodCallFlags.ci_Async) == MethodCallFlags.ci_Async;
         }
         set
         {
             if (value)
             {
-                this.flags |= fh.ci_Async;
+                this.flags |= MethodCallFlags.ci_Async;
                 return;
             }
-            this.flags &= ~fh.ci_Async;
+            this.flags &= ~MethodCallFlags.ci_Async;
         }
     }
 
-    public MethodCallInfo(string sj) : base(sj)
+    public MethodCallInfo(string name) : base(name)
     {
         // Every new instance starts with a limit of 8.
         this.limit = 8;

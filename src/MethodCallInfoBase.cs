@@ -1,18 +1,18 @@
 /// <summary>
 /// Base of MethodCallInfo. Nothing reads the name it is given.
 /// </summary>
-internal class CodeMap
+internal class MethodCallInfoBase
 {
-    internal CodeMap(string name)
+    internal MethodCallInfoBase(string name)
     {
     }
 }
 
 /// <summary>
-/// Bits of MethodCallInfo.flags; each value is the one its UsesFlag property is named after.
+/// Bits of MethodCallInfo.flags; each is read and set through the property named after it (ci_Response through IsResponse).
 /// </summary>
 [System.Flags]
-internal enum fh
+internal enum MethodCallFlags
 {
     ci_Cancelled = 16,
     ci_Response = 32,
@@ -25,20 +25,20 @@ internal enum fh
 /// <summary>
 /// Element type of MethodCallInfo.entries; no member of it is used.
 /// </summary>
-internal class gb
+internal class MethodCallEntry
 {
 }
 
 /// <summary>
 /// Element type of MethodCallInfo.descriptors; no member of it is used.
 /// </summary>
-internal class gd
+internal class MethodCallDescriptor
 {
 }
 
 /// <summary>
 /// Type of MethodCallInfo.owner; no member of it is used.
 /// </summary>
-internal class fo
+internal class MethodCallOwner
 {
 }
