@@ -50,42 +50,42 @@ internal static class AssemblyResolver
     /// <summary>
     /// This method returns the name field from the culture information
     /// </summary>
-    /// <param name="ci">Used to hold culture information</param>
-    private static string GetCultureName(global::System.Globalization.CultureInfo ci)
+    /// <param name="cultureInfo">Used to hold culture information</param>
+    private static string GetCultureName(global::System.Globalization.CultureInfo cultureInfo)
     {
         // A null culture maps to the empty string, so a name without culture and one with the
         // invariant culture compare equal.
-        global::System.Globalization.CultureInfo psClassInfo;
-        string psName;
-        psClassInfo = ci;
-        if (psClassInfo != null)
+        global::System.Globalization.CultureInfo culture;
+        string name;
+        culture = cultureInfo;
+        if (culture != null)
         {
-            psName = psClassInfo.Name;
+            name = culture.Name;
         }
         else
         {
-            psName = "";
+            name = "";
         }
-        return psName;
+        return name;
     }
 
     /// <summary>
     /// This method locates the requested assembly among the loaded ones
     /// </summary>
-    /// <param name="an">Used to hold assembly name</param>
-    private static global::System.Reflection.Assembly FindLoadedAssembly(global::System.Reflection.AssemblyName an)
+    /// <param name="requestedName">Used to hold assembly name</param>
+    private static Assembly FindLoadedAssembly(AssemblyName requestedName)
     {
-        global::System.Reflection.Assembly[] psAssemblies = global::System.AppDomain.CurrentDomain.GetAssemblies();
+        Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
 
-        for (int index = ConstantProvider.buv(1); index < psAssemblies.Length; index += ConstantProvider.buv(3))
+        for (int index = ConstantProvider.buv(1); index < assemblies.Length; index += ConstantProvider.buv(3))
         {
-            global::System.Reflection.Assembly psAssembly2 = psAssemblies[index];
-            AssemblyName an2 = psAssembly2.GetName();
+            Assembly assembly = assemblies[index];
+            AssemblyName loadedName = assembly.GetName();
             // Matches on simple name and culture only, ignoring case, version and public key
             // token, so a loaded assembly of any version satisfies the request.
-            if (global::System.String.Equals(an2.Name, an.Name, global::System.StringComparison.OrdinalIgnoreCase) && global::System.String.Equals(AssemblyResolver.GetCultureName(an2.CultureInfo), AssemblyResolver.GetCultureName(an.CultureInfo), global::System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(loadedName.Name, requestedName.Name, StringComparison.OrdinalIgnoreCase) && string.Equals(AssemblyResolver.GetCultureName(loadedName.CultureInfo), AssemblyResolver.GetCultureName(requestedName.CultureInfo), StringComparison.OrdinalIgnoreCase))
             {
-                return psAssembly2;
+                return assembly;
             }
         }
         return null;
@@ -94,16 +94,16 @@ internal static class AssemblyResolver
     /// <summary>
     /// This method copies the contents of one stream to another
     /// </summary>
-    /// <param name="s">Source stream</param>
-    /// <param name="t">Target stream</param>
-    private static void CopyStream(Stream s, Stream t)
+    /// <param name="source">Source stream</param>
+    /// <param name="target">Target stream</param>
+    private static void CopyStream(Stream source, Stream target)
     {
-        byte[] psBuffer = new byte[ConstantProvider.buv(337)];
-        int psSize;
+        byte[] buffer = new byte[ConstantProvider.buv(337)];
+        int size;
         // Read returns zero only at end of stream, which ends the copy.
-        while ((psSize = s.Read(psBuffer, ConstantProvider.buv(1), psBuffer.Length)) > 0)
+        while ((size = source.Read(buffer, ConstantProvider.buv(1), buffer.Length)) > 0)
         {
-            t.Write(psBuffer, ConstantProvider.buv(1), psSize);
+            target.Write(buffer, ConstantProvider.buv(1), size);
         }
     }
 
@@ -111,45 +111,43 @@ internal static class AssemblyResolver
     /// This method locates the requested resource object from 
     /// our binary file
     /// </summary>
-    /// <param name="rn">Used to hold the resource name</param>
-    private static Stream OpenResource(string rn)
+    /// <param name="resourceName">Used to hold the resource name</param>
+    private static Stream OpenResource(string resourceName)
     {
-        global::System.Reflection.Assembly psAssembly;
-        Stream psStream;
-        psAssembly = System.Reflection.Assembly.GetExecutingAssembly();
+        Assembly assembly;
+        assembly = Assembly.GetExecutingAssembly();
 
         // Compressed resources are inflated into memory because DeflateStream cannot seek or
         // report Length, which ReadAll needs. A missing compressed resource makes the
         // DeflateStream constructor throw instead of returning null.
-        if (rn.EndsWith(StringTable.bup(24821)))
+        if (resourceName.EndsWith(StringTable.bup(24821)))
         {
-            using (Stream stream = psAssembly.GetManifestResourceStream(rn))
-            using (DeflateStream dz = new DeflateStream(stream, CompressionMode.Decompress))
+            using (Stream stream = assembly.GetManifestResourceStream(resourceName))
+            using (DeflateStream inflater = new DeflateStream(stream, CompressionMode.Decompress))
             {
-                MemoryStream psMemory = new MemoryStream();
-                CopyStream(dz, psMemory);
+                MemoryStream memory = new MemoryStream();
+                CopyStream(inflater, memory);
                 // CopyStream leaves the position at the end, so it is reset before the stream is
                 // handed back; the caller disposes it.
-                psMemory.Position = ConstantProvider.buv(1);
-                psStream = psMemory;
-                return psStream;
+                memory.Position = ConstantProvider.buv(1);
+                return memory;
             }
         }
         // A missing uncompressed resource yields null, which callers treat as not found.
-        return psAssembly.GetManifestResourceStream(rn);
+        return assembly.GetManifestResourceStream(resourceName);
     }
 
     /// <summary>
     /// This method loads the requested resource object from 
     /// our binary file
     /// </summary>
-    /// <param name="rn">Used to hold the resource name</param>
-    private static Stream OpenMappedResource(Dictionary<string, string> rn, string on)
+    /// <param name="map">Maps assembly names to resource names</param>
+    private static Stream OpenMappedResource(Dictionary<string, string> map, string key)
     {
-        string psResource;
-        if (rn.TryGetValue(on, out psResource))
+        string resourceName;
+        if (map.TryGetValue(key, out resourceName))
         {
-            return AssemblyResolver.OpenResource(psResource);
+            return AssemblyResolver.OpenResource(resourceName);
         }
         return null;
     }
@@ -158,130 +156,130 @@ internal static class AssemblyResolver
     /// This method reads the assembly contents of the requested assembly
     /// resource object 
     /// </summary>
-    /// <param name="s">Used to hold source stream</param>
-    private static byte[] ReadAll(Stream s)
+    /// <param name="source">Used to hold source stream</param>
+    private static byte[] ReadAll(Stream source)
     {
-        byte[] psAssemblyData;
+        byte[] assemblyData;
         // The buffer is sized from Length, so the stream must be seekable.
-        psAssemblyData = new byte[s.Length];
-        s.Read(psAssemblyData, ConstantProvider.buv(1), psAssemblyData.Length);
+        assemblyData = new byte[source.Length];
+        source.Read(assemblyData, ConstantProvider.buv(1), assemblyData.Length);
 
-        return psAssemblyData;
+        return assemblyData;
     }
 
     /// <summary>
     /// This method resolves the requested assembly from 
     /// our resources
     /// </summary>
-    /// <param name="ls">Used to hold the lookup source</param>
-    /// <param name="ps">Used to hold the symbol source</param>
-    /// <param name="aname">Used to hold the assembly name</param>
-    private static global::System.Reflection.Assembly LoadFromResources(Dictionary<string, string> ls, Dictionary<string, string> ps, global::System.Reflection.AssemblyName aname)
+    /// <param name="assemblyMap">Used to hold the lookup source</param>
+    /// <param name="symbolMap">Used to hold the symbol source</param>
+    /// <param name="requestedName">Used to hold the assembly name</param>
+    private static Assembly LoadFromResources(Dictionary<string, string> assemblyMap, Dictionary<string, string> symbolMap, AssemblyName requestedName)
     {
-        byte[] psAssemblyData, psDefaultAssemblyData;
+        byte[] assemblyData, symbolData;
 
-        string pRes = aname.Name.ToLowerInvariant();
+        string resourceKey = requestedName.Name.ToLowerInvariant();
 
-        if (aname.CultureInfo != null && !string.IsNullOrEmpty(aname.CultureInfo.Name))
+        if (requestedName.CultureInfo != null && !string.IsNullOrEmpty(requestedName.CultureInfo.Name))
         {
             // Satellite assemblies are keyed by culture name, a separator and the lowercase simple
             // name, which keeps them apart from the neutral assembly.
-            pRes = aname.CultureInfo.Name + StringTable.bup(24677) + pRes;
+            resourceKey = requestedName.CultureInfo.Name + StringTable.bup(24677) + resourceKey;
         }
 
-        using (Stream mApp2 = AssemblyResolver.OpenMappedResource(ls, pRes))
+        using (Stream assemblyStream = AssemblyResolver.OpenMappedResource(assemblyMap, resourceKey))
         {
-            if (mApp2 == null)
+            if (assemblyStream == null)
             {
                 // With no mapped resource, returning null lets ResolveAssembly record the name as
                 // denied.
                 return null;
             }
-            psAssemblyData = AssemblyResolver.ReadAll(mApp2);
+            assemblyData = AssemblyResolver.ReadAll(assemblyStream);
         }
 
-        using (Stream mApp3 = AssemblyResolver.OpenMappedResource(ps, pRes))
+        using (Stream symbolStream = AssemblyResolver.OpenMappedResource(symbolMap, resourceKey))
         {
-            if (mApp3 != null)
+            if (symbolStream != null)
             {
-                psDefaultAssemblyData = AssemblyResolver.ReadAll(mApp3);
-                return global::System.Reflection.Assembly.Load(psAssemblyData, psDefaultAssemblyData);
+                symbolData = AssemblyResolver.ReadAll(symbolStream);
+                return Assembly.Load(assemblyData, symbolData);
             }
         }
-        return global::System.Reflection.Assembly.Load(psAssemblyData);
+        return Assembly.Load(assemblyData);
     }
 
     /// <summary>
     /// This method is used as a callback during the event sequence
     /// for a failure to resolve an assembly reference
     /// </summary>
-    /// <param name="s">Used to hold invocation source</param>
-    /// <param name="ev">Used to hold resolution event</param>
-    public static global::System.Reflection.Assembly ResolveAssembly(object s, global::System.ResolveEventArgs ev)
+    /// <param name="sender">Used to hold invocation source</param>
+    /// <param name="args">Used to hold resolution event</param>
+    public static Assembly ResolveAssembly(object sender, ResolveEventArgs args)
     {
-        object psSenderObject;
-        bool psFirstDenial;
-        global::System.Reflection.AssemblyName psAssemblyName;
-        global::System.Reflection.Assembly psAssembly;
+        object lockObject;
+        bool lockTaken;
+        AssemblyName requestedName;
+        Assembly assembly;
 
-        psSenderObject = AssemblyResolver.syncRoot;
-        psFirstDenial = ConstantProvider.buv(1) != 0;
+        lockObject = AssemblyResolver.syncRoot;
+        lockTaken = ConstantProvider.buv(1) != 0;
         try
         {
             // Monitor.Enter requires the flag to be false on entry and sets it once the lock is
             // held, so the finally block releases only a lock that was taken.
-            Monitor.Enter(psSenderObject, ref psFirstDenial);
+            Monitor.Enter(lockObject, ref lockTaken);
             // Names that failed before return at once without reading resources again. The lock
             // covers only dictionary access; lookup and loading run outside it.
-            if (AssemblyResolver.deniedAssemblies.ContainsKey(ev.Name))
+            if (AssemblyResolver.deniedAssemblies.ContainsKey(args.Name))
             {
                 return null;
             }
         }
         finally
         {
-            if (psFirstDenial)
+            if (lockTaken)
             {
-                Monitor.Exit(psSenderObject);
+                Monitor.Exit(lockObject);
             }
         }
 
-        psAssemblyName = new AssemblyName(ev.Name);
+        requestedName = new AssemblyName(args.Name);
         // Resources are read only when no matching assembly is already loaded in the domain.
-        psAssembly = AssemblyResolver.FindLoadedAssembly(psAssemblyName);
-        if (psAssembly != null)
+        assembly = AssemblyResolver.FindLoadedAssembly(requestedName);
+        if (assembly != null)
         {
-            return psAssembly;
+            return assembly;
         }
 
-        psAssembly = AssemblyResolver.LoadFromResources(AssemblyResolver.assemblyResources, AssemblyResolver.symbolResources, psAssemblyName);
-        if (psAssembly == null)
+        assembly = AssemblyResolver.LoadFromResources(AssemblyResolver.assemblyResources, AssemblyResolver.symbolResources, requestedName);
+        if (assembly == null)
         {
-            psSenderObject = AssemblyResolver.syncRoot;
-            psFirstDenial = ConstantProvider.buv(1) != 0;
+            lockObject = AssemblyResolver.syncRoot;
+            lockTaken = ConstantProvider.buv(1) != 0;
             try
             {
-                Monitor.Enter(psSenderObject, ref psFirstDenial);
+                Monitor.Enter(lockObject, ref lockTaken);
                 // The denial is keyed by the full requested name string, so a request whose text
                 // differs in version or culture is tried again.
-                AssemblyResolver.deniedAssemblies[ev.Name] = ConstantProvider.buv(3) != 0;
+                AssemblyResolver.deniedAssemblies[args.Name] = ConstantProvider.buv(3) != 0;
             }
             finally
             {
-                if (psFirstDenial)
+                if (lockTaken)
                 {
-                    Monitor.Exit(psSenderObject);
+                    Monitor.Exit(lockObject);
                 }
             }
             // When the requested name carries the flag bits tested here, a plain load by name is
             // still attempted. The name stays denied, so later requests for it return null before
             // reaching this point.
-            if (((int)psAssemblyName.Flags & ConstantProvider.buv(75)) != 0)
+            if (((int)requestedName.Flags & ConstantProvider.buv(75)) != 0)
             {
-                psAssembly = Assembly.Load(psAssemblyName);
+                assembly = Assembly.Load(requestedName);
             }
         }
-        return psAssembly;
+        return assembly;
     }
 }
 
@@ -315,7 +313,7 @@ internal sealed class MethodCallInfo : MethodCallInfoBase
 
     internal MethodCallOwner owner;
 
-    internal global::System.Reflection.MethodBase method;
+    internal MethodBase method;
 
     public bool IsResponse
     {
