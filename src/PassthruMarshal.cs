@@ -7,122 +7,122 @@ internal static class PassthruMarshal
     /// <summary>
     /// Only the header fields are carried over; Data is left out.
     /// </summary>
-    internal static PASSTHRU_RO_MSG[] ToReadOnlyMessages(PASSTHRU_MSG[] t)
+    internal static PASSTHRU_RO_MSG[] ToReadOnlyMessages(PASSTHRU_MSG[] messages)
     {
-        PASSTHRU_RO_MSG[] output = new PASSTHRU_RO_MSG[t.Length];
-        for (int i = 0; i < t.Length; i += 1)
+        PASSTHRU_RO_MSG[] output = new PASSTHRU_RO_MSG[messages.Length];
+        for (int i = 0; i < messages.Length; i += 1)
         {
-            output[i].DataSize = t[i].DataSize;
-            output[i].ExtraDataIndex = t[i].ExtraDataIndex;
-            output[i].ProtocolID = t[i].ProtocolID;
-            output[i].Timestamp = t[i].Timestamp;
-            output[i].TxFlags = t[i].TxFlags;
-            output[i].RxStatus = t[i].RxStatus;
+            output[i].DataSize = messages[i].DataSize;
+            output[i].ExtraDataIndex = messages[i].ExtraDataIndex;
+            output[i].ProtocolID = messages[i].ProtocolID;
+            output[i].Timestamp = messages[i].Timestamp;
+            output[i].TxFlags = messages[i].TxFlags;
+            output[i].RxStatus = messages[i].RxStatus;
         }
 
         return output;
     }
 
-    internal static PASSTHRU_RO_MSG ToReadOnlyMessage(PASSTHRU_MSG t) => new()
+    internal static PASSTHRU_RO_MSG ToReadOnlyMessage(PASSTHRU_MSG message) => new()
     {
-        DataSize = t.DataSize,
-        ExtraDataIndex = t.ExtraDataIndex,
-        ProtocolID = t.ProtocolID,
-        Timestamp = t.Timestamp,
-        TxFlags = t.TxFlags,
-        RxStatus = t.RxStatus,
+        DataSize = message.DataSize,
+        ExtraDataIndex = message.ExtraDataIndex,
+        ProtocolID = message.ProtocolID,
+        Timestamp = message.Timestamp,
+        TxFlags = message.TxFlags,
+        RxStatus = message.RxStatus,
     };
 
-    internal static MPASSTHRU_RO_MSG[] ToMarshalledMessages(PASSTHRU_MSG[] t)
+    internal static MPASSTHRU_RO_MSG[] ToMarshalledMessages(PASSTHRU_MSG[] messages)
     {
-        MPASSTHRU_RO_MSG[] output = new MPASSTHRU_RO_MSG[t.Length];
-        for (int i = 0; i < t.Length; i += 1)
+        MPASSTHRU_RO_MSG[] output = new MPASSTHRU_RO_MSG[messages.Length];
+        for (int i = 0; i < messages.Length; i += 1)
         {
-            output[i].SetData(t[i].Data);
-            output[i].ProtocolID = t[i].ProtocolID;
-            output[i].ExtraDataIndex = t[i].ExtraDataIndex;
-            output[i].Timestamp = t[i].Timestamp;
-            output[i].DataSize = t[i].DataSize;
-            output[i].TxFlags = t[i].TxFlags;
-            output[i].RxStatus = t[i].RxStatus;
+            output[i].SetData(messages[i].Data);
+            output[i].ProtocolID = messages[i].ProtocolID;
+            output[i].ExtraDataIndex = messages[i].ExtraDataIndex;
+            output[i].Timestamp = messages[i].Timestamp;
+            output[i].DataSize = messages[i].DataSize;
+            output[i].TxFlags = messages[i].TxFlags;
+            output[i].RxStatus = messages[i].RxStatus;
         }
 
         return output;
     }
 
-    internal static MPASSTHRU_RO_MSG ToMarshalledMessage(PASSTHRU_MSG t)
+    internal static MPASSTHRU_RO_MSG ToMarshalledMessage(PASSTHRU_MSG message)
     {
         MPASSTHRU_RO_MSG output = new()
         {
-            ProtocolID = t.ProtocolID,
-            ExtraDataIndex = t.ExtraDataIndex,
-            Timestamp = t.Timestamp,
-            DataSize = t.DataSize,
-            TxFlags = t.TxFlags,
-            RxStatus = t.RxStatus,
+            ProtocolID = message.ProtocolID,
+            ExtraDataIndex = message.ExtraDataIndex,
+            Timestamp = message.Timestamp,
+            DataSize = message.DataSize,
+            TxFlags = message.TxFlags,
+            RxStatus = message.RxStatus,
         };
-        output.SetData(t.Data);
+        output.SetData(message.Data);
 
         return output;
     }
 
-    internal static void CopyDataBackToMessages(ref PASSTHRU_MSG[] t, MPASSTHRU_RO_MSG[] source)
+    internal static void CopyDataBackToMessages(ref PASSTHRU_MSG[] messages, MPASSTHRU_RO_MSG[] source)
     {
-        // Copies t[i].Data.Length bytes, not DataSize, into the existing managed arrays. source
-        // needs at least as many entries as t.
-        for (int i = 0; i < t.Length; i += 1)
-            Marshal.Copy(source[i].Data, t[i].Data, 0, t[i].Data.Length);
+        // Copies messages[i].Data.Length bytes, not DataSize, into the existing managed arrays. source
+        // needs at least as many entries as messages.
+        for (int i = 0; i < messages.Length; i += 1)
+            Marshal.Copy(source[i].Data, messages[i].Data, 0, messages[i].Data.Length);
     }
 
-    internal static void CopyDataBackToMessage(ref PASSTHRU_MSG t, MPASSTHRU_RO_MSG source)
+    internal static void CopyDataBackToMessage(ref PASSTHRU_MSG message, MPASSTHRU_RO_MSG source)
     {
-        Marshal.Copy(source.Data, t.Data, 0, t.Data.Length);
+        Marshal.Copy(source.Data, message.Data, 0, message.Data.Length);
     }
 
     /// <summary>
     /// The returned block is unmanaged and is not collected; release it with FreeBuffer. A message
     /// that cannot be marshalled frees the block before the error goes on.
     /// </summary>
-    internal static IntPtr AllocateMessage(PASSTHRU_MSG t)
+    internal static IntPtr AllocateMessage(PASSTHRU_MSG message)
     {
-        IntPtr item1 = Marshal.AllocHGlobal(PASSTHRU_MSG.Size);
+        IntPtr block = Marshal.AllocHGlobal(PASSTHRU_MSG.Size);
         try
         {
-            Marshal.StructureToPtr(t, item1, false);
+            Marshal.StructureToPtr(message, block, false);
         }
         catch
         {
-            Marshal.FreeHGlobal(item1);
+            Marshal.FreeHGlobal(block);
             throw;
         }
 
-        return item1;
+        return block;
     }
 
-    internal static IntPtr AllocateMessages(PASSTHRU_MSG[] t)
+    internal static IntPtr AllocateMessages(PASSTHRU_MSG[] messages)
     {
-        IntPtr item1 = Marshal.AllocHGlobal(PASSTHRU_MSG.Size * t.Length);
+        IntPtr block = Marshal.AllocHGlobal(PASSTHRU_MSG.Size * messages.Length);
         try
         {
-            for (int i = 0; i < t.Length; i += 1)
-                Marshal.StructureToPtr(t[i], IntPtr.Add(item1, i * PASSTHRU_MSG.Size), false);
+            for (int i = 0; i < messages.Length; i += 1)
+                Marshal.StructureToPtr(messages[i], IntPtr.Add(block, i * PASSTHRU_MSG.Size), false);
         }
         catch
         {
-            Marshal.FreeHGlobal(item1);
+            Marshal.FreeHGlobal(block);
             throw;
         }
 
-        return item1;
+        return block;
     }
 
     /// <summary>
     /// The caller owns the returned block and must release it with FreeBuffer.
     /// </summary>
-    internal static IntPtr AllocateBytes(byte[] t)
+    internal static IntPtr AllocateBytes(byte[] data)
     {
-        IntPtr ptr = Marshal.AllocHGlobal(t.Length);
-        Marshal.Copy(t, 0, ptr, t.Length);
+        IntPtr ptr = Marshal.AllocHGlobal(data.Length);
+        Marshal.Copy(data, 0, ptr, data.Length);
         return ptr;
     }
 
@@ -130,10 +130,10 @@ internal static class PassthruMarshal
     /// Resetting to IntPtr.Zero makes a second call on the same variable do nothing, because
     /// FreeHGlobal ignores a zero pointer.
     /// </summary>
-    internal static void FreeBuffer(ref IntPtr t)
+    internal static void FreeBuffer(ref IntPtr buffer)
     {
-        Marshal.FreeHGlobal(t);
-        t = IntPtr.Zero;
+        Marshal.FreeHGlobal(buffer);
+        buffer = IntPtr.Zero;
     }
 
     /// <summary>
@@ -141,49 +141,49 @@ internal static class PassthruMarshal
     /// that order, using the machine's byte order. Bytes after Data stay zero, and a Data array
     /// longer than the space left makes Array.Copy throw.
     /// </summary>
-    internal static byte[] SerializeMessage(PASSTHRU_MSG t)
+    internal static byte[] SerializeMessage(PASSTHRU_MSG message)
     {
         byte[] src;
         int i = 0;
         byte[] output = new byte[PASSTHRU_MSG.Size];
 
-        src = BitConverter.GetBytes(t.ProtocolID);
+        src = BitConverter.GetBytes(message.ProtocolID);
         Array.Copy(src, 0, output, i, src.Length);
         i += src.Length;
 
-        src = BitConverter.GetBytes(t.RxStatus);
+        src = BitConverter.GetBytes(message.RxStatus);
         Array.Copy(src, 0, output, i, src.Length);
         i += src.Length;
 
-        src = BitConverter.GetBytes(t.TxFlags);
+        src = BitConverter.GetBytes(message.TxFlags);
         Array.Copy(src, 0, output, i, src.Length);
         i += src.Length;
 
-        src = BitConverter.GetBytes(t.Timestamp);
+        src = BitConverter.GetBytes(message.Timestamp);
         Array.Copy(src, 0, output, i, src.Length);
         i += src.Length;
 
-        src = BitConverter.GetBytes(t.DataSize);
+        src = BitConverter.GetBytes(message.DataSize);
         Array.Copy(src, 0, output, i, src.Length);
         i += src.Length;
 
-        src = BitConverter.GetBytes(t.ExtraDataIndex);
+        src = BitConverter.GetBytes(message.ExtraDataIndex);
         Array.Copy(src, 0, output, i, src.Length);
         i += src.Length;
 
-        src = t.Data;
+        src = message.Data;
         Array.Copy(src, 0, output, i, src.Length);
         i += src.Length;
 
         return output;
     }
 
-    internal static byte[] SerializeMessages(PASSTHRU_MSG[] t)
+    internal static byte[] SerializeMessages(PASSTHRU_MSG[] messages)
     {
-        byte[] output = new byte[PASSTHRU_MSG.Size * t.Length];
-        for (int i = 0; i < t.Length; i += 1)
+        byte[] output = new byte[PASSTHRU_MSG.Size * messages.Length];
+        for (int i = 0; i < messages.Length; i += 1)
         {
-            byte[] innerArray = SerializeMessage(t[i]);
+            byte[] innerArray = SerializeMessage(messages[i]);
             // Each block is always PASSTHRU_MSG.Size bytes, so message i starts at i * Size; with
             // three messages, the third starts at 2 * Size.
             Array.Copy(innerArray, 0, output, i * innerArray.Length, innerArray.Length);
