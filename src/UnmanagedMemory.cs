@@ -13,15 +13,15 @@ class UnmanagedMemory : IDisposable
         GC.SuppressFinalize(this);
 
     }
-    protected virtual void Dispose(bool dispose)
+    protected virtual void Dispose(bool disposing)
     {
         foreach (object item in allocs)
         {
             try
             {
-                AllocatedBlock o = (AllocatedBlock)item;
-                Marshal.DestroyStructure(o.pointer, o.elementType);
-                Marshal.FreeHGlobal(o.pointer);
+                AllocatedBlock block = (AllocatedBlock)item;
+                Marshal.DestroyStructure(block.pointer, block.elementType);
+                Marshal.FreeHGlobal(block.pointer);
             }
             catch
             {
@@ -34,7 +34,7 @@ class UnmanagedMemory : IDisposable
         {
             try
             {
-                System.Runtime.InteropServices.GCHandle handle = (global::System.Runtime.InteropServices.GCHandle)gchandles[i];
+                GCHandle handle = (GCHandle)gchandles[i];
                 if (handle.IsAllocated)
                 {
                     handle.Free();
@@ -53,13 +53,13 @@ class UnmanagedMemory : IDisposable
     
     internal IntPtr StructureToPointer(object data)
     {
-        bool fClean = false;
+        bool allocated = false;
 
         IntPtr result = IntPtr.Zero;
         try
         {
             result = Marshal.AllocHGlobal(Marshal.SizeOf(data));
-            fClean = true;
+            allocated = true;
             // The block is recorded before the copy, so Dispose still frees it if StructureToPtr
             // throws.
             allocs.Add(new AllocatedBlock() { pointer = result, elementType = data.GetType() });
@@ -68,7 +68,7 @@ class UnmanagedMemory : IDisposable
         }
         catch (Exception)
         {
-            if (fClean)
+            if (allocated)
             { 
                 if (result != IntPtr.Zero)
                 {
@@ -80,37 +80,36 @@ class UnmanagedMemory : IDisposable
     }
     internal IntPtr PinObject(object data)
     {
-        System.Runtime.InteropServices.GCHandle g = default(System.Runtime.InteropServices.GCHandle);
-        bool fClean = false;
+        GCHandle handle = default(GCHandle);
+        bool pinned = false;
         try
         {
-            g = System.Runtime.InteropServices.GCHandle.Alloc(data, GCHandleType.Pinned);
-            gchandles.Add(g);
-            fClean = true;
+            handle = GCHandle.Alloc(data, GCHandleType.Pinned);
+            gchandles.Add(handle);
+            pinned = true;
         }
         catch (Exception)
         {
-            if (fClean)
+            if (pinned)
             {
-                if (g.IsAllocated) 
+                if (handle.IsAllocated) 
                 { 
-                    g.Free();
+                    handle.Free();
                 }
             }
             throw;
         }
-        return g.AddrOfPinnedObject();
+        return handle.AddrOfPinnedObject();
     }
     /// <summary>
     /// Returns a default handle, with IsAllocated false, when no pinned object has that address.
     /// </summary>
-    internal GCHandle FindPinnedHandle(IntPtr ptr)
+    internal GCHandle FindPinnedHandle(IntPtr pointer)
     {
         for (int i = 0; i < gchandles.Count; i++)
         {
-            IntPtr compare = ptr;
             GCHandle handle = (GCHandle)gchandles[i];
-            if (compare == handle.AddrOfPinnedObject())
+            if (pointer == handle.AddrOfPinnedObject())
             {
                 return (GCHandle)gchandles[i];
             }
@@ -118,46 +117,45 @@ class UnmanagedMemory : IDisposable
          return default(GCHandle);
     }
 
-    internal object ReadStructure(IntPtr o, object p)
+    internal object ReadStructure(IntPtr pointer, object template)
     {
-        return Marshal.PtrToStructure(o, p.GetType());
+        return Marshal.PtrToStructure(pointer, template.GetType());
     }
 
     /// <summary>
     /// The caller owns the CoTaskMem block. It is not tracked, so Dispose never frees it. An empty
-    /// array throws on o[0]. For example, 3 elements of 8 bytes take 24 bytes, at offsets 0, 8 and
+    /// array throws on items[0]. For example, 3 elements of 8 bytes take 24 bytes, at offsets 0, 8 and
     /// 16.
     /// </summary>
-    internal static IntPtr CopyArrayToUnmanaged<T0>(T0[] o) 
+    internal static IntPtr CopyArrayToUnmanaged<T>(T[] items) 
     {
         IntPtr result = default(IntPtr);
-        int elementsize = Marshal.SizeOf<T0>(o[0]);
-        result = Marshal.AllocCoTaskMem(o.Length * elementsize);
-        int i = 0;
+        int elementSize = Marshal.SizeOf<T>(items[0]);
+        result = Marshal.AllocCoTaskMem(items.Length * elementSize);
+        int offset = 0;
         int j = 0;
-        T0[] c = o;
-        for (; j < c.Length; j++)
+        for (; j < items.Length; j++)
         {
-            Marshal.StructureToPtr<T0>(c[j], IntPtr.Add(result, i), false);
-            i += elementsize;
+            Marshal.StructureToPtr<T>(items[j], IntPtr.Add(result, offset), false);
+            offset += elementSize;
         }
         return result;
     }
     /// <summary>
-    /// Copies only the first elementcount items, which must not exceed o.Length. The caller owns
+    /// Copies only the first elementCount items, which must not exceed items.Length. The caller owns
     /// the returned block.
     /// </summary>
-    internal static IntPtr CopyArrayToUnmanagedWithCount<T0>(T0[] o, int elementcount)
+    internal static IntPtr CopyArrayToUnmanagedWithCount<T>(T[] items, int elementCount)
     {
         IntPtr result = default(IntPtr);
-        int i = 0;
+        int offset = 0;
         int j = 0;
-        int x = Marshal.SizeOf<T0>(o[0]);
-        result = Marshal.AllocCoTaskMem(elementcount * x);
-        for (; j < elementcount; j++)
+        int elementSize = Marshal.SizeOf<T>(items[0]);
+        result = Marshal.AllocCoTaskMem(elementCount * elementSize);
+        for (; j < elementCount; j++)
         {
-            Marshal.StructureToPtr<T0>(o[j], IntPtr.Add(result, i), false);
-            i += x;
+            Marshal.StructureToPtr<T>(items[j], IntPtr.Add(result, offset), false);
+            offset += elementSize;
         }
         return result;
     }
