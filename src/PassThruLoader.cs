@@ -798,7 +798,7 @@ internal class PassThruLoader
                 {
                     FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo( device.driverPath );
                     if( versionInfo != null && versionInfo.FileVersion != null )
-                        device.driverVersion = versionInfo.FileVersion.ToString();
+                        device.driverVersion = versionInfo.FileVersion;
                     else
                         device.driverVersion = StringTable.bup( 22525 );
                 }
@@ -807,7 +807,7 @@ internal class PassThruLoader
                 {
                     FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo( device.driverPath );
                     if( versionInfo != null && versionInfo.ProductVersion != null )
-                        device.productVersion = versionInfo.ProductVersion.ToString();
+                        device.productVersion = versionInfo.ProductVersion;
                     else
                         device.productVersion = StringTable.bup( 22525 );
                 }
@@ -1018,7 +1018,7 @@ internal class PassThruLoader
             throw CreateException( ConstantProvider.buv( 21 ), 25212 );
 
         ProtocolConstants.CommandCode commandCode = (ProtocolConstants.CommandCode)command.commReq;
-        int code = (int)(uint)commandCode;
+        int code = (int)commandCode;
         int baseCode = ConstantProvider.buv( 27 );
         int templateCode = ConstantProvider.buv( 76 );
         FingerprintResult fpResult;
@@ -1146,7 +1146,7 @@ internal class PassThruLoader
     {
         if( (uint)status < (uint)ConstantProvider.buv( 138 ) || (uint)status > (uint)ConstantProvider.buv( 139 ) )
         {
-            if( (int)(uint)status == ConstantProvider.buv( 30 ) || (int)(uint)status == ConstantProvider.buv( 22 ) )
+            if( (int)status == ConstantProvider.buv( 30 ) || (int)status == ConstantProvider.buv( 22 ) )
                 throw CreateException( ConstantProvider.buv( 21 ), busyMessageId );
             throw CreateException( ConstantProvider.buv( 48 ), failureMessageId );
         }
@@ -1155,7 +1155,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     private FingerprintResult SendGenericCommand( ProtocolConstants.CommandCode commandCode )
     {
-        int code = (int)(uint)commandCode;
+        int code = (int)commandCode;
         if( code != ConstantProvider.buv( 6 ) && (uint)( code - ConstantProvider.buv( 62 ) ) > (uint)ConstantProvider.buv( 6 )
             && code != ConstantProvider.buv( 66 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 25135 );
@@ -1193,7 +1193,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     private FingerprintResult SendCommandWithId( ProtocolConstants.CommandCode commandCode, uint id )
     {
-        int code = (int)(uint)commandCode;
+        int code = (int)commandCode;
         if( code != ConstantProvider.buv( 3 ) && code != ConstantProvider.buv( 68 )
             && code != ConstantProvider.buv( 19 ) && code != ConstantProvider.buv( 69 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 25447 );
@@ -1250,7 +1250,7 @@ internal class PassThruLoader
     private FingerprintResult ReadCommandId( ProtocolConstants.CommandCode commandCode, out uint id )
     {
         id = uint.MaxValue;
-        int code = (int)(uint)commandCode;
+        int code = (int)commandCode;
         if( code != ConstantProvider.buv( 27 ) && code != ConstantProvider.buv( 67 ) && code != ConstantProvider.buv( 70 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 31935 );
 
@@ -1289,7 +1289,7 @@ internal class PassThruLoader
     private FingerprintResult SendCommandReadId( ProtocolConstants.CommandCode commandCode, uint argument, out uint id )
     {
         id = uint.MaxValue;
-        int code = (int)(uint)commandCode;
+        int code = (int)commandCode;
         if( (uint)( code - ConstantProvider.buv( 60 ) ) > 1u && code != ConstantProvider.buv( 76 )
             && code != ConstantProvider.buv( 135 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 32247 );
@@ -1330,7 +1330,7 @@ internal class PassThruLoader
     private FingerprintResult VerifyTemplate( ProtocolConstants.CommandCode commandCode, uint templateId, byte[] data, out uint matchId )
     {
         matchId = uint.MaxValue;
-        if( (int)(uint)commandCode != ConstantProvider.buv( 140 ) )
+        if( (int)commandCode != ConstantProvider.buv( 140 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 32463 );
         if( data == null || data.Length != ConstantProvider.buv( 141 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 32496 );
@@ -1372,7 +1372,7 @@ internal class PassThruLoader
     private FingerprintResult IdentifyTemplate( ProtocolConstants.CommandCode commandCode, byte[] data, out uint matchId )
     {
         matchId = uint.MaxValue;
-        if( (int)(uint)commandCode != ConstantProvider.buv( 142 ) )
+        if( (int)commandCode != ConstantProvider.buv( 142 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 32718 );
         if( data == null || data.Length != ConstantProvider.buv( 141 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 32759 );
@@ -1413,7 +1413,7 @@ internal class PassThruLoader
     private FingerprintResult GetData( ProtocolConstants.CommandCode commandCode, out byte[] data )
     {
         data = null;
-        if( (int)(uint)commandCode != ConstantProvider.buv( 132 ) )
+        if( (int)commandCode != ConstantProvider.buv( 132 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 30925 );
 
         MsgGeneric message = default( MsgGeneric );
@@ -1452,7 +1452,7 @@ internal class PassThruLoader
     private FingerprintResult GetDataById( ProtocolConstants.CommandCode commandCode, uint id, out byte[] data )
     {
         data = null;
-        if( (int)(uint)commandCode != ConstantProvider.buv( 134 ) )
+        if( (int)commandCode != ConstantProvider.buv( 134 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 30725 );
 
         MsgGenericId message = default( MsgGenericId );
@@ -1491,7 +1491,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     private FingerprintResult SetButton( ProtocolConstants.CommandCode commandCode, uint buttonNumber, uint value )
     {
-        if( (uint)( (int)(uint)commandCode - ConstantProvider.buv( 136 ) ) > 1u )
+        if( (uint)( (int)commandCode - ConstantProvider.buv( 136 ) ) > 1u )
             throw CreateException( ConstantProvider.buv( 20 ), 31069 );
         if( buttonNumber > 0u )
             throw CreateException( ConstantProvider.buv( 20 ), 30982 );
@@ -1531,7 +1531,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     private FingerprintResult SetTemplate( ProtocolConstants.CommandCode commandCode, byte[] data, uint templateId )
     {
-        if( (int)(uint)commandCode != ConstantProvider.buv( 133 ) )
+        if( (int)commandCode != ConstantProvider.buv( 133 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 31324 );
         if( data == null || data.Length != ConstantProvider.buv( 141 ) || templateId > (uint)ConstantProvider.buv( 119 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 31237 );
