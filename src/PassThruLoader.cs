@@ -41,11 +41,11 @@ internal class PassThruLoader
     internal const string ConfigApplicationKey = "ConfigApplication";
     internal const uint DefaultTimeout = 99u;
 
-    private RegistryKey registryMainKey = Microsoft.Win32.Registry.LocalMachine;
+    private RegistryKey registryMainKey = Registry.LocalMachine;
 
     private ArrayList driverDataArrayList = new ArrayList();
     private bool isActive;
-    private bool isDriverListObtained = false;
+    private bool isLibraryLoaded = false;
     private string selectedFunctionLibrary = "";
     private ArrayList activeChannels;
     private IntPtr libraryHandle;
@@ -63,9 +63,9 @@ internal class PassThruLoader
     internal ConnectDelegate connectFn;
     internal DisconnectDelegate disconnectFn;
     // The channel entry points are the slots PassThruSupport binds when IMClean opens the device,
-    // paired by export and signature: writeMessagesFn reads (PassThruReadMsgs), readMessagesFn writes.
-    internal WriteMessagesDelegate writeMessagesFn { get { return PassThruSupport.Instance.PassThruReadMsgs is { } f ? new WriteMessagesDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruReadMsgs = value is null ? null : new PassThruSupport.ReadMsgsDelegate( value ); } }
-    internal ReadMessagesDelegate readMessagesFn { get { return PassThruSupport.Instance.PassThruWriteMsgs is { } f ? new ReadMessagesDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruWriteMsgs = value is null ? null : new PassThruSupport.WriteMsgsDelegate( value ); } }
+    // paired by export and signature: readMessagesFn with PassThruReadMsgs, writeMessagesFn with PassThruWriteMsgs.
+    internal ReadMessagesDelegate readMessagesFn { get { return PassThruSupport.Instance.PassThruReadMsgs is { } f ? new ReadMessagesDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruReadMsgs = value is null ? null : new PassThruSupport.ReadMsgsDelegate( value ); } }
+    internal WriteMessagesDelegate writeMessagesFn { get { return PassThruSupport.Instance.PassThruWriteMsgs is { } f ? new WriteMessagesDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruWriteMsgs = value is null ? null : new PassThruSupport.WriteMsgsDelegate( value ); } }
     internal StartPeriodicMsgDelegate startPeriodicMsgFn { get { return PassThruSupport.Instance.PassThruReadMsg is { } f ? new StartPeriodicMsgDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruReadMsg = value is null ? null : new PassThruSupport.ReadMsgDelegate( value ); } }
     internal StopPeriodicMsgDelegate stopPeriodicMsgFn { get { return PassThruSupport.Instance.PassThruIoctlNoData is { } f ? new StopPeriodicMsgDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruIoctlNoData = value is null ? null : new PassThruSupport.IoctlNoDataDelegate( value ); } }
     internal StartMsgFilterDelegate startMsgFilterFn { get { return PassThruSupport.Instance.PassThruStartMsgFilter is { } f ? new StartMsgFilterDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruStartMsgFilter = value is null ? null : new PassThruSupport.StartMsgFilterDelegate( value ); } }
@@ -118,7 +118,7 @@ internal class PassThruLoader
     internal delegate int DisconnectDelegate(
         [MarshalAs( UnmanagedType.U4 )]
         uint ChannelID );
-    internal delegate int WriteMessagesDelegate(
+    internal delegate int ReadMessagesDelegate(
         [MarshalAs( UnmanagedType.U4 )]
         uint ChannelID,
         [In, Out]
@@ -126,7 +126,7 @@ internal class PassThruLoader
         ref uint pNumMsgs,
         [MarshalAs( UnmanagedType.U4 )]
         uint Timeout );
-    internal delegate int ReadMessagesDelegate(
+    internal delegate int WriteMessagesDelegate(
         [MarshalAs( UnmanagedType.U4 )]
         uint ChannelID,
         [In, Out]
@@ -254,7 +254,7 @@ internal class PassThruLoader
     {
         get
         {
-            return this.isDriverListObtained;
+            return this.isLibraryLoaded;
         }
     }
 
@@ -429,7 +429,7 @@ internal class PassThruLoader
     /// </summary>
     /// <param name="e">Event arguments</param>
     // ---------------------------------------------------------------------
-    internal virtual void __NotifyUpdateDriverData( EventArgs e )
+    internal virtual void OnDevicesLoaded( EventArgs e )
     {
         if( this.DevicesLoaded != null )
             this.DevicesLoaded( this, null );
@@ -440,7 +440,7 @@ internal class PassThruLoader
     /// </summary>
     /// <param name="e">Event arguments</param>
     // ---------------------------------------------------------------------
-    internal virtual void __NotifyUpdateDriverState( EventArgs e )
+    internal virtual void OnLibraryUnloaded( EventArgs e )
     {
         if( this.LibraryUnloaded != null )
             this.LibraryUnloaded( this, null );
@@ -462,7 +462,7 @@ internal class PassThruLoader
     /// empty string if it was not available
     /// </returns>
     // ---------------------------------------------------------------------
-    internal string ReadAsciiVersion()
+    internal string ReadLastError()
     {
         byte[] errorDescription = new byte[80];
         if( PassThruLoader.Instance.getLastErrorFn != null && PassThruLoader.Instance.getLastErrorFn(
@@ -485,7 +485,7 @@ internal class PassThruLoader
             this.getNextDeviceFn( IntPtr.Zero, ref deviceId, IntPtr.Zero );
         }
         catch( Exception ) { return false; }
-        this.__NotifyUpdateDriverState( null );
+        this.OnLibraryUnloaded( null );
         return true;
     }
 
@@ -684,7 +684,7 @@ internal class PassThruLoader
         {
             this.driverDataArrayList.Clear();
         }
-        this.__NotifyUpdateDriverData( null );
+        this.OnDevicesLoaded( null );
     }
 
     private int ReadDeviceRegistry( string[] drivers )
@@ -702,7 +702,7 @@ internal class PassThruLoader
             DiagnosticLog.Instance.SendPipeNotice( StringTable.bup( 23395 ), StringTable.bup( 23312 ), ex, MessageType.Debug );
             return -1;
         }
-        ArrayList al = new ArrayList();
+        ArrayList matchingNames = new ArrayList();
 
         if( driverInfos == null )
         {
@@ -717,25 +717,25 @@ internal class PassThruLoader
             if( drivers == null )
             {
                 if( ProductRegistry.Aliases.Contains<string>( driverName, new StringEqualityComparer() ) )
-                        al.Add( driverName );
+                        matchingNames.Add( driverName );
             }
             else
             {
                 if( drivers.Contains<string>( driverName, new StringEqualityComparer() ) )
-                        al.Add( driverName );
+                        matchingNames.Add( driverName );
             }
         }
-        driverNames = (string[])al.ToArray( typeof( string ) );
+        driverNames = (string[])matchingNames.ToArray( typeof( string ) );
         for( int i = 0; i < driverNames.Length; i++ )
         {
             string driverName = driverNames[i];
-            DeviceEntry jreg = new DeviceEntry();
+            DeviceEntry device = new DeviceEntry();
 
-            jreg.driverRegPath = string.Concat( driverInfos.ToString(),
+            device.driverRegPath = string.Concat( driverInfos.ToString(),
                     StringTable.bup( 21733 ), driverName );
 
-            this.LoadDeviceAttributes( ref jreg );
-            this.driverDataArrayList.Add( jreg );
+            this.LoadDeviceAttributes( ref device );
+            this.driverDataArrayList.Add( device );
         }
 
         driverInfos.Close();
@@ -744,9 +744,9 @@ internal class PassThruLoader
         return this.driverDataArrayList.Count;
     }
 
-    private void AddDevice( DeviceEntry jreg )
+    private void AddDevice( DeviceEntry device )
     {
-        driverDataArrayList.Add( jreg );
+        driverDataArrayList.Add( device );
     }
 
     /// <summary>
@@ -798,7 +798,7 @@ internal class PassThruLoader
                 {
                     FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo( device.driverPath );
                     if( versionInfo != null && versionInfo.FileVersion != null )
-                        device.driverVersion = versionInfo.FileVersion.ToString();
+                        device.driverVersion = versionInfo.FileVersion;
                     else
                         device.driverVersion = StringTable.bup( 22525 );
                 }
@@ -807,7 +807,7 @@ internal class PassThruLoader
                 {
                     FileVersionInfo versionInfo = FileVersionInfo.GetVersionInfo( device.driverPath );
                     if( versionInfo != null && versionInfo.ProductVersion != null )
-                        device.productVersion = versionInfo.ProductVersion.ToString();
+                        device.productVersion = versionInfo.ProductVersion;
                     else
                         device.productVersion = StringTable.bup( 22525 );
                 }
@@ -835,7 +835,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     internal uint SelectDevice( DeviceEntry driverReg )
     {
-        if( this.isDriverListObtained )
+        if( this.isLibraryLoaded )
             return (uint)ConstantProvider.buv( 130 );
 
         if( driverReg == null )
@@ -912,8 +912,8 @@ internal class PassThruLoader
         this.closeDeviceFn = this.GetFunction<CloseDeviceDelegate>( StringTable.bup( 28099 ), true );
         this.connectFn = this.GetFunction<ConnectDelegate>( StringTable.bup( 28125 ), true );
         this.disconnectFn = this.GetFunction<DisconnectDelegate>( StringTable.bup( 28144 ), true );
-        this.writeMessagesFn = this.GetFunction<WriteMessagesDelegate>( StringTable.bup( 28037 ), true );
-        this.readMessagesFn = this.GetFunction<ReadMessagesDelegate>( StringTable.bup( 28074 ), true );
+        this.readMessagesFn = this.GetFunction<ReadMessagesDelegate>( StringTable.bup( 28037 ), true );
+        this.writeMessagesFn = this.GetFunction<WriteMessagesDelegate>( StringTable.bup( 28074 ), true );
         this.startPeriodicMsgFn = this.GetFunction<StartPeriodicMsgDelegate>( StringTable.bup( 28083 ), true );
         this.stopPeriodicMsgFn = this.GetFunction<StopPeriodicMsgDelegate>( StringTable.bup( 28014 ), true );
         this.startMsgFilterFn = this.GetFunction<StartMsgFilterDelegate>( StringTable.bup( 27929 ), true );
@@ -945,7 +945,7 @@ internal class PassThruLoader
         {
             AdapterSession.Instance.IsOpen = false;
         }
-        this.isDriverListObtained = true;
+        this.isLibraryLoaded = true;
         return 0;
     }
 
@@ -976,8 +976,8 @@ internal class PassThruLoader
         this.closeDeviceFn = null;
         this.connectFn = null;
         this.disconnectFn = null;
-        this.writeMessagesFn = null;
         this.readMessagesFn = null;
+        this.writeMessagesFn = null;
         this.startPeriodicMsgFn = null;
         this.stopPeriodicMsgFn = null;
         this.startMsgFilterFn = null;
@@ -993,7 +993,7 @@ internal class PassThruLoader
         this.getDeviceInfoFn = null;
         this.getNextDeviceFn = null;
         this.SelectedDevice = null;
-        this.isDriverListObtained = false;
+        this.isLibraryLoaded = false;
         if( this.libraryHandle != IntPtr.Zero )
         {
             if( !FreeLibrary( this.libraryHandle ) )
@@ -1018,7 +1018,7 @@ internal class PassThruLoader
             throw CreateException( ConstantProvider.buv( 21 ), 25212 );
 
         ProtocolConstants.CommandCode commandCode = (ProtocolConstants.CommandCode)command.commReq;
-        int code = (int)(uint)commandCode;
+        int code = (int)commandCode;
         int baseCode = ConstantProvider.buv( 27 );
         int templateCode = ConstantProvider.buv( 76 );
         FingerprintResult fpResult;
@@ -1146,7 +1146,7 @@ internal class PassThruLoader
     {
         if( (uint)status < (uint)ConstantProvider.buv( 138 ) || (uint)status > (uint)ConstantProvider.buv( 139 ) )
         {
-            if( (int)(uint)status == ConstantProvider.buv( 30 ) || (int)(uint)status == ConstantProvider.buv( 22 ) )
+            if( (int)status == ConstantProvider.buv( 30 ) || (int)status == ConstantProvider.buv( 22 ) )
                 throw CreateException( ConstantProvider.buv( 21 ), busyMessageId );
             throw CreateException( ConstantProvider.buv( 48 ), failureMessageId );
         }
@@ -1155,7 +1155,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     private FingerprintResult SendGenericCommand( ProtocolConstants.CommandCode commandCode )
     {
-        int code = (int)(uint)commandCode;
+        int code = (int)commandCode;
         if( code != ConstantProvider.buv( 6 ) && (uint)( code - ConstantProvider.buv( 62 ) ) > (uint)ConstantProvider.buv( 6 )
             && code != ConstantProvider.buv( 66 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 25135 );
@@ -1193,7 +1193,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     private FingerprintResult SendCommandWithId( ProtocolConstants.CommandCode commandCode, uint id )
     {
-        int code = (int)(uint)commandCode;
+        int code = (int)commandCode;
         if( code != ConstantProvider.buv( 3 ) && code != ConstantProvider.buv( 68 )
             && code != ConstantProvider.buv( 19 ) && code != ConstantProvider.buv( 69 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 25447 );
@@ -1250,7 +1250,7 @@ internal class PassThruLoader
     private FingerprintResult ReadCommandId( ProtocolConstants.CommandCode commandCode, out uint id )
     {
         id = uint.MaxValue;
-        int code = (int)(uint)commandCode;
+        int code = (int)commandCode;
         if( code != ConstantProvider.buv( 27 ) && code != ConstantProvider.buv( 67 ) && code != ConstantProvider.buv( 70 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 31935 );
 
@@ -1289,7 +1289,7 @@ internal class PassThruLoader
     private FingerprintResult SendCommandReadId( ProtocolConstants.CommandCode commandCode, uint argument, out uint id )
     {
         id = uint.MaxValue;
-        int code = (int)(uint)commandCode;
+        int code = (int)commandCode;
         if( (uint)( code - ConstantProvider.buv( 60 ) ) > 1u && code != ConstantProvider.buv( 76 )
             && code != ConstantProvider.buv( 135 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 32247 );
@@ -1330,7 +1330,7 @@ internal class PassThruLoader
     private FingerprintResult VerifyTemplate( ProtocolConstants.CommandCode commandCode, uint templateId, byte[] data, out uint matchId )
     {
         matchId = uint.MaxValue;
-        if( (int)(uint)commandCode != ConstantProvider.buv( 140 ) )
+        if( (int)commandCode != ConstantProvider.buv( 140 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 32463 );
         if( data == null || data.Length != ConstantProvider.buv( 141 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 32496 );
@@ -1372,7 +1372,7 @@ internal class PassThruLoader
     private FingerprintResult IdentifyTemplate( ProtocolConstants.CommandCode commandCode, byte[] data, out uint matchId )
     {
         matchId = uint.MaxValue;
-        if( (int)(uint)commandCode != ConstantProvider.buv( 142 ) )
+        if( (int)commandCode != ConstantProvider.buv( 142 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 32718 );
         if( data == null || data.Length != ConstantProvider.buv( 141 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 32759 );
@@ -1413,7 +1413,7 @@ internal class PassThruLoader
     private FingerprintResult GetData( ProtocolConstants.CommandCode commandCode, out byte[] data )
     {
         data = null;
-        if( (int)(uint)commandCode != ConstantProvider.buv( 132 ) )
+        if( (int)commandCode != ConstantProvider.buv( 132 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 30925 );
 
         MsgGeneric message = default( MsgGeneric );
@@ -1452,7 +1452,7 @@ internal class PassThruLoader
     private FingerprintResult GetDataById( ProtocolConstants.CommandCode commandCode, uint id, out byte[] data )
     {
         data = null;
-        if( (int)(uint)commandCode != ConstantProvider.buv( 134 ) )
+        if( (int)commandCode != ConstantProvider.buv( 134 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 30725 );
 
         MsgGenericId message = default( MsgGenericId );
@@ -1491,7 +1491,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     private FingerprintResult SetButton( ProtocolConstants.CommandCode commandCode, uint buttonNumber, uint value )
     {
-        if( (uint)( (int)(uint)commandCode - ConstantProvider.buv( 136 ) ) > 1u )
+        if( (uint)( (int)commandCode - ConstantProvider.buv( 136 ) ) > 1u )
             throw CreateException( ConstantProvider.buv( 20 ), 31069 );
         if( buttonNumber > 0u )
             throw CreateException( ConstantProvider.buv( 20 ), 30982 );
@@ -1531,7 +1531,7 @@ internal class PassThruLoader
     // ---------------------------------------------------------------------
     private FingerprintResult SetTemplate( ProtocolConstants.CommandCode commandCode, byte[] data, uint templateId )
     {
-        if( (int)(uint)commandCode != ConstantProvider.buv( 133 ) )
+        if( (int)commandCode != ConstantProvider.buv( 133 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 31324 );
         if( data == null || data.Length != ConstantProvider.buv( 141 ) || templateId > (uint)ConstantProvider.buv( 119 ) )
             throw CreateException( ConstantProvider.buv( 20 ), 31237 );
