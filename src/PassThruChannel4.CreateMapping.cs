@@ -80,7 +80,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase {
     /// <summary>
     /// This reports success only when the test mapping holds more entries than the threshold.
     /// </summary>
-    protected internal override uint __nc52c5cb159fd21bc7eede5ba() {
+    protected internal override uint TestConnection() {
         if (this.CreateMapping(ConstantProvider.buv(3), (byte)ConstantProvider.buv(1)).MappingCount > ConstantProvider.buv(1)) {
             return (uint)ConstantProvider.buv(1);
         }

@@ -143,7 +143,7 @@ internal partial class PassThruChannelBase
     /// <summary>
     /// The probe has six names: QuerySupportedPids, StartFilter (001 channels), ProbeConnection
     /// (ChannelSession), VerifyConnection (PassThruChannel), GetDevice (PassThruChannel3) and
-    /// __nc52c5cb159fd21bc7eede5ba (PassThruChannel4). A channel overrides one of them (the merged
+    /// TestConnection (PassThruChannel4). A channel overrides one of them (the merged
     /// PassThruChannel3 and PassThruChannel4 one per part); a call by any name runs that override,
     /// and ProbeSupportedPids runs when the channel overrides none.
     /// </summary>
@@ -172,14 +172,14 @@ internal partial class PassThruChannelBase
         return Probe();
     }
 
-    protected internal virtual uint __nc52c5cb159fd21bc7eede5ba()
+    protected internal virtual uint TestConnection()
     {
         return Probe();
     }
 
     private uint Probe()
     {
-        foreach (Func<uint> probe in new Func<uint>[] { StartFilter, ProbeConnection, VerifyConnection, GetDevice, __nc52c5cb159fd21bc7eede5ba, QuerySupportedPids })
+        foreach (Func<uint> probe in new Func<uint>[] { StartFilter, ProbeConnection, VerifyConnection, GetDevice, TestConnection, QuerySupportedPids })
         {
             // A delegate made from a virtual method binds to the override this channel carries.
             if (probe.Method.DeclaringType != typeof(PassThruChannelBase))
