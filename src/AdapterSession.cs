@@ -43,15 +43,15 @@ internal class AdapterSession
 
     private uint timeout;
 
-    internal uint emptyHandle;
+    internal uint channelId;
 
-    internal uint channelFlags;
+    internal uint txFlags;
 
-    internal uint messageFlags;
+    internal uint protocolId;
 
-    internal uint filterId;
+    internal uint connectFlags;
 
-    internal uint lastError;
+    internal uint deviceId;
 
     internal bool isInstalled;
 
@@ -370,7 +370,7 @@ internal class AdapterSession
     /// Puts the message slots, buffer, filter and flags back into the same state the constructor
     /// leaves them in, and releases the channel.
     /// </summary>
-    internal DT_IGenericResponse<bool> Transmit()
+    internal DT_IGenericResponse<bool> Reset()
     {
         this.messages = new PASSTHRU_MSG[0x18];
         for (int i = 0; i < this.messages.Length; i += 3)
@@ -380,12 +380,12 @@ internal class AdapterSession
         DiagnosticSession.Instance.ReleaseChannel();
 
         this.Buffer = new byte[0x40];
-        this.filterId = 0U;
+        this.connectFlags = 0U;
         Instance.isReady = false;
-        // emptyHandle is set to uint.MaxValue here, not 0.
-        this.emptyHandle = uint.MaxValue;
-        this.messageFlags = 0U;
-        this.channelFlags = 0U;
+        // channelId is set to uint.MaxValue here, not 0.
+        this.channelId = uint.MaxValue;
+        this.protocolId = 0U;
+        this.txFlags = 0U;
         // The result values come from ConstantProvider and are not computed from the reset.
         return new GenericResponse<bool>
         {

@@ -336,7 +336,7 @@ internal class ChannelSession : PassThruChannelBase
         // Marked ready before the init is sent.
         AdapterSession.Instance.isReady = true;
 
-        DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)1, AdapterSession.Instance.messageFlags, logBytes);
+        DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)1, AdapterSession.Instance.protocolId, logBytes);
         IntPtr respPtr = Marshal.AllocHGlobal(Marshal.SizeOf(RespMsg[0]));
         Marshal.StructureToPtr(RespMsg[0], respPtr, true);
         IntPtr txPtr = Marshal.AllocHGlobal(Marshal.SizeOf(TXMsg[0]));
@@ -524,7 +524,7 @@ internal class ChannelSession : PassThruChannelBase
         Marshal.StructureToPtr(out_params, outPtr, true);
 
         // Logs the address byte sent for the five-baud init.
-        DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)1, AdapterSession.Instance.messageFlags, new byte[1] { InputBytes[0] });
+        DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)1, AdapterSession.Instance.protocolId, new byte[1] { InputBytes[0] });
         uint status = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, FiveBaudInitIoctl, inPtr, outPtr);
 
         byte[] keyBytes = (byte[])DataBytesPtr.Target;

@@ -28,12 +28,12 @@ internal class DiagnosticSession
     {
         get
         {
-            return AdapterSession.Instance.emptyHandle;
+            return AdapterSession.Instance.channelId;
         }
 
         set
         {
-            AdapterSession.Instance.emptyHandle = value;
+            AdapterSession.Instance.channelId = value;
         }
     }
 
@@ -41,12 +41,12 @@ internal class DiagnosticSession
     {
         get
         {
-            return AdapterSession.Instance.channelFlags;
+            return AdapterSession.Instance.txFlags;
         }
 
         set
         {
-            AdapterSession.Instance.channelFlags = value;
+            AdapterSession.Instance.txFlags = value;
         }
     }
 
@@ -54,12 +54,12 @@ internal class DiagnosticSession
     {
         get
         {
-            return AdapterSession.Instance.messageFlags;
+            return AdapterSession.Instance.protocolId;
         }
 
         set
         {
-            AdapterSession.Instance.messageFlags = value;
+            AdapterSession.Instance.protocolId = value;
         }
     }
 
@@ -67,12 +67,12 @@ internal class DiagnosticSession
     {
         get
         {
-            return AdapterSession.Instance.filterId;
+            return AdapterSession.Instance.connectFlags;
         }
 
         set
         {
-            AdapterSession.Instance.filterId = value;
+            AdapterSession.Instance.connectFlags = value;
         }
     }
 
@@ -80,12 +80,12 @@ internal class DiagnosticSession
     {
         get
         {
-            return AdapterSession.Instance.lastError;
+            return AdapterSession.Instance.deviceId;
         }
 
         set
         {
-            AdapterSession.Instance.lastError = value;
+            AdapterSession.Instance.deviceId = value;
         }
     }
 
@@ -401,7 +401,7 @@ internal class DiagnosticSession
         {
             // OpenDevice writes the new handle by ref straight into the field behind
             // SessionHandle.
-            if (new J2534Result((uint)PassThruLoader.Instance.OpenDevice(PassThruLoader.Instance.DeviceName, ref AdapterSession.Instance.lastError)).ErrCode != 0u)
+            if (new J2534Result((uint)PassThruLoader.Instance.OpenDevice(PassThruLoader.Instance.DeviceName, ref AdapterSession.Instance.deviceId)).ErrCode != 0u)
             {
                 byte[] buffer = new byte[BufferSize];
                 // The driver writes its error text into the buffer through a reference to its

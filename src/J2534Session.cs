@@ -140,11 +140,11 @@ internal class J2534Session
     // The buffer, the handles, Enabled and the serial in Title are stored in AdapterSession, where
     // the 002 channels, the shared PassThruChannelBase and DiagnosticLog read them (field pairs
     // matched by their reset and call sites).
-    internal ref uint Limit => ref AdapterSession.Instance.emptyHandle;
-    internal ref uint Offset => ref AdapterSession.Instance.channelFlags;
-    internal ref uint Length => ref AdapterSession.Instance.messageFlags;
-    internal ref uint Flags => ref AdapterSession.Instance.filterId;
-    internal ref uint Mask => ref AdapterSession.Instance.lastError;
+    internal ref uint Limit => ref AdapterSession.Instance.channelId;
+    internal ref uint Offset => ref AdapterSession.Instance.txFlags;
+    internal ref uint Length => ref AdapterSession.Instance.protocolId;
+    internal ref uint Flags => ref AdapterSession.Instance.connectFlags;
+    internal ref uint Mask => ref AdapterSession.Instance.deviceId;
     internal bool HasUpdate; 
     internal bool HasAdmin;  
     internal string InstallDir; 

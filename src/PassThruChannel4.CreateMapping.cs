@@ -104,7 +104,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase {
         }
 
         for (int index = ConstantProvider.buv(1); index < (long)count; index += ConstantProvider.buv(3)) {
-            DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.buv(1), AdapterSession.Instance.messageFlags, this.Messages[index]);
+            DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.buv(1), AdapterSession.Instance.protocolId, this.Messages[index]);
         }
 
         return count;

@@ -26,7 +26,7 @@ internal class PassThruInterop
         // listed, the default text is returned.
         if (channel == 0)
         {
-            channel = AdapterSession.Instance.messageFlags;
+            channel = AdapterSession.Instance.protocolId;
         }
 
         switch (channel)
@@ -36,7 +36,7 @@ internal class PassThruInterop
                 return StringTable.bup(18927);
             case 5:
             case 6:
-                if ((int)AdapterSession.Instance.filterId == ConstantProvider.buv(75))
+                if ((int)AdapterSession.Instance.connectFlags == ConstantProvider.buv(75))
                 {
                     return StringTable.bup(18935);
                 }

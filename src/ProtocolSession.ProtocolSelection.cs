@@ -217,7 +217,7 @@ internal partial class ProtocolSession : PassThruChannelBase
             // The byte sent is logged before the ioctl, so it is recorded even if the call fails.
             byte[] loggedBytes = new byte[ConstantProvider.buv(3)];
             loggedBytes[ConstantProvider.buv(1)] = inputBytes[ConstantProvider.buv(1)];
-            DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)ConstantProvider.buv(3), AdapterSession.Instance.messageFlags, loggedBytes);
+            DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)ConstantProvider.buv(3), AdapterSession.Instance.protocolId, loggedBytes);
             status = (uint)PassThruLoader.Instance.ioctlFn.Invoke(ChannelId, (uint)ConstantProvider.buv(8), inputPtr, outputPtr);
 
             if (status == 0u)

@@ -45,7 +45,7 @@ internal partial class PassThruChannelBase
     /// These properties hold no state of their own; they read and write fields of the
     /// AdapterSession singleton. Every channel instance therefore shares one message array, channel
     /// id, flag set and protocol id, and a change made through one is seen by all. ProtocolId is
-    /// stored in messageFlags, which is also the field the read and send methods log.
+    /// stored in protocolId, which is also the field the read and send methods log.
     /// </summary>
     protected PASSTHRU_MSG[] Messages
     {
@@ -63,11 +63,11 @@ internal partial class PassThruChannelBase
     {
         get
         {
-            return AdapterSession.Instance.emptyHandle;
+            return AdapterSession.Instance.channelId;
         }
         set
         {
-            AdapterSession.Instance.emptyHandle = value;
+            AdapterSession.Instance.channelId = value;
         }
     }
 
@@ -75,11 +75,11 @@ internal partial class PassThruChannelBase
     {
         get
         {
-            return AdapterSession.Instance.channelFlags;
+            return AdapterSession.Instance.txFlags;
         }
         set
         {
-            AdapterSession.Instance.channelFlags = value;
+            AdapterSession.Instance.txFlags = value;
         }
     }
 
@@ -87,11 +87,11 @@ internal partial class PassThruChannelBase
     {
         get
         {
-            return AdapterSession.Instance.messageFlags;
+            return AdapterSession.Instance.protocolId;
         }
         set
         {
-            AdapterSession.Instance.messageFlags = value;
+            AdapterSession.Instance.protocolId = value;
         }
     }
 
@@ -99,11 +99,11 @@ internal partial class PassThruChannelBase
     {
         get
         {
-            return AdapterSession.Instance.filterId;
+            return AdapterSession.Instance.connectFlags;
         }
         set
         {
-            AdapterSession.Instance.filterId = value;
+            AdapterSession.Instance.connectFlags = value;
         }
     }
 
@@ -131,7 +131,7 @@ internal partial class PassThruChannelBase
         }
     }
 
-    internal uint ConnectHandle => AdapterSession.Instance.lastError;
+    internal uint ConnectHandle => AdapterSession.Instance.deviceId;
 
     /// <summary>
     /// * Default constructor
@@ -181,7 +181,7 @@ internal partial class PassThruChannelBase
 
         for (int i = ConstantProvider.GetValue(1); i < num; i += ConstantProvider.GetValue(3))
         {
-            DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(1), AdapterSession.Instance.messageFlags, Messages[i]);
+            DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(1), AdapterSession.Instance.protocolId, Messages[i]);
         }
 
         return num;
@@ -201,7 +201,7 @@ internal partial class PassThruChannelBase
 
         for (int i = ConstantProvider.GetValue(1); i < num; i += ConstantProvider.GetValue(3))
         {
-            DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(1), AdapterSession.Instance.messageFlags, Messages[i]);
+            DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(1), AdapterSession.Instance.protocolId, Messages[i]);
         }
 
         return num;
@@ -211,7 +211,7 @@ internal partial class PassThruChannelBase
     {
         // The first message is logged before the call, so the log shows the frame even when
         // sending fails. count is passed in and out by ref.
-        DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(3), AdapterSession.Instance.messageFlags, Messages[ConstantProvider.GetValue(1)]);
+        DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(3), AdapterSession.Instance.protocolId, Messages[ConstantProvider.GetValue(1)]);
         J2534Result result = new J2534Result((uint)PassThruLoader.Instance.readMessagesFn(ChannelId, Messages, ref count, timeout));
         if ((int)result.ErrCode == ConstantProvider.GetValue(22))
         {
@@ -445,7 +445,7 @@ internal partial class PassThruChannelBase
             System.Runtime.InteropServices.Marshal.StructureToPtr(output, intPtr2, ConstantProvider.GetValue(3) != 0);
             byte[] logged = new byte[ConstantProvider.GetValue(3)];
             logged[ConstantProvider.GetValue(1)] = array[ConstantProvider.GetValue(1)];
-            DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(3), AdapterSession.Instance.messageFlags, logged);
+            DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(3), AdapterSession.Instance.protocolId, logged);
             // Only this ioctl's result is returned; the two follow-up calls below ignore theirs.
             num = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.GetValue(8), intPtr, intPtr2);
             byte[] buffer = new byte[ConstantProvider.GetValue(6)];

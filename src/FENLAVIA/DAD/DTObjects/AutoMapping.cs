@@ -309,8 +309,8 @@ namespace FENLAVIA.DAD.DTObjects
         DiagnosticLog.Instance.WriteDebugEntry(StringTable.bup(24705) + message.ProtocolID.ToString());
         return ConstantProvider.buv(1) != 0;
       }
-      // The channelFlags bit selects the address width and where the address starts in the frame.
-      if (((int) AdapterSession.Instance.channelFlags & ConstantProvider.buv(75)) == ConstantProvider.buv(75))
+      // The txFlags bit selects the address width and where the address starts in the frame.
+      if (((int) AdapterSession.Instance.txFlags & ConstantProvider.buv(75)) == ConstantProvider.buv(75))
       {
         modeIndex = ConstantProvider.buv(8);
         pidIndex = ConstantProvider.buv(9);
@@ -436,7 +436,7 @@ namespace FENLAVIA.DAD.DTObjects
           addressLength = ConstantProvider.buv(3);
           break;
         case 5:
-          if (((int) AdapterSession.Instance.channelFlags & ConstantProvider.buv(75)) == ConstantProvider.buv(75))
+          if (((int) AdapterSession.Instance.txFlags & ConstantProvider.buv(75)) == ConstantProvider.buv(75))
           {
             modeIndex = ConstantProvider.buv(8);
             pidIndex = ConstantProvider.buv(9);
