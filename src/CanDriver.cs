@@ -25,7 +25,7 @@ internal class CanDriver : PassThruChannelBase {
         return TryConnect(ConstantProvider.Next(1) != 0);
     }
     internal override bool TryConnect(bool useFallback) {
-        // The fallback differs only in the extra DeviceHandle bits set before ConfigureChannel.
+        // The fallback differs only in the extra ConnectionFlags bits set before ConfigureChannel.
         return useFallback ? OpenChannelFallback() : OpenChannel();
     }
     internal override FENLAVIA.DAD.DTObjects.AutoMapping MapMessage(int mode, byte pid, uint timeout) {
@@ -49,11 +49,11 @@ internal class CanDriver : PassThruChannelBase {
     internal bool OpenChannel() {
         //ChannelId is the active Channel ID and ProtocolId is the active Protocol ID.
 
-        DeviceHandle = (uint)ConstantProvider.Next(1);
+        ConnectionFlags = (uint)ConstantProvider.Next(1);
         ProtocolId = (uint)ConstantProvider.Next(5);
         // On failure the channel is closed and ChannelId gets uint.MaxValue, the value this class
         // sets after every disconnect.
-        if (ConfigureChannel(DeviceHandle) != 0) {
+        if (ConfigureChannel(ConnectionFlags) != 0) {
             PassThruSupport.Instance.DisconnectChannel(ChannelId);
             ChannelId = uint.MaxValue;
             return ConstantProvider.Next(1) != 0;
@@ -61,12 +61,12 @@ internal class CanDriver : PassThruChannelBase {
         return ConstantProvider.Next(3) != 0;
     }
     internal bool OpenChannelFallback() {
-        DeviceHandle = (uint)ConstantProvider.Next(1);
+        ConnectionFlags = (uint)ConstantProvider.Next(1);
         ProtocolId = (uint)ConstantProvider.Next(5);
         // OR-ing in the same mask that ConfigureChannel tests makes (flags & mask) == mask always
         // true, so the fallback path always goes through ConnectExtendedIds.
-        DeviceHandle |= (uint)ConstantProvider.Next(73);
-        if (ConfigureChannel(DeviceHandle) == 0)
+        ConnectionFlags |= (uint)ConstantProvider.Next(73);
+        if (ConfigureChannel(ConnectionFlags) == 0)
             return ConstantProvider.Next(3) != 0;
 
         PassThruSupport.Instance.DisconnectChannel(ChannelId);
@@ -84,7 +84,7 @@ internal class CanDriver : PassThruChannelBase {
         // A copy is used because the id goes through ref. ChannelId takes the returned value even
         // when the connect fails.
         uint channel = ChannelId;
-        uint status = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref channel);
+        uint status = (uint)PassThruSupport.Instance.ConnectChannel(DeviceHandle, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref channel);
         ChannelId = channel;
         if (status != 0)
             return status;
@@ -168,7 +168,7 @@ internal class CanDriver : PassThruChannelBase {
         // channel is never opened.
         int responses = ConstantProvider.Next(1);
         uint channel = ChannelId;
-        uint status = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, (uint)ConstantProvider.Next(9), flags, (uint)ConstantProvider.Next(326), ref channel);
+        uint status = (uint)PassThruSupport.Instance.ConnectChannel(DeviceHandle, (uint)ConstantProvider.Next(9), flags, (uint)ConstantProvider.Next(326), ref channel);
         ChannelId = channel;
         if (status != 0)
             return status;
@@ -229,7 +229,7 @@ internal class CanDriver : PassThruChannelBase {
             return (uint)ConstantProvider.Next(3);
 
         ProtocolId = (uint)ConstantProvider.Next(5);
-        status = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref channel);
+        status = (uint)PassThruSupport.Instance.ConnectChannel(DeviceHandle, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref channel);
         ChannelId = channel;
         if (status != 0)
             return status;
@@ -310,15 +310,15 @@ internal class CanDriver : PassThruChannelBase {
     }
     #region CAN SPECIFIC FUNCTIONS
     /// <summary>
-    /// The probe runs only when DeviceHandle carries the extended bits, and its outcome is decided
+    /// The probe runs only when ConnectionFlags carries the extended bits, and its outcome is decided
     /// by StartFilterById. The probe filter and channel are closed either way, before the real
     /// channel is opened.
     /// </summary>
     private uint ConnectCanChannel() {
         uint status;
         uint channel = ChannelId;
-        if ((uint)((int)DeviceHandle & ConstantProvider.Next(73)) > (uint)ConstantProvider.Next(1)) {
-            status = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, (uint)ConstantProvider.Next(9), DeviceHandle, (uint)ConstantProvider.Next(326), ref channel);
+        if ((uint)((int)ConnectionFlags & ConstantProvider.Next(73)) > (uint)ConstantProvider.Next(1)) {
+            status = (uint)PassThruSupport.Instance.ConnectChannel(DeviceHandle, (uint)ConstantProvider.Next(9), ConnectionFlags, (uint)ConstantProvider.Next(326), ref channel);
             ChannelId = channel;
             if (status != 0)
                 return status;
@@ -348,7 +348,7 @@ internal class CanDriver : PassThruChannelBase {
         }
         ProtocolId = (uint)ConstantProvider.Next(5);
         // channel still holds the last id, and ConnectChannel overwrites it through ref.
-        status = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, DeviceHandle, (uint)ConstantProvider.Next(326), ref channel);
+        status = (uint)PassThruSupport.Instance.ConnectChannel(DeviceHandle, ProtocolId, ConnectionFlags, (uint)ConstantProvider.Next(326), ref channel);
         ChannelId = channel;
         if (status != 0)
             return status;
@@ -370,7 +370,7 @@ internal class CanDriver : PassThruChannelBase {
         Marshal.FreeHGlobal(configListPtr);
         // Extended bits install one filter per nonzero ScratchBuffer slot. Otherwise a fixed run
         // of standard-ID filters is installed.
-        if (((int)DeviceHandle & ConstantProvider.Next(73)) != 0) {
+        if (((int)ConnectionFlags & ConstantProvider.Next(73)) != 0) {
             MessageFlags = (uint)ConstantProvider.Next(327);
             TxMessage.ProtocolID = ProtocolId;
             TxMessage.TxFlags = MessageFlags;

@@ -145,16 +145,16 @@ internal class ChannelSession : PassThruChannelBase
 
     private bool ConnectFastInit()
     {
-        DeviceId = (uint)ConstantProvider.buv(325);
+        ConnectFlags = (uint)ConstantProvider.buv(325);
         ProtocolId = Iso14230Protocol;
         // The first attempt uses the configured device flags. The second retries with 0.
-        uint status = ConnectAndInit(DeviceId, false);
+        uint status = ConnectAndInit(ConnectFlags, false);
         if (status == 0)
             return true;
 
         PassThruLoader.Instance.DisconnectChannel(ChannelId);
-        DeviceId = 0;
-        status = ConnectAndInit(DeviceId, false);
+        ConnectFlags = 0;
+        status = ConnectAndInit(ConnectFlags, false);
         if (status != 0)
         {
             // After both attempts fail, the channel is disconnected. uint.MaxValue marks that no
@@ -173,15 +173,15 @@ internal class ChannelSession : PassThruChannelBase
 
     private bool ConnectConfigured(bool fiveBaudInit)
     {
-        DeviceId = (uint)ConstantProvider.buv(325);
+        ConnectFlags = (uint)ConstantProvider.buv(325);
         ProtocolId = Iso14230Protocol;
-        uint status = ConnectAndInit(DeviceId, true, fiveBaudInit);
+        uint status = ConnectAndInit(ConnectFlags, true, fiveBaudInit);
         if (status == 0)
             return true;
 
         PassThruLoader.Instance.DisconnectChannel(ChannelId);
-        DeviceId = 0;
-        status = ConnectAndInit(DeviceId, true, fiveBaudInit);
+        ConnectFlags = 0;
+        status = ConnectAndInit(ConnectFlags, true, fiveBaudInit);
         // Same two-step retry as ConnectFastInit, but with configuration and an optional five-baud
         // init.
         if (status != 0)
@@ -201,7 +201,7 @@ internal class ChannelSession : PassThruChannelBase
         // Pause before reconnecting, and again before the init ioctl below.
         Thread.Sleep(150);
         ProtocolId = Iso14230Protocol;
-        uint status = (uint)PassThruLoader.Instance.ConnectChannel(ConnectHandle, ProtocolId, DeviceId, (uint)ConstantProvider.buv(326), ref channelId);
+        uint status = (uint)PassThruLoader.Instance.ConnectChannel(DeviceId, ProtocolId, ConnectFlags, (uint)ConstantProvider.buv(326), ref channelId);
         ChannelId = channelId;
         if (status != 0)
             return status;
@@ -438,7 +438,7 @@ internal class ChannelSession : PassThruChannelBase
         PASSTHRU_MSG PatternMsg = new PASSTHRU_MSG(ConstantProvider.buv(72));
         uint channelId = ChannelId;
 
-        uint status = (uint)PassThruLoader.Instance.ConnectChannel(ConnectHandle, ProtocolId, flags, (uint)ConstantProvider.buv(326), ref channelId);
+        uint status = (uint)PassThruLoader.Instance.ConnectChannel(DeviceId, ProtocolId, flags, (uint)ConstantProvider.buv(326), ref channelId);
         ChannelId = channelId;
         if (status != 0)
             return status;

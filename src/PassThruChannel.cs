@@ -24,7 +24,7 @@ internal class PassThruChannel : PassThruChannelBase {
   }
 
   /// <summary>
-  /// true takes the path that ORs the Get(75) flag bit into DeviceId, which selects
+  /// true takes the path that ORs the Get(75) flag bit into ConnectFlags, which selects
   /// ConnectExtended.
   /// </summary>
   internal override bool IsReady (bool t) {
@@ -62,11 +62,11 @@ internal class PassThruChannel : PassThruChannelBase {
   }
 
   internal bool TryConnect () {
-    DeviceId = (uint)ConstantProvider.Get (1);
+    ConnectFlags = (uint)ConstantProvider.Get (1);
     ProtocolId = (uint)ConstantProvider.Get (5);
-    // DeviceId and ProtocolId are reset first, so a previous extended connect does not leak its
+    // ConnectFlags and ProtocolId are reset first, so a previous extended connect does not leak its
     // flag bit into this one.
-    if (ConnectAndVerify (DeviceId) == 0u) {
+    if (ConnectAndVerify (ConnectFlags) == 0u) {
       return ConstantProvider.Get (3) != 0;
     }
     PassThruLoader.Instance.DisconnectChannel (ChannelId);
@@ -76,10 +76,10 @@ internal class PassThruChannel : PassThruChannelBase {
   }
 
   internal bool TryDisconnect () {
-    DeviceId = (uint)ConstantProvider.Get (1);
-    DeviceId |= (uint)ConstantProvider.Get (75);
+    ConnectFlags = (uint)ConstantProvider.Get (1);
+    ConnectFlags |= (uint)ConstantProvider.Get (75);
     ProtocolId = (uint)ConstantProvider.Get (5);
-    if (ConnectAndVerify (DeviceId) == 0u) {
+    if (ConnectAndVerify (ConnectFlags) == 0u) {
       return ConstantProvider.Get (3) != 0;
     }
     PassThruLoader.Instance.DisconnectChannel (ChannelId);
@@ -104,7 +104,7 @@ internal class PassThruChannel : PassThruChannelBase {
     PASSTHRU_MSG pattern = new PASSTHRU_MSG (ConstantProvider.Get (72));
     PASSTHRU_MSG flowControl = new PASSTHRU_MSG (ConstantProvider.Get (72));
     uint channel = ChannelId;
-    uint result = (uint)PassThruLoader.Instance.ConnectChannel (ConnectHandle, ProtocolId, flags, (uint)ConstantProvider.Get (328), ref channel);
+    uint result = (uint)PassThruLoader.Instance.ConnectChannel (DeviceId, ProtocolId, flags, (uint)ConstantProvider.Get (328), ref channel);
     ChannelId = channel;
     if (result != 0u) {
       return result;
@@ -179,7 +179,7 @@ internal class PassThruChannel : PassThruChannelBase {
     int filterIndex;
     int responses = ConstantProvider.Get (1);
     uint channel = ChannelId;
-    result = (uint)PassThruLoader.Instance.ConnectChannel (ConnectHandle, (uint)ConstantProvider.Get (9), flags, (uint)ConstantProvider.Get (328), ref channel);
+    result = (uint)PassThruLoader.Instance.ConnectChannel (DeviceId, (uint)ConstantProvider.Get (9), flags, (uint)ConstantProvider.Get (328), ref channel);
     ChannelId = channel;
     if (result != 0u) {
       return result;
@@ -247,7 +247,7 @@ internal class PassThruChannel : PassThruChannelBase {
     }
 
     ProtocolId = (uint)ConstantProvider.Get (5);
-    result = (uint)PassThruLoader.Instance.ConnectChannel (ConnectHandle, ProtocolId, flags, (uint)ConstantProvider.Get (328), ref channel);
+    result = (uint)PassThruLoader.Instance.ConnectChannel (DeviceId, ProtocolId, flags, (uint)ConstantProvider.Get (328), ref channel);
     ChannelId = channel;
     if (result != 0u) {
       return result;
@@ -335,8 +335,8 @@ internal class PassThruChannel : PassThruChannelBase {
     uint channel = ChannelId;
     // Reconnect repeats the probe without refilling PayloadBuffer. The filters it builds later
     // therefore follow the tallies from the last ConnectExtended run.
-    if ((uint)((int)DeviceId & ConstantProvider.Get (75)) > (uint)ConstantProvider.Get (1)) {
-      result = (uint)PassThruLoader.Instance.ConnectChannel (ConnectHandle, (uint)ConstantProvider.Get (9), DeviceId, (uint)ConstantProvider.Get (328), ref channel);
+    if ((uint)((int)ConnectFlags & ConstantProvider.Get (75)) > (uint)ConstantProvider.Get (1)) {
+      result = (uint)PassThruLoader.Instance.ConnectChannel (DeviceId, (uint)ConstantProvider.Get (9), ConnectFlags, (uint)ConstantProvider.Get (328), ref channel);
       ChannelId = channel;
       if (result != 0u) {
         return result;
@@ -371,7 +371,7 @@ internal class PassThruChannel : PassThruChannelBase {
     }
 
     ProtocolId = (uint)ConstantProvider.Get (5);
-    result = (uint)PassThruLoader.Instance.ConnectChannel (ConnectHandle, ProtocolId, DeviceId, (uint)ConstantProvider.Get (328), ref channel);
+    result = (uint)PassThruLoader.Instance.ConnectChannel (DeviceId, ProtocolId, ConnectFlags, (uint)ConstantProvider.Get (328), ref channel);
     ChannelId = channel;
     if (result != 0u) {
       return result;
@@ -393,7 +393,7 @@ internal class PassThruChannel : PassThruChannelBase {
     Marshal.FreeHGlobal (configList.ConfigPtr);
     Marshal.FreeHGlobal (configListPtr);
 
-    if (((int)DeviceId & ConstantProvider.Get (75)) != 0) {
+    if (((int)ConnectFlags & ConstantProvider.Get (75)) != 0) {
       TxFlags = (uint)ConstantProvider.Get (329);
       RequestMessage.ProtocolID = ProtocolId;
       RequestMessage.TxFlags = TxFlags;

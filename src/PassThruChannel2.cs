@@ -20,15 +20,15 @@ internal class PassThruChannel2 : PassThruChannelBase {
     /// disconnected and ChannelId is set to uint.MaxValue to mark that no channel is open.
     /// </summary>
     internal override bool TryConnect() {
-        DeviceHandle = (uint)ConstantProvider.Next(323);
+        ConnectionFlags = (uint)ConstantProvider.Next(323);
         ProtocolId = 3;
-        if (OpenChannel(DeviceHandle) == 0u) {
+        if (OpenChannel(ConnectionFlags) == 0u) {
             StartMessageStream();
             return true;
         }
         PassThruSupport.Instance.DisconnectChannel(ChannelId);
-        DeviceHandle = 0;
-        if (OpenChannel(DeviceHandle) != 0u) {
+        ConnectionFlags = 0;
+        if (OpenChannel(ConnectionFlags) != 0u) {
             PassThruSupport.Instance.DisconnectChannel(ChannelId);
             ChannelId = uint.MaxValue;
             return false;
@@ -37,15 +37,15 @@ internal class PassThruChannel2 : PassThruChannelBase {
     }
 
     internal override bool TryConnectWithFlags(bool force, bool initialize) {
-        DeviceHandle = (uint)ConstantProvider.Next(323);
+        ConnectionFlags = (uint)ConstantProvider.Next(323);
         ProtocolId = 3;
-        if (OpenChannel(DeviceHandle, initialize) == 0u) {
+        if (OpenChannel(ConnectionFlags, initialize) == 0u) {
             StartMessageStream();
             return true;
         }
         PassThruSupport.Instance.DisconnectChannel(ChannelId);
-        DeviceHandle = 0;
-        if (OpenChannel(DeviceHandle, initialize) != 0u) {
+        ConnectionFlags = 0;
+        if (OpenChannel(ConnectionFlags, initialize) != 0u) {
             PassThruSupport.Instance.DisconnectChannel(ChannelId);
             ChannelId = uint.MaxValue;
             return false;
@@ -55,12 +55,12 @@ internal class PassThruChannel2 : PassThruChannelBase {
     }
 
     internal override bool TryDisconnect() {
-        DeviceHandle = (uint)ConstantProvider.Next(323);
+        ConnectionFlags = (uint)ConstantProvider.Next(323);
         LastError = 3;
         ProtocolId = 3;
-        if (ConnectWith(DeviceHandle) != 0u) {
-            DeviceHandle = 0;
-            if (ConnectWith(DeviceHandle) != 0u) {
+        if (ConnectWith(ConnectionFlags) != 0u) {
+            ConnectionFlags = 0;
+            if (ConnectWith(ConnectionFlags) != 0u) {
                 return false;
             }
         }
@@ -173,7 +173,7 @@ internal class PassThruChannel2 : PassThruChannelBase {
 
     private uint ConnectWith(uint flags) {
         uint channel = ChannelId;
-        int result = PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, flags, (uint)ConstantProvider.Next(324), ref channel);
+        int result = PassThruSupport.Instance.ConnectChannel(DeviceHandle, ProtocolId, flags, (uint)ConstantProvider.Next(324), ref channel);
         // The channel id returned by the driver is stored even when the connect fails.
         ChannelId = channel;
         return (uint)result;

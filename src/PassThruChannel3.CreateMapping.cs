@@ -27,11 +27,11 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 	#region Public Methods
 	internal override bool IsReady()
 	{
-		DeviceId = (uint)ConstantProvider.buv(1);
+		ConnectFlags = (uint)ConstantProvider.buv(1);
 		ProtocolId = (uint)ConstantProvider.buv(6);
 		// If opening or probing fails, the channel is disconnected and ChannelId is set to
 		// uint.MaxValue so later calls do not reuse a half-configured handle.
-		if (ExecuteWithRetry(DeviceId) != 0)
+		if (ExecuteWithRetry(ConnectFlags) != 0)
 		{
 			PassThruLoader.Instance.DisconnectChannel(ChannelId);
 			ChannelId = uint.MaxValue;
@@ -106,7 +106,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 		// ChannelId even when the connect fails.
 		uint tempChan = ChannelId;
 		ProtocolId = (uint)ConstantProvider.buv(6);
-		result = (uint)PassThruLoader.Instance.ConnectChannel(ConnectHandle, ProtocolId, DeviceId, (uint)ConstantProvider.buv(333), ref tempChan);
+		result = (uint)PassThruLoader.Instance.ConnectChannel(DeviceId, ProtocolId, ConnectFlags, (uint)ConstantProvider.buv(333), ref tempChan);
 		ChannelId = tempChan;
 		if (result != 0)
 			return result;
@@ -251,7 +251,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 		// even when a native call throws.
 		try
 		{
-			result = (uint)PassThruLoader.Instance.ConnectChannel(ConnectHandle, ProtocolId, deviceID, (uint)ConstantProvider.buv(333), ref tempChan);
+			result = (uint)PassThruLoader.Instance.ConnectChannel(DeviceId, ProtocolId, deviceID, (uint)ConstantProvider.buv(333), ref tempChan);
 			ChannelId = tempChan;
 			if (result != 0)
 			{

@@ -15,10 +15,10 @@ internal partial class PassThruChannel3 : PassThruChannelBase
     /// </summary>
     internal override bool TryConnect()
     {
-        this.DeviceHandle = (uint)ConstantProvider.Next(1);
+        this.ConnectionFlags = (uint)ConstantProvider.Next(1);
         this.ProtocolId = (uint)ConstantProvider.Next(6);
 
-        if (this.ExecuteWithFallback(this.DeviceHandle) != 0U)
+        if (this.ExecuteWithFallback(this.ConnectionFlags) != 0U)
         {
             PassThruSupport.Instance.DisconnectChannel(this.ChannelId);
             this.ChannelId = uint.MaxValue;
@@ -78,7 +78,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         {
             // ChannelId is stored even when the connect fails, so TryConnect can still disconnect
             // whatever id came back.
-            uint num2 = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, deviceId, (uint)ConstantProvider.Next(331), ref cics);
+            uint num2 = (uint)PassThruSupport.Instance.ConnectChannel(this.DeviceHandle, this.ProtocolId, deviceId, (uint)ConstantProvider.Next(331), ref cics);
             this.ChannelId = cics;
             if (num2 != 0U)
             {
@@ -192,7 +192,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         uint cics = this.ChannelId;
 
         this.ProtocolId = (uint)ConstantProvider.Next(6);
-        uint result = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, this.DeviceHandle, (uint)ConstantProvider.Next(331), ref cics);
+        uint result = (uint)PassThruSupport.Instance.ConnectChannel(this.DeviceHandle, this.ProtocolId, this.ConnectionFlags, (uint)ConstantProvider.Next(331), ref cics);
         this.ChannelId = cics;
         if (result != 0U)
         {

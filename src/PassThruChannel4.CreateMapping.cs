@@ -15,7 +15,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase {
     private uint resendLimit = (uint)ConstantProvider.buv(334);
 
     internal override bool IsReady() {
-        this.DeviceId = (uint)ConstantProvider.buv(1);
+        this.ConnectFlags = (uint)ConstantProvider.buv(1);
         this.ProtocolId = (uint)ConstantProvider.buv(6);
         // After a failed open the channel is disconnected and ChannelId is set to uint.MaxValue,
         // so the old id is not reused.

@@ -28,7 +28,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase
 
     internal override bool TryConnect()
     {
-        DeviceHandle = (uint)ConstantProvider.Next(1);
+        ConnectionFlags = (uint)ConstantProvider.Next(1);
         ProtocolId = (uint)ConstantProvider.Next(6);
         // On failure the channel is released and ChannelId set to uint.MaxValue so no later call
         // uses the failed id.
@@ -79,7 +79,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase
     {
         uint channelId = ChannelId;
         ProtocolId = (uint)ConstantProvider.Next(3);
-        uint result = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, DeviceHandle, (uint)ConstantProvider.Next(324), ref channelId);
+        uint result = (uint)PassThruSupport.Instance.ConnectChannel(DeviceHandle, ProtocolId, ConnectionFlags, (uint)ConstantProvider.Next(324), ref channelId);
         // ChannelId is written back even when connect fails, so TryConnect's disconnect gets the
         // id the driver returned.
         ChannelId = channelId;

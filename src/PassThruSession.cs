@@ -82,9 +82,9 @@ internal class PassThruSession : PassThruChannelBase
     /// </summary>
     internal bool CheckLinkAcknowledged()
     {
-        DeviceHandle = (uint)ConstantProvider.Next(1);
+        ConnectionFlags = (uint)ConstantProvider.Next(1);
         ProtocolId = (uint)ConstantProvider.Next(5);
-        if (OpenChannel(DeviceHandle) == 0)
+        if (OpenChannel(ConnectionFlags) == 0)
         {
             return ConstantProvider.Next(3) != 0;
         }
@@ -95,12 +95,12 @@ internal class PassThruSession : PassThruChannelBase
 
     internal bool CheckLinkRetry()
     {
-        DeviceHandle = (uint)ConstantProvider.Next(1);
+        ConnectionFlags = (uint)ConstantProvider.Next(1);
         ProtocolId = (uint)ConstantProvider.Next(5);
         // ORs in the same bit that OpenChannel tests, which sends this attempt through
         // ConnectExtended.
-        DeviceHandle |= (uint)ConstantProvider.Next(73);
-        if (OpenChannel(DeviceHandle) == 0)
+        ConnectionFlags |= (uint)ConstantProvider.Next(73);
+        if (OpenChannel(ConnectionFlags) == 0)
         {
             return ConstantProvider.Next(3) != 0;
         }
@@ -119,7 +119,7 @@ internal class PassThruSession : PassThruChannelBase
         PASSTHRU_MSG OutputMsg_IO = new PASSTHRU_MSG(ConstantProvider.Next(70));
         PASSTHRU_MSG InputMsg_IO = new PASSTHRU_MSG(ConstantProvider.Next(70));
         uint tmpChannel = ChannelId;
-        uint response = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref tmpChannel);
+        uint response = (uint)PassThruSupport.Instance.ConnectChannel(DeviceHandle, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref tmpChannel);
         ChannelId = tmpChannel;
         if (response != 0)
         {
@@ -196,7 +196,7 @@ internal class PassThruSession : PassThruChannelBase
         uint response, receivedCount;
         int responders = ConstantProvider.Next(1);
         uint tmpChannel = ChannelId;
-        response = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, (uint)ConstantProvider.Next(5), flags, (uint)ConstantProvider.Next(326), ref tmpChannel);
+        response = (uint)PassThruSupport.Instance.ConnectChannel(DeviceHandle, (uint)ConstantProvider.Next(5), flags, (uint)ConstantProvider.Next(326), ref tmpChannel);
         ChannelId = tmpChannel;
         if (response != 0)
         {
@@ -257,7 +257,7 @@ internal class PassThruSession : PassThruChannelBase
             return (uint)ConstantProvider.Next(3);
         }
 
-        response = (uint)PassThruSupport.Instance.ConnectChannel(ReadStatus, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref tmpChannel);
+        response = (uint)PassThruSupport.Instance.ConnectChannel(DeviceHandle, ProtocolId, flags, (uint)ConstantProvider.Next(326), ref tmpChannel);
         ChannelId = tmpChannel;
         if (response != 0)
         {

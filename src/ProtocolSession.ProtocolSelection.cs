@@ -41,7 +41,7 @@ internal partial class ProtocolSession : PassThruChannelBase
     }
 
     /// <summary>
-    /// DeviceId is passed to OpenChannel as its connect flags. The second value is tried only if
+    /// Two ConnectFlags values are passed to OpenChannel in turn. The second one is tried only if
     /// the first fails. Every path disconnects, so this only probes; Channel keeps the handler that
     /// was picked.
     /// </summary>
@@ -49,12 +49,12 @@ internal partial class ProtocolSession : PassThruChannelBase
     {
         uint result = (uint)ConstantProvider.buv(130);
         ProtocolId = (uint)ConstantProvider.buv(7);
-        DeviceId = (uint)ConstantProvider.buv(325);
-        if ((result = OpenChannel(DeviceId)) != 0u)
+        ConnectFlags = (uint)ConstantProvider.buv(325);
+        if ((result = OpenChannel(ConnectFlags)) != 0u)
         {
             PassThruLoader.Instance.DisconnectChannel(ChannelId);
-            DeviceId = (uint)ConstantProvider.buv(1);
-            if ((result = OpenChannel(DeviceId)) != 0u)
+            ConnectFlags = (uint)ConstantProvider.buv(1);
+            if ((result = OpenChannel(ConnectFlags)) != 0u)
             {
                 PassThruLoader.Instance.DisconnectChannel(ChannelId);
                 return ConstantProvider.buv(1) != 0;
@@ -142,7 +142,7 @@ internal partial class ProtocolSession : PassThruChannelBase
         IntPtr outputPtr = IntPtr.Zero;
         try
         {
-            uint status = (uint)PassThruLoader.Instance.ConnectChannel(ConnectHandle, ProtocolId, connectFlags, (uint)ConstantProvider.buv(326), ref channelId);
+            uint status = (uint)PassThruLoader.Instance.ConnectChannel(DeviceId, ProtocolId, connectFlags, (uint)ConstantProvider.buv(326), ref channelId);
             // Stored even when the connect fails, so the DisconnectChannel calls in IsReady use
             // it.
             ChannelId = channelId;

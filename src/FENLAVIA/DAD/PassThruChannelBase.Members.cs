@@ -36,19 +36,19 @@ internal partial class PassThruChannelBase
         }
     }
 
-    internal uint DeviceHandle
+    internal uint ConnectionFlags
     {
         get
         {
-            return DeviceId;
+            return ConnectFlags;
         }
         set
         {
-            DeviceId = value;
+            ConnectFlags = value;
         }
     }
 
-    internal uint ReadStatus => ConnectHandle;
+    internal uint DeviceHandle => DeviceId;
 
     /// <summary>
     /// Set by PassThruChannel2.TryDisconnect for its caller (IMClean) to choose the next step.

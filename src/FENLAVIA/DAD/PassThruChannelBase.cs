@@ -95,7 +95,7 @@ internal partial class PassThruChannelBase
         }
     }
 
-    internal uint DeviceId
+    internal uint ConnectFlags
     {
         get
         {
@@ -131,7 +131,7 @@ internal partial class PassThruChannelBase
         }
     }
 
-    internal uint ConnectHandle => AdapterSession.Instance.deviceId;
+    internal uint DeviceId => AdapterSession.Instance.deviceId;
 
     /// <summary>
     /// * Default constructor
@@ -379,7 +379,7 @@ internal partial class PassThruChannelBase
     {
         // Each guard returns without doing anything when its handle holds the uint.MaxValue
         // sentinel, so calling this with nothing running or on a closed channel is a no-op.
-        if (ConnectHandle == uint.MaxValue)
+        if (DeviceId == uint.MaxValue)
         {
             return;
         }
@@ -768,7 +768,7 @@ internal partial class PassThruChannelBase
     internal void Close()
     {
         // The periodic message is stopped first because ReleaseFilter does nothing once
-        // ConnectHandle or ChannelId holds uint.MaxValue.
+        // DeviceId or ChannelId holds uint.MaxValue.
         ReleaseFilter();
         ConnectionController.Instance.Shutdown();
     }
