@@ -496,7 +496,7 @@ internal class CanDriver : PassThruChannelBase {
     private FENLAVIA.DAD.DTObjects.AutoMapping ExchangeMessages(int mode, IList<byte> request, IList<byte[]> payloads, uint timeout) {
         uint status;
         FENLAVIA.DAD.DTObjects.AutoMapping mapping = default(FENLAVIA.DAD.DTObjects.AutoMapping);
-        Disconnect();
+        StopMessageStream();
         uint count = (uint)ConstantProvider.Next(1);
         uint index = (uint)ConstantProvider.Next(1);
         uint waitTime = J2534Session.Instance.EffectiveTimeout;

@@ -81,7 +81,7 @@ internal class ChannelSession : PassThruChannelBase
         {
             if (ConnectFastInit())
             {
-                OpenFilter();
+                StartPeriodicMessage();
                 return true;
             }
         }
@@ -89,7 +89,7 @@ internal class ChannelSession : PassThruChannelBase
         {
             if (ConnectFiveBaud())
             {
-                OpenFilter();
+                StartPeriodicMessage();
                 return true;
             }
         }
@@ -103,7 +103,7 @@ internal class ChannelSession : PassThruChannelBase
     {
         if (ConnectConfigured(fiveBaudInit))
         {
-            OpenFilter();
+            StartPeriodicMessage();
             return true;
         }
         return false;
@@ -596,7 +596,7 @@ internal class ChannelSession : PassThruChannelBase
             new ImprintResult();
             // The filter stays released for the whole exchange and is reopened in the finally
             // block.
-            ReleaseFilter();
+            StopPeriodicMessage();
 
             uint count = 0;
             uint index = 0;
@@ -714,7 +714,7 @@ internal class ChannelSession : PassThruChannelBase
             // Runs on every path, including the exception below, so the filter released at the
             // start is always restored after a settling pause.
             Thread.Sleep(ConstantProvider.buv(167));
-            OpenFilter();
+            StartPeriodicMessage();
         }
     }
     #endregion Private

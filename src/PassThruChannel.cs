@@ -521,7 +521,7 @@ internal class PassThruChannel : PassThruChannelBase {
       waitLimit = AdapterSession.Instance.EffectiveTimeout;
       maxWait = (uint)ConstantProvider.Get (55);
       // Send failure returns the new, unfilled mapping without a log entry.
-      ReleaseFilter ();
+      StopPeriodicMessage ();
       result = SendFrame (t, @as);
       if (result != 0u) {
         return mapping;

@@ -256,7 +256,7 @@ internal class PassThruChannel2 : PassThruChannelBase {
         Thread.Sleep(ConstantProvider.Next(178));
         try {
             expected = CopyPayloads(expected);
-            Disconnect();
+            StopMessageStream();
             new EcuResultSource();
             uint wait = J2534Session.Instance.EffectiveTimeout;
             // Caps the base wait. Later extensions are bounded by maxWait instead.

@@ -38,7 +38,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 			return ConstantProvider.buv(1) != 0;
 		}
 
-		OpenFilter();
+		StartPeriodicMessage();
 		return ConstantProvider.buv(3) != 0;
 	}
 
@@ -343,7 +343,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 		// From here on the method works on the result of CloneBuffers, not on the caller's list.
 		buffers = CloneBuffers(buffers);
 		new ImprintResult();
-		ReleaseFilter();
+		StopPeriodicMessage();
 
 		uint waitTime = AdapterSession.Instance.EffectiveTimeout;
 		uint maxWaitTime = (uint)ConstantProvider.buv(58);

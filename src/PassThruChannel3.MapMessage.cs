@@ -338,7 +338,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         AutoMapping returnValue = new AutoMapping(data2, (byte)command, data[ConstantProvider.Next(1)]);
         // The channel is disconnected before the first write, and a failed write returns the
         // still-empty mapping without waiting.
-        this.Disconnect();
+        this.StopMessageStream();
         if (this.WriteMessage(command, data) != 0U)
         {
             return returnValue;

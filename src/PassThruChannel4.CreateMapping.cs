@@ -113,7 +113,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase {
     private AutoMapping BuildMapping(int mode, IList<byte> payload, IList<byte[]> buffers, uint timeout) {
         buffers = this.CloneBuffers(buffers);
         new ImprintResult();
-        this.ReleaseFilter();
+        this.StopPeriodicMessage();
         uint waitLimit = AdapterSession.Instance.EffectiveTimeout;
         uint maxWaitLimit = (uint)ConstantProvider.buv(58);
         // Only a payload of exactly one fixed length is sent. A longer payload throws, and a

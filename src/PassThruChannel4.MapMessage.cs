@@ -186,7 +186,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase
     {
         payloads = CopyPayloads(payloads);
         new EcuResultSource();
-        Disconnect();
+        StopMessageStream();
         uint waitLimit = J2534Session.Instance.EffectiveTimeout;
         uint maxWait = (uint)ConstantProvider.Next(56);
         uint received;

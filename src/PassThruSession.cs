@@ -430,7 +430,7 @@ internal class PassThruSession : PassThruChannelBase
         uint received, index;
         new EcuResultSource();
         // Runs before every request, including the nested per-entry requests below.
-        Disconnect();
+        StopMessageStream();
         uint timeout = J2534Session.Instance.EffectiveTimeout;
         uint maxTimeout = (uint)ConstantProvider.Next(93);
         uint idleCount = (uint)ConstantProvider.Next(1);

@@ -238,16 +238,16 @@ internal partial class PassThruChannelBase
 
     protected internal uint StartMessageStream()
     {
-        return OpenFilter();
+        return StartPeriodicMessage();
     }
 
     /// <summary>
-    /// The 001 channels call Disconnect before each exchange where the 002 channels call
-    /// ReleaseFilter. The 002 member of that name, which also shuts the session down, is Close,
-    /// the name IMClean.Reset(false) calls.
+    /// The 001 channels call StopMessageStream before each exchange where the 002 channels call
+    /// StopPeriodicMessage. Close, which IMClean.Reset(false) calls, also stops the periodic
+    /// message and then shuts the session down.
     /// </summary>
-    protected internal void Disconnect()
+    protected internal void StopMessageStream()
     {
-        ReleaseFilter();
+        StopPeriodicMessage();
     }
 }

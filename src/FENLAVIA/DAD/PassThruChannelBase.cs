@@ -147,8 +147,8 @@ internal partial class PassThruChannelBase
         WorkMessage = new PASSTHRU_MSG(ConstantProvider.GetValue(72));
         
         MessageIds = new uint[ConstantProvider.GetValue(20)];
-        // uint.MaxValue marks that no periodic message is running; OpenFilter and ReleaseFilter
-        // test for this value.
+        // uint.MaxValue marks that no periodic message is running; StartPeriodicMessage and
+        // StopPeriodicMessage test for this value.
         PeriodicMessageId = uint.MaxValue;
         IsEnabled = ConstantProvider.GetValue(1) != 0;
     }
@@ -231,7 +231,7 @@ internal partial class PassThruChannelBase
         short timeout)
     {
         short found = (short)ConstantProvider.GetValue(1);
-        short offset = GetProtocolStatus();
+        short offset = GetResponseServiceOffset();
         uint received = ReadMessages((uint)timeout);
         short index = (short)ConstantProvider.GetValue(1);
         while (index < (int)received && found < count)
@@ -350,14 +350,14 @@ internal partial class PassThruChannelBase
         return array;
     }
 
-    protected internal uint OpenFilter()
+    protected internal uint StartPeriodicMessage()
     {
         uint time = (uint)ConstantProvider.GetValue(1);
         // PeriodicMessageId holds uint.MaxValue when no periodic message is running. Any running
         // one is stopped before a new one is started.
         if (PeriodicMessageId != uint.MaxValue)
         {
-            ReleaseFilter();
+            StopPeriodicMessage();
         }
 
         PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.GetValue(22), IntPtr.Zero, IntPtr.Zero);
@@ -375,7 +375,7 @@ internal partial class PassThruChannelBase
         return (uint)num;
     }
 
-    protected internal void ReleaseFilter()
+    protected internal void StopPeriodicMessage()
     {
         // Each guard returns without doing anything when its handle holds the uint.MaxValue
         // sentinel, so calling this with nothing running or on a closed channel is a no-op.
@@ -480,7 +480,7 @@ internal partial class PassThruChannelBase
     /// CollectFrames uses the result as the index of the answer's service byte. Protocol ids not
     /// listed get the last value.
     /// </summary>
-    protected internal virtual short GetProtocolStatus()
+    protected internal virtual short GetResponseServiceOffset()
     {
         uint num = ProtocolId;
         if ((int)num == ConstantProvider.GetValue(9))
@@ -571,7 +571,7 @@ internal partial class PassThruChannelBase
     {
         uint num = default(uint);
         short num2 = default(short);
-        short num3 = GetProtocolStatus();
+        short num3 = GetResponseServiceOffset();
         // ReadMessages refills the shared Messages array, overwriting whatever an earlier read
         // left there.
         num = ReadMessages((uint)timeout);
@@ -767,9 +767,9 @@ internal partial class PassThruChannelBase
 
     internal void Close()
     {
-        // The periodic message is stopped first because ReleaseFilter does nothing once
+        // The periodic message is stopped first because StopPeriodicMessage does nothing once
         // DeviceId or ChannelId holds uint.MaxValue.
-        ReleaseFilter();
+        StopPeriodicMessage();
         ConnectionController.Instance.Shutdown();
     }
 
@@ -777,7 +777,7 @@ internal partial class PassThruChannelBase
     {
         // Same order as Close, so the periodic message is stopped while the handles are still
         // set.
-        ReleaseFilter();
+        StopPeriodicMessage();
         ConnectionController.Instance.ReleaseCurrent();
     }
 
