@@ -72,8 +72,8 @@ internal class ChannelSession : PassThruChannelBase
     }
 
     /// <summary>
-    /// The filter is reopened only after a successful connect. A failed connect leaves it
-    /// untouched.
+    /// The periodic message is restarted only after a successful connect. A failed connect leaves
+    /// it untouched.
     /// </summary>
     internal override bool IsReady(bool fastInit)
     {
@@ -594,8 +594,8 @@ internal class ChannelSession : PassThruChannelBase
         {
             RespBufferList = CloneBuffers(RespBufferList);
             new ImprintResult();
-            // The filter stays released for the whole exchange and is reopened in the finally
-            // block.
+            // The periodic message stays stopped for the whole exchange and is restarted in the
+            // finally block.
             StopPeriodicMessage();
 
             uint count = 0;
@@ -711,8 +711,8 @@ internal class ChannelSession : PassThruChannelBase
         }
         finally
         {
-            // Runs on every path, including the exception below, so the filter released at the
-            // start is always restored after a settling pause.
+            // Runs on every path, including the exception below, so the periodic message stopped at
+            // the start is always restarted after a settling pause.
             Thread.Sleep(ConstantProvider.buv(167));
             StartPeriodicMessage();
         }
