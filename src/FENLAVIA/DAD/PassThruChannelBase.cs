@@ -170,41 +170,41 @@ internal partial class PassThruChannelBase
 
     protected internal virtual uint ReadMessages()
     {
-        uint num = (uint)ConstantProvider.GetValue(24);
-        // num is passed by ref and afterwards bounds the logging loop, so the count written back
+        uint count = (uint)ConstantProvider.GetValue(24);
+        // count is passed by ref and afterwards bounds the logging loop, so the count written back
         // decides how many entries are logged and returned. Only the one compared result code
-        // throws; every other result returns num as it stands.
-        if (PassThruLoader.Instance.writeMessagesFn(ChannelId, Messages, ref num, (uint)ConstantProvider.GetValue(74)) == ConstantProvider.GetValue(22))
+        // throws; every other result returns count as it stands.
+        if (PassThruLoader.Instance.writeMessagesFn(ChannelId, Messages, ref count, (uint)ConstantProvider.GetValue(74)) == ConstantProvider.GetValue(22))
         {
             throw new Exception(StringTable.GetString(28130));
         }
 
-        for (int i = ConstantProvider.GetValue(1); i < num; i += ConstantProvider.GetValue(3))
+        for (int i = ConstantProvider.GetValue(1); i < count; i += ConstantProvider.GetValue(3))
         {
             DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(1), AdapterSession.Instance.protocolId, Messages[i]);
         }
 
-        return num;
+        return count;
     }
 
     protected internal virtual uint ReadMessages(uint timeout)
     {
-        uint num = (uint)ConstantProvider.GetValue(24);
+        uint count = (uint)ConstantProvider.GetValue(24);
         DiagnosticLog.Instance.LogStringMessage((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(6), (ProtocolConstants.ResultCodes.OperationKind)ProtocolId, StringTable.GetString(26991) + timeout);
         // Works like the parameterless overload but takes a caller timeout and throws
         // InvalidOperationException instead of Exception. A caller catching one type will not
         // catch the other.
-        if (PassThruLoader.Instance.writeMessagesFn(ChannelId, Messages, ref num, timeout) == ConstantProvider.GetValue(22))
+        if (PassThruLoader.Instance.writeMessagesFn(ChannelId, Messages, ref count, timeout) == ConstantProvider.GetValue(22))
         {
             throw new InvalidOperationException(StringTable.GetString(26993));
         }
 
-        for (int i = ConstantProvider.GetValue(1); i < num; i += ConstantProvider.GetValue(3))
+        for (int i = ConstantProvider.GetValue(1); i < count; i += ConstantProvider.GetValue(3))
         {
             DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(1), AdapterSession.Instance.protocolId, Messages[i]);
         }
 
-        return num;
+        return count;
     }
 
     protected internal int SendMessage(ref uint count, uint timeout)
@@ -257,29 +257,29 @@ internal partial class PassThruChannelBase
 
     private uint ProbeSupportedPids()
     {
-        uint num;
+        uint status;
         uint[] values = new uint[ConstantProvider.GetValue(8)];
         // CreateMapping's result is discarded; it is called for its effect before the frames are
         // read.
         CreateMapping(ConstantProvider.GetValue(3), (byte)ConstantProvider.GetValue(1));
         short count = (short)values.Length;
-        num = CollectFrames((short)ConstantProvider.GetValue(3), (short)ConstantProvider.GetValue(1), (short)ConstantProvider.GetValue(8), values, ref count,
+        status = CollectFrames((short)ConstantProvider.GetValue(3), (short)ConstantProvider.GetValue(1), (short)ConstantProvider.GetValue(8), values, ref count,
             (short)ConstantProvider.GetValue(143));
         if (count > ConstantProvider.GetValue(1) && values[ConstantProvider.GetValue(1)] != 0u)
         {
-            return num;
+            return status;
         }
 
         // A second request is sent only when the first collection returned zero but gave no
         // nonzero first value. Any other outcome falls straight to the failure code.
-        if (num == 0u)
+        if (status == 0u)
         {
             CreateMapping(ConstantProvider.GetValue(3), (byte)ConstantProvider.GetValue(1));
-            num = CollectFrames((short)ConstantProvider.GetValue(3), (short)ConstantProvider.GetValue(1), (short)ConstantProvider.GetValue(8), values, ref count,
+            status = CollectFrames((short)ConstantProvider.GetValue(3), (short)ConstantProvider.GetValue(1), (short)ConstantProvider.GetValue(8), values, ref count,
                 (short)ConstantProvider.GetValue(143));
             if (count > ConstantProvider.GetValue(1) && values[ConstantProvider.GetValue(1)] != 0u)
             {
-                return num;
+                return status;
             }
         }
 
@@ -322,10 +322,10 @@ internal partial class PassThruChannelBase
         List<byte[]> list = new List<byte[]>();
         foreach (byte[] item in buffers)
         {
-            byte[] item2 = new byte[ConstantProvider.GetValue(3)];
+            byte[] copy = new byte[ConstantProvider.GetValue(3)];
             // An empty buffer throws IndexOutOfRangeException here.
-            item2[ConstantProvider.GetValue(1)] = item[ConstantProvider.GetValue(1)];
-            list.Add(item2);
+            copy[ConstantProvider.GetValue(1)] = item[ConstantProvider.GetValue(1)];
+            list.Add(copy);
         }
 
         return list;
@@ -339,20 +339,20 @@ internal partial class PassThruChannelBase
         if ((uint)((int)(uint)kind - ConstantProvider.GetValue(3)) > (uint)ConstantProvider.GetValue(7)
             && (uint)((int)(uint)kind - ConstantProvider.GetValue(9)) <= (uint)ConstantProvider.GetValue(3))
         {
-            byte[] array2 = new byte[ConstantProvider.GetValue(6)];
-            array2[ConstantProvider.GetValue(1)] = message.Data[ConstantProvider.GetValue(6)];
-            array2[ConstantProvider.GetValue(3)] = message.Data[ConstantProvider.GetValue(7)];
-            return array2;
+            byte[] twoBytes = new byte[ConstantProvider.GetValue(6)];
+            twoBytes[ConstantProvider.GetValue(1)] = message.Data[ConstantProvider.GetValue(6)];
+            twoBytes[ConstantProvider.GetValue(3)] = message.Data[ConstantProvider.GetValue(7)];
+            return twoBytes;
         }
 
-        byte[] array = new byte[ConstantProvider.GetValue(3)];
-        array[ConstantProvider.GetValue(1)] = message.Data[ConstantProvider.GetValue(6)];
-        return array;
+        byte[] oneByte = new byte[ConstantProvider.GetValue(3)];
+        oneByte[ConstantProvider.GetValue(1)] = message.Data[ConstantProvider.GetValue(6)];
+        return oneByte;
     }
 
     protected internal uint StartPeriodicMessage()
     {
-        uint time = (uint)ConstantProvider.GetValue(1);
+        uint messageId = (uint)ConstantProvider.GetValue(1);
         // PeriodicMessageId holds uint.MaxValue when no periodic message is running. Any running
         // one is stopped before a new one is started.
         if (PeriodicMessageId != uint.MaxValue)
@@ -363,16 +363,16 @@ internal partial class PassThruChannelBase
         PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.GetValue(22), IntPtr.Zero, IntPtr.Zero);
         BuildIsoMessage(ConstantProvider.GetValue(6), (byte)ConstantProvider.GetValue(3), (byte)ConstantProvider.GetValue(1), (byte)ConstantProvider.GetValue(1), (byte)ConstantProvider.GetValue(1), (byte)ConstantProvider.GetValue(1), (byte)ConstantProvider.GetValue(1),
             (byte)ConstantProvider.GetValue(1));
-        PASSTHRU_MSG pwchMsg = Messages[ConstantProvider.GetValue(1)];
-        // time is passed by ref. The value written back becomes PeriodicMessageId only when the
+        PASSTHRU_MSG message = Messages[ConstantProvider.GetValue(1)];
+        // messageId is passed by ref. The value written back becomes PeriodicMessageId only when the
         // call returns zero; on any other result PeriodicMessageId keeps its previous value.
-        int num = PassThruLoader.Instance.startPeriodicMsgFn(ChannelId, ref pwchMsg, ref time, (uint)ConstantProvider.GetValue(144));
-        if (num == 0)
+        int status = PassThruLoader.Instance.startPeriodicMsgFn(ChannelId, ref message, ref messageId, (uint)ConstantProvider.GetValue(144));
+        if (status == 0)
         {
-            PeriodicMessageId = time;
+            PeriodicMessageId = messageId;
         }
 
-        return (uint)num;
+        return (uint)status;
     }
 
     protected internal void StopPeriodicMessage()
@@ -415,65 +415,65 @@ internal partial class PassThruChannelBase
     protected internal uint InvokeIoctl()
     {
         SBYTE_ARRAY output = default(SBYTE_ARRAY);
-        System.Runtime.InteropServices.GCHandle gCHandle = default(System.Runtime.InteropServices.GCHandle);
-        System.Runtime.InteropServices.GCHandle gCHandle2 = default(System.Runtime.InteropServices.GCHandle);
-        uint num = 0;
-        uint num2 = 0;
-        IntPtr intPtr = IntPtr.Zero;
-        IntPtr intPtr2 = IntPtr.Zero;
+        System.Runtime.InteropServices.GCHandle requestHandle = default(System.Runtime.InteropServices.GCHandle);
+        System.Runtime.InteropServices.GCHandle replyHandle = default(System.Runtime.InteropServices.GCHandle);
+        uint status = 0;
+        uint result = 0;
+        IntPtr inputPtr = IntPtr.Zero;
+        IntPtr outputPtr = IntPtr.Zero;
         try
         {
-            byte[] array = new byte[ConstantProvider.GetValue(13)];
-            byte[] array2 = new byte[ConstantProvider.GetValue(13)];
+            byte[] request = new byte[ConstantProvider.GetValue(13)];
+            byte[] reply = new byte[ConstantProvider.GetValue(13)];
             SBYTE_ARRAY input = default(SBYTE_ARRAY);
-            array[ConstantProvider.GetValue(1)] = (byte)ConstantProvider.GetValue(145);
+            request[ConstantProvider.GetValue(1)] = (byte)ConstantProvider.GetValue(145);
             input.NumOfBytes = (uint)ConstantProvider.GetValue(3);
-            // NumOfBytes gets the same constant as array2's length, so change both together.
+            // NumOfBytes gets the same constant as reply's length, so change both together.
             output.NumOfBytes = (uint)ConstantProvider.GetValue(13);
             // Both arrays stay pinned until after the ioctl returns because input and output carry
             // only raw addresses into them. Freeing a handle earlier would let the collector move
             // the array while the adapter uses the address.
-            gCHandle = System.Runtime.InteropServices.GCHandle.Alloc(array, (System.Runtime.InteropServices.GCHandleType)ConstantProvider.GetValue(7));
-            input.BytePtr = gCHandle.AddrOfPinnedObject();
-            intPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(input));
+            requestHandle = System.Runtime.InteropServices.GCHandle.Alloc(request, (System.Runtime.InteropServices.GCHandleType)ConstantProvider.GetValue(7));
+            input.BytePtr = requestHandle.AddrOfPinnedObject();
+            inputPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(input));
             // StructureToPtr copies the struct at this moment, so BytePtr and NumOfBytes must be
             // set before it. Later changes to input do not reach the native block.
-            System.Runtime.InteropServices.Marshal.StructureToPtr(input, intPtr, ConstantProvider.GetValue(3) != 0);
-            gCHandle2 = System.Runtime.InteropServices.GCHandle.Alloc(array2, (System.Runtime.InteropServices.GCHandleType)ConstantProvider.GetValue(7));
-            output.BytePtr = gCHandle2.AddrOfPinnedObject();
-            intPtr2 = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(output));
-            System.Runtime.InteropServices.Marshal.StructureToPtr(output, intPtr2, ConstantProvider.GetValue(3) != 0);
+            System.Runtime.InteropServices.Marshal.StructureToPtr(input, inputPtr, ConstantProvider.GetValue(3) != 0);
+            replyHandle = System.Runtime.InteropServices.GCHandle.Alloc(reply, (System.Runtime.InteropServices.GCHandleType)ConstantProvider.GetValue(7));
+            output.BytePtr = replyHandle.AddrOfPinnedObject();
+            outputPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(output));
+            System.Runtime.InteropServices.Marshal.StructureToPtr(output, outputPtr, ConstantProvider.GetValue(3) != 0);
             byte[] logged = new byte[ConstantProvider.GetValue(3)];
-            logged[ConstantProvider.GetValue(1)] = array[ConstantProvider.GetValue(1)];
+            logged[ConstantProvider.GetValue(1)] = request[ConstantProvider.GetValue(1)];
             DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)ConstantProvider.GetValue(3), AdapterSession.Instance.protocolId, logged);
             // Only this ioctl's result is returned; the two follow-up calls below ignore theirs.
-            num = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.GetValue(8), intPtr, intPtr2);
+            status = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.GetValue(8), inputPtr, outputPtr);
             byte[] buffer = new byte[ConstantProvider.GetValue(6)];
             // The reply is read through the handle's Target before Free, and its two bytes are
             // stored in AdapterSession.Buffer in reversed order.
-            buffer[ConstantProvider.GetValue(1)] = ((byte[])gCHandle2.Target)[ConstantProvider.GetValue(3)];
-            buffer[ConstantProvider.GetValue(3)] = ((byte[])gCHandle2.Target)[ConstantProvider.GetValue(1)];
+            buffer[ConstantProvider.GetValue(1)] = ((byte[])replyHandle.Target)[ConstantProvider.GetValue(3)];
+            buffer[ConstantProvider.GetValue(3)] = ((byte[])replyHandle.Target)[ConstantProvider.GetValue(1)];
             AdapterSession.Instance.Buffer = buffer;
-            gCHandle.Free();
-            gCHandle2.Free();
+            requestHandle.Free();
+            replyHandle.Free();
             PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.GetValue(21), IntPtr.Zero, IntPtr.Zero);
             PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.GetValue(22), IntPtr.Zero, IntPtr.Zero);
-            num2 = num;
+            result = status;
         }
         finally
         {
-            if (intPtr2 != IntPtr.Zero)
+            if (outputPtr != IntPtr.Zero)
             {
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr2);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(outputPtr);
             }
 
-            if (intPtr != IntPtr.Zero)
+            if (inputPtr != IntPtr.Zero)
             {
-                System.Runtime.InteropServices.Marshal.FreeHGlobal(intPtr);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(inputPtr);
             }
         }
 
-        return num2;
+        return result;
     }
 
     /// <summary>
@@ -482,13 +482,13 @@ internal partial class PassThruChannelBase
     /// </summary>
     protected internal virtual short GetResponseServiceOffset()
     {
-        uint num = ProtocolId;
-        if ((int)num == ConstantProvider.GetValue(9))
+        uint protocol = ProtocolId;
+        if ((int)protocol == ConstantProvider.GetValue(9))
         {
             return (short)ConstantProvider.GetValue(9);
         }
 
-        if ((int)num == ConstantProvider.GetValue(5))
+        if ((int)protocol == ConstantProvider.GetValue(5))
         {
             return (short)ConstantProvider.GetValue(8);
         }
@@ -505,8 +505,8 @@ internal partial class PassThruChannelBase
     {
         // extended changes the result only for the first listed protocol id; the parameterless
         // overload passes a constant.
-        uint num = ProtocolId;
-        if ((int)num == ConstantProvider.GetValue(8))
+        uint protocol = ProtocolId;
+        if ((int)protocol == ConstantProvider.GetValue(8))
         {
             if (!extended)
             {
@@ -516,7 +516,7 @@ internal partial class PassThruChannelBase
             return (short)ConstantProvider.GetValue(5);
         }
 
-        if ((int)num == ConstantProvider.GetValue(5))
+        if ((int)protocol == ConstantProvider.GetValue(5))
         {
             return (short)ConstantProvider.GetValue(5);
         }
@@ -546,44 +546,44 @@ internal partial class PassThruChannelBase
 
     protected internal uint SetConfigParameter(int parameter, uint value)
     {
-        SCONFIG sCONFIG = default(SCONFIG);
-        SCONFIG_LIST data = default(SCONFIG_LIST);
-        sCONFIG.Parameter = (uint)parameter;
+        SCONFIG config = default(SCONFIG);
+        SCONFIG_LIST configList = default(SCONFIG_LIST);
+        config.Parameter = (uint)parameter;
         uint result;
-        IntPtr ptr=default, list_ptr=default;
+        IntPtr configPtr=default, listPtr=default;
         
-        sCONFIG.Value = value;
-        data.NumOfParams = (uint)ConstantProvider.GetValue(3);
-        ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(sCONFIG));
-        System.Runtime.InteropServices.Marshal.StructureToPtr(sCONFIG, ptr, ConstantProvider.GetValue(3) != 0);
-        data.ConfigPtr = ptr;
-        list_ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(data));
-        System.Runtime.InteropServices.Marshal.StructureToPtr(data, list_ptr, ConstantProvider.GetValue(3) != 0);
-        // ConfigPtr points into ptr, so ptr may only be freed after this call. Both blocks are
+        config.Value = value;
+        configList.NumOfParams = (uint)ConstantProvider.GetValue(3);
+        configPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(config));
+        System.Runtime.InteropServices.Marshal.StructureToPtr(config, configPtr, ConstantProvider.GetValue(3) != 0);
+        configList.ConfigPtr = configPtr;
+        listPtr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf(configList));
+        System.Runtime.InteropServices.Marshal.StructureToPtr(configList, listPtr, ConstantProvider.GetValue(3) != 0);
+        // ConfigPtr points into configPtr, so it may only be freed after this call. Both blocks are
         // released afterwards, and the raw ioctl result is passed through.
-        result = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.GetValue(6), list_ptr, IntPtr.Zero);
-        System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
-        System.Runtime.InteropServices.Marshal.FreeHGlobal(list_ptr);
+        result = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.GetValue(6), listPtr, IntPtr.Zero);
+        System.Runtime.InteropServices.Marshal.FreeHGlobal(configPtr);
+        System.Runtime.InteropServices.Marshal.FreeHGlobal(listPtr);
         return result;
     }
 
     protected internal uint HasMatchingFrame(short serviceId, short timeout)
     {
-        uint num = default(uint);
-        short num2 = default(short);
-        short num3 = GetResponseServiceOffset();
+        uint received = default(uint);
+        short index = default(short);
+        short offset = GetResponseServiceOffset();
         // ReadMessages refills the shared Messages array, overwriting whatever an earlier read
         // left there.
-        num = ReadMessages((uint)timeout);
-        num2 = (short)ConstantProvider.GetValue(1);
-        while (num2 < num)
+        received = ReadMessages((uint)timeout);
+        index = (short)ConstantProvider.GetValue(1);
+        while (index < received)
         {
-            if ((long)Messages[num2].DataSize != num3 && Messages[num2].Data[ConstantProvider.GetValue(5)] == ConstantProvider.GetValue(119))
+            if ((long)Messages[index].DataSize != offset && Messages[index].Data[ConstantProvider.GetValue(5)] == ConstantProvider.GetValue(119))
             {
                 return (uint)ConstantProvider.GetValue(1);
             }
 
-            num2 += (short)ConstantProvider.GetValue(3);
+            index += (short)ConstantProvider.GetValue(3);
         }
 
         return (uint)ConstantProvider.GetValue(3);
