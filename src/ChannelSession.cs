@@ -112,35 +112,33 @@ internal class ChannelSession : PassThruChannelBase
     /// <summary>
     /// A single request byte is wrapped into a one-element request with an empty response list.
     /// </summary>
-    internal override AutoMapping CreateMapping(int GetID, byte ReqID, uint RespLength)
+    internal override AutoMapping CreateMapping(int service, byte parameter, uint timeout)
     {
-        int getID = GetID;
-        byte[] RequestMsg = new byte[1];
-        RequestMsg[0] = ReqID;
-        List<byte[]> RespBufferList = new List<byte[]>();
+        byte[] payload = new byte[1];
+        payload[0] = parameter;
+        List<byte[]> buffers = new List<byte[]>();
 
-        return ExecuteRequest(getID, new List<byte>(RequestMsg), RespBufferList, RespLength);
+        return ExecuteRequest(service, new List<byte>(payload), buffers, timeout);
     }
 
-    internal override AutoMapping CreateMapping(int GetID, IList<byte> RequestMsg, uint RespLength)
+    internal override AutoMapping CreateMapping(int service, IList<byte> payload, uint timeout)
     {
-        List<byte[]> RespBufferList = new List<byte[]>();
+        List<byte[]> buffers = new List<byte[]>();
 
-        return ExecuteRequest(GetID, RequestMsg, RespBufferList, RespLength);
+        return ExecuteRequest(service, payload, buffers, timeout);
     }
 
-    internal override AutoMapping CreateMapping(int GetID, byte ReqID, IList<byte[]> RespBufferList, uint RespLength)
+    internal override AutoMapping CreateMapping(int service, byte parameter, IList<byte[]> buffers, uint timeout)
     {
-        int getID = GetID;
-        byte[] RequestMsg = new byte[1];
-        RequestMsg[0] = ReqID;
+        byte[] payload = new byte[1];
+        payload[0] = parameter;
 
-        return ExecuteRequest(getID, new List<byte>(RequestMsg), RespBufferList, RespLength);
+        return ExecuteRequest(service, new List<byte>(payload), buffers, timeout);
     }
 
-    internal override AutoMapping CreateMapping(int GetID, IList<byte> RequestMsg, IList<byte[]> RespBufferList, uint RespLength)
+    internal override AutoMapping CreateMapping(int service, IList<byte> payload, IList<byte[]> buffers, uint timeout)
     {
-        return ExecuteRequest(GetID, RequestMsg, RespBufferList, RespLength);
+        return ExecuteRequest(service, payload, buffers, timeout);
     }
 
     private bool ConnectFastInit()
@@ -252,8 +250,7 @@ internal class ChannelSession : PassThruChannelBase
 
         short frameCount = 4;
         CollectFrames(0, 0, 4, frames, ref frameCount, (short)ConstantProvider.buv(330));
-        status = ProbeConnection(ConstantProvider.buv(143));
-        return status;
+        return ProbeConnection(ConstantProvider.buv(143));
     }
 
     private uint ConnectAndInit(uint flags, bool configure)
@@ -263,27 +260,27 @@ internal class ChannelSession : PassThruChannelBase
 
     private uint ConnectAndInit(uint flags, bool configure, bool fiveBaudInit)
     {
-        SCONFIG[] Configs = new SCONFIG[6];
+        SCONFIG[] configParams = new SCONFIG[6];
         uint status = OpenChannel(flags, configure, fiveBaudInit);
         // Any failure to open is reported as ErrorNotConnected, whatever code the driver returned.
         if (status != 0)
             return ErrorNotConnected;
 
-        Configs[0].Parameter = (uint)ConstantProvider.buv(20);
-        Configs[0].Value = (uint)ConstantProvider.buv(197);
-        Configs[1].Parameter = (uint)ConstantProvider.buv(35);
-        Configs[1].Value = (uint)ConstantProvider.buv(35);
+        configParams[0].Parameter = (uint)ConstantProvider.buv(20);
+        configParams[0].Value = (uint)ConstantProvider.buv(197);
+        configParams[1].Parameter = (uint)ConstantProvider.buv(35);
+        configParams[1].Value = (uint)ConstantProvider.buv(35);
 
-        SCONFIG_LIST Config_List = new SCONFIG_LIST();
-        Config_List.ConfigPtr = UnmanagedMemory.CopyArrayToUnmanaged(Configs);
-        Config_List.NumOfParams = 2;
-        IntPtr CL = Marshal.AllocHGlobal(Marshal.SizeOf(Config_List));
-        Marshal.StructureToPtr(Config_List, CL, true);
+        SCONFIG_LIST configList = new SCONFIG_LIST();
+        configList.ConfigPtr = UnmanagedMemory.CopyArrayToUnmanaged(configParams);
+        configList.NumOfParams = 2;
+        IntPtr configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
+        Marshal.StructureToPtr(configList, configListPtr, true);
 
-        status = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, SetConfigIoctl, CL, IntPtr.Zero);
+        status = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, SetConfigIoctl, configListPtr, IntPtr.Zero);
 
-        Marshal.FreeHGlobal(Config_List.ConfigPtr);
-        Marshal.FreeHGlobal(CL);
+        Marshal.FreeHGlobal(configList.ConfigPtr);
+        Marshal.FreeHGlobal(configListPtr);
 
         // If the probe fails after the two-parameter config, only the second parameter is applied
         // again and the link is probed once more.
@@ -291,73 +288,71 @@ internal class ChannelSession : PassThruChannelBase
         if (status == 0)
             return status;
 
-        Configs[0].Parameter = (uint)ConstantProvider.buv(35);
-        Configs[0].Value = (uint)ConstantProvider.buv(35);
-        Config_List.NumOfParams = 1;
+        configParams[0].Parameter = (uint)ConstantProvider.buv(35);
+        configParams[0].Value = (uint)ConstantProvider.buv(35);
+        configList.NumOfParams = 1;
 
-        IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf(Configs[0]));
-        Marshal.StructureToPtr(Configs[0], configPtr, true);
-        Config_List.ConfigPtr = configPtr;
-        IntPtr listPtr = Marshal.AllocHGlobal(Marshal.SizeOf(Config_List));
-        Marshal.StructureToPtr(Config_List, listPtr, true);
+        IntPtr configPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configParams[0]));
+        Marshal.StructureToPtr(configParams[0], configPtr, true);
+        configList.ConfigPtr = configPtr;
+        IntPtr listPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
+        Marshal.StructureToPtr(configList, listPtr, true);
 
         PassThruLoader.Instance.ioctlFn(ChannelId, SetConfigIoctl, listPtr, IntPtr.Zero);
 
         Marshal.FreeHGlobal(configPtr);
         Marshal.FreeHGlobal(listPtr);
-        status = ProbeConnection(ConstantProvider.buv(143));
-        return status;
+        return ProbeConnection(ConstantProvider.buv(143));
     }
 
     private uint FastInit(uint txFlags, uint length, byte[] data)
     {
         uint status;
-        PassthruMsgBuffers:
-        PASSTHRU_MSG[] TXMsg = new PASSTHRU_MSG[1];
-        PASSTHRU_MSG[] RXMsgs = new PASSTHRU_MSG[ConstantProvider.buv(17)];
-        PASSTHRU_MSG[] RespMsg = new PASSTHRU_MSG[1];
-        uint NumberOfMessages = (uint)ConstantProvider.buv(17);
+        PASSTHRU_MSG[] txMessages = new PASSTHRU_MSG[1];
+        PASSTHRU_MSG[] rxMessages = new PASSTHRU_MSG[ConstantProvider.buv(17)];
+        PASSTHRU_MSG[] responseMessages = new PASSTHRU_MSG[1];
+        uint messageCount = (uint)ConstantProvider.buv(17);
 
-        for (int i = 0; i < RXMsgs.Length; i++)
-            RXMsgs[i] = default(PASSTHRU_MSG);
+        for (int i = 0; i < rxMessages.Length; i++)
+            rxMessages[i] = default(PASSTHRU_MSG);
 
-        TXMsg[0] = new PASSTHRU_MSG(ConstantProvider.buv(72));
-        RespMsg[0] = new PASSTHRU_MSG(ConstantProvider.buv(72));
-        TXMsg[0].ProtocolID = ProtocolId;
-        TXMsg[0].TxFlags = 0;
-        TXMsg[0].DataSize = length;
+        txMessages[0] = new PASSTHRU_MSG(ConstantProvider.buv(72));
+        responseMessages[0] = new PASSTHRU_MSG(ConstantProvider.buv(72));
+        txMessages[0].ProtocolID = ProtocolId;
+        txMessages[0].TxFlags = 0;
+        txMessages[0].DataSize = length;
 
         byte[] logBytes = new byte[length];
         for (int i = 0; i < length; i++)
         {
-            TXMsg[0].Data[i] = data[i];
+            txMessages[0].Data[i] = data[i];
             logBytes[i] = data[i];
         }
         // Marked ready before the init is sent.
         AdapterSession.Instance.isReady = true;
 
         DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)1, AdapterSession.Instance.protocolId, logBytes);
-        IntPtr respPtr = Marshal.AllocHGlobal(Marshal.SizeOf(RespMsg[0]));
-        Marshal.StructureToPtr(RespMsg[0], respPtr, true);
-        IntPtr txPtr = Marshal.AllocHGlobal(Marshal.SizeOf(TXMsg[0]));
-        Marshal.StructureToPtr(TXMsg[0], txPtr, true);
+        IntPtr respPtr = Marshal.AllocHGlobal(Marshal.SizeOf(responseMessages[0]));
+        Marshal.StructureToPtr(responseMessages[0], respPtr, true);
+        IntPtr txPtr = Marshal.AllocHGlobal(Marshal.SizeOf(txMessages[0]));
+        Marshal.StructureToPtr(txMessages[0], txPtr, true);
 
         status = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, FastInitIoctl, txPtr, respPtr);
-        // NumberOfMessages is passed by reference, and the scan below trusts the count it comes
+        // messageCount is passed by reference, and the scan below trusts the count it comes
         // back with.
-        PassThruLoader.Instance.writeMessagesFn(ChannelId, RXMsgs, ref NumberOfMessages, (uint)ConstantProvider.buv(2));
-        RespMsg[0] = (PASSTHRU_MSG)Marshal.PtrToStructure(respPtr, typeof(PASSTHRU_MSG));
-        StoreKeyBytes(RespMsg[0]);
+        PassThruLoader.Instance.writeMessagesFn(ChannelId, rxMessages, ref messageCount, (uint)ConstantProvider.buv(2));
+        responseMessages[0] = (PASSTHRU_MSG)Marshal.PtrToStructure(respPtr, typeof(PASSTHRU_MSG));
+        StoreKeyBytes(responseMessages[0]);
 
         // When the init response gave no complete key pair, received frames are scanned until one
         // yields a nonzero byte.
         if (AdapterSession.Instance.Buffer[0] == 0 || AdapterSession.Instance.Buffer[1] == 0)
         {
-            if (NumberOfMessages > 0)
+            if (messageCount > 0)
             {
-                for (int i = 0; i < NumberOfMessages; i++)
+                for (int i = 0; i < messageCount; i++)
                 {
-                    StoreKeyBytes(RXMsgs[i]);
+                    StoreKeyBytes(rxMessages[i]);
                     if (AdapterSession.Instance.Buffer[0] != 0)
                         break;
                     if (AdapterSession.Instance.Buffer[1] != 0)
@@ -434,8 +429,8 @@ internal class ChannelSession : PassThruChannelBase
 
     private uint OpenChannel(uint flags, bool configure, bool fiveBaudInit)
     {
-        PASSTHRU_MSG MaskMsg = new PASSTHRU_MSG(ConstantProvider.buv(72));
-        PASSTHRU_MSG PatternMsg = new PASSTHRU_MSG(ConstantProvider.buv(72));
+        PASSTHRU_MSG maskMsg = new PASSTHRU_MSG(ConstantProvider.buv(72));
+        PASSTHRU_MSG patternMsg = new PASSTHRU_MSG(ConstantProvider.buv(72));
         uint channelId = ChannelId;
 
         uint status = (uint)PassThruLoader.Instance.ConnectChannel(DeviceId, ProtocolId, flags, (uint)ConstantProvider.buv(326), ref channelId);
@@ -444,46 +439,46 @@ internal class ChannelSession : PassThruChannelBase
             return status;
 
         TxFlags = 0;
-        MaskMsg.ProtocolID = ProtocolId;
-        MaskMsg.TxFlags = TxFlags;
-        MaskMsg.DataSize = 1;
-        MaskMsg.Data[0] = 0x00;
-        PatternMsg.ProtocolID = ProtocolId;
-        PatternMsg.TxFlags = TxFlags;
-        PatternMsg.DataSize = 1;
-        PatternMsg.Data[0] = 0x00;
+        maskMsg.ProtocolID = ProtocolId;
+        maskMsg.TxFlags = TxFlags;
+        maskMsg.DataSize = 1;
+        maskMsg.Data[0] = 0x00;
+        patternMsg.ProtocolID = ProtocolId;
+        patternMsg.TxFlags = TxFlags;
+        patternMsg.DataSize = 1;
+        patternMsg.Data[0] = 0x00;
 
-        status = (uint)PassThruLoader.Instance.setFilterFn(ChannelId, PassFilter, ref MaskMsg, ref PatternMsg, IntPtr.Zero, ref FilterIds[0]);
+        status = (uint)PassThruLoader.Instance.setFilterFn(ChannelId, PassFilter, ref maskMsg, ref patternMsg, IntPtr.Zero, ref FilterIds[0]);
 
         // Without configuration, fast init runs right after the filter is set, and no SetConfig is
         // sent.
         if (!configure)
             return FastInit(TxFlags);
 
-        SCONFIG[] ConfigParams = new SCONFIG[6];
-        ConfigParams[0].Parameter = (uint)ConstantProvider.buv(20);
-        ConfigParams[0].Value = (uint)ConstantProvider.buv(197);
-        ConfigParams[1].Parameter = (uint)ConstantProvider.buv(35);
-        ConfigParams[1].Value = (uint)ConstantProvider.buv(35);
-        ConfigParams[2].Parameter = (uint)ConstantProvider.buv(23);
-        ConfigParams[2].Value = (uint)ConstantProvider.buv(71);
-        ConfigParams[3].Parameter = (uint)ConstantProvider.buv(17);
-        ConfigParams[3].Value = (uint)ConstantProvider.buv(156);
-        ConfigParams[4].Parameter = (uint)ConstantProvider.buv(18);
-        ConfigParams[4].Value = (uint)ConstantProvider.buv(156);
-        ConfigParams[5].Parameter = (uint)ConstantProvider.buv(157);
-        ConfigParams[5].Value = (uint)ConstantProvider.buv(11);
+        SCONFIG[] configParams = new SCONFIG[6];
+        configParams[0].Parameter = (uint)ConstantProvider.buv(20);
+        configParams[0].Value = (uint)ConstantProvider.buv(197);
+        configParams[1].Parameter = (uint)ConstantProvider.buv(35);
+        configParams[1].Value = (uint)ConstantProvider.buv(35);
+        configParams[2].Parameter = (uint)ConstantProvider.buv(23);
+        configParams[2].Value = (uint)ConstantProvider.buv(71);
+        configParams[3].Parameter = (uint)ConstantProvider.buv(17);
+        configParams[3].Value = (uint)ConstantProvider.buv(156);
+        configParams[4].Parameter = (uint)ConstantProvider.buv(18);
+        configParams[4].Value = (uint)ConstantProvider.buv(156);
+        configParams[5].Parameter = (uint)ConstantProvider.buv(157);
+        configParams[5].Value = (uint)ConstantProvider.buv(11);
 
-        SCONFIG_LIST configs = new SCONFIG_LIST();
-        configs.NumOfParams = 6;
-        configs.ConfigPtr = UnmanagedMemory.CopyArrayToUnmanaged(ConfigParams);
-        IntPtr pConfig = Marshal.AllocHGlobal(Marshal.SizeOf(configs));
-        Marshal.StructureToPtr(configs, pConfig, true);
+        SCONFIG_LIST configList = new SCONFIG_LIST();
+        configList.NumOfParams = 6;
+        configList.ConfigPtr = UnmanagedMemory.CopyArrayToUnmanaged(configParams);
+        IntPtr configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
+        Marshal.StructureToPtr(configList, configListPtr, true);
 
-        status = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, SetConfigIoctl, pConfig, IntPtr.Zero);
+        status = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, SetConfigIoctl, configListPtr, IntPtr.Zero);
 
-        Marshal.FreeHGlobal(configs.ConfigPtr);
-        Marshal.FreeHGlobal(pConfig);
+        Marshal.FreeHGlobal(configList.ConfigPtr);
+        Marshal.FreeHGlobal(configListPtr);
 
         // When five-baud init is not requested, the SetConfig status is the result.
         if (!fiveBaudInit)
@@ -503,78 +498,78 @@ internal class ChannelSession : PassThruChannelBase
 
     private uint FiveBaudInit(uint txFlags, uint length, byte[] data, byte address)
     {
-        byte[] InputBytes = new byte[ConstantProvider.buv(13)];
-        byte[] DataBytes = new byte[ConstantProvider.buv(13)];
-        SBYTE_ARRAY in_params = new SBYTE_ARRAY();
-        SBYTE_ARRAY out_params = new SBYTE_ARRAY();
+        byte[] inputBytes = new byte[ConstantProvider.buv(13)];
+        byte[] outputBytes = new byte[ConstantProvider.buv(13)];
+        SBYTE_ARRAY inParams = new SBYTE_ARRAY();
+        SBYTE_ARRAY outParams = new SBYTE_ARRAY();
 
-        InputBytes[0] = address;
-        in_params.NumOfBytes = 1;
-        out_params.NumOfBytes = (uint)ConstantProvider.buv(13);
+        inputBytes[0] = address;
+        inParams.NumOfBytes = 1;
+        outParams.NumOfBytes = (uint)ConstantProvider.buv(13);
         // The arrays are pinned so the driver can write through raw pointers. They are freed only
         // after the ioctl returns and the key bytes are read.
-        GCHandle InputBytesPtr = GCHandle.Alloc(InputBytes, GCHandleType.Pinned);
-        in_params.BytePtr = InputBytesPtr.AddrOfPinnedObject();
-        GCHandle DataBytesPtr = GCHandle.Alloc(DataBytes, GCHandleType.Pinned);
-        out_params.BytePtr = DataBytesPtr.AddrOfPinnedObject();
+        GCHandle inputHandle = GCHandle.Alloc(inputBytes, GCHandleType.Pinned);
+        inParams.BytePtr = inputHandle.AddrOfPinnedObject();
+        GCHandle outputHandle = GCHandle.Alloc(outputBytes, GCHandleType.Pinned);
+        outParams.BytePtr = outputHandle.AddrOfPinnedObject();
 
-        IntPtr inPtr = Marshal.AllocHGlobal(Marshal.SizeOf(in_params));
-        Marshal.StructureToPtr(in_params, inPtr, true);
-        IntPtr outPtr = Marshal.AllocHGlobal(Marshal.SizeOf(out_params));
-        Marshal.StructureToPtr(out_params, outPtr, true);
+        IntPtr inPtr = Marshal.AllocHGlobal(Marshal.SizeOf(inParams));
+        Marshal.StructureToPtr(inParams, inPtr, true);
+        IntPtr outPtr = Marshal.AllocHGlobal(Marshal.SizeOf(outParams));
+        Marshal.StructureToPtr(outParams, outPtr, true);
 
         // Logs the address byte sent for the five-baud init.
-        DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)1, AdapterSession.Instance.protocolId, new byte[1] { InputBytes[0] });
+        DiagnosticLog.Instance.LogRawBytes((DiagnosticLog.ChannelKind)1, AdapterSession.Instance.protocolId, new byte[1] { inputBytes[0] });
         uint status = (uint)PassThruLoader.Instance.ioctlFn(ChannelId, FiveBaudInitIoctl, inPtr, outPtr);
 
-        byte[] keyBytes = (byte[])DataBytesPtr.Target;
+        byte[] keyBytes = (byte[])outputHandle.Target;
         // The key bytes arrive in the opposite order to how they are stored.
         AdapterSession.Instance.Buffer = new byte[2] { keyBytes[1], keyBytes[0] };
 
         Marshal.FreeHGlobal(inPtr);
         Marshal.FreeHGlobal(outPtr);
-        InputBytesPtr.Free();
-        DataBytesPtr.Free();
+        inputHandle.Free();
+        outputHandle.Free();
 
         PassThruLoader.Instance.ioctlFn(ChannelId, ClearTxBufferIoctl, IntPtr.Zero, IntPtr.Zero);
         PassThruLoader.Instance.ioctlFn(ChannelId, ClearRxBufferIoctl, IntPtr.Zero, IntPtr.Zero);
         return status;
     }
 
-    internal uint SubmitRequest(int GetID, IList<byte> RequestMsg, AutoMapping mapping)
+    internal uint SubmitRequest(int service, IList<byte> payload, AutoMapping mapping)
     {
-        return SubmitRequestWithTimeout(GetID, RequestMsg, (uint)ConstantProvider.buv(31), mapping);
+        return SubmitRequestWithTimeout(service, payload, (uint)ConstantProvider.buv(31), mapping);
     }
 
-    internal uint SubmitRequestWithTimeout(int GetID, IList<byte> RequestMsg, uint timeout, AutoMapping mapping)
+    internal uint SubmitRequestWithTimeout(int service, IList<byte> payload, uint timeout, AutoMapping mapping)
     {
-        uint NumberOfMessages = 1;
+        uint messageCount = 1;
 
         // Empties the receive queue so frames left from an earlier exchange are not matched to
         // this request.
         PassThruLoader.Instance.ioctlFn(ChannelId, ClearRxBufferIoctl, IntPtr.Zero, IntPtr.Zero);
         // The request may hold at most eight bytes, and only the first six are passed to
         // BuildIsoMessage.
-        byte[] MessageBuffer = new byte[8];
-        for (int i = 0; i < RequestMsg.Count(); i++)
+        byte[] buffer = new byte[8];
+        for (int i = 0; i < payload.Count(); i++)
         {
-            MessageBuffer[i] = RequestMsg[i];
+            buffer[i] = payload[i];
         }
 
-        // The unsigned cast makes every GetID below 3 wrap to a large value, so this test holds
+        // The unsigned cast makes every service below 3 wrap to a large value, so this test holds
         // only for 3 or 4. For these IDs, 7 and the configured ID, the length is the request
         // count; all others add one byte.
-        if ((uint)(GetID - 3) <= 1 || GetID == 7 || GetID == ConstantProvider.buv(20))
+        if ((uint)(service - 3) <= 1 || service == 7 || service == ConstantProvider.buv(20))
         {
-            BuildIsoMessage(RequestMsg.Count, (byte)GetID, MessageBuffer[0], MessageBuffer[1], MessageBuffer[2], MessageBuffer[3], MessageBuffer[4], MessageBuffer[5]);
+            BuildIsoMessage(payload.Count, (byte)service, buffer[0], buffer[1], buffer[2], buffer[3], buffer[4], buffer[5]);
         }
         else
         {
-            BuildIsoMessage(RequestMsg.Count + 1, (byte)GetID, MessageBuffer[0], MessageBuffer[1], MessageBuffer[2], MessageBuffer[3], MessageBuffer[4], MessageBuffer[5]);
+            BuildIsoMessage(payload.Count + 1, (byte)service, buffer[0], buffer[1], buffer[2], buffer[3], buffer[4], buffer[5]);
         }
 
         mapping.AddRawRequest(new DTSysReqLogObj(Messages[0]));
-        return (uint)SendMessage(ref NumberOfMessages, timeout);
+        return (uint)SendMessage(ref messageCount, timeout);
     }
 
     protected internal override uint ProbeConnection()
@@ -588,11 +583,11 @@ internal class ChannelSession : PassThruChannelBase
         return ErrorFailed;
     }
 
-    private AutoMapping ExecuteRequest(int GetID, IList<byte> RequestMsg, IList<byte[]> RespBufferList, uint RespLength)
+    private AutoMapping ExecuteRequest(int service, IList<byte> payload, IList<byte[]> buffers, uint callerTimeout)
     {
         try
         {
-            RespBufferList = CloneBuffers(RespBufferList);
+            buffers = CloneBuffers(buffers);
             new ImprintResult();
             // The periodic message stays stopped for the whole exchange and is restarted in the
             // finally block.
@@ -608,10 +603,10 @@ internal class ChannelSession : PassThruChannelBase
             }
             uint maxTimeout = (uint)ConstantProvider.buv(73);
 
-            if (RequestMsg.Count() == 1)
+            if (payload.Count() == 1)
             {
-                AutoMapping mapping = new AutoMapping(RespBufferList, (byte)GetID, RequestMsg[0]);
-                if (SubmitRequest(GetID, RequestMsg, mapping) == 0)
+                AutoMapping mapping = new AutoMapping(buffers, (byte)service, payload[0]);
+                if (SubmitRequest(service, payload, mapping) == 0)
                 {
                     DateTime start = DateTime.Now;
                     DateTime lastResponse = DateTime.Now;
@@ -632,9 +627,9 @@ internal class ChannelSession : PassThruChannelBase
 
                         // Only request ID 9 is resent. With resendInterval 100, resends go out as
                         // elapsed passes 100, 200, 300 ms, and so on.
-                        if (elapsed > sendCount * (long)resendInterval && GetID == 9)
+                        if (elapsed > sendCount * (long)resendInterval && service == 9)
                         {
-                            SubmitRequest(GetID, RequestMsg, mapping);
+                            SubmitRequest(service, payload, mapping);
                             sendCount++;
                         }
 
@@ -660,7 +655,7 @@ internal class ChannelSession : PassThruChannelBase
                         count = ReadMessages(readTimeout);
                         for (index = 0; index < count; index++)
                         {
-                            mapping.TryMapMessage((byte)GetID, RequestMsg[0], Messages[(int)index], ref lastResponse);
+                            mapping.TryMapMessage((byte)service, payload[0], Messages[(int)index], ref lastResponse);
                         }
 
                         if (mapping.RetryCount > 0)
@@ -685,7 +680,7 @@ internal class ChannelSession : PassThruChannelBase
                             {
                                 for (index = 0; index < count; index++)
                                 {
-                                    mapping.TryMapMessage((byte)GetID, RequestMsg[0], Messages[(int)index], ref lastResponse);
+                                    mapping.TryMapMessage((byte)service, payload[0], Messages[(int)index], ref lastResponse);
                                 }
                             }
                             else
@@ -703,9 +698,9 @@ internal class ChannelSession : PassThruChannelBase
 
             // Requests of more than one byte are rejected here. An empty request returns an empty
             // mapping.
-            if (RequestMsg.Count() > 1)
+            if (payload.Count() > 1)
             {
-                throw new System.ApplicationException(StringTable.bup(25709));
+                throw new ApplicationException(StringTable.bup(25709));
             }
             return new AutoMapping();
         }
