@@ -577,15 +577,14 @@ internal class PassThruChannel : PassThruChannelBase {
     }
 
     mapping = new AutoMapping ();
-    // This array uses the global ChannelState type, not the nested enum at the end of this class.
-    global::ChannelState[] states = new global::ChannelState[@as.Count];
+    PidInfo[] states = new PidInfo[@as.Count];
     for (int i = ConstantProvider.Get (1); i < states.Length; i += ConstantProvider.Get (3)) {
       states[i] = CodeTables.CodeTable.GetEntry (@as[i]);
       if (!states[i].IsActive && !states[i].IsEnabled) {
         continue;
       }
       byte[] single = new byte[ConstantProvider.Get (3)];
-      single[ConstantProvider.Get (1)] = states[i].Priority;
+      single[ConstantProvider.Get (1)] = states[i].Id;
       // The single-element list sends the recursive call down the single-target branch.
       ImprintResult probe = CollectMapping (t, single, by, di).BuildCommResult ();
       if (probe.CommResult == default (ElroLio.IIMClean.DT_Com_Result) || (int)probe.CommResult == ConstantProvider.Get (6)) {
@@ -594,19 +593,19 @@ internal class PassThruChannel : PassThruChannelBase {
             if (probe.Data[j].Data.Length != 0 && ((EcuData)(object)probe.Data[j]).CommResult == default (ElroLio.IIMClean.DT_Com_Result)) {
               // The byte cast truncates without an error in an unchecked context: a data length of
               // 256 stores 0 and then throws below.
-              states[i].Timeout = (byte)probe.Data[j].Data.Length;
+              states[i].DataLength = (byte)probe.Data[j].Data.Length;
               states[i].IsEnabled = ConstantProvider.Get (1) != 0;
               break;
             }
           }
-          // A probe that returned data but no usable item leaves Timeout at zero, and the id is
+          // A probe that returned data but no usable item leaves DataLength at zero, and the id is
           // reported as a FormatException. An empty probe result does not throw.
-          if (states[i].Timeout == 0) {
-            throw new FormatException (string.Concat (StringTable.Get (26716), states[i].Priority.ToString (StringTable.Get (27087))));
+          if (states[i].DataLength == 0) {
+            throw new FormatException (string.Concat (StringTable.Get (26716), states[i].Id.ToString (StringTable.Get (27087))));
           }
         }
-      } else if (states[i].Timeout == 0) {
-        throw new FormatException (string.Concat (StringTable.Get (26716), states[i].Priority.ToString (StringTable.Get (27087))));
+      } else if (states[i].DataLength == 0) {
+        throw new FormatException (string.Concat (StringTable.Get (26716), states[i].Id.ToString (StringTable.Get (27087))));
       }
     }
 

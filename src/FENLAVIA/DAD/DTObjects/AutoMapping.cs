@@ -287,10 +287,10 @@ namespace FENLAVIA.DAD.DTObjects
     }
 
     /// <summary>
-    /// Unpacks a reply that carries several ids, each followed by state.Timeout data bytes. Only
+    /// Unpacks a reply that carries several ids, each followed by state.DataLength data bytes. Only
     /// ProtocolID buv(5) is accepted.
     /// </summary>
-    internal bool ApplyMappingToMessage(byte mode, byte[] pids, PASSTHRU_MSG message, ChannelState[] states)
+    internal bool ApplyMappingToMessage(byte mode, byte[] pids, PASSTHRU_MSG message, PidInfo[] states)
     {
       if (message.DataSize < (uint) ConstantProvider.buv(1))
         return ConstantProvider.buv(1) != 0;
@@ -327,7 +327,7 @@ namespace FENLAVIA.DAD.DTObjects
       // Without caller-supplied states, one state per entry of pids is looked up from CodeTables.
       if (states == null)
       {
-        states = new ChannelState[pids.Length];
+        states = new PidInfo[pids.Length];
         for (int index = ConstantProvider.buv(1); index < pids.Length; index += ConstantProvider.buv(3))
           states[index] = CodeTables.CodeTable.GetEntry(pids[index]);
       }
@@ -343,7 +343,7 @@ namespace FENLAVIA.DAD.DTObjects
       bool found = ConstantProvider.buv(1) != 0;
       for (int index = ConstantProvider.buv(1); index < states.Length; index += ConstantProvider.buv(3))
       {
-        if (states[index].Priority == message.Data[pidIndex])
+        if (states[index].Id == message.Data[pidIndex])
         {
           found = ConstantProvider.buv(3) != 0;
           break;
@@ -358,8 +358,8 @@ namespace FENLAVIA.DAD.DTObjects
         bool handled = ConstantProvider.buv(1) != 0;
         for (int index = ConstantProvider.buv(1); index < states.Length; index += ConstantProvider.buv(3))
         {
-          ChannelState state = states[index];
-          if (currentPid != state.Priority)
+          PidInfo state = states[index];
+          if (currentPid != state.Id)
             continue;
           // Resetting handled to its starting value sends an enabled state down the same
           // skip-and-log path as an unknown id.
@@ -369,17 +369,17 @@ namespace FENLAVIA.DAD.DTObjects
             handled = ConstantProvider.buv(1) != 0;
             break;
           }
-          // state.Timeout is the data length after the id. Array.Copy throws if that runs past the
+          // state.DataLength data bytes follow the id. Array.Copy throws if that runs past the
           // Data buffer.
-          byte[] payload = new byte[state.Timeout];
+          byte[] payload = new byte[state.DataLength];
           position += ConstantProvider.buv(3);
-          Array.Copy((Array) message.Data, position, (Array) payload, ConstantProvider.buv(1), state.Timeout);
-          position += state.Timeout;
+          Array.Copy((Array) message.Data, position, (Array) payload, ConstantProvider.buv(1), state.DataLength);
+          position += state.DataLength;
           byte[] address = new byte[addressLength];
           Array.Copy((Array) message.Data, addressIndex, (Array) address, ConstantProvider.buv(1), addressLength);
           // Passes the positive path's checkNegative and replaceAll values together with the
           // marker path's replaceLocked value.
-          this.RecordMapping(mode, state.Priority, payload, address, message, ConstantProvider.buv(1) != 0, ConstantProvider.buv(3) != 0, ConstantProvider.buv(1) != 0);
+          this.RecordMapping(mode, state.Id, payload, address, message, ConstantProvider.buv(1) != 0, ConstantProvider.buv(3) != 0, ConstantProvider.buv(1) != 0);
           handled = ConstantProvider.buv(3) != 0;
           break;
         }

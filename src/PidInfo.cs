@@ -1,40 +1,40 @@
 /// <summary>
-/// Plain holder of a channel's priority, timeout and two flags. The setters store values as given,
-/// with no range checks.
+/// Plain holder of a request id, the length of its data and two flags. The setters store values
+/// as given, with no range checks.
 /// </summary>
-internal class ChannelState
+internal class PidInfo
 {
-    private byte _priority;
+    private byte _id;
 
-    private int _timeout;
+    private int _dataLength;
 
     private bool _isEnabled;
 
     private bool _isActive;
 
-    internal byte Priority
+    internal byte Id
     {
         get
         {
-            return _priority;
+            return _id;
         }
 
         set
         {
-            _priority = value;
+            _id = value;
         }
     }
 
-    internal int Timeout
+    internal int DataLength
     {
         get
         {
-            return _timeout;
+            return _dataLength;
         }
 
         set
         {
-            _timeout = value;
+            _dataLength = value;
         }
     }
 
@@ -57,7 +57,7 @@ internal class ChannelState
         set { _isActive = value; }
     }
 
-    public ChannelState()
+    public PidInfo()
     {
     }
 }
