@@ -27,11 +27,11 @@ internal class PassThruChannel : PassThruChannelBase {
   /// true takes the path that ORs the Get(75) flag bit into ConnectFlags, which selects
   /// ConnectExtended.
   /// </summary>
-  internal override bool IsReady (bool t) {
-    if (t) {
-      return TryDisconnect ();
+  internal override bool IsReady (bool extended) {
+    if (extended) {
+      return OpenExtended ();
     } else {
-      return TryConnect ();
+      return OpenStandard ();
     }
   }
 
@@ -39,29 +39,27 @@ internal class PassThruChannel : PassThruChannelBase {
   /// The single id is wrapped in a list of length Get(3) so it takes the single-target branch of
   /// CollectMapping.
   /// </summary>
-  internal override AutoMapping CreateMapping (int t, byte @as, uint by) {
-    int mode = t;
+  internal override AutoMapping CreateMapping (int service, byte parameter, uint timeout) {
     byte[] id = new byte[ConstantProvider.Get (3)];
-    id[ConstantProvider.Get (1)] = @as;
-    return CollectMapping (mode, new List<byte> (id), new List<byte[]> (), by);
+    id[ConstantProvider.Get (1)] = parameter;
+    return CollectMapping (service, new List<byte> (id), new List<byte[]> (), timeout);
   }
 
-  internal override AutoMapping CreateMapping (int t, IList<byte> @as, uint by) {
-    return CollectMapping (t, @as, new List<byte[]> (), by);
+  internal override AutoMapping CreateMapping (int service, IList<byte> payload, uint timeout) {
+    return CollectMapping (service, payload, new List<byte[]> (), timeout);
   }
 
-  internal override AutoMapping CreateMapping (int t, byte @as, IList<byte[]> by, uint di) {
-    int mode = t;
+  internal override AutoMapping CreateMapping (int service, byte parameter, IList<byte[]> buffers, uint timeout) {
     byte[] id = new byte[ConstantProvider.Get (3)];
-    id[ConstantProvider.Get (1)] = @as;
-    return CollectMapping (mode, new List<byte> (id), by, di);
+    id[ConstantProvider.Get (1)] = parameter;
+    return CollectMapping (service, new List<byte> (id), buffers, timeout);
   }
 
-  internal override AutoMapping CreateMapping (int t, IList<byte> @as, IList<byte[]> by, uint di) {
-    return CollectMapping (t, @as, by, di);
+  internal override AutoMapping CreateMapping (int service, IList<byte> payload, IList<byte[]> buffers, uint timeout) {
+    return CollectMapping (service, payload, buffers, timeout);
   }
 
-  internal bool TryConnect () {
+  internal bool OpenStandard () {
     ConnectFlags = (uint)ConstantProvider.Get (1);
     ProtocolId = (uint)ConstantProvider.Get (5);
     // ConnectFlags and ProtocolId are reset first, so a previous extended connect does not leak its
@@ -75,7 +73,7 @@ internal class PassThruChannel : PassThruChannelBase {
     return ConstantProvider.Get (1) != 0;
   }
 
-  internal bool TryDisconnect () {
+  internal bool OpenExtended () {
     ConnectFlags = (uint)ConstantProvider.Get (1);
     ConnectFlags |= (uint)ConstantProvider.Get (75);
     ProtocolId = (uint)ConstantProvider.Get (5);
@@ -91,9 +89,9 @@ internal class PassThruChannel : PassThruChannelBase {
   /// An index outside the buffer returns a fixed value instead of throwing. The long comparison
   /// keeps large uint values from wrapping when compared with an int length.
   /// </summary>
-  private byte GetBufferValue (uint t) {
-    if ((long)(ulong)t < PayloadBuffer.Length) {
-      return PayloadBuffer[(int)t];
+  private byte GetBufferValue (uint index) {
+    if ((long)(ulong)index < PayloadBuffer.Length) {
+      return PayloadBuffer[(int)index];
     } else {
       return (byte)ConstantProvider.Get (1);
     }
@@ -471,28 +469,28 @@ internal class PassThruChannel : PassThruChannelBase {
   /// <summary>
   /// Sends with the same default timeout constant that readTimeout starts from.
   /// </summary>
-  internal uint SendFrame (int t, IList<byte> @as) {
-    return BuildAndSendFrame (t, @as, (uint)ConstantProvider.Get (11));
+  internal uint SendFrame (int service, IList<byte> payload) {
+    return BuildAndSendFrame (service, payload, (uint)ConstantProvider.Get (11));
   }
 
-  internal uint BuildAndSendFrame (int t, IList<byte> @as, uint by) {
+  internal uint BuildAndSendFrame (int service, IList<byte> payload, uint timeout) {
     uint messageCount = (uint)ConstantProvider.Get (3);
     byte[] frame = new byte[ConstantProvider.Get (22)];
     PassThruLoader.Instance.ioctlFn (ChannelId, (uint)ConstantProvider.Get (22), IntPtr.Zero, IntPtr.Zero);
     // A request longer than frame throws IndexOutOfRangeException.
-    for (int index = ConstantProvider.Get (1); index < @as.Count; index += ConstantProvider.Get (3)) {
-      frame[index] = @as[index];
+    for (int index = ConstantProvider.Get (1); index < payload.Count; index += ConstantProvider.Get (3)) {
+      frame[index] = payload[index];
     }
-    // (uint)(t - lower) <= span tests lower <= t <= lower + span in one comparison. A t below
-    // lower gives a negative difference that wraps to a value near uint.MaxValue and fails the
-    // test. Modes in that range, plus the two listed values, pass the count unchanged; all others
-    // add one.
-    if ((uint)(t - ConstantProvider.Get (7)) <= (uint)ConstantProvider.Get (3) || t == ConstantProvider.Get (21) || t == ConstantProvider.Get (20)) {
-      BuildIsoMessage (@as.Count, (byte)t, frame[ConstantProvider.Get (1)], frame[ConstantProvider.Get (3)], frame[ConstantProvider.Get (6)], frame[ConstantProvider.Get (7)], frame[ConstantProvider.Get (8)], frame[ConstantProvider.Get (9)]);
+    // (uint)(service - lower) <= span tests lower <= service <= lower + span in one comparison.
+    // A service below lower gives a negative difference that wraps to a value near uint.MaxValue
+    // and fails the test. Modes in that range, plus the two listed values, pass the count
+    // unchanged; all others add one.
+    if ((uint)(service - ConstantProvider.Get (7)) <= (uint)ConstantProvider.Get (3) || service == ConstantProvider.Get (21) || service == ConstantProvider.Get (20)) {
+      BuildIsoMessage (payload.Count, (byte)service, frame[ConstantProvider.Get (1)], frame[ConstantProvider.Get (3)], frame[ConstantProvider.Get (6)], frame[ConstantProvider.Get (7)], frame[ConstantProvider.Get (8)], frame[ConstantProvider.Get (9)]);
     } else {
-      BuildIsoMessage (@as.Count + ConstantProvider.Get (3), (byte)t, frame[ConstantProvider.Get (1)], frame[ConstantProvider.Get (3)], frame[ConstantProvider.Get (6)], frame[ConstantProvider.Get (7)], frame[ConstantProvider.Get (8)], frame[ConstantProvider.Get (9)]);
+      BuildIsoMessage (payload.Count + ConstantProvider.Get (3), (byte)service, frame[ConstantProvider.Get (1)], frame[ConstantProvider.Get (3)], frame[ConstantProvider.Get (6)], frame[ConstantProvider.Get (7)], frame[ConstantProvider.Get (8)], frame[ConstantProvider.Get (9)]);
     }
-    return (uint)SendMessage (ref messageCount, by);
+    return (uint)SendMessage (ref messageCount, timeout);
   }
 
   /// <summary>
@@ -508,7 +506,7 @@ internal class PassThruChannel : PassThruChannelBase {
   /// shorter list returns an empty mapping. A longer list resolves each id through the code table,
   /// probes it on its own, then sends the whole request.
   /// </summary>
-  private AutoMapping CollectMapping (int t, IList<byte> @as, IList<byte[]> by, uint di) {
+  private AutoMapping CollectMapping (int service, IList<byte> payload, IList<byte[]> buffers, uint timeout) {
     uint result;
     AutoMapping mapping;
     uint waitLimit;
@@ -516,13 +514,13 @@ internal class PassThruChannel : PassThruChannelBase {
     double elapsedAtRetry = default;
     uint messageCount, index;
 
-    if (@as.Count == ConstantProvider.Get (3)) {
-      mapping = new AutoMapping (by, (byte)t, @as[ConstantProvider.Get (1)]);
+    if (payload.Count == ConstantProvider.Get (3)) {
+      mapping = new AutoMapping (buffers, (byte)service, payload[ConstantProvider.Get (1)]);
       waitLimit = AdapterSession.Instance.EffectiveTimeout;
       maxWait = (uint)ConstantProvider.Get (55);
       // Send failure returns the new, unfilled mapping without a log entry.
       StopPeriodicMessage ();
-      result = SendFrame (t, @as);
+      result = SendFrame (service, payload);
       if (result != 0u) {
         return mapping;
       }
@@ -536,7 +534,7 @@ internal class PassThruChannel : PassThruChannelBase {
         }
         messageCount = ReadMessages (readTimeout);
         for (index = (uint)ConstantProvider.Get (1); index < messageCount; index += (uint)ConstantProvider.Get (3)) {
-          mapping.TryMapMessage ((byte)t, @as[ConstantProvider.Get (1)], Messages[(int)index], ref start);
+          mapping.TryMapMessage ((byte)service, payload[ConstantProvider.Get (1)], Messages[(int)index], ref start);
         }
         if (mapping.RetryCount > ConstantProvider.Get (1)) {
           TimeSpan elapsed = new TimeSpan (DateTime.Now.Ticks - start.Ticks);
@@ -561,7 +559,7 @@ internal class PassThruChannel : PassThruChannelBase {
           messageCount = ReadMessages (readTimeout);
           if (messageCount > (uint)ConstantProvider.Get (1)) {
             for (index = (uint)ConstantProvider.Get (1); index < messageCount; index += (uint)ConstantProvider.Get (3)) {
-              mapping.TryMapMessage ((byte)t, @as[ConstantProvider.Get (1)], Messages[(int)index], ref start);
+              mapping.TryMapMessage ((byte)service, payload[ConstantProvider.Get (1)], Messages[(int)index], ref start);
             }
           } else {
             DiagnosticLog.Instance.AddMapping (mapping);
@@ -572,21 +570,21 @@ internal class PassThruChannel : PassThruChannelBase {
       return mapping;
     }
 
-    if (@as.Count <= ConstantProvider.Get (3)) {
+    if (payload.Count <= ConstantProvider.Get (3)) {
       return new AutoMapping ();
     }
 
     mapping = new AutoMapping ();
-    PidInfo[] states = new PidInfo[@as.Count];
+    PidInfo[] states = new PidInfo[payload.Count];
     for (int i = ConstantProvider.Get (1); i < states.Length; i += ConstantProvider.Get (3)) {
-      states[i] = CodeTables.CodeTable.GetEntry (@as[i]);
+      states[i] = CodeTables.CodeTable.GetEntry (payload[i]);
       if (!states[i].IsActive && !states[i].IsEnabled) {
         continue;
       }
       byte[] single = new byte[ConstantProvider.Get (3)];
       single[ConstantProvider.Get (1)] = states[i].Id;
       // The single-element list sends the recursive call down the single-target branch.
-      ImprintResult probe = CollectMapping (t, single, by, di).BuildCommResult ();
+      ImprintResult probe = CollectMapping (service, single, buffers, timeout).BuildCommResult ();
       if (probe.CommResult == default (ElroLio.IIMClean.DT_Com_Result) || (int)probe.CommResult == ConstantProvider.Get (6)) {
         if (probe.Data.Length != 0) {
           for (int j = ConstantProvider.Get (1); j < probe.Data.Length; j += ConstantProvider.Get (3)) {
@@ -609,14 +607,14 @@ internal class PassThruChannel : PassThruChannelBase {
       }
     }
 
-    result = SendFrame (t, @as);
+    result = SendFrame (service, payload);
     if (result == 0u) {
       DateTime start = DateTime.Now;
       // This path has no widening and returns as soon as passive mode has an enabled mapping.
       while (new TimeSpan (DateTime.Now.Ticks - start.Ticks).TotalMilliseconds < AdapterSession.Instance.EffectiveTimeout) {
         messageCount = ReadMessages (readTimeout);
         for (index = (uint)ConstantProvider.Get (1); index < messageCount; index += (uint)ConstantProvider.Get (3)) {
-          mapping.ApplyMappingToMessage ((byte)t, @as.ToArray (), Messages[(int)index], states);
+          mapping.ApplyMappingToMessage ((byte)service, payload.ToArray (), Messages[(int)index], states);
         }
         if (mapping.IsPassiveMode && mapping.HasEnabledMapping ()) {
           return mapping;

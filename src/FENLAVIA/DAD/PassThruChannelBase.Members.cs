@@ -87,7 +87,7 @@ internal partial class PassThruChannelBase
 
     /// <summary>
     /// The connect with the flag set: CanDriver.TryConnect(true) runs OpenChannelFallback, the twin
-    /// of 002 PassThruChannel.TryDisconnect, which PassThruChannel.IsReady(true) calls.
+    /// of 002 PassThruChannel.OpenExtended, which PassThruChannel.IsReady(true) calls.
     /// PassThruChannel2 overrides it with its probe connect.
     /// </summary>
     internal virtual bool TryDisconnect()
