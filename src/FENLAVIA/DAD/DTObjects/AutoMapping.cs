@@ -130,16 +130,16 @@ namespace FENLAVIA.DAD.DTObjects
           }
           return ConstantProvider.buv(3) != 0;
         }
-        bool flag1 = ConstantProvider.buv(1) != 0;
-        bool flag2 = ConstantProvider.buv(1) != 0;
+        bool markInverted = ConstantProvider.buv(1) != 0;
+        bool markLocked = ConstantProvider.buv(1) != 0;
         // On an already-enabled entry, a marker reply forces replaceLocked. It then replaces the
         // unit's locked entries instead of being appended.
         if (payload.Length != 0 && (payload[ConstantProvider.buv(1)] == ConstantProvider.buv(89) & checkNegative))
         {
           if (payload.Length > ConstantProvider.buv(6) && payload[ConstantProvider.buv(6)] == ConstantProvider.buv(205))
-            flag2 = ConstantProvider.buv(3) != 0;
+            markLocked = ConstantProvider.buv(3) != 0;
           else
-            flag1 = ConstantProvider.buv(3) != 0;
+            markInverted = ConstantProvider.buv(3) != 0;
           replaceLocked = ConstantProvider.buv(3) != 0;
         }
         // Mode buv(8) always takes the replace-all path, whatever the caller passed.
@@ -172,11 +172,11 @@ namespace FENLAVIA.DAD.DTObjects
             Payload = payload,
             Mode = mode,
             Pid = pid,
-            IsInverted = flag1,
-            IsLocked = flag2
+            IsInverted = markInverted,
+            IsLocked = markLocked
           });
           // A locked reply marks the whole mapping persistent.
-          if (flag2)
+          if (markLocked)
             this.IsPersistent = ConstantProvider.buv(3) != 0;
           return ConstantProvider.buv(3) != 0;
         }
@@ -237,10 +237,10 @@ namespace FENLAVIA.DAD.DTObjects
           Payload = payload,
           Mode = mode,
           Pid = pid,
-          IsInverted = flag1,
-          IsLocked = flag2
+          IsInverted = markInverted,
+          IsLocked = markLocked
         });
-        if (flag2)
+        if (markLocked)
           this.IsPersistent = ConstantProvider.buv(3) != 0;
         return ConstantProvider.buv(3) != 0;
       }
@@ -526,12 +526,12 @@ namespace FENLAVIA.DAD.DTObjects
           DiagnosticLog.Instance.WriteDebugEntry(StringTable.bup(25326));
           return ConstantProvider.buv(1) != 0;
         }
-        byte[] bytes = new byte[length];
-        byte[] numArray = new byte[addressLength];
-        Array.Copy((Array) message.Data, modeIndex, (Array) bytes, ConstantProvider.buv(1), length);
-        Array.Copy((Array) message.Data, addressIndex, (Array) numArray, ConstantProvider.buv(1), addressLength);
+        byte[] markerPayload = new byte[length];
+        byte[] markerAddress = new byte[addressLength];
+        Array.Copy((Array) message.Data, modeIndex, (Array) markerPayload, ConstantProvider.buv(1), length);
+        Array.Copy((Array) message.Data, addressIndex, (Array) markerAddress, ConstantProvider.buv(1), addressLength);
         lastResponseTime = DateTime.Now;
-        return this.RecordMapping(mode, pid, bytes, numArray, message, ConstantProvider.buv(3) != 0, ConstantProvider.buv(3) != 0, ConstantProvider.buv(3) != 0);
+        return this.RecordMapping(mode, pid, markerPayload, markerAddress, message, ConstantProvider.buv(3) != 0, ConstantProvider.buv(3) != 0, ConstantProvider.buv(3) != 0);
       }
       // Any other reply is ignored and lastResponseTime is left untouched.
       return ConstantProvider.buv(1) != 0;
@@ -543,22 +543,22 @@ namespace FENLAVIA.DAD.DTObjects
     /// </summary>
     internal bool HasEnabledMapping()
     {
-      bool flag = ConstantProvider.buv(3) != 0;
+      bool allEnabled = ConstantProvider.buv(3) != 0;
       foreach (EcuMapping ecuMapping in this.MappingTable)
       {
         if (!ecuMapping.IsEnabled)
-          flag = ConstantProvider.buv(1) != 0;
+          allEnabled = ConstantProvider.buv(1) != 0;
       }
-      return flag;
+      return allEnabled;
     }
 
     internal void SetPersistent() => this.IsPersistent = ConstantProvider.buv(1) != 0;
 
     internal bool HasFlaggedEntry()
     {
-      foreach (EcuMapping mappingTable in this.MappingTable)
+      foreach (EcuMapping entry in this.MappingTable)
       {
-        if (mappingTable.IsInverted)
+        if (entry.IsInverted)
           return ConstantProvider.buv(3) != 0;
       }
       return ConstantProvider.buv(1) != 0;
@@ -566,9 +566,9 @@ namespace FENLAVIA.DAD.DTObjects
 
     internal bool HasHighlightedEntry()
     {
-      foreach (EcuMapping mappingTable in this.MappingTable)
+      foreach (EcuMapping entry in this.MappingTable)
       {
-        if (mappingTable.IsLocked)
+        if (entry.IsLocked)
           return ConstantProvider.buv(3) != 0;
       }
       return ConstantProvider.buv(1) != 0;
@@ -579,9 +579,9 @@ namespace FENLAVIA.DAD.DTObjects
     /// </summary>
     internal bool HasUnmarkedEntry()
     {
-      foreach (EcuMapping mappingTable in this.MappingTable)
+      foreach (EcuMapping entry in this.MappingTable)
       {
-        if (!mappingTable.IsInverted)
+        if (!entry.IsInverted)
           return ConstantProvider.buv(1) != 0;
       }
       return ConstantProvider.buv(3) != 0;
@@ -604,8 +604,8 @@ namespace FENLAVIA.DAD.DTObjects
       result.Data = ecuDataArray;
       for (int index = ConstantProvider.buv(1); index < this.MappingTable.Count<EcuMapping>(); index += ConstantProvider.buv(3))
       {
-        EcuMapping mappingTable = this.MappingTable[index];
-        ecuDataArray[index] = mappingTable.CreateEcuData();
+        EcuMapping entry = this.MappingTable[index];
+        ecuDataArray[index] = entry.CreateEcuData();
       }
       DT_Com_Result dtComResult = result.Data.Length == 0 ? (DT_Com_Result) ConstantProvider.buv(3) : (DT_Com_Result) ConstantProvider.buv(1);
       bool anySucceeded = ConstantProvider.buv(1) != 0;
