@@ -103,7 +103,7 @@ namespace FENLAVIA.DAD.DTObjects
       // adding and then continuing would make the enumerator throw.
       foreach (EcuMapping current in this.MappingTable)
       {
-        if (!current.Address.SequenceEqual<byte>((IEnumerable<byte>) address))
+        if (!current.Address.SequenceEqual<byte>(address))
           continue;
         // First reply for a seeded entry: the payload replaces the entry's data rather than
         // appending to it.
@@ -211,8 +211,8 @@ namespace FENLAVIA.DAD.DTObjects
           }
           // Appends rather than replaces, so several frames from one unit accumulate. Recording
           // the same frame twice duplicates its bytes.
-          List<byte> byteList = new List<byte>((IEnumerable<byte>) current.Payload);
-          byteList.AddRange((IEnumerable<byte>) payload);
+          List<byte> byteList = new List<byte>(current.Payload);
+          byteList.AddRange(payload);
           current.Payload = byteList.ToArray();
           current.IsEnabled = ConstantProvider.buv(3) != 0;
           return ConstantProvider.buv(3) != 0;
@@ -373,10 +373,10 @@ namespace FENLAVIA.DAD.DTObjects
           // Data buffer.
           byte[] payload = new byte[state.DataLength];
           position += ConstantProvider.buv(3);
-          Array.Copy((Array) message.Data, position, (Array) payload, ConstantProvider.buv(1), state.DataLength);
+          Array.Copy(message.Data, position, payload, ConstantProvider.buv(1), state.DataLength);
           position += state.DataLength;
           byte[] address = new byte[addressLength];
-          Array.Copy((Array) message.Data, addressIndex, (Array) address, ConstantProvider.buv(1), addressLength);
+          Array.Copy(message.Data, addressIndex, address, ConstantProvider.buv(1), addressLength);
           // Passes the positive path's checkNegative and replaceAll values together with the
           // marker path's replaceLocked value.
           this.RecordMapping(mode, state.Id, payload, address, message, ConstantProvider.buv(1) != 0, ConstantProvider.buv(3) != 0, ConstantProvider.buv(1) != 0);
@@ -509,8 +509,8 @@ namespace FENLAVIA.DAD.DTObjects
         }
         byte[] payload = new byte[payloadLength];
         byte[] address = new byte[addressLength];
-        Array.Copy((Array) message.Data, addressIndex, (Array) address, ConstantProvider.buv(1), addressLength);
-        Array.Copy((Array) message.Data, payloadIndex, (Array) payload, ConstantProvider.buv(1), payloadLength);
+        Array.Copy(message.Data, addressIndex, address, ConstantProvider.buv(1), addressLength);
+        Array.Copy(message.Data, payloadIndex, payload, ConstantProvider.buv(1), payloadLength);
         lastResponseTime = DateTime.Now;
         // Only mode buv(3) with id 0 replaces all of the unit's entries.
         bool replaceAll = mode == ConstantProvider.buv(3) && pid == 0 ? ConstantProvider.buv(3) != 0 : ConstantProvider.buv(1) != 0;
@@ -528,8 +528,8 @@ namespace FENLAVIA.DAD.DTObjects
         }
         byte[] markerPayload = new byte[length];
         byte[] markerAddress = new byte[addressLength];
-        Array.Copy((Array) message.Data, modeIndex, (Array) markerPayload, ConstantProvider.buv(1), length);
-        Array.Copy((Array) message.Data, addressIndex, (Array) markerAddress, ConstantProvider.buv(1), addressLength);
+        Array.Copy(message.Data, modeIndex, markerPayload, ConstantProvider.buv(1), length);
+        Array.Copy(message.Data, addressIndex, markerAddress, ConstantProvider.buv(1), addressLength);
         lastResponseTime = DateTime.Now;
         return this.RecordMapping(mode, pid, markerPayload, markerAddress, message, ConstantProvider.buv(3) != 0, ConstantProvider.buv(3) != 0, ConstantProvider.buv(3) != 0);
       }
