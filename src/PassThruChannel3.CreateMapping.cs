@@ -16,7 +16,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 	internal const int DefaultVersion = 1;
 
 	/// <summary>
-	/// Read once per instance. readTimeout is the per-read wait inside requestMapping, and the two
+	/// Read once per instance. readTimeout is the per-read wait inside RequestMapping, and the two
 	/// resend values control when a request is sent again.
 	/// </summary>
 	private uint readTimeout = (uint)ConstantProvider.buv(11);
@@ -31,7 +31,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 		ProtocolId = (uint)ConstantProvider.buv(6);
 		// If opening or probing fails, the channel is disconnected and ChannelId is set to
 		// uint.MaxValue so later calls do not reuse a half-configured handle.
-		if (ExecuteWithRetry(ConnectFlags) != 0)
+		if (OpenAndProbe(ConnectFlags) != 0)
 		{
 			PassThruLoader.Instance.DisconnectChannel(ChannelId);
 			ChannelId = uint.MaxValue;
@@ -50,40 +50,40 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 		return IsReady();
 	}
 
-	internal override AutoMapping CreateMapping(int arbitration_id, byte data, uint timeout)
+	internal override AutoMapping CreateMapping(int service, byte parameter, uint timeout)
 	{
 		// The single-byte overloads wrap the byte in a list so it passes the same length check in
-		// requestMapping as the list overloads.
+		// RequestMapping as the list overloads.
 		byte[] requestBytes = new byte[ConstantProvider.buv(3)];
-		requestBytes[ConstantProvider.buv(1)] = data;
-		return requestMapping(arbitration_id, new List<byte>(requestBytes), new List<byte[]>(), timeout);
+		requestBytes[ConstantProvider.buv(1)] = parameter;
+		return RequestMapping(service, new List<byte>(requestBytes), new List<byte[]>(), timeout);
 	}
 
-	internal override AutoMapping CreateMapping(int arbitration_id, IList<byte> data, uint timeout)
+	internal override AutoMapping CreateMapping(int service, IList<byte> payload, uint timeout)
 	{
-		return requestMapping(arbitration_id, data, new List<byte[]>(), timeout);
+		return RequestMapping(service, payload, new List<byte[]>(), timeout);
 	}
 
-	internal override AutoMapping CreateMapping(int arbitration_id, byte data, IList<byte[]> buffers, uint timeout)
+	internal override AutoMapping CreateMapping(int service, byte parameter, IList<byte[]> buffers, uint timeout)
 	{
 		byte[] requestBytes = new byte[ConstantProvider.buv(3)];
-		requestBytes[ConstantProvider.buv(1)] = data;
-		return requestMapping(arbitration_id, new List<byte>(requestBytes), buffers, timeout);
+		requestBytes[ConstantProvider.buv(1)] = parameter;
+		return RequestMapping(service, new List<byte>(requestBytes), buffers, timeout);
 	}
 
-	internal override AutoMapping CreateMapping(int arbitration_id, IList<byte> data, IList<byte[]> buffers, uint timeout)
+	internal override AutoMapping CreateMapping(int service, IList<byte> payload, IList<byte[]> buffers, uint timeout)
 	{
-		return requestMapping(arbitration_id, data, buffers, timeout);
+		return RequestMapping(service, payload, buffers, timeout);
 	}
 
 	/// <summary>
 	/// Opens the channel once; nothing here repeats the attempt. Any open failure is replaced by
 	/// one fixed code, so callers never see the driver's own error.
 	/// </summary>
-	internal uint ExecuteWithRetry(uint deviceID)
+	internal uint OpenAndProbe(uint connectFlags)
 	{
 		uint result;
-		if ((result = openChannel(deviceID)) == 0)
+		if ((result = OpenChannel(connectFlags)) == 0)
 		{
 			result = GetDevice();
 		}
@@ -98,16 +98,16 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 	{
 		SCONFIG configSetting = default;
 		SCONFIG_LIST configList = default;
-		SBYTE_ARRAY sb = default;
-		IntPtr lpConfigMemblock = default, lpConfigListMemBlock = default, sByteArrayMem = default;
+		SBYTE_ARRAY byteArray = default;
+		IntPtr configPtr = default, configListPtr = default, byteArrayPtr = default;
 		uint result;
-		byte[] ConfigListArray = new byte[ConstantProvider.buv(3)];
+		byte[] inputBytes = new byte[ConstantProvider.buv(3)];
 		// The driver writes the new handle through a ref argument. It is copied back into
 		// ChannelId even when the connect fails.
-		uint tempChan = ChannelId;
+		uint channel = ChannelId;
 		ProtocolId = (uint)ConstantProvider.buv(6);
-		result = (uint)PassThruLoader.Instance.ConnectChannel(DeviceId, ProtocolId, ConnectFlags, (uint)ConstantProvider.buv(333), ref tempChan);
-		ChannelId = tempChan;
+		result = (uint)PassThruLoader.Instance.ConnectChannel(DeviceId, ProtocolId, ConnectFlags, (uint)ConstantProvider.buv(333), ref channel);
+		ChannelId = channel;
 		if (result != 0)
 			return result;
 
@@ -116,12 +116,12 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 		configList.NumOfParams = (uint)ConstantProvider.buv(3);
 		// The native call takes pointers, so the config entry and the list that points to it are
 		// copied into unmanaged memory first.
-		lpConfigMemblock = Marshal.AllocHGlobal(Marshal.SizeOf(configSetting));
-		Marshal.StructureToPtr(configSetting, lpConfigMemblock, ConstantProvider.buv(3) != 0);
-		configList.ConfigPtr = lpConfigMemblock;
-		lpConfigListMemBlock = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
-		Marshal.StructureToPtr(configList, lpConfigListMemBlock, ConstantProvider.buv(3) != 0);
-		PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(6), lpConfigListMemBlock, IntPtr.Zero);
+		configPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configSetting));
+		Marshal.StructureToPtr(configSetting, configPtr, ConstantProvider.buv(3) != 0);
+		configList.ConfigPtr = configPtr;
+		configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
+		Marshal.StructureToPtr(configList, configListPtr, ConstantProvider.buv(3) != 0);
+		PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(6), configListPtr, IntPtr.Zero);
 		TxFlags = (uint)ConstantProvider.buv(1);
 
 		// Every field is set again for each filter, so the second filter does not take over bytes
@@ -158,64 +158,63 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 		ResponseMessage.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
 
 		PassThruLoader.Instance.setFilterFn(ChannelId, (uint)ConstantProvider.buv(3), ref RequestMessage, ref ResponseMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.buv(3)]);
-		ConfigListArray[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(195);
+		inputBytes[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(195);
 
-		sb.NumOfBytes = (uint)ConstantProvider.buv(3);
-		// The array is pinned so its address in sb stays fixed while the ioctl reads it; it is
+		byteArray.NumOfBytes = (uint)ConstantProvider.buv(3);
+		// The array is pinned so its address in byteArray stays fixed while the ioctl reads it; it is
 		// released only after that call returns.
-		GCHandle handle = GCHandle.Alloc(ConfigListArray, GCHandleType.Pinned);
-		sb.BytePtr = handle.AddrOfPinnedObject();
+		GCHandle handle = GCHandle.Alloc(inputBytes, GCHandleType.Pinned);
+		byteArray.BytePtr = handle.AddrOfPinnedObject();
 
-		sByteArrayMem = Marshal.AllocHGlobal(Marshal.SizeOf(sb));
-		Marshal.StructureToPtr(sb, sByteArrayMem, ConstantProvider.buv(3) != 0);
-		PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(35), sByteArrayMem, IntPtr.Zero);
+		byteArrayPtr = Marshal.AllocHGlobal(Marshal.SizeOf(byteArray));
+		Marshal.StructureToPtr(byteArray, byteArrayPtr, ConstantProvider.buv(3) != 0);
+		PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(35), byteArrayPtr, IntPtr.Zero);
 
 		PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(21), IntPtr.Zero, IntPtr.Zero);
 		PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(22), IntPtr.Zero, IntPtr.Zero);
 		Marshal.FreeHGlobal(configList.ConfigPtr);
 
 		configList.ConfigPtr = IntPtr.Zero;
-		Marshal.FreeHGlobal(lpConfigListMemBlock);
-		Marshal.FreeHGlobal(sByteArrayMem);
+		Marshal.FreeHGlobal(configListPtr);
+		Marshal.FreeHGlobal(byteArrayPtr);
 		handle.Free();
 
-		result = GetDevice(ConstantProvider.buv(143));
-		return result;
+		return GetDevice(ConstantProvider.buv(143));
 	}
 
-	internal uint WriteBytes(int arbitration_id, IList<byte> data)
+	internal uint WriteBytes(int service, IList<byte> payload)
 	{
-		return WriteMessage(arbitration_id, data, (uint)ConstantProvider.buv(74));
+		return WriteMessage(service, payload, (uint)ConstantProvider.buv(74));
 	}
 
-	internal uint WriteMessage(int arbitration_id, IList<byte> data_UNSAFE, uint timeout)
+	internal uint WriteMessage(int service, IList<byte> payload, uint timeout)
 	{
-		uint executeResponse = (uint)ConstantProvider.buv(3);
+		uint messageCount = (uint)ConstantProvider.buv(3);
 
 		PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(22), IntPtr.Zero, IntPtr.Zero);
 		// Input is copied into a zero-filled buffer of fixed length, so BuildIsoMessage can read
 		// fixed positions even for short requests. Input longer than this buffer throws
 		// IndexOutOfRangeException.
-		byte[] data = new byte[ConstantProvider.buv(22)];
+		byte[] buffer = new byte[ConstantProvider.buv(22)];
 
-		for (int i = ConstantProvider.buv(1); i < data_UNSAFE.Count(); i += ConstantProvider.buv(3))
+		for (int i = ConstantProvider.buv(1); i < payload.Count(); i += ConstantProvider.buv(3))
 		{
-			data[i] = data_UNSAFE[i];
+			buffer[i] = payload[i];
 		}
 
 		// The unsigned cast checks a range with one comparison: a negative difference wraps to a
 		// large value and fails the <= test. IDs in that range or equal to the two listed values
 		// use the plain count as length; all others add a constant to it.
-		if ((uint)(arbitration_id - ConstantProvider.buv(7)) <= (uint)ConstantProvider.buv(3) || arbitration_id == ConstantProvider.buv(21) || arbitration_id == ConstantProvider.buv(20))
+		if ((uint)(service - ConstantProvider.buv(7)) <= (uint)ConstantProvider.buv(3) || service == ConstantProvider.buv(21) || service == ConstantProvider.buv(20))
 		{
-			BuildIsoMessage(data_UNSAFE.Count, (byte)arbitration_id, data[ConstantProvider.buv(1)], data[ConstantProvider.buv(3)], data[ConstantProvider.buv(6)], data[ConstantProvider.buv(7)], data[ConstantProvider.buv(8)], data[ConstantProvider.buv(9)]);
+			BuildIsoMessage(payload.Count, (byte)service, buffer[ConstantProvider.buv(1)], buffer[ConstantProvider.buv(3)], buffer[ConstantProvider.buv(6)], buffer[ConstantProvider.buv(7)], buffer[ConstantProvider.buv(8)], buffer[ConstantProvider.buv(9)]);
 		}
 		else
 		{
-			BuildIsoMessage(data_UNSAFE.Count + ConstantProvider.buv(3), (byte)arbitration_id, data[ConstantProvider.buv(1)], data[ConstantProvider.buv(3)], data[ConstantProvider.buv(6)], data[ConstantProvider.buv(7)], data[ConstantProvider.buv(8)], data[ConstantProvider.buv(9)]);
+			BuildIsoMessage(payload.Count + ConstantProvider.buv(3), (byte)service, buffer[ConstantProvider.buv(1)], buffer[ConstantProvider.buv(3)], buffer[ConstantProvider.buv(6)], buffer[ConstantProvider.buv(7)], buffer[ConstantProvider.buv(8)], buffer[ConstantProvider.buv(9)]);
 		}
 
-		return (uint)SendMessage(ref executeResponse, timeout);
+		return (uint)SendMessage(ref messageCount, timeout);
 	}
 
 	/// <summary>
@@ -232,27 +231,27 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 	#endregion
 
 	#region Private Methods
-	private uint openChannel(uint deviceID)
+	private uint OpenChannel(uint connectFlags)
 	{
 		SCONFIG configSetting = default;
 		SCONFIG_LIST configList = default;
-		IntPtr lpConfigMemblock = default;
+		IntPtr configPtr = default;
 		GCHandle handle = default;
 		uint retVal = default;
-		PASSTHRU_MSG rxMessage = new PASSTHRU_MSG(ConstantProvider.buv(72));
-		PASSTHRU_MSG txMessage = new PASSTHRU_MSG(ConstantProvider.buv(72));
+		PASSTHRU_MSG mask = new PASSTHRU_MSG(ConstantProvider.buv(72));
+		PASSTHRU_MSG pattern = new PASSTHRU_MSG(ConstantProvider.buv(72));
 		uint result;
-		byte[] ConfigListArray = new byte[ConstantProvider.buv(3)];
-		SBYTE_ARRAY sb = default;
-		uint tempChan = ChannelId;
-		IntPtr lpConfigListMemBlock = IntPtr.Zero;
-		IntPtr lpByteArrayMemBlock = IntPtr.Zero;
+		byte[] inputBytes = new byte[ConstantProvider.buv(3)];
+		SBYTE_ARRAY byteArray = default;
+		uint channel = ChannelId;
+		IntPtr configListPtr = IntPtr.Zero;
+		IntPtr byteArrayPtr = IntPtr.Zero;
 		// Same setup as ConnectChannel, but the finally block frees the list and byte-array blocks
 		// even when a native call throws.
 		try
 		{
-			result = (uint)PassThruLoader.Instance.ConnectChannel(DeviceId, ProtocolId, deviceID, (uint)ConstantProvider.buv(333), ref tempChan);
-			ChannelId = tempChan;
+			result = (uint)PassThruLoader.Instance.ConnectChannel(DeviceId, ProtocolId, connectFlags, (uint)ConstantProvider.buv(333), ref channel);
+			ChannelId = channel;
 			if (result != 0)
 			{
 				retVal = result;
@@ -262,54 +261,54 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 			configSetting.Parameter = (uint)ConstantProvider.buv(8);
 			configSetting.Value = (uint)ConstantProvider.buv(147);
 			configList.NumOfParams = (uint)ConstantProvider.buv(3);
-			lpConfigMemblock = Marshal.AllocHGlobal(Marshal.SizeOf(configSetting));
-			Marshal.StructureToPtr(configSetting, lpConfigMemblock, ConstantProvider.buv(3) != 0);
-			configList.ConfigPtr = lpConfigMemblock;
-			lpConfigListMemBlock = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
-			Marshal.StructureToPtr(configList, lpConfigListMemBlock, ConstantProvider.buv(3) != 0);
-			PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(6), lpConfigListMemBlock, IntPtr.Zero);
+			configPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configSetting));
+			Marshal.StructureToPtr(configSetting, configPtr, ConstantProvider.buv(3) != 0);
+			configList.ConfigPtr = configPtr;
+			configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
+			Marshal.StructureToPtr(configList, configListPtr, ConstantProvider.buv(3) != 0);
+			PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(6), configListPtr, IntPtr.Zero);
 			TxFlags = (uint)ConstantProvider.buv(1);
 
-			rxMessage.ProtocolID = ProtocolId;
-			rxMessage.TxFlags = TxFlags;
-			rxMessage.DataSize = (uint)ConstantProvider.buv(7);
-			rxMessage.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
-			rxMessage.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(322);
-			rxMessage.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
+			mask.ProtocolID = ProtocolId;
+			mask.TxFlags = TxFlags;
+			mask.DataSize = (uint)ConstantProvider.buv(7);
+			mask.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
+			mask.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(322);
+			mask.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
 
-			txMessage.ProtocolID = ProtocolId;
-			txMessage.TxFlags = TxFlags;
-			txMessage.DataSize = (uint)ConstantProvider.buv(7);
-			txMessage.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
-			txMessage.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(152);
-			txMessage.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
+			pattern.ProtocolID = ProtocolId;
+			pattern.TxFlags = TxFlags;
+			pattern.DataSize = (uint)ConstantProvider.buv(7);
+			pattern.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
+			pattern.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(152);
+			pattern.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
 
-			PassThruLoader.Instance.setFilterFn(ChannelId, (uint)ConstantProvider.buv(3), ref rxMessage, ref txMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.buv(1)]);
+			PassThruLoader.Instance.setFilterFn(ChannelId, (uint)ConstantProvider.buv(3), ref mask, ref pattern, IntPtr.Zero, ref FilterIds[ConstantProvider.buv(1)]);
 
-			rxMessage.ProtocolID = ProtocolId;
-			rxMessage.TxFlags = TxFlags;
-			rxMessage.DataSize = (uint)ConstantProvider.buv(7);
-			rxMessage.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
-			rxMessage.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(79);
-			rxMessage.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
+			mask.ProtocolID = ProtocolId;
+			mask.TxFlags = TxFlags;
+			mask.DataSize = (uint)ConstantProvider.buv(7);
+			mask.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
+			mask.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(79);
+			mask.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
 
-			txMessage.ProtocolID = ProtocolId;
-			txMessage.TxFlags = TxFlags;
-			txMessage.DataSize = (uint)ConstantProvider.buv(7);
-			txMessage.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
-			txMessage.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(147);
-			txMessage.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
+			pattern.ProtocolID = ProtocolId;
+			pattern.TxFlags = TxFlags;
+			pattern.DataSize = (uint)ConstantProvider.buv(7);
+			pattern.Data[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(1);
+			pattern.Data[ConstantProvider.buv(3)] = (byte)ConstantProvider.buv(147);
+			pattern.Data[ConstantProvider.buv(6)] = (byte)ConstantProvider.buv(1);
 
-			PassThruLoader.Instance.setFilterFn(ChannelId, (uint)ConstantProvider.buv(3), ref rxMessage, ref txMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.buv(3)]);
-			ConfigListArray[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(195);
+			PassThruLoader.Instance.setFilterFn(ChannelId, (uint)ConstantProvider.buv(3), ref mask, ref pattern, IntPtr.Zero, ref FilterIds[ConstantProvider.buv(3)]);
+			inputBytes[ConstantProvider.buv(1)] = (byte)ConstantProvider.buv(195);
 
-			sb.NumOfBytes = (uint)ConstantProvider.buv(3);
-			handle = GCHandle.Alloc(ConfigListArray, GCHandleType.Pinned);
-			sb.BytePtr = handle.AddrOfPinnedObject();
+			byteArray.NumOfBytes = (uint)ConstantProvider.buv(3);
+			handle = GCHandle.Alloc(inputBytes, GCHandleType.Pinned);
+			byteArray.BytePtr = handle.AddrOfPinnedObject();
 
-			lpByteArrayMemBlock = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
-			Marshal.StructureToPtr(sb, lpByteArrayMemBlock, ConstantProvider.buv(3) != 0);
-			PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(35), lpByteArrayMemBlock, IntPtr.Zero);
+			byteArrayPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
+			Marshal.StructureToPtr(byteArray, byteArrayPtr, ConstantProvider.buv(3) != 0);
+			PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(35), byteArrayPtr, IntPtr.Zero);
 
 			PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(21), IntPtr.Zero, IntPtr.Zero);
 			PassThruLoader.Instance.ioctlFn(ChannelId, (uint)ConstantProvider.buv(22), IntPtr.Zero, IntPtr.Zero);
@@ -325,20 +324,20 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 		}
 		finally
 		{
-			if (lpConfigListMemBlock != IntPtr.Zero)
+			if (configListPtr != IntPtr.Zero)
 			{
-				Marshal.FreeHGlobal(lpConfigListMemBlock);
+				Marshal.FreeHGlobal(configListPtr);
 			}
 
-			if (lpByteArrayMemBlock != IntPtr.Zero)
+			if (byteArrayPtr != IntPtr.Zero)
 			{
-				Marshal.FreeHGlobal(lpByteArrayMemBlock);
+				Marshal.FreeHGlobal(byteArrayPtr);
 			}
 		}
 		return retVal;
 	}
 
-	private AutoMapping requestMapping(int arbitration_id, IList<byte> data, IList<byte[]> buffers, uint timeout)
+	private AutoMapping RequestMapping(int service, IList<byte> payload, IList<byte[]> buffers, uint timeout)
 	{
 		// From here on the method works on the result of CloneBuffers, not on the caller's list.
 		buffers = CloneBuffers(buffers);
@@ -350,17 +349,17 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 
 		// A request longer than expected throws. A shorter one returns an empty mapping and sends
 		// nothing.
-		if (data.Count() != ConstantProvider.buv(3))
+		if (payload.Count() != ConstantProvider.buv(3))
 		{
-			if (data.Count() > ConstantProvider.buv(3))
+			if (payload.Count() > ConstantProvider.buv(3))
 				throw new ApplicationException(StringTable.bup(26466));
 
 			return new AutoMapping();
 		}
 
-		AutoMapping mapping = new AutoMapping(buffers, (byte)arbitration_id, data[ConstantProvider.buv(1)]);
+		AutoMapping mapping = new AutoMapping(buffers, (byte)service, payload[ConstantProvider.buv(1)]);
 		// If the first write fails, the mapping is returned with nothing mapped.
-		if (WriteBytes(arbitration_id, data) != 0)
+		if (WriteBytes(service, payload) != 0)
 			return mapping;
 
 		DateTime start = DateTime.Now;
@@ -378,14 +377,14 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 			// int.
 			if (elapsed > sendCount * (long)resendInterval && elapsed < resendLimit)
 			{
-				WriteBytes(arbitration_id, data);
+				WriteBytes(service, payload);
 				sendCount += ConstantProvider.buv(3);
 			}
 
 			uint messageCount = ReadMessages(readTimeout);
 			for (uint i = (uint)ConstantProvider.buv(1); i < messageCount; i += (uint)ConstantProvider.buv(3))
 			{
-				mapping.TryMapMessage((byte)arbitration_id, data[ConstantProvider.buv(1)], Messages[(int)i], ref start);
+				mapping.TryMapMessage((byte)service, payload[ConstantProvider.buv(1)], Messages[(int)i], ref start);
 			}
 
 			// When a unit asks for more time, waitTime grows by a fixed step, but only near the
@@ -409,7 +408,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 				{
 					for (uint i = (uint)ConstantProvider.buv(1); i < messageCount; i += (uint)ConstantProvider.buv(3))
 					{
-						mapping.TryMapMessage((byte)arbitration_id, data[ConstantProvider.buv(1)], Messages[(int)i], ref start);
+						mapping.TryMapMessage((byte)service, payload[ConstantProvider.buv(1)], Messages[(int)i], ref start);
 					}
 				}
 				else
