@@ -8,15 +8,15 @@ using ElroLio.IIMClean;
 /// </summary>
 internal partial class EcuData : DT_IECUData
 {
-  private System.Collections.Generic.List<byte> addressList;
+  private List<byte> addressList;
 
-  private System.Collections.Generic.List<byte> dataList;
+  private List<byte> dataList;
 
   private byte mode;
 
   private byte pid;
 
-  private ElroLio.IIMClean.DT_Com_Result result;
+  private DT_Com_Result result;
 
   public byte[] Address
   {
@@ -58,7 +58,7 @@ internal partial class EcuData : DT_IECUData
     }
   }
 
-  public ElroLio.IIMClean.DT_Com_Result CommResult
+  public DT_Com_Result CommResult
   {
     get
     {
@@ -70,7 +70,7 @@ internal partial class EcuData : DT_IECUData
     }
   }
 
-  internal System.Collections.Generic.List<byte> DataBuffer
+  internal List<byte> DataBuffer
   {
     get
     {
@@ -82,7 +82,7 @@ internal partial class EcuData : DT_IECUData
     }
   }
 
-  internal System.Collections.Generic.List<byte> AddressBuffer
+  internal List<byte> AddressBuffer
   {
     get
     {
@@ -100,8 +100,8 @@ internal partial class EcuData : DT_IECUData
   /// </summary>
   internal EcuData()
   {
-    this.DataBuffer = new System.Collections.Generic.List<byte>();
-    this.AddressBuffer = new System.Collections.Generic.List<byte>();
+    this.DataBuffer = new List<byte>();
+    this.AddressBuffer = new List<byte>();
     this.PID = 0;
     this.Mode = 0;
   }

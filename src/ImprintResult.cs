@@ -8,17 +8,17 @@ using ElroLio.IIMClean;
 class ImprintResult : DT_IMpr
 {
 
-    DT_Com_Result psCommResult;
+    DT_Com_Result commResult;
 
-    DT_IECUData[] psEcuData;
+    DT_IECUData[] ecuData;
 
 
     // Summary:
     //     This item contains the communication result
     public DT_Com_Result CommResult
     {
-        get { return psCommResult; }
-        set { psCommResult = value; }
+        get { return commResult; }
+        set { commResult = value; }
     }
 
     //
@@ -26,8 +26,8 @@ class ImprintResult : DT_IMpr
     //     This object contains the resulting data in the format of DT_IECUData[].
     public DT_IECUData[] Data
     {
-        get {return psEcuData; }
-        set { psEcuData = value; }
+        get {return ecuData; }
+        set { ecuData = value; }
     }
 }
 
@@ -80,7 +80,7 @@ internal static class ArrayHelpers
     /// array.
     /// </summary>
     internal static void CopyBlock<T0>(ref T0[] target, int targetIndex, T0[] source, int sourceIndex, int count) {
-        global::System.Array.Copy(source, sourceIndex, target, targetIndex, count);
+        Array.Copy(source, sourceIndex, target, targetIndex, count);
     }
 
     internal static int ToRangeOrDefault(byte value) {

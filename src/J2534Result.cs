@@ -6,21 +6,21 @@ internal partial class J2534Result : IJ2534Result
 {
     private readonly List<uint> mErrCodes;
 
-    public J2534Result(uint j) : this(j, string.Empty) { }
+    public J2534Result(uint code) : this(code, string.Empty) { }
 
     /// <summary>
     /// Success: STATUS_NOERROR with an empty message.
     /// </summary>
     public J2534Result() : this(J2534Err.STATUS_NOERROR) { }
 
-    public J2534Result(uint j, string message)
+    public J2534Result(uint code, string message)
     {
-        mErrCodes = new List<uint> { j };
-        ErrCode = j;
+        mErrCodes = new List<uint> { code };
+        ErrCode = code;
         LastError = message;
         ErrorDetail = message;
         // Any code but STATUS_NOERROR stops a sequence such as PassThruInterop.CheckAllResults.
-        IsFaulted = j != J2534Err.STATUS_NOERROR;
+        IsFaulted = code != J2534Err.STATUS_NOERROR;
     }
 
     internal static uint initialErrCode;
