@@ -4,13 +4,13 @@ using ElroLio.IIMClean;
 /// Pairs a communication result with typed data. The parameterless constructor leaves CommResult at
 /// its zero value and Data at default(T).
 /// </summary>
-internal class GenericResponse<T> : ElroLio.IIMClean.DT_IGenericResponse<T>
+internal class GenericResponse<T> : DT_IGenericResponse<T>
 {
-  private ElroLio.IIMClean.DT_Com_Result commResult;
+  private DT_Com_Result commResult;
 
   private T data;
 
-  public ElroLio.IIMClean.DT_Com_Result CommResult
+  public DT_Com_Result CommResult
   {
     get
     {

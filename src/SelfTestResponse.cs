@@ -4,15 +4,15 @@ using ElroLio.IIMClean;
 /// Like GenericResponse but also carries a Result string. The parameterless constructor leaves
 /// Result null, Data at default(T) and CommResult at its zero value.
 /// </summary>
-internal class SelfTestResponse<T> : ElroLio.IIMClean.DT_ISelfTestResponse<T>
+internal class SelfTestResponse<T> : DT_ISelfTestResponse<T>
 {
-  private ElroLio.IIMClean.DT_Com_Result commResult;
+  private DT_Com_Result commResult;
 
   private T data;
 
   private string result;
 
-  public ElroLio.IIMClean.DT_Com_Result CommResult
+  public DT_Com_Result CommResult
   {
     get
     {
