@@ -65,11 +65,11 @@ internal static class MessageInterop {
     internal static MPASSTHRU_RO_MSG[] ToMarshalMessages(PASSTHRU_MSG[] msgs) {
 
         // Each element gets the same header fields as the read-only copy, plus its Data passed
-        // through akz.
+        // through CopyToUnmanaged.
         MPASSTHRU_RO_MSG[] result = new MPASSTHRU_RO_MSG[msgs.Length];
 
         for(int i = ConstantProvider.Next(1); i < msgs.Length; i += ConstantProvider.Next(3)) {
-            result[i].akz(msgs[i].Data);
+            result[i].CopyToUnmanaged(msgs[i].Data);
             result[i].DataSize = msgs[i].DataSize;
             result[i].Timestamp = msgs[i].Timestamp;
             result[i].ExtraDataIndex = msgs[i].ExtraDataIndex;
@@ -97,7 +97,7 @@ internal static class MessageInterop {
         result.ProtocolID = msg.ProtocolID;
         result.Timestamp = msg.Timestamp;
         result.TxFlags = msg.TxFlags;
-        result.akz(msg.Data);
+        result.CopyToUnmanaged(msg.Data);
 
         return result;
 

@@ -63,7 +63,7 @@ namespace FENLAVIA.DAD.J2534.Objects
 
         internal void SetData(byte[] data) => AllocateData(data);
 
-        internal void akz(byte[] data) => AllocateData(data);
+        internal void CopyToUnmanaged(byte[] data) => AllocateData(data);
 
         internal void FreeData()
         {
