@@ -7,6 +7,6 @@ using FENLAVIA.DAD.DTObjects;
 internal static class RegexPatternBuilder
 {
     // like
-    internal static string EscapePattern(string t)
-        => "^" + Regex.Escape(t).Replace(@"\*", ".*").Replace(@"\?", @".") + "$";
+    internal static string WildcardToRegex(string wildcard)
+        => "^" + Regex.Escape(wildcard).Replace(@"\*", ".*").Replace(@"\?", @".") + "$";
 }
