@@ -15,10 +15,10 @@ internal partial class PassThruChannel3 : PassThruChannelBase
     /// </summary>
     internal override bool TryConnect()
     {
-        this.DeviceHandle = (uint)ConstantProvider.Next(1);
+        this.ConnectionFlags = (uint)ConstantProvider.Next(1);
         this.ProtocolId = (uint)ConstantProvider.Next(6);
 
-        if (this.ConnectAndProbe(this.DeviceHandle) != 0U)
+        if (this.ConnectAndProbe(this.ConnectionFlags) != 0U)
         {
             PassThruSupport.Instance.DisconnectChannel(this.ChannelId);
             this.ChannelId = uint.MaxValue;
@@ -78,7 +78,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         {
             // ChannelId is stored even when the connect fails, so TryConnect can still disconnect
             // whatever id came back.
-            uint status = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, deviceId, (uint)ConstantProvider.Next(331), ref channelId);
+            uint status = (uint)PassThruSupport.Instance.ConnectChannel(this.DeviceHandle, this.ProtocolId, deviceId, (uint)ConstantProvider.Next(331), ref channelId);
             this.ChannelId = channelId;
             if (status != 0U)
             {
@@ -192,7 +192,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         uint channelId = this.ChannelId;
 
         this.ProtocolId = (uint)ConstantProvider.Next(6);
-        uint result = (uint)PassThruSupport.Instance.ConnectChannel(this.ReadStatus, this.ProtocolId, this.DeviceHandle, (uint)ConstantProvider.Next(331), ref channelId);
+        uint result = (uint)PassThruSupport.Instance.ConnectChannel(this.DeviceHandle, this.ProtocolId, this.ConnectionFlags, (uint)ConstantProvider.Next(331), ref channelId);
         this.ChannelId = channelId;
         if (result != 0U)
         {
@@ -338,7 +338,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         AutoMapping returnValue = new AutoMapping(payloads, (byte)command, data[ConstantProvider.Next(1)]);
         // The channel is disconnected before the first write, and a failed write returns the
         // still-empty mapping without waiting.
-        this.Disconnect();
+        this.StopMessageStream();
         if (this.WriteMessage(command, data) != 0U)
         {
             return returnValue;

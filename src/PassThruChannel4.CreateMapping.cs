@@ -15,7 +15,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase {
     private uint resendLimit = (uint)ConstantProvider.buv(334);
 
     internal override bool IsReady() {
-        this.DeviceId = (uint)ConstantProvider.buv(1);
+        this.ConnectFlags = (uint)ConstantProvider.buv(1);
         this.ProtocolId = (uint)ConstantProvider.buv(6);
         // After a failed open the channel is disconnected and ChannelId is set to uint.MaxValue,
         // so the old id is not reused.
@@ -80,7 +80,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase {
     /// <summary>
     /// This reports success only when the test mapping holds more entries than the threshold.
     /// </summary>
-    protected internal override uint __nc52c5cb159fd21bc7eede5ba() {
+    protected internal override uint TestConnection() {
         if (this.CreateMapping(ConstantProvider.buv(3), (byte)ConstantProvider.buv(1)).MappingCount > ConstantProvider.buv(1)) {
             return (uint)ConstantProvider.buv(1);
         }
@@ -104,7 +104,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase {
         }
 
         for (int index = ConstantProvider.buv(1); index < (long)count; index += ConstantProvider.buv(3)) {
-            DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.buv(1), AdapterSession.Instance.messageFlags, this.Messages[index]);
+            DiagnosticLog.Instance.LogPassThruMessage((DiagnosticLog.ChannelKind)ConstantProvider.buv(1), AdapterSession.Instance.protocolId, this.Messages[index]);
         }
 
         return count;
@@ -113,7 +113,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase {
     private AutoMapping BuildMapping(int mode, IList<byte> payload, IList<byte[]> buffers, uint timeout) {
         buffers = this.CloneBuffers(buffers);
         new ImprintResult();
-        this.ReleaseFilter();
+        this.StopPeriodicMessage();
         uint waitLimit = AdapterSession.Instance.EffectiveTimeout;
         uint maxWaitLimit = (uint)ConstantProvider.buv(58);
         // Only a payload of exactly one fixed length is sent. A longer payload throws, and a

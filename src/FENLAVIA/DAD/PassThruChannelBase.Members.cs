@@ -36,19 +36,19 @@ internal partial class PassThruChannelBase
         }
     }
 
-    internal uint DeviceHandle
+    internal uint ConnectionFlags
     {
         get
         {
-            return DeviceId;
+            return ConnectFlags;
         }
         set
         {
-            DeviceId = value;
+            ConnectFlags = value;
         }
     }
 
-    internal uint ReadStatus => ConnectHandle;
+    internal uint DeviceHandle => DeviceId;
 
     /// <summary>
     /// Set by Iso9141Channel.TryDisconnect for its caller (IMClean) to choose the next step.
@@ -87,7 +87,7 @@ internal partial class PassThruChannelBase
 
     /// <summary>
     /// The connect with the flag set: CanDriver.TryConnect(true) runs OpenExtendedIdChannel, the twin
-    /// of 002 PassThruChannel.TryDisconnect, which PassThruChannel.IsReady(true) calls.
+    /// of 002 PassThruChannel.OpenExtended, which PassThruChannel.IsReady(true) calls.
     /// Iso9141Channel overrides it with its probe connect.
     /// </summary>
     internal virtual bool TryDisconnect()
@@ -143,7 +143,7 @@ internal partial class PassThruChannelBase
     /// <summary>
     /// The probe has six names: QuerySupportedPids, StartFilter (001 channels), ProbeConnection
     /// (ChannelSession), VerifyConnection (PassThruChannel), GetDevice (PassThruChannel3) and
-    /// __nc52c5cb159fd21bc7eede5ba (PassThruChannel4). A channel overrides one of them (the merged
+    /// TestConnection (PassThruChannel4). A channel overrides one of them (the merged
     /// PassThruChannel3 and PassThruChannel4 one per part); a call by any name runs that override,
     /// and ProbeSupportedPids runs when the channel overrides none.
     /// </summary>
@@ -172,14 +172,14 @@ internal partial class PassThruChannelBase
         return Probe();
     }
 
-    protected internal virtual uint __nc52c5cb159fd21bc7eede5ba()
+    protected internal virtual uint TestConnection()
     {
         return Probe();
     }
 
     private uint Probe()
     {
-        foreach (Func<uint> probe in new Func<uint>[] { StartFilter, ProbeConnection, VerifyConnection, GetDevice, __nc52c5cb159fd21bc7eede5ba, QuerySupportedPids })
+        foreach (Func<uint> probe in new Func<uint>[] { StartFilter, ProbeConnection, VerifyConnection, GetDevice, TestConnection, QuerySupportedPids })
         {
             // A delegate made from a virtual method binds to the override this channel carries.
             if (probe.Method.DeclaringType != typeof(PassThruChannelBase))
@@ -238,16 +238,16 @@ internal partial class PassThruChannelBase
 
     protected internal uint StartMessageStream()
     {
-        return OpenFilter();
+        return StartPeriodicMessage();
     }
 
     /// <summary>
-    /// The 001 channels call Disconnect before each exchange where the 002 channels call
-    /// ReleaseFilter. The 002 member of that name, which also shuts the session down, is Close,
-    /// the name IMClean.Reset(false) calls.
+    /// The 001 channels call StopMessageStream before each exchange where the 002 channels call
+    /// StopPeriodicMessage. Close, which IMClean.Reset(false) calls, also stops the periodic
+    /// message and then shuts the session down.
     /// </summary>
-    protected internal void Disconnect()
+    protected internal void StopMessageStream()
     {
-        ReleaseFilter();
+        StopPeriodicMessage();
     }
 }

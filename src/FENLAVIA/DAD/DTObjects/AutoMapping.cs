@@ -103,7 +103,7 @@ namespace FENLAVIA.DAD.DTObjects
       // adding and then continuing would make the enumerator throw.
       foreach (EcuMapping current in this.MappingTable)
       {
-        if (!current.Address.SequenceEqual<byte>((IEnumerable<byte>) address))
+        if (!current.Address.SequenceEqual<byte>(address))
           continue;
         // First reply for a seeded entry: the payload replaces the entry's data rather than
         // appending to it.
@@ -130,16 +130,16 @@ namespace FENLAVIA.DAD.DTObjects
           }
           return ConstantProvider.buv(3) != 0;
         }
-        bool flag1 = ConstantProvider.buv(1) != 0;
-        bool flag2 = ConstantProvider.buv(1) != 0;
+        bool markInverted = ConstantProvider.buv(1) != 0;
+        bool markLocked = ConstantProvider.buv(1) != 0;
         // On an already-enabled entry, a marker reply forces replaceLocked. It then replaces the
         // unit's locked entries instead of being appended.
         if (payload.Length != 0 && (payload[ConstantProvider.buv(1)] == ConstantProvider.buv(89) & checkNegative))
         {
           if (payload.Length > ConstantProvider.buv(6) && payload[ConstantProvider.buv(6)] == ConstantProvider.buv(205))
-            flag2 = ConstantProvider.buv(3) != 0;
+            markLocked = ConstantProvider.buv(3) != 0;
           else
-            flag1 = ConstantProvider.buv(3) != 0;
+            markInverted = ConstantProvider.buv(3) != 0;
           replaceLocked = ConstantProvider.buv(3) != 0;
         }
         // Mode buv(8) always takes the replace-all path, whatever the caller passed.
@@ -172,11 +172,11 @@ namespace FENLAVIA.DAD.DTObjects
             Payload = payload,
             Mode = mode,
             Pid = pid,
-            IsInverted = flag1,
-            IsLocked = flag2
+            IsInverted = markInverted,
+            IsLocked = markLocked
           });
           // A locked reply marks the whole mapping persistent.
-          if (flag2)
+          if (markLocked)
             this.IsPersistent = ConstantProvider.buv(3) != 0;
           return ConstantProvider.buv(3) != 0;
         }
@@ -211,8 +211,8 @@ namespace FENLAVIA.DAD.DTObjects
           }
           // Appends rather than replaces, so several frames from one unit accumulate. Recording
           // the same frame twice duplicates its bytes.
-          List<byte> byteList = new List<byte>((IEnumerable<byte>) current.Payload);
-          byteList.AddRange((IEnumerable<byte>) payload);
+          List<byte> byteList = new List<byte>(current.Payload);
+          byteList.AddRange(payload);
           current.Payload = byteList.ToArray();
           current.IsEnabled = ConstantProvider.buv(3) != 0;
           return ConstantProvider.buv(3) != 0;
@@ -237,10 +237,10 @@ namespace FENLAVIA.DAD.DTObjects
           Payload = payload,
           Mode = mode,
           Pid = pid,
-          IsInverted = flag1,
-          IsLocked = flag2
+          IsInverted = markInverted,
+          IsLocked = markLocked
         });
-        if (flag2)
+        if (markLocked)
           this.IsPersistent = ConstantProvider.buv(3) != 0;
         return ConstantProvider.buv(3) != 0;
       }
@@ -287,10 +287,10 @@ namespace FENLAVIA.DAD.DTObjects
     }
 
     /// <summary>
-    /// Unpacks a reply that carries several ids, each followed by state.Timeout data bytes. Only
+    /// Unpacks a reply that carries several ids, each followed by state.DataLength data bytes. Only
     /// ProtocolID buv(5) is accepted.
     /// </summary>
-    internal bool ApplyMappingToMessage(byte mode, byte[] pids, PASSTHRU_MSG message, ChannelState[] states)
+    internal bool ApplyMappingToMessage(byte mode, byte[] pids, PASSTHRU_MSG message, PidInfo[] states)
     {
       if (message.DataSize < (uint) ConstantProvider.buv(1))
         return ConstantProvider.buv(1) != 0;
@@ -309,8 +309,8 @@ namespace FENLAVIA.DAD.DTObjects
         DiagnosticLog.Instance.WriteDebugEntry(StringTable.bup(24705) + message.ProtocolID.ToString());
         return ConstantProvider.buv(1) != 0;
       }
-      // The channelFlags bit selects the address width and where the address starts in the frame.
-      if (((int) AdapterSession.Instance.channelFlags & ConstantProvider.buv(75)) == ConstantProvider.buv(75))
+      // The txFlags bit selects the address width and where the address starts in the frame.
+      if (((int) AdapterSession.Instance.txFlags & ConstantProvider.buv(75)) == ConstantProvider.buv(75))
       {
         modeIndex = ConstantProvider.buv(8);
         pidIndex = ConstantProvider.buv(9);
@@ -327,7 +327,7 @@ namespace FENLAVIA.DAD.DTObjects
       // Without caller-supplied states, one state per entry of pids is looked up from CodeTables.
       if (states == null)
       {
-        states = new ChannelState[pids.Length];
+        states = new PidInfo[pids.Length];
         for (int index = ConstantProvider.buv(1); index < pids.Length; index += ConstantProvider.buv(3))
           states[index] = CodeTables.CodeTable.GetEntry(pids[index]);
       }
@@ -343,7 +343,7 @@ namespace FENLAVIA.DAD.DTObjects
       bool found = ConstantProvider.buv(1) != 0;
       for (int index = ConstantProvider.buv(1); index < states.Length; index += ConstantProvider.buv(3))
       {
-        if (states[index].Priority == message.Data[pidIndex])
+        if (states[index].Id == message.Data[pidIndex])
         {
           found = ConstantProvider.buv(3) != 0;
           break;
@@ -358,8 +358,8 @@ namespace FENLAVIA.DAD.DTObjects
         bool handled = ConstantProvider.buv(1) != 0;
         for (int index = ConstantProvider.buv(1); index < states.Length; index += ConstantProvider.buv(3))
         {
-          ChannelState state = states[index];
-          if (currentPid != state.Priority)
+          PidInfo state = states[index];
+          if (currentPid != state.Id)
             continue;
           // Resetting handled to its starting value sends an enabled state down the same
           // skip-and-log path as an unknown id.
@@ -369,17 +369,17 @@ namespace FENLAVIA.DAD.DTObjects
             handled = ConstantProvider.buv(1) != 0;
             break;
           }
-          // state.Timeout is the data length after the id. Array.Copy throws if that runs past the
+          // state.DataLength data bytes follow the id. Array.Copy throws if that runs past the
           // Data buffer.
-          byte[] payload = new byte[state.Timeout];
+          byte[] payload = new byte[state.DataLength];
           position += ConstantProvider.buv(3);
-          Array.Copy((Array) message.Data, position, (Array) payload, ConstantProvider.buv(1), state.Timeout);
-          position += state.Timeout;
+          Array.Copy(message.Data, position, payload, ConstantProvider.buv(1), state.DataLength);
+          position += state.DataLength;
           byte[] address = new byte[addressLength];
-          Array.Copy((Array) message.Data, addressIndex, (Array) address, ConstantProvider.buv(1), addressLength);
+          Array.Copy(message.Data, addressIndex, address, ConstantProvider.buv(1), addressLength);
           // Passes the positive path's checkNegative and replaceAll values together with the
           // marker path's replaceLocked value.
-          this.RecordMapping(mode, state.Priority, payload, address, message, ConstantProvider.buv(1) != 0, ConstantProvider.buv(3) != 0, ConstantProvider.buv(1) != 0);
+          this.RecordMapping(mode, state.Id, payload, address, message, ConstantProvider.buv(1) != 0, ConstantProvider.buv(3) != 0, ConstantProvider.buv(1) != 0);
           handled = ConstantProvider.buv(3) != 0;
           break;
         }
@@ -436,7 +436,7 @@ namespace FENLAVIA.DAD.DTObjects
           addressLength = ConstantProvider.buv(3);
           break;
         case 5:
-          if (((int) AdapterSession.Instance.channelFlags & ConstantProvider.buv(75)) == ConstantProvider.buv(75))
+          if (((int) AdapterSession.Instance.txFlags & ConstantProvider.buv(75)) == ConstantProvider.buv(75))
           {
             modeIndex = ConstantProvider.buv(8);
             pidIndex = ConstantProvider.buv(9);
@@ -509,8 +509,8 @@ namespace FENLAVIA.DAD.DTObjects
         }
         byte[] payload = new byte[payloadLength];
         byte[] address = new byte[addressLength];
-        Array.Copy((Array) message.Data, addressIndex, (Array) address, ConstantProvider.buv(1), addressLength);
-        Array.Copy((Array) message.Data, payloadIndex, (Array) payload, ConstantProvider.buv(1), payloadLength);
+        Array.Copy(message.Data, addressIndex, address, ConstantProvider.buv(1), addressLength);
+        Array.Copy(message.Data, payloadIndex, payload, ConstantProvider.buv(1), payloadLength);
         lastResponseTime = DateTime.Now;
         // Only mode buv(3) with id 0 replaces all of the unit's entries.
         bool replaceAll = mode == ConstantProvider.buv(3) && pid == 0 ? ConstantProvider.buv(3) != 0 : ConstantProvider.buv(1) != 0;
@@ -526,12 +526,12 @@ namespace FENLAVIA.DAD.DTObjects
           DiagnosticLog.Instance.WriteDebugEntry(StringTable.bup(25326));
           return ConstantProvider.buv(1) != 0;
         }
-        byte[] bytes = new byte[length];
-        byte[] numArray = new byte[addressLength];
-        Array.Copy((Array) message.Data, modeIndex, (Array) bytes, ConstantProvider.buv(1), length);
-        Array.Copy((Array) message.Data, addressIndex, (Array) numArray, ConstantProvider.buv(1), addressLength);
+        byte[] markerPayload = new byte[length];
+        byte[] markerAddress = new byte[addressLength];
+        Array.Copy(message.Data, modeIndex, markerPayload, ConstantProvider.buv(1), length);
+        Array.Copy(message.Data, addressIndex, markerAddress, ConstantProvider.buv(1), addressLength);
         lastResponseTime = DateTime.Now;
-        return this.RecordMapping(mode, pid, bytes, numArray, message, ConstantProvider.buv(3) != 0, ConstantProvider.buv(3) != 0, ConstantProvider.buv(3) != 0);
+        return this.RecordMapping(mode, pid, markerPayload, markerAddress, message, ConstantProvider.buv(3) != 0, ConstantProvider.buv(3) != 0, ConstantProvider.buv(3) != 0);
       }
       // Any other reply is ignored and lastResponseTime is left untouched.
       return ConstantProvider.buv(1) != 0;
@@ -543,22 +543,22 @@ namespace FENLAVIA.DAD.DTObjects
     /// </summary>
     internal bool HasEnabledMapping()
     {
-      bool flag = ConstantProvider.buv(3) != 0;
+      bool allEnabled = ConstantProvider.buv(3) != 0;
       foreach (EcuMapping ecuMapping in this.MappingTable)
       {
         if (!ecuMapping.IsEnabled)
-          flag = ConstantProvider.buv(1) != 0;
+          allEnabled = ConstantProvider.buv(1) != 0;
       }
-      return flag;
+      return allEnabled;
     }
 
     internal void SetPersistent() => this.IsPersistent = ConstantProvider.buv(1) != 0;
 
     internal bool HasFlaggedEntry()
     {
-      foreach (EcuMapping mappingTable in this.MappingTable)
+      foreach (EcuMapping entry in this.MappingTable)
       {
-        if (mappingTable.IsInverted)
+        if (entry.IsInverted)
           return ConstantProvider.buv(3) != 0;
       }
       return ConstantProvider.buv(1) != 0;
@@ -566,9 +566,9 @@ namespace FENLAVIA.DAD.DTObjects
 
     internal bool HasHighlightedEntry()
     {
-      foreach (EcuMapping mappingTable in this.MappingTable)
+      foreach (EcuMapping entry in this.MappingTable)
       {
-        if (mappingTable.IsLocked)
+        if (entry.IsLocked)
           return ConstantProvider.buv(3) != 0;
       }
       return ConstantProvider.buv(1) != 0;
@@ -579,9 +579,9 @@ namespace FENLAVIA.DAD.DTObjects
     /// </summary>
     internal bool HasUnmarkedEntry()
     {
-      foreach (EcuMapping mappingTable in this.MappingTable)
+      foreach (EcuMapping entry in this.MappingTable)
       {
-        if (!mappingTable.IsInverted)
+        if (!entry.IsInverted)
           return ConstantProvider.buv(1) != 0;
       }
       return ConstantProvider.buv(3) != 0;
@@ -604,8 +604,8 @@ namespace FENLAVIA.DAD.DTObjects
       result.Data = ecuDataArray;
       for (int index = ConstantProvider.buv(1); index < this.MappingTable.Count<EcuMapping>(); index += ConstantProvider.buv(3))
       {
-        EcuMapping mappingTable = this.MappingTable[index];
-        ecuDataArray[index] = mappingTable.CreateEcuData();
+        EcuMapping entry = this.MappingTable[index];
+        ecuDataArray[index] = entry.CreateEcuData();
       }
       DT_Com_Result dtComResult = result.Data.Length == 0 ? (DT_Com_Result) ConstantProvider.buv(3) : (DT_Com_Result) ConstantProvider.buv(1);
       bool anySucceeded = ConstantProvider.buv(1) != 0;
