@@ -7,8 +7,8 @@ using ElroLio.IIMClean;
 using FENLAVIA.DAD.DTObjects;
 
 /// <summary>
-/// The member names the 001 part calls DiagnosticLogger by, each forwarding to its DiagnosticLog
-/// counterpart, so both parts write into the same buffers.
+/// The member names its callers reach DiagnosticLogger by, each forwarding to its DiagnosticLog
+/// counterpart, so both name sets write into the same buffers.
 /// </summary>
 internal partial class DiagnosticLog
 {

@@ -138,7 +138,7 @@ internal class J2534Session
     }
 
     // The buffer, the handles, Enabled and the serial in SerialNumber are stored in AdapterSession, where
-    // the 002 channels, the shared PassThruChannelBase and DiagnosticLog read them (field pairs
+    // the channels of the IsReady naming, the shared PassThruChannelBase and DiagnosticLog read them (field pairs
     // matched by their reset and call sites).
     internal ref uint MessageHandle => ref AdapterSession.Instance.channelId;
     internal ref uint Offset => ref AdapterSession.Instance.txFlags;

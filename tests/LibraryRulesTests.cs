@@ -11,7 +11,7 @@ using Xunit;
 public class LibraryRulesTests
 {
     /// <summary>
-    /// A channel of the 002 naming: it overrides IsReady, CreateMapping and the probe under
+    /// A channel of the IsReady naming: it overrides IsReady, CreateMapping and the probe under
     /// PassThruChannel's name.
     /// </summary>
     private class NamedChannel : PassThruChannelBase

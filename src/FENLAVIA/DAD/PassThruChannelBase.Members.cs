@@ -6,13 +6,14 @@ using FENLAVIA.DAD.J2534.Objects;
 namespace FENLAVIA.DAD;
 
 /// <summary>
-/// The channels derive from this base under two sets of names: the 001 channels (CanDriver,
-/// Iso9141Channel, PassThruSession and the 001 halves of PassThruChannel3/PassThruChannel4) use
-/// TryConnect, MapMessage, StartFilter, TxMessage and so on, the 002 channels IsReady,
+/// The channels derive from this base under two sets of names: the channels of the TryConnect
+/// naming (CanDriver, Iso9141Channel, PassThruSession and the MapMessage halves of
+/// PassThruChannel3/PassThruChannel4) use TryConnect, MapMessage, StartFilter, TxMessage and so
+/// on, those of the IsReady naming IsReady,
 /// CreateMapping and the names of the other part of this class. Each member is declared once and
 /// its other name joins it: virtual pairs forward to each other, so a call by either name runs
 /// the override the channel carries (a channel must override one name of each pair it is called
-/// by), and the other names forward to the 002 members.
+/// by), and the other names forward to the members of the IsReady naming.
 /// </summary>
 internal partial class PassThruChannelBase
 {
@@ -87,7 +88,7 @@ internal partial class PassThruChannelBase
 
     /// <summary>
     /// The connect with the flag set: CanDriver.TryConnect(true) runs OpenExtendedIdChannel, the twin
-    /// of 002 PassThruChannel.OpenExtended, which PassThruChannel.IsReady(true) calls.
+    /// of PassThruChannel.OpenExtended, which PassThruChannel.IsReady(true) calls.
     /// Iso9141Channel overrides it with its probe connect.
     /// </summary>
     internal virtual bool TryDisconnect()
@@ -141,7 +142,7 @@ internal partial class PassThruChannelBase
     }
 
     /// <summary>
-    /// The probe has six names: QuerySupportedPids, StartFilter (001 channels), ProbeConnection
+    /// The probe has six names: QuerySupportedPids, StartFilter (the TryConnect naming), ProbeConnection
     /// (ChannelSession), VerifyConnection (PassThruChannel), GetDevice (PassThruChannel3) and
     /// TestConnection (PassThruChannel4). A channel overrides one of them (the merged
     /// PassThruChannel3 and PassThruChannel4 one per part); a call by any name runs that override,
@@ -242,8 +243,8 @@ internal partial class PassThruChannelBase
     }
 
     /// <summary>
-    /// The 001 channels call StopMessageStream before each exchange where the 002 channels call
-    /// StopPeriodicMessage. Close, which IMClean.Reset(false) calls, also stops the periodic
+    /// The channels of the TryConnect naming call StopMessageStream before each exchange where
+    /// those of the IsReady naming call StopPeriodicMessage. Close, which IMClean.Reset(false) calls, also stops the periodic
     /// message and then shuts the session down.
     /// </summary>
     protected internal void StopMessageStream()
