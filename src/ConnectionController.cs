@@ -27,11 +27,11 @@ internal class ConnectionController
     {
         get
         {
-            return J2534Session.Instance.MessageHandle;
+            return J2534Session.Instance.ChannelId;
         }
         set
         {
-            J2534Session.Instance.MessageHandle = value;
+            J2534Session.Instance.ChannelId = value;
         }
     }
 
@@ -39,11 +39,11 @@ internal class ConnectionController
     {
         get
         {
-            return J2534Session.Instance.Offset;
+            return J2534Session.Instance.TxFlags;
         }
         set
         {
-            J2534Session.Instance.Offset = value;
+            J2534Session.Instance.TxFlags = value;
         }
     }
 
@@ -51,11 +51,11 @@ internal class ConnectionController
     {
         get
         {
-            return J2534Session.Instance.Length;
+            return J2534Session.Instance.ProtocolId;
         }
         set
         {
-            J2534Session.Instance.Length = value;
+            J2534Session.Instance.ProtocolId = value;
         }
     }
 
@@ -63,11 +63,11 @@ internal class ConnectionController
     {
         get
         {
-            return J2534Session.Instance.Flags;
+            return J2534Session.Instance.ConnectFlags;
         }
         set
         {
-            J2534Session.Instance.Flags = value;
+            J2534Session.Instance.ConnectFlags = value;
         }
     }
 
@@ -79,11 +79,11 @@ internal class ConnectionController
     {
         get
         {
-            return J2534Session.Instance.SessionHandle;
+            return J2534Session.Instance.DeviceId;
         }
         set
         {
-            J2534Session.Instance.SessionHandle = value;
+            J2534Session.Instance.DeviceId = value;
         }
     }
 
@@ -366,7 +366,7 @@ internal class ConnectionController
         if (SessionHandle == uint.MaxValue)
         {
             // OpenDevice writes the new handle into Mask, which is SessionHandle.
-            if (new J2534ResultAdapter((uint)PassThruSupport.Instance.OpenDevice(PassThruSupport.Instance.DeviceName, ref J2534Session.Instance.SessionHandle)).ErrCode != 0)
+            if (new J2534ResultAdapter((uint)PassThruSupport.Instance.OpenDevice(PassThruSupport.Instance.DeviceName, ref J2534Session.Instance.DeviceId)).ErrCode != 0)
             {
                 // On failure the library version text is returned as the detail. The buffer start
                 // is passed by ref so native code fills the whole array.

@@ -16,8 +16,8 @@ internal class DeviceBridge
     {
         if (code == 0U)
         {
-            // A zero code means the code is taken from the session's Length instead.
-            code = J2534Session.Instance.Length;
+            // A zero code means the session's ProtocolId is taken instead.
+            code = J2534Session.Instance.ProtocolId;
         }
 
         switch (code)
@@ -25,7 +25,7 @@ internal class DeviceBridge
             case 5U:
             case 6U:
             {
-                if ((int) J2534Session.Instance.Flags == ConstantProvider.Next(73))
+                if ((int) J2534Session.Instance.ConnectFlags == ConstantProvider.Next(73))
                 {
                     return StringTable.Lookup(17456);
                 }

@@ -140,11 +140,11 @@ internal class J2534Session
     // The buffer, the handles, Enabled and the serial in SerialNumber are stored in AdapterSession, where
     // the channels of the IsReady naming, the shared PassThruChannelBase and DiagnosticLog read them (field pairs
     // matched by their reset and call sites).
-    internal ref uint MessageHandle => ref AdapterSession.Instance.channelId;
-    internal ref uint Offset => ref AdapterSession.Instance.txFlags;
-    internal ref uint Length => ref AdapterSession.Instance.protocolId;
-    internal ref uint Flags => ref AdapterSession.Instance.connectFlags;
-    internal ref uint SessionHandle => ref AdapterSession.Instance.deviceId;
+    internal ref uint ChannelId => ref AdapterSession.Instance.channelId;
+    internal ref uint TxFlags => ref AdapterSession.Instance.txFlags;
+    internal ref uint ProtocolId => ref AdapterSession.Instance.protocolId;
+    internal ref uint ConnectFlags => ref AdapterSession.Instance.connectFlags;
+    internal ref uint DeviceId => ref AdapterSession.Instance.deviceId;
     internal bool UseProtocolSelection; 
     internal bool HasAdmin;  
     internal string ServiceAddress; 
@@ -237,7 +237,7 @@ internal class J2534Session
 
     /// <summary>
     /// Resets transfer state before a new exchange. It rebuilds the message pool, releases the
-    /// current message handle, and clears the counters and buffer.
+    /// current channel, and clears the protocol id, flags and buffer.
     /// </summary>
     internal ElroLio.IIMClean.DT_IGenericResponse<bool> LoadResponse()
     {
@@ -249,12 +249,12 @@ internal class J2534Session
 
         ConnectionController.Instance.ReleaseMessageHandle();
 
-        this.Length = (uint)ConstantProvider.Next(1);
-        this.Offset = (uint)ConstantProvider.Next(1);
-        // The limit is set to the largest uint value when the state is reset.
-        this.MessageHandle = uint.MaxValue;
+        this.ProtocolId = (uint)ConstantProvider.Next(1);
+        this.TxFlags = (uint)ConstantProvider.Next(1);
+        // uint.MaxValue marks the channel as not open.
+        this.ChannelId = uint.MaxValue;
         this.Buffer = new byte[ConstantProvider.Next(6)];
-        this.Flags = (uint)ConstantProvider.Next(1);
+        this.ConnectFlags = (uint)ConstantProvider.Next(1);
         // This goes through Instance, not this. When called on a separately constructed session,
         // the flag changes on the shared session.
         J2534Session.Instance.Enabled = ConstantProvider.Next(1) != 0;

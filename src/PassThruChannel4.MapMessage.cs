@@ -172,7 +172,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase
         if (status == ConstantProvider.Next(22))
             throw new InvalidOperationException(StringTable.Lookup(24311));
         for (int i = ConstantProvider.Next(1); i < count; i += ConstantProvider.Next(3))
-            DiagnosticLogger.Instance.LogPassThruMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(1), J2534Session.Instance.Length, Messages[i]);
+            DiagnosticLogger.Instance.LogPassThruMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(1), J2534Session.Instance.ProtocolId, Messages[i]);
         return count;
     }
 

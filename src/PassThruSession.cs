@@ -342,7 +342,7 @@ internal class PassThruSession : PassThruChannelBase
         }
         for (int i = ConstantProvider.Next(1); i < count; i += ConstantProvider.Next(3))
         {
-            DiagnosticLogger.Instance.LogPassThruMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(1), J2534Session.Instance.Length, Messages[i]);
+            DiagnosticLogger.Instance.LogPassThruMessage((DiagnosticLogger.ChannelKind)ConstantProvider.Next(1), J2534Session.Instance.ProtocolId, Messages[i]);
         }
         return count;
     }

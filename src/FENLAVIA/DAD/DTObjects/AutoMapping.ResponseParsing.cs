@@ -61,7 +61,7 @@ namespace FENLAVIA.DAD.DTObjects
 
             // The session offset bits choose between two layouts that differ only in key_index and
             // key_len.
-            if (((int)J2534Session.Instance.Offset & ConstantProvider.Next(73)) == ConstantProvider.Next(73))
+            if (((int)J2534Session.Instance.TxFlags & ConstantProvider.Next(73)) == ConstantProvider.Next(73))
             {
                 resp_index = ConstantProvider.Next(8);
                 ecu_index = ConstantProvider.Next(9);
@@ -204,7 +204,7 @@ namespace FENLAVIA.DAD.DTObjects
             switch ((int)phase - ConstantProvider.Next(3))
             {
                 case 5:
-                    if (((int)J2534Session.Instance.Offset & ConstantProvider.Next(73)) == ConstantProvider.Next(73))
+                    if (((int)J2534Session.Instance.TxFlags & ConstantProvider.Next(73)) == ConstantProvider.Next(73))
                     {
                         resp_index = ConstantProvider.Next(8);
                         pid_index = ConstantProvider.Next(9);
