@@ -23,7 +23,7 @@ internal class ConnectionController
     /// Each handle property is stored in a J2534Session field with a different name, so a write
     /// here is seen by every user of J2534Session.Instance.
     /// </summary>
-    internal uint MessageHandle
+    internal uint ChannelId
     {
         get
         {
@@ -35,7 +35,7 @@ internal class ConnectionController
         }
     }
 
-    internal uint CommandHandle
+    internal uint TxFlags
     {
         get
         {
@@ -47,7 +47,7 @@ internal class ConnectionController
         }
     }
 
-    internal uint ResponseHandle
+    internal uint ProtocolId
     {
         get
         {
@@ -59,7 +59,7 @@ internal class ConnectionController
         }
     }
 
-    internal uint TimerHandle
+    internal uint ConnectFlags
     {
         get
         {
@@ -72,10 +72,10 @@ internal class ConnectionController
     }
 
     /// <summary>
-    /// Backed by J2534Session.SessionHandle, the field OpenDevice fills by ref, so a successful open sets this handle
+    /// Backed by J2534Session.DeviceId, the field OpenDevice fills by ref, so a successful open sets this handle
     /// directly.
     /// </summary>
-    internal uint SessionHandle
+    internal uint DeviceId
     {
         get
         {
@@ -88,14 +88,14 @@ internal class ConnectionController
     }
 
     /// <summary>
-    /// Marks the session, message and response handles as not open, so CloseSession and
+    /// Marks the device, channel and protocol id as not open, so CloseSession and
     /// ReleaseMessageHandle skip native calls until something is opened.
     /// </summary>
     internal ConnectionController()
     {
-        SessionHandle = uint.MaxValue;
-        MessageHandle = uint.MaxValue;
-        ResponseHandle = uint.MaxValue;
+        DeviceId = uint.MaxValue;
+        ChannelId = uint.MaxValue;
+        ProtocolId = uint.MaxValue;
     }
 
     /// <summary>
@@ -162,7 +162,7 @@ internal class ConnectionController
         message = string.Empty;
 
         // A selected device with no open session is stale, so it is closed before a new scan.
-        if (SessionHandle == uint.MaxValue)
+        if (DeviceId == uint.MaxValue)
         {
             if (PassThruSupport.Instance.CurrentDevice != null)
             {
@@ -363,9 +363,9 @@ internal class ConnectionController
             }
         }
 
-        if (SessionHandle == uint.MaxValue)
+        if (DeviceId == uint.MaxValue)
         {
-            // OpenDevice writes the new handle into Mask, which is SessionHandle.
+            // OpenDevice writes the new handle by ref into J2534Session.DeviceId, behind DeviceId.
             if (new J2534ResultAdapter((uint)PassThruSupport.Instance.OpenDevice(PassThruSupport.Instance.DeviceName, ref J2534Session.Instance.DeviceId)).ErrCode != 0)
             {
                 // On failure the library version text is returned as the detail. The buffer start
@@ -394,7 +394,7 @@ internal class ConnectionController
                 }
 
                 // Kept at the sentinel so the next call tries to open again.
-                SessionHandle = uint.MaxValue;
+                DeviceId = uint.MaxValue;
                 return new J2534ResultAdapter((uint)ConstantProvider.Next(87), version);
             }
 
@@ -420,13 +420,13 @@ internal class ConnectionController
     /// </summary>
     internal void CloseSession()
     {
-        if (SessionHandle != uint.MaxValue)
+        if (DeviceId != uint.MaxValue)
         {
-            PassThruSupport.Instance.CloseDevice(SessionHandle);
+            PassThruSupport.Instance.CloseDevice(DeviceId);
         }
 
-        SessionHandle = uint.MaxValue;
-        MessageHandle = uint.MaxValue;
+        DeviceId = uint.MaxValue;
+        ChannelId = uint.MaxValue;
         PassThruSupport.Instance.UnloadLibrary();
     }
 
@@ -436,10 +436,10 @@ internal class ConnectionController
     /// </summary>
     internal int ReleaseMessageHandle()
     {
-        if (uint.MaxValue != MessageHandle)
+        if (uint.MaxValue != ChannelId)
         {
-            var status = PassThruSupport.Instance.DisconnectChannel(MessageHandle);
-            MessageHandle = uint.MaxValue;
+            var status = PassThruSupport.Instance.DisconnectChannel(ChannelId);
+            ChannelId = uint.MaxValue;
             return status;
         }
 

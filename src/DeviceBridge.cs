@@ -139,7 +139,7 @@ internal class DeviceBridge
 
         // uint.MaxValue means no session is open. A session is opened here and keepSession is
         // reassigned, which decides whether the session is closed again before returning.
-        if (ConnectionController.Instance.SessionHandle == uint.MaxValue)
+        if (ConnectionController.Instance.DeviceId == uint.MaxValue)
         {
             string message = string.Empty;
             keepSession = (byte) ConstantProvider.Next(1) != 0;
@@ -153,7 +153,7 @@ internal class DeviceBridge
         // Passing ref to an array element lets the device fill each array in place. Each array
         // must be large enough for what the device writes.
         int result = PassThruSupport.Instance.PassThruSetProgrammingVoltage.Invoke(
-            ConnectionController.Instance.SessionHandle, ref firmware[ConstantProvider.Next(1)],
+            ConnectionController.Instance.DeviceId, ref firmware[ConstantProvider.Next(1)],
             ref dll[ConstantProvider.Next(1)], ref api[ConstantProvider.Next(1)]);
         // The whole buffer is decoded, so any zero bytes after the text become '\0' characters in
         // these strings.
@@ -252,7 +252,7 @@ internal class DeviceBridge
         message = StringTable.Lookup(26088);
         IntPtr bytesPointer = IntPtr.Zero;
         IntPtr commandPointer = IntPtr.Zero;
-        // The result starts at a preset code. With no open session (SessionHandle equal to
+        // The result starts at a preset code. With no open device (DeviceId equal to
         // uint.MaxValue) the device is never called, and the method returns that code along with
         // the default message set above.
         uint result = (uint) ConstantProvider.Next(20);
@@ -264,10 +264,10 @@ internal class DeviceBridge
         Marshal.StructureToPtr<SBYTE_ARRAY>(bytes, bytesPointer, ConstantProvider.Next(3) != 0);
         commandPointer = Marshal.AllocHGlobal(Marshal.SizeOf<int>(ConstantProvider.Next(8)));
         Marshal.WriteInt32(commandPointer, (int) command);
-        if (ConnectionController.Instance.SessionHandle != uint.MaxValue)
+        if (ConnectionController.Instance.DeviceId != uint.MaxValue)
         {
             result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
-                ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(37), commandPointer,
+                ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(37), commandPointer,
                 bytesPointer);
             // A zero return from the device is replaced by ConstantProvider.Next(1). Every
             // non-zero code passes through unchanged.
@@ -298,10 +298,10 @@ internal class DeviceBridge
         bytes.BytePtr = handle.AddrOfPinnedObject();
         bytesPointer = Marshal.AllocHGlobal(Marshal.SizeOf<SBYTE_ARRAY>(bytes));
         Marshal.StructureToPtr<SBYTE_ARRAY>(bytes, bytesPointer, ConstantProvider.Next(3) != 0);
-        if (ConnectionController.Instance.SessionHandle != uint.MaxValue)
+        if (ConnectionController.Instance.DeviceId != uint.MaxValue)
         {
             result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
-                ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(37), bytesPointer,
+                ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(37), bytesPointer,
                 IntPtr.Zero);
             result = result == 0U ? (uint) ConstantProvider.Next(1) : result;
             message = Marshal.PtrToStringAnsi(bytes.BytePtr);
@@ -325,10 +325,10 @@ internal class DeviceBridge
         bytes.BytePtr = handle.AddrOfPinnedObject();
         bytesPointer = Marshal.AllocHGlobal(Marshal.SizeOf<SBYTE_ARRAY>(bytes));
         Marshal.StructureToPtr<SBYTE_ARRAY>(bytes, bytesPointer, ConstantProvider.Next(3) != 0);
-        if (ConnectionController.Instance.SessionHandle != uint.MaxValue)
+        if (ConnectionController.Instance.DeviceId != uint.MaxValue)
         {
             result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
-                ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(78), bytesPointer,
+                ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(78), bytesPointer,
                 IntPtr.Zero);
             // On this one return code the method frees its buffers and returns straight away. The
             // code is not normalised and the message stays empty.
@@ -473,7 +473,7 @@ internal class DeviceBridge
             }
 
             uint result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
-                ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(88), IntPtr.Zero,
+                ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(88), IntPtr.Zero,
                 IntPtr.Zero);
             if (result == 0U)
             {
@@ -503,7 +503,7 @@ internal class DeviceBridge
             }
 
             uint result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
-                ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(43), IntPtr.Zero,
+                ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(43), IntPtr.Zero,
                 IntPtr.Zero);
             if (result == 0U)
             {
@@ -519,8 +519,8 @@ internal class DeviceBridge
     private static uint InvokeIoctl(uint ioctlId, IntPtr input, IntPtr output)
     {
         uint result;
-        // These ids only need an open session. Every other id is gated on MessageHandle, although
-        // the call below still passes SessionHandle.
+        // These ids only need an open device. Every other id is gated on ChannelId, although
+        // the call below still passes DeviceId.
         if ((int) ioctlId == ConstantProvider.Next(7) ||
             (int) ioctlId == ConstantProvider.Next(23) ||
             (int) ioctlId == ConstantProvider.Next(79) ||
@@ -530,13 +530,13 @@ internal class DeviceBridge
             (int) ioctlId == ConstantProvider.Next(85) ||
             (int) ioctlId == ConstantProvider.Next(86))
         {
-            if (ConnectionController.Instance.SessionHandle == uint.MaxValue)
+            if (ConnectionController.Instance.DeviceId == uint.MaxValue)
             {
                 return (uint) ConstantProvider.Next(20);
             }
 
             result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
-                ConnectionController.Instance.SessionHandle, ioctlId, input, output);
+                ConnectionController.Instance.DeviceId, ioctlId, input, output);
             // This one code is passed back unchanged. Zero maps to ConstantProvider.Next(1), and
             // every other non-zero code collapses into ConstantProvider.Next(35), so the device's
             // own code for those is not returned.
@@ -549,13 +549,13 @@ internal class DeviceBridge
             return result;
         }
 
-        if (ConnectionController.Instance.MessageHandle == uint.MaxValue)
+        if (ConnectionController.Instance.ChannelId == uint.MaxValue)
         {
             return (uint) ConstantProvider.Next(32);
         }
 
         result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
-            ConnectionController.Instance.SessionHandle, ioctlId, input, output);
+            ConnectionController.Instance.DeviceId, ioctlId, input, output);
         if ((int) result == ConstantProvider.Next(22))
         {
             return result;
@@ -892,7 +892,7 @@ internal class DeviceBridge
             // its length.
             IntPtr output = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(buffer[ConstantProvider.Next(1)]) * buffer.Length);
             uint result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
-                ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(94), IntPtr.Zero, output);
+                ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(94), IntPtr.Zero, output);
             if (result == 0U)
             {
                 // The mode is read as a 32-bit integer from the start of the output block.
@@ -928,7 +928,7 @@ internal class DeviceBridge
             IntPtr output = Marshal.AllocHGlobal(ConstantProvider.Next(8));
             // The flags value itself is sent as the ioctl id.
             uint result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
-                ConnectionController.Instance.SessionHandle, (uint) flags, IntPtr.Zero, output);
+                ConnectionController.Instance.DeviceId, (uint) flags, IntPtr.Zero, output);
             if (result == 0U)
             {
                 channelId = (uint) Marshal.ReadInt32(output, ConstantProvider.Next(1));
@@ -957,7 +957,7 @@ internal class DeviceBridge
             }
 
             uint result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
-                ConnectionController.Instance.SessionHandle, (uint) flags, IntPtr.Zero, IntPtr.Zero);
+                ConnectionController.Instance.DeviceId, (uint) flags, IntPtr.Zero, IntPtr.Zero);
             if (result == 0U)
             {
                 return new J2534ResultAdapter();

@@ -891,7 +891,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 28218);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 28168, 28610);
 
@@ -931,7 +931,7 @@ internal class PassThruSupport
 
 		try
 		{
-			status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+			status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		}
 		catch (Exception)
 		{
@@ -995,7 +995,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 28810);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 28824, 28754);
 
@@ -1035,7 +1035,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29122);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29136, 29034);
 
@@ -1076,7 +1076,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29379);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29393, 29291);
 
@@ -1116,7 +1116,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29632);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29614, 29544);
 
@@ -1152,7 +1152,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29464);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29926, 29856);
 
@@ -1190,7 +1190,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29776);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29758, 30200);
 
@@ -1231,7 +1231,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 30033);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 30015, 30457);
 
@@ -1270,7 +1270,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 30254);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 30268, 30710);
 

@@ -307,7 +307,7 @@ internal partial class PassThruChannelBase
 
     protected internal IList<byte[]> CloneBuffers(IList<byte[]> buffers)
     {
-        ProtocolConstants.ResultCodes.OperationKind kind = (ProtocolConstants.ResultCodes.OperationKind)ConnectionController.Instance.ResponseHandle;
+        ProtocolConstants.ResultCodes.OperationKind kind = (ProtocolConstants.ResultCodes.OperationKind)ConnectionController.Instance.ProtocolId;
         // The two unsigned subtractions are range tests: (uint)(k - a) > b holds when k lies
         // outside a..a+b, and (uint)(k - c) <= d holds when k lies inside c..c+d, because a k
         // below the lower bound wraps to a huge unsigned value. The buffers come back untouched
@@ -333,7 +333,7 @@ internal partial class PassThruChannelBase
 
     protected internal byte[] ExtractPayload(PASSTHRU_MSG message)
     {
-        ProtocolConstants.ResultCodes.OperationKind kind = (ProtocolConstants.ResultCodes.OperationKind)ConnectionController.Instance.ResponseHandle;
+        ProtocolConstants.ResultCodes.OperationKind kind = (ProtocolConstants.ResultCodes.OperationKind)ConnectionController.Instance.ProtocolId;
         // This is the same kind test as in CloneBuffers. Those kinds get a result built from two
         // data bytes, and every other kind gets one, so both methods must change together.
         if ((uint)((int)(uint)kind - ConstantProvider.GetValue(3)) > (uint)ConstantProvider.GetValue(7)
