@@ -89,7 +89,7 @@ internal class ConnectionController
 
     /// <summary>
     /// Marks the device, channel and protocol id as not open, so CloseSession and
-    /// ReleaseMessageHandle skip native calls until something is opened.
+    /// ReleaseChannel skip native calls until something is opened.
     /// </summary>
     internal ConnectionController()
     {
@@ -120,13 +120,13 @@ internal class ConnectionController
     /// </summary>
     internal void Shutdown()
     {
-        Instance.ReleaseMessageHandle();
+        Instance.ReleaseChannel();
         Instance.CloseSession();
     }
 
     internal void ReleaseCurrent()
     {
-        Instance.ReleaseMessageHandle();
+        Instance.ReleaseChannel();
     }
 
     internal ElroLio.IIMClean.DT_Com_Result GetResult()
@@ -434,7 +434,7 @@ internal class ConnectionController
     /// Returns the disconnect status, or 0 when no channel is held. The handle is reset whatever
     /// the status is.
     /// </summary>
-    internal int ReleaseMessageHandle()
+    internal int ReleaseChannel()
     {
         if (uint.MaxValue != ChannelId)
         {

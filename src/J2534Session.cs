@@ -247,7 +247,7 @@ internal class J2534Session
             this.messages[i] = new FENLAVIA.DAD.J2534.Objects.PASSTHRU_MSG(ConstantProvider.Next(70));
         }
 
-        ConnectionController.Instance.ReleaseMessageHandle();
+        ConnectionController.Instance.ReleaseChannel();
 
         this.ProtocolId = (uint)ConstantProvider.Next(1);
         this.TxFlags = (uint)ConstantProvider.Next(1);

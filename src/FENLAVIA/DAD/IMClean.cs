@@ -2018,7 +2018,7 @@ namespace FENLAVIA.DAD
                 // entries would have connected.
                 if (protocol.Length < ConstantProvider.Next(8))
                 {
-                    ConnectionController.Instance.ReleaseMessageHandle();
+                    ConnectionController.Instance.ReleaseChannel();
 
                     throw new DADException
                     {
@@ -2179,7 +2179,7 @@ namespace FENLAVIA.DAD
 
             // Reached only when no entry connected. The message handle is released here, as it is
             // before the throw above.
-            ConnectionController.Instance.ReleaseMessageHandle();
+            ConnectionController.Instance.ReleaseChannel();
 
             return false;
         }
