@@ -24,7 +24,7 @@ internal class DiagnosticSession
     /// AdapterSession.Instance, so every DiagnosticSession shares these handles. uint.MaxValue
     /// marks a handle as not open.
     /// </summary>
-    internal uint RequestHandle
+    internal uint ChannelId
     {
         get
         {
@@ -37,7 +37,7 @@ internal class DiagnosticSession
         }
     }
 
-    internal uint ResponseCode
+    internal uint TxFlags
     {
         get
         {
@@ -50,7 +50,7 @@ internal class DiagnosticSession
         }
     }
 
-    internal uint TransferHandle
+    internal uint ProtocolId
     {
         get
         {
@@ -63,7 +63,7 @@ internal class DiagnosticSession
         }
     }
 
-    internal uint StateFlags
+    internal uint ConnectFlags
     {
         get
         {
@@ -76,7 +76,7 @@ internal class DiagnosticSession
         }
     }
 
-    internal uint SessionHandle
+    internal uint DeviceId
     {
         get
         {
@@ -93,14 +93,14 @@ internal class DiagnosticSession
 
     #region - Constructors -
     /// <summary>
-    /// Creating any instance resets the shared session, request and transfer handles to not open.
-    /// ResponseCode and StateFlags are left as they are.
+    /// Creating any instance sets the shared device id, channel id and protocol id to not open.
+    /// TxFlags and ConnectFlags are left as they are.
     /// </summary>
     internal DiagnosticSession()
     {
-        this.SessionHandle = uint.MaxValue;
-        this.RequestHandle = uint.MaxValue;
-        this.TransferHandle = uint.MaxValue;
+        this.DeviceId = uint.MaxValue;
+        this.ChannelId = uint.MaxValue;
+        this.ProtocolId = uint.MaxValue;
     }
     #endregion
 
@@ -133,7 +133,7 @@ internal class DiagnosticSession
     #region - Public -
 
     /// <summary>
-    /// ReleaseChannel must run before CloseSession, because CloseSession resets RequestHandle
+    /// ReleaseChannel must run before CloseSession, because CloseSession resets ChannelId
     /// without disconnecting the channel, and ReleaseChannel then skips it.
     /// </summary>
     internal void ShutdownSession()
@@ -145,7 +145,7 @@ internal class DiagnosticSession
     internal void ResetChannel()
     {
         DiagnosticSession.Instance.ReleaseChannel();
-        this.RequestHandle = uint.MaxValue;
+        this.ChannelId = uint.MaxValue;
     }
 
     #region - PTDevice Management -
@@ -185,7 +185,7 @@ internal class DiagnosticSession
         message = string.Empty;
         // A device that is selected while no session is open is closed first, before the check
         // below decides whether to load drivers.
-        if (this.SessionHandle == uint.MaxValue)
+        if (this.DeviceId == uint.MaxValue)
         {
             if (PassThruLoader.Instance.SelectedDevice != null)
             {
@@ -396,10 +396,10 @@ internal class DiagnosticSession
 
         // A session is opened only when none is open. Otherwise nothing is done and an empty
         // result is returned.
-        if (this.SessionHandle == uint.MaxValue)
+        if (this.DeviceId == uint.MaxValue)
         {
             // OpenDevice writes the new handle by ref straight into the field behind
-            // SessionHandle.
+            // DeviceId.
             if (new J2534Result((uint)PassThruLoader.Instance.OpenDevice(PassThruLoader.Instance.DeviceName, ref AdapterSession.Instance.deviceId)).ErrCode != 0u)
             {
                 byte[] buffer = new byte[BufferSize];
@@ -429,7 +429,7 @@ internal class DiagnosticSession
 
                 // OpenDevice may have written into the handle field before failing, so it is set
                 // back to not open. A later call can then try to open again.
-                this.SessionHandle = uint.MaxValue;
+                this.DeviceId = uint.MaxValue;
                 return new J2534Result((uint)ConstantProvider.buv(89), errorText);
             }
 
@@ -454,13 +454,13 @@ internal class DiagnosticSession
     /// </summary>
     internal void CloseSession()
     {
-        if (this.SessionHandle != uint.MaxValue)
+        if (this.DeviceId != uint.MaxValue)
         {
-            PassThruLoader.Instance.CloseDevice(this.SessionHandle);
+            PassThruLoader.Instance.CloseDevice(this.DeviceId);
         }
 
-        this.SessionHandle = uint.MaxValue;
-        this.RequestHandle = uint.MaxValue;
+        this.DeviceId = uint.MaxValue;
+        this.ChannelId = uint.MaxValue;
         PassThruLoader.Instance.UnloadLibraryBindings();
     }
 
@@ -470,10 +470,10 @@ internal class DiagnosticSession
     /// </summary>
     internal int ReleaseChannel()
     {
-        if (uint.MaxValue != this.RequestHandle)
+        if (uint.MaxValue != this.ChannelId)
         {
-            int status = PassThruLoader.Instance.DisconnectChannel(this.RequestHandle);
-            this.RequestHandle = uint.MaxValue;
+            int status = PassThruLoader.Instance.DisconnectChannel(this.ChannelId);
+            this.ChannelId = uint.MaxValue;
             return status;
         }
 

@@ -112,7 +112,7 @@ internal class PassThruInterop
         // uint.MaxValue marks "no session open". A session opened here is closed again below, so
         // the caller finds the session state as it left it. A session that was already open stays
         // open.
-        if (DiagnosticSession.Instance.SessionHandle == uint.MaxValue)
+        if (DiagnosticSession.Instance.DeviceId == uint.MaxValue)
         {
             string sessionMessage = string.Empty;
             cRslt = DiagnosticSession.Instance.ExecuteRequestWithMessage(out sessionMessage);
@@ -129,7 +129,7 @@ internal class PassThruInterop
 
         // Passing ref to element 0 hands the native call the start of each managed array, which it
         // fills in place. The buffers are decoded whether or not the result code is zero.
-        int rslt = PassThruLoader.Instance.readVersionFn.Invoke(DiagnosticSession.Instance.SessionHandle, ref fw[0], ref hw[0], ref odbxSn[0]);
+        int rslt = PassThruLoader.Instance.readVersionFn.Invoke(DiagnosticSession.Instance.DeviceId, ref fw[0], ref hw[0], ref odbxSn[0]);
 
         // ASCII decoding keeps the whole buffer, so any unused tail comes back as NUL characters
         // inside the strings.
@@ -255,10 +255,10 @@ internal class PassThruInterop
 
         // PtrToStringAnsi stops at the first NUL, so val is what the device wrote before its
         // terminator. Without a session, val keeps its default text and rslt stays buv(20).
-        if (DiagnosticSession.Instance.SessionHandle != uint.MaxValue)
+        if (DiagnosticSession.Instance.DeviceId != uint.MaxValue)
         {
             // Call DLL's method passing pointer to safe(managed) structure
-            rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, (uint)ConstantProvider.buv(37), pAppInput, pAppOutput);
+            rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.DeviceId, (uint)ConstantProvider.buv(37), pAppInput, pAppOutput);
 
             // convert safe(managed) structure BytePtr to string
             val = Marshal.PtrToStringAnsi(outputInformation.BytePtr);
@@ -297,10 +297,10 @@ internal class PassThruInterop
         // copy value from safe(managed) structure to unsafe(ummanaged) structure
         Marshal.StructureToPtr(outputInformation, pAppOutput, false);
 
-        if (DiagnosticSession.Instance.SessionHandle != uint.MaxValue)
+        if (DiagnosticSession.Instance.DeviceId != uint.MaxValue)
         {
             // Call DLL's method passing pointer to safe(managed) structure
-            rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, (uint)ConstantProvider.buv(37), pAppOutput, IntPtr.Zero);
+            rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.DeviceId, (uint)ConstantProvider.buv(37), pAppOutput, IntPtr.Zero);
 
             // convert safe(managed) structure BytePtr to string
             val = Marshal.PtrToStringAnsi(outputInformation.BytePtr);
@@ -338,10 +338,10 @@ internal class PassThruInterop
         val = string.Empty;
 
         uint rslt;
-        if (DiagnosticSession.Instance.SessionHandle != uint.MaxValue)
+        if (DiagnosticSession.Instance.DeviceId != uint.MaxValue)
         {
             // Call DLL's method passing pointer to safe(managed) structure
-            rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, (uint)ConstantProvider.buv(80), pAppOutput, IntPtr.Zero);
+            rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.DeviceId, (uint)ConstantProvider.buv(80), pAppOutput, IntPtr.Zero);
 
             // This early return frees both the unmanaged block and the pin, as the normal path
             // does, and leaves val empty.
@@ -489,17 +489,17 @@ internal class PassThruInterop
         // the request handle, or 9 is returned without calling the device.
         if (code == 3 || (int)code == ConstantProvider.buv(23) || (int)code == ConstantProvider.buv(81))
         {
-            if (DiagnosticSession.Instance.SessionHandle == uint.MaxValue)
+            if (DiagnosticSession.Instance.DeviceId == uint.MaxValue)
             {
                 return (uint)ConstantProvider.buv(20);
             }
         }
-        else if (DiagnosticSession.Instance.RequestHandle == uint.MaxValue)
+        else if (DiagnosticSession.Instance.ChannelId == uint.MaxValue)
         {
             return 9;
         }
 
-        uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, code, input, output);
+        uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.DeviceId, code, input, output);
         if (rslt == 8)
         {
             return rslt;
@@ -528,7 +528,7 @@ internal class PassThruInterop
                 };
             }
 
-            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, (uint)ConstantProvider.buv(90), IntPtr.Zero, IntPtr.Zero);
+            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.DeviceId, (uint)ConstantProvider.buv(90), IntPtr.Zero, IntPtr.Zero);
             if (rslt == 0)
             {
                 // After a successful open, the caller regains control only after a pause of
@@ -556,7 +556,7 @@ internal class PassThruInterop
                 };
             }
 
-            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, (uint)ConstantProvider.buv(43), IntPtr.Zero, IntPtr.Zero);
+            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.DeviceId, (uint)ConstantProvider.buv(43), IntPtr.Zero, IntPtr.Zero);
             if (rslt == 0)
             {
                 return new J2534Result();
@@ -822,7 +822,7 @@ internal class PassThruInterop
 
             byte[] data = new byte[4];
             IntPtr tempPtr = Marshal.AllocHGlobal(Marshal.SizeOf(data[0]) * data.Length);
-            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, (uint)ConstantProvider.buv(95), IntPtr.Zero, tempPtr);
+            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.DeviceId, (uint)ConstantProvider.buv(95), IntPtr.Zero, tempPtr);
 
             if (rslt == 0)
             {
@@ -860,7 +860,7 @@ internal class PassThruInterop
             // Marshal.SizeOf of the boxed int 4 is 4, so this is a 4-byte slot for the Int32 read
             // below.
             nint pOutput = Marshal.AllocHGlobal(Marshal.SizeOf(4));
-            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, (uint)flag, IntPtr.Zero, pOutput);
+            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.DeviceId, (uint)flag, IntPtr.Zero, pOutput);
             if (rslt == 0)
             {
                 value = (uint)Marshal.ReadInt32(pOutput, 0);
@@ -888,7 +888,7 @@ internal class PassThruInterop
                     ExtraResultInfo = message
                 };
             }
-            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.SessionHandle, (uint)flag, IntPtr.Zero, IntPtr.Zero);
+            uint rslt = (uint)PassThruLoader.Instance.ioctlFn.Invoke(DiagnosticSession.Instance.DeviceId, (uint)flag, IntPtr.Zero, IntPtr.Zero);
             if (rslt == 0)
             {
                 return new J2534Result();

@@ -1135,7 +1135,7 @@ internal class PassThruLoader
 
     private FingerprintResult InvokeIoctl( IntPtr pMessage, IntPtr pResponse )
     {
-        return (FingerprintResult)(uint)this.ioctlFn( DiagnosticSession.Instance.SessionHandle,
+        return (FingerprintResult)(uint)this.ioctlFn( DiagnosticSession.Instance.DeviceId,
             (uint)ConstantProvider.buv( 137 ), pMessage, pResponse );
     }
 
