@@ -398,15 +398,15 @@ internal class ConnectionController
                 return new J2534ResultAdapter((uint)ConstantProvider.Next(87), version);
             }
 
-            var counter = DeviceBridge.GetProductId();
-            if (counter.CommResult == default(ElroLio.IIMClean.DT_Com_Result))
+            var productId = DeviceBridge.GetProductId();
+            if (productId.CommResult == default(ElroLio.IIMClean.DT_Com_Result))
             {
-                J2534Session.Instance.Mode = counter.Data;
+                J2534Session.Instance.Mode = productId.Data;
             }
             else
             {
                 // J2534Session.RetryCount, not this class's RetryCount, is the fallback when the
-                // counter request fails.
+                // product id lookup fails.
                 J2534Session.Instance.Mode = J2534Session.RetryCount;
             }
         }

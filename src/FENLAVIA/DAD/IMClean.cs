@@ -1390,7 +1390,7 @@ namespace FENLAVIA.DAD
 
                 DT_CommunicationMode getter = default;
 
-                // When the mode cannot be read, a counter request is sent and its reading is
+                // When the mode cannot be read, the product id is looked up and its reading is
                 // thrown away. Data is then set to the -1 unknown mode while CommResult keeps the
                 // failure.
                 var result = DeviceBridge.GetCommunicationMode(out getter);
