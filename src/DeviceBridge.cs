@@ -12,15 +12,15 @@ using System.Threading;
 
 internal class DeviceBridge
 {
-    internal static string BuildLabel(uint code)
+    internal static string BuildLabel(uint protocolId)
     {
-        if (code == 0U)
+        if (protocolId == 0U)
         {
-            // A zero code means the session's ProtocolId is taken instead.
-            code = J2534Session.Instance.ProtocolId;
+            // Zero means the session's current ProtocolId is taken instead.
+            protocolId = J2534Session.Instance.ProtocolId;
         }
 
-        switch (code)
+        switch (protocolId)
         {
             case 5U:
             case 6U:

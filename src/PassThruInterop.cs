@@ -20,16 +20,16 @@ internal class PassThruInterop
 
     #region Internal
 
-    internal static string GetVersionText(uint channel)
+    internal static string GetVersionText(uint protocolId)
     {
-        // Zero means "use the session's current flags". If that is also 0, or any value not
+        // Zero means "use the session's current protocol id". If that is also 0, or any value not
         // listed, the default text is returned.
-        if (channel == 0)
+        if (protocolId == 0)
         {
-            channel = AdapterSession.Instance.protocolId;
+            protocolId = AdapterSession.Instance.protocolId;
         }
 
-        switch (channel)
+        switch (protocolId)
         {
             case 0:
             default:
