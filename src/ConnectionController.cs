@@ -20,8 +20,8 @@ internal class ConnectionController
     internal const int ActiveCode = 1;
 
     /// <summary>
-    /// Each handle property is stored in a J2534Session field with a different name, so a write
-    /// here is seen by every user of J2534Session.Instance.
+    /// Each of these properties is stored through the J2534Session property of the same name, so a
+    /// write here is seen by every user of J2534Session.Instance.
     /// </summary>
     internal uint ChannelId
     {
