@@ -39,8 +39,8 @@ internal class PassThruSupport
 	internal DisconnectDelegate PassThruDisconnect;
 	internal ReadMsgsDelegate PassThruReadMsgs;
 	internal WriteMsgsDelegate PassThruWriteMsgs;
-	internal ReadMsgDelegate PassThruReadMsg;
-	internal IoctlNoDataDelegate PassThruIoctlNoData;
+	internal StartPeriodicMsgDelegate PassThruStartPeriodicMsg;
+	internal StopPeriodicMsgDelegate PassThruStopPeriodicMsg;
 	internal StartMsgFilterDelegate PassThruStartMsgFilter;
 	internal StartPeriodicDelegate PassThruStartPeriodic;
 	internal StopMsgFilterDelegate PassThruStopMsgFilter;
@@ -648,8 +648,8 @@ internal class PassThruSupport
 		PassThruDisconnect = LoadFunction<DisconnectDelegate>(StringTable.Lookup(26683), true);
 		PassThruReadMsgs = LoadFunction<ReadMsgsDelegate>(StringTable.Lookup(26630), true);
 		PassThruWriteMsgs = LoadFunction<WriteMsgsDelegate>(StringTable.Lookup(26647), true);
-		PassThruReadMsg = LoadFunction<ReadMsgDelegate>(StringTable.Lookup(27109), true);
-		PassThruIoctlNoData = LoadFunction<IoctlNoDataDelegate>(StringTable.Lookup(27082), true);
+		PassThruStartPeriodicMsg = LoadFunction<StartPeriodicMsgDelegate>(StringTable.Lookup(27109), true);
+		PassThruStopPeriodicMsg = LoadFunction<StopPeriodicMsgDelegate>(StringTable.Lookup(27082), true);
 		PassThruStartMsgFilter = LoadFunction<StartMsgFilterDelegate>(StringTable.Lookup(27089), true);
 		PassThruStartPeriodic = LoadFunction<StartPeriodicDelegate>(StringTable.Lookup(27089), true);
 		PassThruStopMsgFilter = LoadFunction<StopMsgFilterDelegate>(StringTable.Lookup(27064), true);
@@ -689,8 +689,8 @@ internal class PassThruSupport
 		PassThruDisconnect = null;
 		PassThruReadMsgs = null;
 		PassThruWriteMsgs = null;
-		PassThruReadMsg = null;
-		PassThruIoctlNoData = null;
+		PassThruStartPeriodicMsg = null;
+		PassThruStopPeriodicMsg = null;
 		PassThruStartMsgFilter = null;
 		PassThruStartPeriodic = null;
 		PassThruStopMsgFilter = null;
@@ -1314,10 +1314,10 @@ internal class PassThruSupport
 												[In, Out] ref PASSTHRU_MSG pPatternMsg,
 												IntPtr pFlowControlMsg,
 												ref uint pMsgId);
-	internal delegate int ReadMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
-										  [In, Out] ref PASSTHRU_MSG msg, ref uint numMsgs,
-										  [MarshalAs(UnmanagedType.U4)] uint timeout);
-	internal delegate int IoctlNoDataDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
+	internal delegate int StartPeriodicMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
+										  [In, Out] ref PASSTHRU_MSG msg, ref uint pMsgId,
+										  [MarshalAs(UnmanagedType.U4)] uint interval);
+	internal delegate int StopPeriodicMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
 											  [MarshalAs(UnmanagedType.U4)] uint msgId);
 	internal delegate int StopMsgFilterDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
 												[MarshalAs(UnmanagedType.U4)] uint filterId);
