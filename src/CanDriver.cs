@@ -187,7 +187,7 @@ internal class CanDriver : PassThruChannelBase {
         pattern.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(147);
         pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
         pattern.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
-        PassThruSupport.Instance.PassThruStartPeriodic(ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
+        PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl(ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
         // Tallies must start at zero. Counts left from an earlier probe would add filters for
         // units that did not answer this time.
         ArrayHelper.FillStrided<byte>(ref ScratchBuffer, (byte)ConstantProvider.Next(1), ScratchBuffer.Length);
@@ -336,7 +336,7 @@ internal class CanDriver : PassThruChannelBase {
             RxMessage.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(147);
             RxMessage.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
             RxMessage.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
-            PassThruSupport.Instance.PassThruStartPeriodic(ChannelId, (uint)ConstantProvider.Next(3), ref TxMessage, ref RxMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
+            PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl(ChannelId, (uint)ConstantProvider.Next(3), ref TxMessage, ref RxMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
             status = StartFilterById(ConstantProvider.Next(141));
             PassThruSupport.Instance.PassThruStopMsgFilter(ChannelId, FilterIds[ConstantProvider.Next(1)]);
             PassThruSupport.Instance.DisconnectChannel(ChannelId);

@@ -217,7 +217,7 @@ internal class Iso9141Channel : PassThruChannelBase {
         pattern.DataSize = 1;
         pattern.Data[0] = 0;
         // Mask and pattern are both one zero byte. The returned id is stored in FilterIds[0].
-        return (uint)PassThruSupport.Instance.PassThruStartPeriodic(ChannelId, 1u, ref mask, ref pattern, IntPtr.Zero, ref FilterIds[0]);
+        return (uint)PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl(ChannelId, 1u, ref mask, ref pattern, IntPtr.Zero, ref FilterIds[0]);
     }
 
     internal uint WriteBuffer(int protocol, IList<byte> payload) {

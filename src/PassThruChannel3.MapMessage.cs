@@ -111,7 +111,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
             // Registers a mask/pattern pair and writes the returned id into a FilterIds slot. The
             // second pair below reuses the same two messages and overwrites the same header fields
             // and byte positions, then fills a different slot.
-            PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(1)]);
+            PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(1)]);
 
             mask.ProtocolID = this.ProtocolId;
             mask.TxFlags = this.MessageFlags;
@@ -125,7 +125,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
             pattern.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
             pattern.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(145);
             pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-            PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
+            PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
 
             byteArrayBytes[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(193);
             byteArray.NumOfBytes = (uint)ConstantProvider.Next(3);
@@ -222,7 +222,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         this.RxMessage.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
         this.RxMessage.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(150);
         this.RxMessage.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-        PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref this.TxMessage, ref this.RxMessage, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(1)]);
+        PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref this.TxMessage, ref this.RxMessage, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(1)]);
 
         this.TxMessage.ProtocolID = this.ProtocolId;
         this.TxMessage.TxFlags = this.MessageFlags;
@@ -236,7 +236,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         this.RxMessage.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
         this.RxMessage.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(145);
         this.RxMessage.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-        PassThruSupport.Instance.PassThruStartPeriodic.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref this.TxMessage, ref this.RxMessage, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
+        PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(3), ref this.TxMessage, ref this.RxMessage, IntPtr.Zero, ref this.FilterIds[ConstantProvider.Next(3)]);
 
         byteList[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(193);
         byteArray.NumOfBytes = (uint)ConstantProvider.Next(3);

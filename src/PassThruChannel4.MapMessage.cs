@@ -98,7 +98,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase
         RxMessage.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
         RxMessage.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(150);
         RxMessage.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-        PassThruSupport.Instance.PassThruStartPeriodic(ChannelId, (uint)ConstantProvider.Next(3), ref TxMessage, ref RxMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
+        PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl(ChannelId, (uint)ConstantProvider.Next(3), ref TxMessage, ref RxMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
 
         // The message structures went to the previous call by ref, so every field is set again
         // instead of assumed unchanged.
@@ -114,7 +114,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase
         RxMessage.Data[ConstantProvider.Next(1)] = (byte)ConstantProvider.Next(1);
         RxMessage.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(145);
         RxMessage.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
-        PassThruSupport.Instance.PassThruStartPeriodic(ChannelId, (uint)ConstantProvider.Next(3), ref TxMessage, ref RxMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(3)]);
+        PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl(ChannelId, (uint)ConstantProvider.Next(3), ref TxMessage, ref RxMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(3)]);
 
         PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
         PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);

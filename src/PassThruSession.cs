@@ -220,7 +220,7 @@ internal class PassThruSession : PassThruChannelBase
         pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
         pattern.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
 
-        PassThruSupport.Instance.PassThruStartPeriodic(ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
+        PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl(ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
         // Clears earlier marks so only addresses that answer this probe count as responders.
         ArrayHelper.FillStrided(ref ScratchBuffer, (byte)ConstantProvider.Next(1), ScratchBuffer.Length);
         MapMessage(ConstantProvider.Next(3), (byte)ConstantProvider.Next(1));

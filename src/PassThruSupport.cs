@@ -42,7 +42,7 @@ internal class PassThruSupport
 	internal StartPeriodicMsgDelegate PassThruStartPeriodicMsg;
 	internal StopPeriodicMsgDelegate PassThruStopPeriodicMsg;
 	internal StartMsgFilterDelegate PassThruStartMsgFilter;
-	internal StartPeriodicDelegate PassThruStartPeriodic;
+	internal StartMsgFilterNoFlowControlDelegate PassThruStartMsgFilterNoFlowControl;
 	internal StopMsgFilterDelegate PassThruStopMsgFilter;
 	internal IoctlDelegate PassThruIoctl;
 	internal SetProgrammingVoltageDelegate PassThruSetProgrammingVoltage;
@@ -651,7 +651,7 @@ internal class PassThruSupport
 		PassThruStartPeriodicMsg = LoadFunction<StartPeriodicMsgDelegate>(StringTable.Lookup(27109), true);
 		PassThruStopPeriodicMsg = LoadFunction<StopPeriodicMsgDelegate>(StringTable.Lookup(27082), true);
 		PassThruStartMsgFilter = LoadFunction<StartMsgFilterDelegate>(StringTable.Lookup(27089), true);
-		PassThruStartPeriodic = LoadFunction<StartPeriodicDelegate>(StringTable.Lookup(27089), true);
+		PassThruStartMsgFilterNoFlowControl = LoadFunction<StartMsgFilterNoFlowControlDelegate>(StringTable.Lookup(27089), true);
 		PassThruStopMsgFilter = LoadFunction<StopMsgFilterDelegate>(StringTable.Lookup(27064), true);
 		PassThruIoctl = LoadFunction<IoctlDelegate>(StringTable.Lookup(27033), true);
 		PassThruIoctlBuffers = LoadFunction<IoctlBuffersDelegate>(StringTable.Lookup(26996), true);
@@ -692,7 +692,7 @@ internal class PassThruSupport
 		PassThruStartPeriodicMsg = null;
 		PassThruStopPeriodicMsg = null;
 		PassThruStartMsgFilter = null;
-		PassThruStartPeriodic = null;
+		PassThruStartMsgFilterNoFlowControl = null;
 		PassThruStopMsgFilter = null;
 		PassThruIoctl = null;
 		PassThruSetProgrammingVoltage = null;
@@ -1307,13 +1307,13 @@ internal class PassThruSupport
 												 [In, Out] ref PASSTHRU_MSG pMaskMsg,
 												 [In, Out] ref PASSTHRU_MSG pPatternMsg,
 												 [In, Out] ref PASSTHRU_MSG pFlowControlMsg,
-												 ref uint pMsgId);
-	internal delegate int StartPeriodicDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
+												 ref uint pFilterId);
+	internal delegate int StartMsgFilterNoFlowControlDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
 												[MarshalAs(UnmanagedType.U4)] uint filterType,
 												[In, Out] ref PASSTHRU_MSG pMaskMsg,
 												[In, Out] ref PASSTHRU_MSG pPatternMsg,
 												IntPtr pFlowControlMsg,
-												ref uint pMsgId);
+												ref uint pFilterId);
 	internal delegate int StartPeriodicMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
 										  [In, Out] ref PASSTHRU_MSG msg, ref uint pMsgId,
 										  [MarshalAs(UnmanagedType.U4)] uint interval);
