@@ -48,7 +48,7 @@ internal class PassThruSupport
 	internal SetProgrammingVoltageDelegate PassThruSetProgrammingVoltage;
 	internal ReadVersionDelegate PassThruReadVersion;
 	internal IoctlBuffersDelegate PassThruIoctlBuffers;
-	internal GetLastErrorDelegate PassThruGetLastError;
+	internal ScanDevicesDelegate PassThruScanDevices;
 	internal DeviceStatusDelegate PassThruDeviceStatus;
 	internal GetVersionDelegate PassThruGetVersion;
 	internal GetDeviceInfoDelegate PassThruGetDeviceInfo;
@@ -657,7 +657,7 @@ internal class PassThruSupport
 		PassThruIoctlBuffers = LoadFunction<IoctlBuffersDelegate>(StringTable.Lookup(26996), true);
 		PassThruSetProgrammingVoltage = LoadFunction<SetProgrammingVoltageDelegate>(StringTable.Lookup(26938), false);
 		PassThruReadVersion = LoadFunction<ReadVersionDelegate>(StringTable.Lookup(26886), false);
-		PassThruGetLastError = LoadFunction<GetLastErrorDelegate>(StringTable.Lookup(27372), false);
+		PassThruScanDevices = LoadFunction<ScanDevicesDelegate>(StringTable.Lookup(27372), false);
 		PassThruDeviceStatus = LoadFunction<DeviceStatusDelegate>(StringTable.Lookup(27343), false);
 		PassThruGetVersion = LoadFunction<GetVersionDelegate>(StringTable.Lookup(27344), false);
 		PassThruGetDeviceInfo = LoadFunction<GetDeviceInfoDelegate>(StringTable.Lookup(27321), false);
@@ -698,7 +698,7 @@ internal class PassThruSupport
 		PassThruSetProgrammingVoltage = null;
 		PassThruReadVersion = null;
 		PassThruIoctlBuffers = null;
-		PassThruGetLastError = null;
+		PassThruScanDevices = null;
 		PassThruDeviceStatus = null;
 		PassThruGetVersion = null;
 		PassThruGetDeviceInfo = null;
@@ -1330,7 +1330,7 @@ internal class PassThruSupport
 	internal delegate int IoctlBuffersDelegate([MarshalAs(UnmanagedType.U4)] uint handleId,
 											   [MarshalAs(UnmanagedType.U4)] uint ioctlId,
 											   IntPtr pInput, IntPtr pOutput);
-	internal delegate int GetLastErrorDelegate();
+	internal delegate int ScanDevicesDelegate();
 	internal delegate int DeviceStatusDelegate();
 	internal delegate int GetVersionDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
 											 ref byte p1, ref byte p2, ref byte p3, ref byte p4, ref byte p5);
