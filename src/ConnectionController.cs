@@ -368,10 +368,10 @@ internal class ConnectionController
             // OpenDevice writes the new handle into Mask, which is SessionHandle.
             if (new J2534ResultAdapter((uint)PassThruSupport.Instance.OpenDevice(PassThruSupport.Instance.DeviceName, ref J2534Session.Instance.SessionHandle)).ErrCode != 0)
             {
-                // On failure the library version text is returned as the detail. The buffer start
+                // On failure the driver's last error text is returned as the detail. The buffer start
                 // is passed by ref so native code fills the whole array.
                 var buffer = new byte[ConstantProvider.Next(77)];
-                PassThruSupport.Instance.PassThruReadVersion?.Invoke(ref buffer[0]);
+                PassThruSupport.Instance.PassThruGetLastError?.Invoke(ref buffer[0]);
                 var version = string.Empty;
                 try
                 {

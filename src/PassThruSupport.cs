@@ -46,7 +46,7 @@ internal class PassThruSupport
 	internal StopMsgFilterDelegate PassThruStopMsgFilter;
 	internal IoctlDelegate PassThruIoctl;
 	internal SetProgrammingVoltageDelegate PassThruSetProgrammingVoltage;
-	internal ReadVersionDelegate PassThruReadVersion;
+	internal GetLastErrorDelegate PassThruGetLastError;
 	internal IoctlBuffersDelegate PassThruIoctlBuffers;
 	internal ScanDevicesDelegate PassThruScanDevices;
 	internal DeviceStatusDelegate PassThruDeviceStatus;
@@ -255,10 +255,10 @@ internal class PassThruSupport
 		IsVerified = ready;
 	}
 
-	internal string ReadAsciiName()
+	internal string ReadLastError()
 	{
 		byte[] buffer = new byte[ConstantProvider.Next(77)];
-		if (Instance.PassThruReadVersion != null && Instance.PassThruReadVersion(ref buffer[0]) == 0)
+		if (Instance.PassThruGetLastError != null && Instance.PassThruGetLastError(ref buffer[0]) == 0)
 			return Encoding.ASCII.GetString(buffer).TrimEnd('\0');
 
 		return string.Empty;
@@ -656,7 +656,7 @@ internal class PassThruSupport
 		PassThruIoctl = LoadFunction<IoctlDelegate>(StringTable.Lookup(27033), true);
 		PassThruIoctlBuffers = LoadFunction<IoctlBuffersDelegate>(StringTable.Lookup(26996), true);
 		PassThruSetProgrammingVoltage = LoadFunction<SetProgrammingVoltageDelegate>(StringTable.Lookup(26938), false);
-		PassThruReadVersion = LoadFunction<ReadVersionDelegate>(StringTable.Lookup(26886), false);
+		PassThruGetLastError = LoadFunction<GetLastErrorDelegate>(StringTable.Lookup(26886), false);
 		PassThruScanDevices = LoadFunction<ScanDevicesDelegate>(StringTable.Lookup(27372), false);
 		PassThruDeviceStatus = LoadFunction<DeviceStatusDelegate>(StringTable.Lookup(27343), false);
 		PassThruGetVersion = LoadFunction<GetVersionDelegate>(StringTable.Lookup(27344), false);
@@ -696,7 +696,7 @@ internal class PassThruSupport
 		PassThruStopMsgFilter = null;
 		PassThruIoctl = null;
 		PassThruSetProgrammingVoltage = null;
-		PassThruReadVersion = null;
+		PassThruGetLastError = null;
 		PassThruIoctlBuffers = null;
 		PassThruScanDevices = null;
 		PassThruDeviceStatus = null;
@@ -1326,7 +1326,7 @@ internal class PassThruSupport
 										[MarshalAs(UnmanagedType.U4)] uint voltage);
 	internal delegate int SetProgrammingVoltageDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
 														ref byte pFirmwareVersion, ref byte pDllVersion, ref byte pApiVersion);
-	internal delegate int ReadVersionDelegate(ref byte pDescription);
+	internal delegate int GetLastErrorDelegate(ref byte pErrorDescription);
 	internal delegate int IoctlBuffersDelegate([MarshalAs(UnmanagedType.U4)] uint handleId,
 											   [MarshalAs(UnmanagedType.U4)] uint ioctlId,
 											   IntPtr pInput, IntPtr pOutput);
