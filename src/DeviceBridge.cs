@@ -152,7 +152,7 @@ internal class DeviceBridge
 
         // Passing ref to an array element lets the device fill each array in place. Each array
         // must be large enough for what the device writes.
-        int result = PassThruSupport.Instance.PassThruSetProgrammingVoltage.Invoke(
+        int result = PassThruSupport.Instance.PassThruReadVersion.Invoke(
             ConnectionController.Instance.SessionHandle, ref firmware[ConstantProvider.Next(1)],
             ref dll[ConstantProvider.Next(1)], ref api[ConstantProvider.Next(1)]);
         // The whole buffer is decoded, so any zero bytes after the text become '\0' characters in

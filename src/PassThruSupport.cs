@@ -45,7 +45,7 @@ internal class PassThruSupport
 	internal StartMsgFilterNoFlowControlDelegate PassThruStartMsgFilterNoFlowControl;
 	internal StopMsgFilterDelegate PassThruStopMsgFilter;
 	internal IoctlDelegate PassThruIoctl;
-	internal SetProgrammingVoltageDelegate PassThruSetProgrammingVoltage;
+	internal ReadVersionDelegate PassThruReadVersion;
 	internal GetLastErrorDelegate PassThruGetLastError;
 	internal IoctlBuffersDelegate PassThruIoctlBuffers;
 	internal ScanDevicesDelegate PassThruScanDevices;
@@ -655,7 +655,7 @@ internal class PassThruSupport
 		PassThruStopMsgFilter = LoadFunction<StopMsgFilterDelegate>(StringTable.Lookup(27064), true);
 		PassThruIoctl = LoadFunction<IoctlDelegate>(StringTable.Lookup(27033), true);
 		PassThruIoctlBuffers = LoadFunction<IoctlBuffersDelegate>(StringTable.Lookup(26996), true);
-		PassThruSetProgrammingVoltage = LoadFunction<SetProgrammingVoltageDelegate>(StringTable.Lookup(26938), false);
+		PassThruReadVersion = LoadFunction<ReadVersionDelegate>(StringTable.Lookup(26938), false);
 		PassThruGetLastError = LoadFunction<GetLastErrorDelegate>(StringTable.Lookup(26886), false);
 		PassThruScanDevices = LoadFunction<ScanDevicesDelegate>(StringTable.Lookup(27372), false);
 		PassThruDeviceStatus = LoadFunction<DeviceStatusDelegate>(StringTable.Lookup(27343), false);
@@ -695,7 +695,7 @@ internal class PassThruSupport
 		PassThruStartMsgFilterNoFlowControl = null;
 		PassThruStopMsgFilter = null;
 		PassThruIoctl = null;
-		PassThruSetProgrammingVoltage = null;
+		PassThruReadVersion = null;
 		PassThruGetLastError = null;
 		PassThruIoctlBuffers = null;
 		PassThruScanDevices = null;
@@ -1324,7 +1324,7 @@ internal class PassThruSupport
 	internal delegate int IoctlDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
 										[MarshalAs(UnmanagedType.U4)] uint pin,
 										[MarshalAs(UnmanagedType.U4)] uint voltage);
-	internal delegate int SetProgrammingVoltageDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
+	internal delegate int ReadVersionDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
 														ref byte pFirmwareVersion, ref byte pDllVersion, ref byte pApiVersion);
 	internal delegate int GetLastErrorDelegate(ref byte pErrorDescription);
 	internal delegate int IoctlBuffersDelegate([MarshalAs(UnmanagedType.U4)] uint handleId,
