@@ -44,7 +44,7 @@ internal class PassThruSupport
 	internal StartMsgFilterDelegate PassThruStartMsgFilter;
 	internal StartMsgFilterNoFlowControlDelegate PassThruStartMsgFilterNoFlowControl;
 	internal StopMsgFilterDelegate PassThruStopMsgFilter;
-	internal IoctlDelegate PassThruIoctl;
+	internal SetProgrammingVoltageDelegate PassThruSetProgrammingVoltage;
 	internal ReadVersionDelegate PassThruReadVersion;
 	internal GetLastErrorDelegate PassThruGetLastError;
 	internal IoctlBuffersDelegate PassThruIoctlBuffers;
@@ -653,7 +653,7 @@ internal class PassThruSupport
 		PassThruStartMsgFilter = LoadFunction<StartMsgFilterDelegate>(StringTable.Lookup(27089), true);
 		PassThruStartMsgFilterNoFlowControl = LoadFunction<StartMsgFilterNoFlowControlDelegate>(StringTable.Lookup(27089), true);
 		PassThruStopMsgFilter = LoadFunction<StopMsgFilterDelegate>(StringTable.Lookup(27064), true);
-		PassThruIoctl = LoadFunction<IoctlDelegate>(StringTable.Lookup(27033), true);
+		PassThruSetProgrammingVoltage = LoadFunction<SetProgrammingVoltageDelegate>(StringTable.Lookup(27033), true);
 		PassThruIoctlBuffers = LoadFunction<IoctlBuffersDelegate>(StringTable.Lookup(26996), true);
 		PassThruReadVersion = LoadFunction<ReadVersionDelegate>(StringTable.Lookup(26938), false);
 		PassThruGetLastError = LoadFunction<GetLastErrorDelegate>(StringTable.Lookup(26886), false);
@@ -694,7 +694,7 @@ internal class PassThruSupport
 		PassThruStartMsgFilter = null;
 		PassThruStartMsgFilterNoFlowControl = null;
 		PassThruStopMsgFilter = null;
-		PassThruIoctl = null;
+		PassThruSetProgrammingVoltage = null;
 		PassThruReadVersion = null;
 		PassThruGetLastError = null;
 		PassThruIoctlBuffers = null;
@@ -1321,7 +1321,7 @@ internal class PassThruSupport
 											  [MarshalAs(UnmanagedType.U4)] uint msgId);
 	internal delegate int StopMsgFilterDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
 												[MarshalAs(UnmanagedType.U4)] uint filterId);
-	internal delegate int IoctlDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
+	internal delegate int SetProgrammingVoltageDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
 										[MarshalAs(UnmanagedType.U4)] uint pin,
 										[MarshalAs(UnmanagedType.U4)] uint voltage);
 	internal delegate int ReadVersionDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
