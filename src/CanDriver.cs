@@ -105,7 +105,7 @@ internal class CanDriver : PassThruChannelBase {
         configList.ConfigPtr = NativeMarshaler.AllocateArray<FENLAVIA.DAD.J2534.Objects.SCONFIG>(config);
         nint configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
         Marshal.StructureToPtr(configList, configListPtr, ConstantProvider.Next(3) != 0);
-        status = (uint)PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
+        status = (uint)PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
         Marshal.FreeHGlobal(configList.ConfigPtr);
         Marshal.FreeHGlobal(configListPtr);
         // This must be set before the messages below copy it into TxFlags.
@@ -246,7 +246,7 @@ internal class CanDriver : PassThruChannelBase {
         configList.ConfigPtr = NativeMarshaler.AllocateArray<FENLAVIA.DAD.J2534.Objects.SCONFIG>(config);
         nint configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
         Marshal.StructureToPtr(configList, configListPtr, ConstantProvider.Next(3) != 0);
-        status = (uint)PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
+        status = (uint)PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
         Marshal.FreeHGlobal(configList.ConfigPtr);
         Marshal.FreeHGlobal(configListPtr);
         MessageFlags = (uint)ConstantProvider.Next(327);
@@ -363,7 +363,7 @@ internal class CanDriver : PassThruChannelBase {
         configList.ConfigPtr = NativeMarshaler.AllocateArray<FENLAVIA.DAD.J2534.Objects.SCONFIG>(config);
         nint configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
         Marshal.StructureToPtr(configList, configListPtr, ConstantProvider.Next(3) != 0);
-        status = (uint)PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
+        status = (uint)PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
         Marshal.FreeHGlobal(configList.ConfigPtr);
         Marshal.FreeHGlobal(configListPtr);
         // Extended bits install one filter per nonzero ScratchBuffer slot. Otherwise a fixed run
@@ -456,7 +456,7 @@ internal class CanDriver : PassThruChannelBase {
     }
     internal uint SendFrameWithTimeout(int mode, IList<byte> request, uint timeout) {
         uint count = (uint)ConstantProvider.Next(3);
-        PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
         // The buffer has a fixed size. A longer request throws while copying, and a shorter one
         // leaves zeros that FillFlowControlMessage receives as payload bytes.
         byte[] data = new byte[ConstantProvider.Next(22)];

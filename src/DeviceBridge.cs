@@ -266,7 +266,7 @@ internal class DeviceBridge
         Marshal.WriteInt32(commandPointer, (int) command);
         if (ConnectionController.Instance.SessionHandle != uint.MaxValue)
         {
-            result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
+            result = (uint) PassThruSupport.Instance.PassThruIoctl.Invoke(
                 ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(37), commandPointer,
                 bytesPointer);
             // A zero return from the device is replaced by ConstantProvider.Next(1). Every
@@ -300,7 +300,7 @@ internal class DeviceBridge
         Marshal.StructureToPtr<SBYTE_ARRAY>(bytes, bytesPointer, ConstantProvider.Next(3) != 0);
         if (ConnectionController.Instance.SessionHandle != uint.MaxValue)
         {
-            result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
+            result = (uint) PassThruSupport.Instance.PassThruIoctl.Invoke(
                 ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(37), bytesPointer,
                 IntPtr.Zero);
             result = result == 0U ? (uint) ConstantProvider.Next(1) : result;
@@ -327,7 +327,7 @@ internal class DeviceBridge
         Marshal.StructureToPtr<SBYTE_ARRAY>(bytes, bytesPointer, ConstantProvider.Next(3) != 0);
         if (ConnectionController.Instance.SessionHandle != uint.MaxValue)
         {
-            result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
+            result = (uint) PassThruSupport.Instance.PassThruIoctl.Invoke(
                 ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(78), bytesPointer,
                 IntPtr.Zero);
             // On this one return code the method frees its buffers and returns straight away. The
@@ -472,7 +472,7 @@ internal class DeviceBridge
                 throw new DADException {ComResult = openResult, ExtraResultInfo = message};
             }
 
-            uint result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
+            uint result = (uint) PassThruSupport.Instance.PassThruIoctl.Invoke(
                 ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(88), IntPtr.Zero,
                 IntPtr.Zero);
             if (result == 0U)
@@ -502,7 +502,7 @@ internal class DeviceBridge
                 throw new DADException {ComResult = openResult, ExtraResultInfo = message};
             }
 
-            uint result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
+            uint result = (uint) PassThruSupport.Instance.PassThruIoctl.Invoke(
                 ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(43), IntPtr.Zero,
                 IntPtr.Zero);
             if (result == 0U)
@@ -535,7 +535,7 @@ internal class DeviceBridge
                 return (uint) ConstantProvider.Next(20);
             }
 
-            result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
+            result = (uint) PassThruSupport.Instance.PassThruIoctl.Invoke(
                 ConnectionController.Instance.SessionHandle, ioctlId, input, output);
             // This one code is passed back unchanged. Zero maps to ConstantProvider.Next(1), and
             // every other non-zero code collapses into ConstantProvider.Next(35), so the device's
@@ -554,7 +554,7 @@ internal class DeviceBridge
             return (uint) ConstantProvider.Next(32);
         }
 
-        result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
+        result = (uint) PassThruSupport.Instance.PassThruIoctl.Invoke(
             ConnectionController.Instance.SessionHandle, ioctlId, input, output);
         if ((int) result == ConstantProvider.Next(22))
         {
@@ -891,7 +891,7 @@ internal class DeviceBridge
             // The byte array is used only to size the allocation, as the size of one byte times
             // its length.
             IntPtr output = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(buffer[ConstantProvider.Next(1)]) * buffer.Length);
-            uint result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
+            uint result = (uint) PassThruSupport.Instance.PassThruIoctl.Invoke(
                 ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(94), IntPtr.Zero, output);
             if (result == 0U)
             {
@@ -927,7 +927,7 @@ internal class DeviceBridge
 
             IntPtr output = Marshal.AllocHGlobal(ConstantProvider.Next(8));
             // The flags value itself is sent as the ioctl id.
-            uint result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
+            uint result = (uint) PassThruSupport.Instance.PassThruIoctl.Invoke(
                 ConnectionController.Instance.SessionHandle, (uint) flags, IntPtr.Zero, output);
             if (result == 0U)
             {
@@ -956,7 +956,7 @@ internal class DeviceBridge
                 throw new DADException {ComResult = openResult, ExtraResultInfo = message};
             }
 
-            uint result = (uint) PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(
+            uint result = (uint) PassThruSupport.Instance.PassThruIoctl.Invoke(
                 ConnectionController.Instance.SessionHandle, (uint) flags, IntPtr.Zero, IntPtr.Zero);
             if (result == 0U)
             {

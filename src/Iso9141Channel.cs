@@ -201,7 +201,7 @@ internal class Iso9141Channel : PassThruChannelBase {
         // freed right after it.
         IntPtr configList = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(config));
         Marshal.StructureToPtr<SCONFIG_LIST>(config, configList, true);
-        PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, 2u, configList, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl(ChannelId, 2u, configList, IntPtr.Zero);
         Marshal.FreeHGlobal(config.ConfigPtr);
         Marshal.FreeHGlobal(configList);
 
@@ -226,7 +226,7 @@ internal class Iso9141Channel : PassThruChannelBase {
 
     internal uint WriteMessage(int protocol, IList<byte> payload, uint timeout) {
         uint count = 1;
-        PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
         // The first six bytes are always passed on, so unused bytes go out as zero. A payload
         // longer than this buffer throws IndexOutOfRangeException.
         byte[] data = new byte[ConstantProvider.Next(22)];

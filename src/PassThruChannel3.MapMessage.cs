@@ -93,7 +93,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
             configList.ConfigPtr = configPtr;
             configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(configList));
             Marshal.StructureToPtr<SCONFIG_LIST>(configList, configListPtr, ConstantProvider.Next(3) != 0);
-            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
+            PassThruSupport.Instance.PassThruIoctl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
 
             this.MessageFlags = (uint)ConstantProvider.Next(1);
             mask.ProtocolID = this.ProtocolId;
@@ -133,9 +133,9 @@ internal partial class PassThruChannel3 : PassThruChannelBase
             byteArray.BytePtr = byteArrayHandle.AddrOfPinnedObject();
             byteArrayPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(configList));
             Marshal.StructureToPtr<SBYTE_ARRAY>(byteArray, byteArrayPtr, ConstantProvider.Next(3) != 0);
-            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), byteArrayPtr, IntPtr.Zero);
-            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
-            PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
+            PassThruSupport.Instance.PassThruIoctl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), byteArrayPtr, IntPtr.Zero);
+            PassThruSupport.Instance.PassThruIoctl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
+            PassThruSupport.Instance.PassThruIoctl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
 
             // The config buffer and pinned handle are released only on this path. The finally
             // block frees just the two list buffers.
@@ -207,7 +207,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         configList.ConfigPtr = configPtr;
         IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf<SCONFIG_LIST>(configList));
         Marshal.StructureToPtr<SCONFIG_LIST>(configList, ptr, ConstantProvider.Next(3) != 0);
-        PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), ptr, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(6), ptr, IntPtr.Zero);
         this.MessageFlags = (uint)ConstantProvider.Next(1);
 
         this.TxMessage.ProtocolID = this.ProtocolId;
@@ -245,11 +245,11 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         byteArray.BytePtr = gCHandle.AddrOfPinnedObject();
         IntPtr bytesPtr = Marshal.AllocHGlobal(Marshal.SizeOf<SBYTE_ARRAY>(byteArray));
         Marshal.StructureToPtr<SBYTE_ARRAY>(byteArray, bytesPtr, ConstantProvider.Next(3) != 0);
-        PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), bytesPtr, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(35), bytesPtr, IntPtr.Zero);
         gCHandle.Free();
 
-        PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
-        PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
         Marshal.FreeHGlobal(configList.ConfigPtr);
         configList.ConfigPtr = IntPtr.Zero;
         Marshal.FreeHGlobal(ptr);
@@ -270,7 +270,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         int count = ConstantProvider.Next(1);
         byte[] commandParams = new byte[ConstantProvider.Next(22)];
         // This ioctl is issued before every write, ahead of filling the message.
-        PassThruSupport.Instance.PassThruIoctlBuffers.Invoke(this.ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl.Invoke(this.ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
 
         // commandParams has a fixed length, so data reaching past it throws
         // IndexOutOfRangeException.

@@ -116,8 +116,8 @@ internal partial class PassThruChannel4 : PassThruChannelBase
         RxMessage.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
         PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl(ChannelId, (uint)ConstantProvider.Next(3), ref TxMessage, ref RxMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(3)]);
 
-        PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
-        PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(21), IntPtr.Zero, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
         // The channel's status is decided by a probe request: it succeeds only when that probe
         // yields mappings above the threshold.
         result = StartFilter();
@@ -132,7 +132,7 @@ internal partial class PassThruChannel4 : PassThruChannelBase
     internal uint SendPayloadTimed(int service, IList<byte> payload, uint timeout)
     {
         uint messageCount = (uint)ConstantProvider.Next(3);
-        PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
         // Payload bytes go into a fixed-size zeroed buffer, so a payload longer than the buffer
         // throws IndexOutOfRangeException and unused trailing slots stay zero.
         byte[] data = new byte[ConstantProvider.Next(22)];

@@ -74,7 +74,7 @@ internal class PassThruLoader
     internal SetVoltageDelegate setVoltageFn;
     internal ReadVersionDelegate readVersionFn;
     internal GetLastErrorDelegate getLastErrorFn;
-    internal IoctlDelegate ioctlFn { get { return PassThruSupport.Instance.PassThruIoctlBuffers is { } f ? new IoctlDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruIoctlBuffers = value is null ? null : new PassThruSupport.IoctlBuffersDelegate( value ); } }
+    internal IoctlDelegate ioctlFn { get { return PassThruSupport.Instance.PassThruIoctl is { } f ? new IoctlDelegate( f ) : null; } set { PassThruSupport.Instance.PassThruIoctl = value is null ? null : new PassThruSupport.IoctlDelegate( value ); } }
     internal ScanDevicesDelegate scanDevicesFn;
     internal ClearCacheDelegate clearCacheFn;
     internal GetDeviceDetailsDelegate getDeviceDetailsFn;

@@ -168,7 +168,7 @@ internal class PassThruSession : PassThruChannelBase
         configList.ConfigPtr = NativeMarshaler.AllocateArray(config);
         IntPtr listPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
         Marshal.StructureToPtr(configList, listPtr, ConstantProvider.Next(3) != 0);
-        response = (uint)PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(6), listPtr, IntPtr.Zero);
+        response = (uint)PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(6), listPtr, IntPtr.Zero);
         Marshal.FreeHGlobal(configList.ConfigPtr);
         Marshal.FreeHGlobal(listPtr);
 
@@ -276,7 +276,7 @@ internal class PassThruSession : PassThruChannelBase
         configList.ConfigPtr = NativeMarshaler.AllocateArray(config);
         IntPtr listPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
         Marshal.StructureToPtr(configList, listPtr, ConstantProvider.Next(3) != 0);
-        response = (uint)PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(6), listPtr, IntPtr.Zero);
+        response = (uint)PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(6), listPtr, IntPtr.Zero);
         Marshal.FreeHGlobal(configList.ConfigPtr);
         Marshal.FreeHGlobal(listPtr);
         MessageFlags = (uint)ConstantProvider.Next(327);
@@ -385,7 +385,7 @@ internal class PassThruSession : PassThruChannelBase
     internal uint SendFrame(int protocol, IList<byte> command, uint timeout)
     {
         uint status = (uint)ConstantProvider.Next(3);
-        PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
         byte[] payload = new byte[ConstantProvider.Next(22)];
         int i = ConstantProvider.Next(1);
         for (; i < command.Count(); i += ConstantProvider.Next(3))

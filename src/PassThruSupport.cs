@@ -47,7 +47,7 @@ internal class PassThruSupport
 	internal SetProgrammingVoltageDelegate PassThruSetProgrammingVoltage;
 	internal ReadVersionDelegate PassThruReadVersion;
 	internal GetLastErrorDelegate PassThruGetLastError;
-	internal IoctlBuffersDelegate PassThruIoctlBuffers;
+	internal IoctlDelegate PassThruIoctl;
 	internal ScanDevicesDelegate PassThruScanDevices;
 	internal DeviceStatusDelegate PassThruDeviceStatus;
 	internal GetVersionDelegate PassThruGetVersion;
@@ -654,7 +654,7 @@ internal class PassThruSupport
 		PassThruStartMsgFilterNoFlowControl = LoadFunction<StartMsgFilterNoFlowControlDelegate>(StringTable.Lookup(27089), true);
 		PassThruStopMsgFilter = LoadFunction<StopMsgFilterDelegate>(StringTable.Lookup(27064), true);
 		PassThruSetProgrammingVoltage = LoadFunction<SetProgrammingVoltageDelegate>(StringTable.Lookup(27033), true);
-		PassThruIoctlBuffers = LoadFunction<IoctlBuffersDelegate>(StringTable.Lookup(26996), true);
+		PassThruIoctl = LoadFunction<IoctlDelegate>(StringTable.Lookup(26996), true);
 		PassThruReadVersion = LoadFunction<ReadVersionDelegate>(StringTable.Lookup(26938), false);
 		PassThruGetLastError = LoadFunction<GetLastErrorDelegate>(StringTable.Lookup(26886), false);
 		PassThruScanDevices = LoadFunction<ScanDevicesDelegate>(StringTable.Lookup(27372), false);
@@ -697,7 +697,7 @@ internal class PassThruSupport
 		PassThruSetProgrammingVoltage = null;
 		PassThruReadVersion = null;
 		PassThruGetLastError = null;
-		PassThruIoctlBuffers = null;
+		PassThruIoctl = null;
 		PassThruScanDevices = null;
 		PassThruDeviceStatus = null;
 		PassThruGetVersion = null;
@@ -891,7 +891,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 28218);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 28168, 28610);
 
@@ -931,7 +931,7 @@ internal class PassThruSupport
 
 		try
 		{
-			status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+			status = (StatusCode) PassThruIoctl(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		}
 		catch (Exception)
 		{
@@ -995,7 +995,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 28810);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 28824, 28754);
 
@@ -1035,7 +1035,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29122);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29136, 29034);
 
@@ -1076,7 +1076,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29379);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29393, 29291);
 
@@ -1116,7 +1116,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29632);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29614, 29544);
 
@@ -1152,7 +1152,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29464);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29926, 29856);
 
@@ -1190,7 +1190,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29776);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29758, 30200);
 
@@ -1231,7 +1231,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 30033);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 30015, 30457);
 
@@ -1270,7 +1270,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 30254);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.SessionHandle, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 30268, 30710);
 
@@ -1327,7 +1327,7 @@ internal class PassThruSupport
 	internal delegate int ReadVersionDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
 														ref byte pFirmwareVersion, ref byte pDllVersion, ref byte pApiVersion);
 	internal delegate int GetLastErrorDelegate(ref byte pErrorDescription);
-	internal delegate int IoctlBuffersDelegate([MarshalAs(UnmanagedType.U4)] uint handleId,
+	internal delegate int IoctlDelegate([MarshalAs(UnmanagedType.U4)] uint handleId,
 											   [MarshalAs(UnmanagedType.U4)] uint ioctlId,
 											   IntPtr pInput, IntPtr pOutput);
 	internal delegate int ScanDevicesDelegate();
