@@ -25,8 +25,8 @@ internal class PassThruDriver
     internal DisconnectDelegate DisconnectProc;
     internal ReadDelegate ReadProc;
     internal WriteDelegate WriteProc;
-    internal SendDelegate SendProc;
-    internal StopFilterDelegate StopFilterProc;
+    internal StartPeriodicMsgDelegate StartPeriodicMsgProc;
+    internal StopPeriodicMsgDelegate StopPeriodicMsgProc;
     internal StartFilterDelegate StartFilterProc;
     internal StartFunctionalDelegate StartFunctionalProc;
     internal SetConfigDelegate SetConfigProc;
@@ -233,9 +233,9 @@ internal class PassThruDriver
 
         if (CheckPtrFuncAvailable(ptr))
         {
-            SendProc = (SendDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(SendDelegate));
+            StartPeriodicMsgProc = (StartPeriodicMsgDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(StartPeriodicMsgDelegate));
 
-            if (SendProc == default)
+            if (StartPeriodicMsgProc == default)
                 throw new InvalidProgramException(StringTable.Lookup(21505));
         }
 
@@ -243,9 +243,9 @@ internal class PassThruDriver
 
         if (CheckPtrFuncAvailable(ptr))
         {
-            StopFilterProc = (StopFilterDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(StopFilterDelegate));
+            StopPeriodicMsgProc = (StopPeriodicMsgDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(StopPeriodicMsgDelegate));
 
-            if (StopFilterProc == default)
+            if (StopPeriodicMsgProc == default)
                 throw new InvalidProgramException(StringTable.Lookup(21505));
         }
 
@@ -315,8 +315,8 @@ internal class PassThruDriver
         DisconnectProc = default;
         ReadProc = default;
         WriteProc = default;
-        SendProc = default;
-        StopFilterProc = default;
+        StartPeriodicMsgProc = default;
+        StopPeriodicMsgProc = default;
         StartFilterProc = default;
         StartFunctionalProc = default;
         SetConfigProc = default;
@@ -359,8 +359,8 @@ internal class PassThruDriver
     /// always passes a struct.
     /// </summary>
     internal delegate int StartFunctionalDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [MarshalAs(UnmanagedType.U4)] uint filterType, [In][Out] ref PASSTHRU_MSG maskMsg, [In][Out] ref PASSTHRU_MSG patternMsg, IntPtr flowControl, ref uint pulFilterID);
-    internal delegate int SendDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [In][Out] ref PASSTHRU_MSG pMsg, ref uint pulNumMsgs, [MarshalAs(UnmanagedType.U4)] uint timeout);
-    internal delegate int StopFilterDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [MarshalAs(UnmanagedType.U4)] uint filterID);
+    internal delegate int StartPeriodicMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [In][Out] ref PASSTHRU_MSG pMsg, ref uint pulMsgID, [MarshalAs(UnmanagedType.U4)] uint timeInterval);
+    internal delegate int StopPeriodicMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [MarshalAs(UnmanagedType.U4)] uint msgID);
     internal delegate int SetConfigDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [MarshalAs(UnmanagedType.U4)] uint value);
     internal delegate int GetConfigDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [MarshalAs(UnmanagedType.U4)] uint parameterID, [MarshalAs(UnmanagedType.U4)] uint value);
     /// <summary>
