@@ -29,8 +29,8 @@ internal class PassThruDriver
     internal StopPeriodicMsgDelegate StopPeriodicMsgProc;
     internal StartFilterDelegate StartFilterProc;
     internal StartFunctionalDelegate StartFunctionalProc;
-    internal SetConfigDelegate SetConfigProc;
-    internal GetConfigDelegate GetConfigProc;
+    internal StopFilterDelegate StopFilterProc;
+    internal SetProgrammingVoltageDelegate SetProgrammingVoltageProc;
     internal GetDllVersionDelegate GetDllVersionProc;
     internal GetLastErrorDelegate GetLastErrorProc;
     internal IoctlDelegate IoctlProc;
@@ -273,9 +273,9 @@ internal class PassThruDriver
 
         if (CheckPtrFuncAvailable(ptr))
         {
-            SetConfigProc = (SetConfigDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(SetConfigDelegate));
+            StopFilterProc = (StopFilterDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(StopFilterDelegate));
 
-            if (SetConfigProc == default)
+            if (StopFilterProc == default)
                 throw new InvalidProgramException(StringTable.Lookup(21505));
         }
 
@@ -283,9 +283,9 @@ internal class PassThruDriver
 
         if (CheckPtrFuncAvailable(ptr))
         {
-            GetConfigProc = (GetConfigDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(GetConfigDelegate));
+            SetProgrammingVoltageProc = (SetProgrammingVoltageDelegate)Marshal.GetDelegateForFunctionPointer(ptr, typeof(SetProgrammingVoltageDelegate));
 
-            if (GetConfigProc == default)
+            if (SetProgrammingVoltageProc == default)
                 throw new InvalidProgramException(StringTable.Lookup(21505));
         }
 
@@ -319,8 +319,8 @@ internal class PassThruDriver
         StopPeriodicMsgProc = default;
         StartFilterProc = default;
         StartFunctionalProc = default;
-        SetConfigProc = default;
-        GetConfigProc = default;
+        StopFilterProc = default;
+        SetProgrammingVoltageProc = default;
         IoctlProc = default;
 
         if (hModule != IntPtr.Zero)
@@ -361,8 +361,8 @@ internal class PassThruDriver
     internal delegate int StartFunctionalDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [MarshalAs(UnmanagedType.U4)] uint filterType, [In][Out] ref PASSTHRU_MSG maskMsg, [In][Out] ref PASSTHRU_MSG patternMsg, IntPtr flowControl, ref uint pulFilterID);
     internal delegate int StartPeriodicMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [In][Out] ref PASSTHRU_MSG pMsg, ref uint pulMsgID, [MarshalAs(UnmanagedType.U4)] uint timeInterval);
     internal delegate int StopPeriodicMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [MarshalAs(UnmanagedType.U4)] uint msgID);
-    internal delegate int SetConfigDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [MarshalAs(UnmanagedType.U4)] uint value);
-    internal delegate int GetConfigDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [MarshalAs(UnmanagedType.U4)] uint parameterID, [MarshalAs(UnmanagedType.U4)] uint value);
+    internal delegate int StopFilterDelegate([MarshalAs(UnmanagedType.U4)] uint channelID, [MarshalAs(UnmanagedType.U4)] uint filterID);
+    internal delegate int SetProgrammingVoltageDelegate([MarshalAs(UnmanagedType.U4)] uint deviceID, [MarshalAs(UnmanagedType.U4)] uint pinNumber, [MarshalAs(UnmanagedType.U4)] uint voltage);
     /// <summary>
     /// Each ref byte passes the address of one byte, so anything written there must fit in the
     /// array that byte belongs to.
