@@ -105,7 +105,7 @@ internal class CanDriver : PassThruChannelBase {
         configList.ConfigPtr = NativeMarshaler.AllocateArray<FENLAVIA.DAD.J2534.Objects.SCONFIG>(config);
         nint configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
         Marshal.StructureToPtr(configList, configListPtr, ConstantProvider.Next(3) != 0);
-        status = (uint)PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
+        status = (uint)PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
         Marshal.FreeHGlobal(configList.ConfigPtr);
         Marshal.FreeHGlobal(configListPtr);
         // This must be set before the messages below copy it into TxFlags.
@@ -187,7 +187,7 @@ internal class CanDriver : PassThruChannelBase {
         pattern.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(147);
         pattern.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
         pattern.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
-        PassThruSupport.Instance.PassThruStartPeriodic(ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
+        PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl(ChannelId, (uint)ConstantProvider.Next(3), ref mask, ref pattern, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
         // Tallies must start at zero. Counts left from an earlier probe would add filters for
         // units that did not answer this time.
         ArrayHelper.FillStrided<byte>(ref ScratchBuffer, (byte)ConstantProvider.Next(1), ScratchBuffer.Length);
@@ -246,7 +246,7 @@ internal class CanDriver : PassThruChannelBase {
         configList.ConfigPtr = NativeMarshaler.AllocateArray<FENLAVIA.DAD.J2534.Objects.SCONFIG>(config);
         nint configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
         Marshal.StructureToPtr(configList, configListPtr, ConstantProvider.Next(3) != 0);
-        status = (uint)PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
+        status = (uint)PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
         Marshal.FreeHGlobal(configList.ConfigPtr);
         Marshal.FreeHGlobal(configListPtr);
         MessageFlags = (uint)ConstantProvider.Next(327);
@@ -336,7 +336,7 @@ internal class CanDriver : PassThruChannelBase {
             RxMessage.Data[ConstantProvider.Next(3)] = (byte)ConstantProvider.Next(147);
             RxMessage.Data[ConstantProvider.Next(6)] = (byte)ConstantProvider.Next(1);
             RxMessage.Data[ConstantProvider.Next(7)] = (byte)ConstantProvider.Next(1);
-            PassThruSupport.Instance.PassThruStartPeriodic(ChannelId, (uint)ConstantProvider.Next(3), ref TxMessage, ref RxMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
+            PassThruSupport.Instance.PassThruStartMsgFilterNoFlowControl(ChannelId, (uint)ConstantProvider.Next(3), ref TxMessage, ref RxMessage, IntPtr.Zero, ref FilterIds[ConstantProvider.Next(1)]);
             status = StartFilterById(ConstantProvider.Next(141));
             PassThruSupport.Instance.PassThruStopMsgFilter(ChannelId, FilterIds[ConstantProvider.Next(1)]);
             PassThruSupport.Instance.DisconnectChannel(ChannelId);
@@ -363,7 +363,7 @@ internal class CanDriver : PassThruChannelBase {
         configList.ConfigPtr = NativeMarshaler.AllocateArray<FENLAVIA.DAD.J2534.Objects.SCONFIG>(config);
         nint configListPtr = Marshal.AllocHGlobal(Marshal.SizeOf(configList));
         Marshal.StructureToPtr(configList, configListPtr, ConstantProvider.Next(3) != 0);
-        status = (uint)PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
+        status = (uint)PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(6), configListPtr, IntPtr.Zero);
         Marshal.FreeHGlobal(configList.ConfigPtr);
         Marshal.FreeHGlobal(configListPtr);
         // Extended bits install one filter per nonzero ScratchBuffer slot. Otherwise a fixed run
@@ -456,7 +456,7 @@ internal class CanDriver : PassThruChannelBase {
     }
     internal uint SendFrameWithTimeout(int mode, IList<byte> request, uint timeout) {
         uint count = (uint)ConstantProvider.Next(3);
-        PassThruSupport.Instance.PassThruIoctlBuffers(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
+        PassThruSupport.Instance.PassThruIoctl(ChannelId, (uint)ConstantProvider.Next(22), IntPtr.Zero, IntPtr.Zero);
         // The buffer has a fixed size. A longer request throws while copying, and a shorter one
         // leaves zeros that FillFlowControlMessage receives as payload bytes.
         byte[] data = new byte[ConstantProvider.Next(22)];

@@ -39,16 +39,16 @@ internal class PassThruSupport
 	internal DisconnectDelegate PassThruDisconnect;
 	internal ReadMsgsDelegate PassThruReadMsgs;
 	internal WriteMsgsDelegate PassThruWriteMsgs;
-	internal ReadMsgDelegate PassThruReadMsg;
-	internal IoctlNoDataDelegate PassThruIoctlNoData;
+	internal StartPeriodicMsgDelegate PassThruStartPeriodicMsg;
+	internal StopPeriodicMsgDelegate PassThruStopPeriodicMsg;
 	internal StartMsgFilterDelegate PassThruStartMsgFilter;
-	internal StartPeriodicDelegate PassThruStartPeriodic;
+	internal StartMsgFilterNoFlowControlDelegate PassThruStartMsgFilterNoFlowControl;
 	internal StopMsgFilterDelegate PassThruStopMsgFilter;
-	internal IoctlDelegate PassThruIoctl;
 	internal SetProgrammingVoltageDelegate PassThruSetProgrammingVoltage;
 	internal ReadVersionDelegate PassThruReadVersion;
-	internal IoctlBuffersDelegate PassThruIoctlBuffers;
 	internal GetLastErrorDelegate PassThruGetLastError;
+	internal IoctlDelegate PassThruIoctl;
+	internal ScanDevicesDelegate PassThruScanDevices;
 	internal DeviceStatusDelegate PassThruDeviceStatus;
 	internal GetVersionDelegate PassThruGetVersion;
 	internal GetDeviceInfoDelegate PassThruGetDeviceInfo;
@@ -255,10 +255,10 @@ internal class PassThruSupport
 		IsVerified = ready;
 	}
 
-	internal string ReadAsciiName()
+	internal string ReadLastError()
 	{
 		byte[] buffer = new byte[ConstantProvider.Next(77)];
-		if (Instance.PassThruReadVersion != null && Instance.PassThruReadVersion(ref buffer[0]) == 0)
+		if (Instance.PassThruGetLastError != null && Instance.PassThruGetLastError(ref buffer[0]) == 0)
 			return Encoding.ASCII.GetString(buffer).TrimEnd('\0');
 
 		return string.Empty;
@@ -648,16 +648,16 @@ internal class PassThruSupport
 		PassThruDisconnect = LoadFunction<DisconnectDelegate>(StringTable.Lookup(26683), true);
 		PassThruReadMsgs = LoadFunction<ReadMsgsDelegate>(StringTable.Lookup(26630), true);
 		PassThruWriteMsgs = LoadFunction<WriteMsgsDelegate>(StringTable.Lookup(26647), true);
-		PassThruReadMsg = LoadFunction<ReadMsgDelegate>(StringTable.Lookup(27109), true);
-		PassThruIoctlNoData = LoadFunction<IoctlNoDataDelegate>(StringTable.Lookup(27082), true);
+		PassThruStartPeriodicMsg = LoadFunction<StartPeriodicMsgDelegate>(StringTable.Lookup(27109), true);
+		PassThruStopPeriodicMsg = LoadFunction<StopPeriodicMsgDelegate>(StringTable.Lookup(27082), true);
 		PassThruStartMsgFilter = LoadFunction<StartMsgFilterDelegate>(StringTable.Lookup(27089), true);
-		PassThruStartPeriodic = LoadFunction<StartPeriodicDelegate>(StringTable.Lookup(27089), true);
+		PassThruStartMsgFilterNoFlowControl = LoadFunction<StartMsgFilterNoFlowControlDelegate>(StringTable.Lookup(27089), true);
 		PassThruStopMsgFilter = LoadFunction<StopMsgFilterDelegate>(StringTable.Lookup(27064), true);
-		PassThruIoctl = LoadFunction<IoctlDelegate>(StringTable.Lookup(27033), true);
-		PassThruIoctlBuffers = LoadFunction<IoctlBuffersDelegate>(StringTable.Lookup(26996), true);
-		PassThruSetProgrammingVoltage = LoadFunction<SetProgrammingVoltageDelegate>(StringTable.Lookup(26938), false);
-		PassThruReadVersion = LoadFunction<ReadVersionDelegate>(StringTable.Lookup(26886), false);
-		PassThruGetLastError = LoadFunction<GetLastErrorDelegate>(StringTable.Lookup(27372), false);
+		PassThruSetProgrammingVoltage = LoadFunction<SetProgrammingVoltageDelegate>(StringTable.Lookup(27033), true);
+		PassThruIoctl = LoadFunction<IoctlDelegate>(StringTable.Lookup(26996), true);
+		PassThruReadVersion = LoadFunction<ReadVersionDelegate>(StringTable.Lookup(26938), false);
+		PassThruGetLastError = LoadFunction<GetLastErrorDelegate>(StringTable.Lookup(26886), false);
+		PassThruScanDevices = LoadFunction<ScanDevicesDelegate>(StringTable.Lookup(27372), false);
 		PassThruDeviceStatus = LoadFunction<DeviceStatusDelegate>(StringTable.Lookup(27343), false);
 		PassThruGetVersion = LoadFunction<GetVersionDelegate>(StringTable.Lookup(27344), false);
 		PassThruGetDeviceInfo = LoadFunction<GetDeviceInfoDelegate>(StringTable.Lookup(27321), false);
@@ -689,16 +689,16 @@ internal class PassThruSupport
 		PassThruDisconnect = null;
 		PassThruReadMsgs = null;
 		PassThruWriteMsgs = null;
-		PassThruReadMsg = null;
-		PassThruIoctlNoData = null;
+		PassThruStartPeriodicMsg = null;
+		PassThruStopPeriodicMsg = null;
 		PassThruStartMsgFilter = null;
-		PassThruStartPeriodic = null;
+		PassThruStartMsgFilterNoFlowControl = null;
 		PassThruStopMsgFilter = null;
-		PassThruIoctl = null;
 		PassThruSetProgrammingVoltage = null;
 		PassThruReadVersion = null;
-		PassThruIoctlBuffers = null;
 		PassThruGetLastError = null;
+		PassThruIoctl = null;
+		PassThruScanDevices = null;
 		PassThruDeviceStatus = null;
 		PassThruGetVersion = null;
 		PassThruGetDeviceInfo = null;
@@ -891,7 +891,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 28218);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 28168, 28610);
 
@@ -931,7 +931,7 @@ internal class PassThruSupport
 
 		try
 		{
-			status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+			status = (StatusCode) PassThruIoctl(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		}
 		catch (Exception)
 		{
@@ -995,7 +995,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 28810);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 28824, 28754);
 
@@ -1035,7 +1035,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29122);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29136, 29034);
 
@@ -1076,7 +1076,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29379);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29393, 29291);
 
@@ -1116,7 +1116,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29632);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29614, 29544);
 
@@ -1152,7 +1152,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29464);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29926, 29856);
 
@@ -1190,7 +1190,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 29776);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 29758, 30200);
 
@@ -1231,7 +1231,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 30033);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 30015, 30457);
 
@@ -1270,7 +1270,7 @@ internal class PassThruSupport
 		if (responsePtr.Equals(IntPtr.Zero))
 			throw CreateError(DT_Com_Result.InvalidParameter, 30254);
 
-		StatusCode status = (StatusCode) PassThruIoctlBuffers(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
+		StatusCode status = (StatusCode) PassThruIoctl(ConnectionController.Instance.DeviceId, (uint) ConstantProvider.Next(135), requestPtr, responsePtr);
 		if (status != 0)
 			return (FingerprintResult) ReleaseAfterFailure(status, requestPtr, responsePtr, 30268, 30710);
 
@@ -1307,30 +1307,30 @@ internal class PassThruSupport
 												 [In, Out] ref PASSTHRU_MSG pMaskMsg,
 												 [In, Out] ref PASSTHRU_MSG pPatternMsg,
 												 [In, Out] ref PASSTHRU_MSG pFlowControlMsg,
-												 ref uint pMsgId);
-	internal delegate int StartPeriodicDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
+												 ref uint pFilterId);
+	internal delegate int StartMsgFilterNoFlowControlDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
 												[MarshalAs(UnmanagedType.U4)] uint filterType,
 												[In, Out] ref PASSTHRU_MSG pMaskMsg,
 												[In, Out] ref PASSTHRU_MSG pPatternMsg,
 												IntPtr pFlowControlMsg,
-												ref uint pMsgId);
-	internal delegate int ReadMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
-										  [In, Out] ref PASSTHRU_MSG msg, ref uint numMsgs,
-										  [MarshalAs(UnmanagedType.U4)] uint timeout);
-	internal delegate int IoctlNoDataDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
+												ref uint pFilterId);
+	internal delegate int StartPeriodicMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
+										  [In, Out] ref PASSTHRU_MSG msg, ref uint pMsgId,
+										  [MarshalAs(UnmanagedType.U4)] uint interval);
+	internal delegate int StopPeriodicMsgDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
 											  [MarshalAs(UnmanagedType.U4)] uint msgId);
 	internal delegate int StopMsgFilterDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
 												[MarshalAs(UnmanagedType.U4)] uint filterId);
-	internal delegate int IoctlDelegate([MarshalAs(UnmanagedType.U4)] uint channelId,
+	internal delegate int SetProgrammingVoltageDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
 										[MarshalAs(UnmanagedType.U4)] uint pin,
 										[MarshalAs(UnmanagedType.U4)] uint voltage);
-	internal delegate int SetProgrammingVoltageDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
+	internal delegate int ReadVersionDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
 														ref byte pFirmwareVersion, ref byte pDllVersion, ref byte pApiVersion);
-	internal delegate int ReadVersionDelegate(ref byte pDescription);
-	internal delegate int IoctlBuffersDelegate([MarshalAs(UnmanagedType.U4)] uint handleId,
+	internal delegate int GetLastErrorDelegate(ref byte pErrorDescription);
+	internal delegate int IoctlDelegate([MarshalAs(UnmanagedType.U4)] uint handleId,
 											   [MarshalAs(UnmanagedType.U4)] uint ioctlId,
 											   IntPtr pInput, IntPtr pOutput);
-	internal delegate int GetLastErrorDelegate();
+	internal delegate int ScanDevicesDelegate();
 	internal delegate int DeviceStatusDelegate();
 	internal delegate int GetVersionDelegate([MarshalAs(UnmanagedType.U4)] uint deviceId,
 											 ref byte p1, ref byte p2, ref byte p3, ref byte p4, ref byte p5);
