@@ -61,7 +61,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         return this.SendAndCollect(command, data, payloads, timeOut);
     }
 
-    private uint ConfigureChannel(uint deviceId)
+    private uint ConfigureChannel(uint connectFlags)
     {
         SCONFIG config = default(SCONFIG);
         SCONFIG_LIST configList = default(SCONFIG_LIST);
@@ -78,7 +78,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         {
             // ChannelId is stored even when the connect fails, so TryConnect can still disconnect
             // whatever id came back.
-            uint status = (uint)PassThruSupport.Instance.ConnectChannel(this.DeviceHandle, this.ProtocolId, deviceId, (uint)ConstantProvider.Next(331), ref channelId);
+            uint status = (uint)PassThruSupport.Instance.ConnectChannel(this.DeviceHandle, this.ProtocolId, connectFlags, (uint)ConstantProvider.Next(331), ref channelId);
             this.ChannelId = channelId;
             if (status != 0U)
             {
@@ -161,12 +161,12 @@ internal partial class PassThruChannel3 : PassThruChannelBase
     /// A setup failure is reported as one fixed code rather than the driver's own status. On
     /// success the result is whatever StartFilter returns.
     /// </summary>
-    internal uint ConnectAndProbe(uint deviceId)
+    internal uint ConnectAndProbe(uint connectFlags)
     {
         uint result;
         uint status;
 
-        status = this.ConfigureChannel(deviceId);
+        status = this.ConfigureChannel(connectFlags);
         if (status != 0U)
         {
             result = (uint)ConstantProvider.Next(22);
@@ -336,7 +336,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
         }
 
         AutoMapping returnValue = new AutoMapping(payloads, (byte)command, data[ConstantProvider.Next(1)]);
-        // The channel is disconnected before the first write, and a failed write returns the
+        // The message stream is stopped before the first write, and a failed write returns the
         // still-empty mapping without waiting.
         this.StopMessageStream();
         if (this.WriteMessage(command, data) != 0U)
@@ -359,7 +359,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
 
             // Resends happen only once elapsed time passes timesSent sampling periods, and never
             // after ResendWindow, so a slow unit gets repeats early but none late in the wait.
-            if (totalMilliseconds > timesSent * (long)this.ResendInterval && totalMilliseconds < this.ResendWindow)
+            if (totalMilliseconds > timesSent * (long)this.ResendPeriod && totalMilliseconds < this.ResendWindow)
             {
                 this.WriteMessage(command, data);
                 timesSent += ConstantProvider.Next(3);
@@ -421,7 +421,7 @@ internal partial class PassThruChannel3 : PassThruChannelBase
     /// <summary>
     /// Spacing between resends: each repeat waits one more period than the last.
     /// </summary>
-    private uint ResendInterval = (uint)ConstantProvider.Next(330);
+    private uint ResendPeriod = (uint)ConstantProvider.Next(330);
 
     /// <summary>
     /// No resends are made once elapsed time passes this.

@@ -338,7 +338,7 @@ namespace FENLAVIA.DAD
             string owner = null;
             string serialNum = null;
 
-            // The identity is read only when no serial is cached in Title. GetFirmwareVersion
+            // The identity is read only when no serial is cached in SerialNumber. GetFirmwareVersion
             // fills that cache, and after it this block is skipped, so version and region stay
             // null.
             if (string.IsNullOrEmpty(J2534Session.Instance.SerialNumber))
@@ -366,7 +366,7 @@ namespace FENLAVIA.DAD
 
             if (J2534Session.Instance.IsValid)
             {
-                // Null version and region become empty strings, because a cached Title means they
+                // Null version and region become empty strings, because a cached SerialNumber means they
                 // were never read.
                 if (string.IsNullOrEmpty(version))
                 {

@@ -103,7 +103,7 @@ namespace FENLAVIA.DAD.DTObjects
       // adding and then continuing would make the enumerator throw.
       foreach (EcuMapping current in this.MappingTable)
       {
-        if (!current.Address.SequenceEqual<byte>(address))
+        if (!current.Address.SequenceEqual<byte>((IEnumerable<byte>) address))
           continue;
         // First reply for a seeded entry: the payload replaces the entry's data rather than
         // appending to it.
