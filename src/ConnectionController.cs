@@ -372,30 +372,30 @@ internal class ConnectionController
                 // is passed by ref so native code fills the whole array.
                 var buffer = new byte[ConstantProvider.Next(77)];
                 PassThruSupport.Instance.PassThruGetLastError?.Invoke(ref buffer[0]);
-                var version = string.Empty;
+                var errorText = string.Empty;
                 try
                 {
-                    version = System.Text.Encoding.Default.GetString(buffer);
+                    errorText = System.Text.Encoding.Default.GetString(buffer);
                     // Cut at the first NUL, so bytes "AB\0\0" give "AB". Encoding.Default is UTF-8
                     // on .NET 8.
-                    nullIndex = version.IndexOf('\0');
+                    nullIndex = errorText.IndexOf('\0');
                     if (nullIndex != -1)
                     {
-                        version = System.Text.Encoding.Default.GetString(buffer).Substring(0, nullIndex);
+                        errorText = System.Text.Encoding.Default.GetString(buffer).Substring(0, nullIndex);
                     }
                     else
                     {
-                        version = System.Text.Encoding.Default.GetString(buffer).Replace(StringTable.Lookup(23611), string.Empty);
+                        errorText = System.Text.Encoding.Default.GetString(buffer).Replace(StringTable.Lookup(23611), string.Empty);
                     }
                 }
                 catch (Exception ex)
                 {
-                    version = ex.Message;
+                    errorText = ex.Message;
                 }
 
                 // Kept at the sentinel so the next call tries to open again.
                 DeviceId = uint.MaxValue;
-                return new J2534ResultAdapter((uint)ConstantProvider.Next(87), version);
+                return new J2534ResultAdapter((uint)ConstantProvider.Next(87), errorText);
             }
 
             var productId = DeviceBridge.GetProductId();
