@@ -192,7 +192,7 @@ internal class ConnectionController
                 {
                     PassThruSupport.Instance.SelectDevice(item);
 
-                    result = Instance.ReadResponse();
+                    result = Instance.OpenSession();
                     if (result.ErrCode != 0)
                     {
                         message = result.Detail.Trim();
@@ -282,7 +282,7 @@ internal class ConnectionController
                     {
                         Instance.CloseSession();
 
-                        var retryResult = Instance.ReadResponse();
+                        var retryResult = Instance.OpenSession();
                         if (retryResult.ErrCode == 0)
                         {
                             return retryResult.ComResult;
@@ -351,7 +351,7 @@ internal class ConnectionController
         return 0;
     }
 
-    internal J2534ResultAdapter ReadResponse()
+    internal J2534ResultAdapter OpenSession()
     {
         int nullIndex;
 
