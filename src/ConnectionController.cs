@@ -365,7 +365,7 @@ internal class ConnectionController
 
         if (DeviceId == uint.MaxValue)
         {
-            // OpenDevice writes the new handle by ref into J2534Session.DeviceId, behind DeviceId.
+            // OpenDevice writes the new handle by ref into J2534Session.DeviceId, which this DeviceId reads.
             if (new J2534ResultAdapter((uint)PassThruSupport.Instance.OpenDevice(PassThruSupport.Instance.DeviceName, ref J2534Session.Instance.DeviceId)).ErrCode != 0)
             {
                 // On failure the driver's last error text is returned as the detail. The buffer start

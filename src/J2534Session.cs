@@ -138,8 +138,7 @@ internal class J2534Session
     }
 
     // The buffer, the handles, Enabled and the serial in SerialNumber are stored in AdapterSession, where
-    // the channels of the IsReady naming, the shared PassThruChannelBase and DiagnosticLog read them (field pairs
-    // matched by their reset and call sites).
+    // the channels, the shared PassThruChannelBase and DiagnosticLog read them.
     internal ref uint ChannelId => ref AdapterSession.Instance.channelId;
     internal ref uint TxFlags => ref AdapterSession.Instance.txFlags;
     internal ref uint ProtocolId => ref AdapterSession.Instance.protocolId;

@@ -59,7 +59,7 @@ namespace FENLAVIA.DAD.DTObjects
                 return ConstantProvider.Next(1) != 0;
             }
 
-            // The session offset bits choose between two layouts that differ only in key_index and
+            // The session's TxFlags bits choose between two layouts that differ only in key_index and
             // key_len.
             if (((int)J2534Session.Instance.TxFlags & ConstantProvider.Next(73)) == ConstantProvider.Next(73))
             {
